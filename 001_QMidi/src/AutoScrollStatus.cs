@@ -1,0 +1,9 @@
+namespace Q_Midi
+{
+    public enum AutoScrollStatus
+    {
+        Stop,
+        Left,
+        Right,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Q_Midi
+{
+    public enum HorizontalScaleUnit
+    {
+        Beat,
+        Sample,
+        Time,
+    }
+}

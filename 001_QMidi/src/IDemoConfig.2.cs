@@ -1,0 +1,7 @@
+namespace Q_Midi
+{
+    public interface IDemoConfig
+    {
+        string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Q_Midi
+{
+    public interface IDemoSetting
+    {
+        string Name { get; set; }
+
+        IDemoSetting Clone();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Q_Midi
+{
+    public enum MprFileSupportType
+    {
+        CurrentVersion,
+        OldVersion,
+        NewVersion,
+    }
+}

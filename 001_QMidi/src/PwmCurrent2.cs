@@ -1,0 +1,9 @@
+namespace Q_Midi
+{
+    public enum PwmCurrent2
+    {
+        Normal,
+        Large,
+        Ultra,
+    }
+}

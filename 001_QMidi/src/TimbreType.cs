@@ -1,0 +1,8 @@
+namespace Q_Midi
+{
+    public enum TimbreType
+    {
+        Long,
+        Short
+    }
+}

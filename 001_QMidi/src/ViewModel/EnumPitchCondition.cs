@@ -1,0 +1,8 @@
+namespace Q_Midi.ViewModel
+{
+    public enum EnumPitchCondition
+    {
+        Pitch,
+        PitchInterval
+    }
+}

@@ -1,0 +1,7 @@
+namespace Q_Midi.ViewModel
+{
+    public interface IEncodeAlgorithmViewModel
+    {
+        bool EnableMapping { set; get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Q_Midi.ViewModel
+{
+    public class ViewModelService
+    {
+        public ViewModelService()
+        {
+            
+        }
+    }
+
+}

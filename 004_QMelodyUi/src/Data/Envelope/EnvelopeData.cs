@@ -1,0 +1,10 @@
+/*
+ * Holds the file path of one envelope entry.
+ */
+namespace QMelody.Ui.Data.Envelope
+{
+    public class EnvelopeData
+    {
+        public string FilePath { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace QMelody.Ui.Encode.Result.Midi
+{
+    internal class DefaultMidiResult : AbstractMidiResult
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace QMelody.Ui.Model.Piano;
+
+internal class BlackKey : AbstractKeyboard
+{
+}

@@ -1,0 +1,12 @@
+using QMelody.Ui.Interface;
+
+namespace QMelody.Ui.Model.TreeNode;
+
+public sealed class IdbDirRootNode : AbstractTreeNode
+{
+    public IdbDirRootNode()
+    {
+        DisplayName = "Instrument DataBase";
+        IsExpanded = true;
+    }
+}

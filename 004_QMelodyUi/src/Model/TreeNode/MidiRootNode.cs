@@ -1,0 +1,12 @@
+using QMelody.Ui.Interface;
+
+namespace QMelody.Ui.Model.TreeNode;
+
+public sealed class MidiRootNode : AbstractTreeNode
+{
+    public MidiRootNode()
+    {
+        DisplayName = "MIDI";
+        IsExpanded = true;
+    }
+}

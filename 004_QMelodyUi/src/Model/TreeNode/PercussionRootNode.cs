@@ -1,0 +1,12 @@
+using QMelody.Ui.Interface;
+
+namespace QMelody.Ui.Model.TreeNode;
+
+public sealed class PercussionRootNode : AbstractTreeNode
+{
+    public PercussionRootNode()
+    {
+        DisplayName = "Percussions";
+        IsExpanded = false;
+    }
+}

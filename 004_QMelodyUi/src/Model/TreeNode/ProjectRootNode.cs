@@ -1,0 +1,12 @@
+using QMelody.Ui.Interface;
+
+namespace QMelody.Ui.Model.TreeNode;
+
+public sealed class ProjectRootNode : AbstractTreeNode
+{
+    public ProjectRootNode(string projectName)
+    {
+        DisplayName = projectName;
+        IsExpanded = true;
+    }
+}

@@ -1,0 +1,12 @@
+using QMelody.Ui.Interface;
+
+namespace QMelody.Ui.Model.TreeNode;
+
+public sealed class TimbresRootNode : AbstractTreeNode
+{
+    public TimbresRootNode()
+    {
+        DisplayName = "Instruments";
+        IsExpanded = false;
+    }
+}
