@@ -141,5 +141,70 @@ namespace Q_Midi.SharedComponent.Utility
                 return string.Empty;
             }
         }
+
+        /// <summary>
+        /// Gets the full path of the running executable.
+        /// </summary>
+        public static string GetExePath()
+        {
+            Assembly assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
+            return Path.GetFullPath(assembly.Location);
+        }
+
+        /// <summary>
+        /// Gets the directory of the running executable.
+        /// </summary>
+        public static string GetExeDirectory()
+        {
+            return Path.GetDirectoryName(GetExePath()) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Gets a new, not yet created, temporary directory path; the caller creates and deletes it.
+        /// </summary>
+        public static string GetTempDirectory()
+        {
+            return Path.Combine(Path.GetTempPath(), "Q_Midi", Guid.NewGuid().ToString("N"));
+        }
+
+        /// <summary>
+        /// Checks if the program runs as the portable version, i.e. not from an installed (Program Files) directory.
+        /// </summary>
+        public static bool IsPortableVersion()
+        {
+            string exeDirectory = GetExeDirectory();
+            foreach (var folder in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
+            {
+                string programFiles = Environment.GetFolderPath(folder);
+                if (programFiles != string.Empty && exeDirectory.StartsWith(programFiles, StringComparison.OrdinalIgnoreCase))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Checks the wav file name of a subpatch by checking characters.
+        /// (alphabet, numbric, "-" and "_")
+        /// </summary>
+        public static bool CheckSubpatchWavFileName(string fileName)
+        {
+            return CheckIdbFileName(fileName);
+        }
+
+        /// <summary>
+        /// Appends a message with its time to the log file beside the executable (temp directory if that fails).
+        /// </summary>
+        public static void CreateLogFile(string message)
+        {
+            string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine;
+            try
+            {
+                File.AppendAllText(Path.Combine(GetExeDirectory(), "Q_Midi.log"), line);
+            }
+            catch (Exception)
+            {
+                File.AppendAllText(Path.Combine(Path.GetTempPath(), "Q_Midi.log"), line);
+            }
+        }
     }
 }
