@@ -17,8 +17,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight.Threading;
-using Quaneno.Tools.QCode.BuildService;
-using Quaneno.Tools;
+using Nyquest.Tools.QCode.BuildService;
+using Nyquest.Tools;
 using Q_Midi.Service;
 using Q_Midi.SharedComponent;
 using Q_Midi.SharedComponent.EventArg;
@@ -1263,11 +1263,11 @@ namespace Q_Midi
 
         }
         /// <summary>
-        /// Called when an editor asks for a new project of a given IC series. NY25, GM3 and SCM3 go
-        /// to QMelody.Ui.View.MainWindow; NY8, GM4, GM5 and GM6 go to the MainWindow editor. Any
+        /// Called when an editor asks for a new project of a given IC series. NY2A/B, NY2C and NY5 go
+        /// to QMelody.Ui.View.MainWindow; NX1, NY5+, NY6 and NY7 go to the MainWindow editor. Any
         /// other series, or missing settings, leave the windows unchanged.
         /// </summary>
-        private void Vm_RaiseCreateIcSeriesProject(object sender, ProjectEventArgs e)
+        private void Vm_RaiseCreateIcSeriesProject(object sender, SharedComponent.EventArg.ProjectEventArgs e)
         {
             if (e.NewProjectSettings == null)
             {
@@ -1276,11 +1276,11 @@ namespace Q_Midi
             var series = e.NewProjectSettings.IcSeries;
             switch (series)
             {
-                case IcSeries.NY25:
-                case IcSeries.GM3:
-                case IcSeries.SCM3:
+                case SharedComponent.IcSeries.NY2AB:
+                case SharedComponent.IcSeries.NY2C:
+                case SharedComponent.IcSeries.NY5:
                     // C# scopes a local declared in a switch section to the whole switch block, so
-                    // the NY8 section below reuses this window variable by assignment instead of
+                    // the NX1 section below reuses this window variable by assignment instead of
                     // declaring it again.
                     Window window = null;
                     WindowExists(w => window = w, typeof(QMelody.Ui.View.MainWindow));
@@ -1315,10 +1315,10 @@ namespace Q_Midi
                     mainVm.CreateIcSeriesProject(e.NewProjectSettings);
                     break;
 
-                case IcSeries.NY8:
-                case IcSeries.GM4:
-                case IcSeries.GM5:
-                case IcSeries.GM6:
+                case SharedComponent.IcSeries.NX1:
+                case SharedComponent.IcSeries.NY5Plus:
+                case SharedComponent.IcSeries.NY6:
+                case SharedComponent.IcSeries.NY7:
                     window = null;
                     WindowExists(w => window = w, typeof(MainWindow));
                     MainWindow editor = null;
@@ -1359,7 +1359,7 @@ namespace Q_Midi
         /// .mpr and .mpr3 in the MainWindow editor, and other extensions are ignored without a
         /// message.
         /// </summary>
-        private void Vm_RaiseOpenIcSeriesProject(object sender, ProjectEventArgs e)
+        private void Vm_RaiseOpenIcSeriesProject(object sender, SharedComponent.EventArg.ProjectEventArgs e)
         {
             //show editor
             if (string.IsNullOrEmpty(e.FilePath) || File.Exists(e.FilePath) == false)

@@ -877,6 +877,13 @@ namespace Q_Midi
         #region 宣告變數
 
         /// <summary>
+        /// The high clock frequencies (Hz) that the NX1 OTP body runs at.
+        /// </summary>
+        public const double HighClock24MHz = 24000000.0;
+        public const double HighClock16MHz = 16000000.0;
+        public const double HighClock12MHz = 12000000.0;
+
+        /// <summary>
         /// Field initializers run before the constructor body, so _name is empty only until the
         /// constructor sets it. The other defaults are 8 channels, sample rate 24000, push-pull
         /// output with gain 11, SpeakerImpedance.Ohm_8, SPI flash storage with single access mode,

@@ -1,18 +1,5 @@
 namespace Q_Midi
 {
-    public interface IDemoConfig
-    {
-        string Name { get; set; }
-        bool DynamicAllocation { get; set; }
-        int Volume { get; set; }
-        string VoiceOutput { get; set; }
-        string PwmCurrent { get; set; }
-        double SystemClock { get; set; }
-        double TimeInterval { get; set; }
-        double TimeBase { get; set; }
-        double DecayTime { get; set; }
-    }
-
     public class Ny5PlusDemoConfig : IDemoConfig
     {
         #region フィールド

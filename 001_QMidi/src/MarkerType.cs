@@ -9,6 +9,7 @@ namespace Q_Midi
         [Description("Instrument")]
         InstrumentMarker,
         [Description("Music")]
-        MusicMarker
+        MusicMarker,
+        LoopMarker
     }
 }

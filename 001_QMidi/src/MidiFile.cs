@@ -3,12 +3,6 @@ using System.Windows.Media;
 
 namespace Q_Midi
 {
-    public enum MarkerType
-    {
-        MusicMarker,
-        LoopMarker
-    }
-
     public class Marker
     {
         #region フィールド

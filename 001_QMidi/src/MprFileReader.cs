@@ -1,9 +1,3 @@
-using Quaneno.Audio.Ny;
-using Quaneno.Md2FileConverter.Emulator;
-using Quaneno.QFile.Ev1;
-using Quaneno.QFile.Ev2;
-using Quaneno.QFile.EvMarker;
-using Quaneno.QFile.Idb;
 using System;
 using System.Collections.Generic;
 using System.IO;

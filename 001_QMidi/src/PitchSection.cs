@@ -1,10 +1,6 @@
 using GalaSoft.MvvmLight;
-using Nyquest.Gui;
-using Nyquest.Gui.App.Invoke;
-using Nyquest.Gui.FileComponent;
 using Nyquest.Tools;
 using Q_Midi.Properties;
-using QMelody.Ui.Cube.AmplitudePanel;
 using System;
 using System.Collections.Generic;
 

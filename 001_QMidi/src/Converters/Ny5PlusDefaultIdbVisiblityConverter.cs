@@ -29,7 +29,7 @@ namespace Q_Midi.Converters
                 Ny5PlusDemoSetting setting = dmSetting as Ny5PlusDemoSetting;
                 if (setting != null)
                 {
-                    if(setting.Type == ProjectType.Ny5PlusStandard)
+                    if(setting.Type == ProjectType.MIDI)
                     {
                         retVisibility = Visibility.Visible;
                     }

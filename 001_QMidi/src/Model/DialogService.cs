@@ -1,11 +1,12 @@
 using Microsoft.Win32;
-using Quaneno.Audio;
-using Quaneno.Audio.Midi;
+using Nyquest.Audio;
+using Nyquest.Audio.Midi;
 using Q_Midi.SharedComponent;
 using Q_Midi.SharedComponent.View;
 using Q_Midi.SharedComponent.ViewModel;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using Q_Midi.View;
 using Q_Midi.ViewModel;
 using System;
@@ -1857,7 +1858,7 @@ namespace Q_Midi.Model
                             ConvertAllTimbres = vm.ConvertAllTimbres,
                             Interpolation = vm.Interpolation,
                         };
-                        if (vm.Nx1IcBody == Nx1IcBody.NX11M)
+                        if (vm.Nx1IcBody == Nx1IcBody.NX1OTP)
                         {
                             ((Nx1DemoSetting)demoSetting).HighClockFrequency = vm.HighClockFrequency;
                             ((Nx1DemoSetting)demoSetting).VoiceOutput = vm.VoiceOutput;
@@ -2455,7 +2456,14 @@ namespace Q_Midi.Model
             NoteOnEvent newNote = null;
             if (note != null)
             {
-                MidiNotePropertiesViewModel vm = new MidiNotePropertiesViewModel();
+                MidiNotePropertiesViewModel vm = new MidiNotePropertiesViewModel()
+                {
+                    AbsoluteTime = note.AbsoluteTime,
+                    Channel = note.Channel,
+                    NoteNumber = note.NoteNumber,
+                    Velocity = note.Velocity,
+                    Duration = note.NoteLength
+                };
                 MidiNotePropertiesWindow dialog = new MidiNotePropertiesWindow()
                 {
                     DataContext = vm

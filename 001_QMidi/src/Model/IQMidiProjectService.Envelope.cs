@@ -8,7 +8,7 @@
  * Readers turn XML amplitude-curve files, .env files and ADSR envelope files into EnvFile node
  * lists; read errors are caught, and a missing file gives null rather than an exception.
  */
-using Quaneno.Audio.Idb2;
+using Nyquest.Audio.Idb2;
 using Q_Midi.SharedComponent;
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Xml.Serialization;
-using AdsrEnvFile = Q_Midi.SharedComponent.AdsrEnvFile;
+using AdsrEnvFile = Q_Midi.AdsrEnvFile;
 
 namespace Q_Midi.Model
 {

@@ -3,13 +3,12 @@ namespace Q_Midi.Model
     using Microsoft.Win32;
     using Nyquest.Audio.Idb2;
     using Nyquest.MIDIConverter;
-    using Q_Midi.Analyzer;
     using Q_Midi.Converters;
     using Q_Midi.Properties;
     using Q_Midi.Service;
     using Q_Midi.Utility;
+    using Q_Midi.SharedComponent.Utility;
     using Q_Midi.WCFService;
-    using QMelody.Ui.Supports.Dialog;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Nyquest.Audio;
 using Nyquest.Audio.Core;
-using Nyquest.Tools.QMidiProject.DemoSetting;
 
 namespace Q_Midi.Model {
     public partial class QMidiProjectService {
@@ -35,7 +34,7 @@ namespace Q_Midi.Model {
                     int maximum = Utility.PitchUtility.SupportedMaxPitchNumber;
                     if (_currentProject != null) {
                         IcSeries cs = this.GetIcSeries(this._currentProject.DemoSettings.Current);
-                        if (cs == IcSeries.Nx1) {
+                        if (cs == IcSeries.NX1) {
                             minimum = Utility.PitchUtility.Nx1SupportedMinPitchNumber;
                             maximum = Utility.PitchUtility.Nx1SupportedMaxPitchNumber;
                         }
@@ -144,7 +143,7 @@ namespace Q_Midi.Model {
                 int maximum = Utility.PitchUtility.SupportedMaxPitchNumber;
                 if (_currentProject != null) {
                     IcSeries cs = this.GetIcSeries(this._currentProject.DemoSettings.Current);
-                    if (cs == IcSeries.Nx1) {
+                    if (cs == IcSeries.NX1) {
                         minimum = Utility.PitchUtility.Nx1SupportedMinPitchNumber;
                         maximum = Utility.PitchUtility.Nx1SupportedMaxPitchNumber;
                     }

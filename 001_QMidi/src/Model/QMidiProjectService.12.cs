@@ -145,7 +145,7 @@ public partial class QMidiProjectService {
                                 }
                             }
                         }
-                        else if (pitchSection.Mode == SynthesizeMode.OnlyHead) {
+                        else if (pitchSection.Mode == SynthesizeMode.HeadOnly) {
                             if (pitchSection.SustainRange != null) {
                                 pitchSection.SustainRange = null;
                             }
@@ -266,7 +266,7 @@ public partial class QMidiProjectService {
                                 }
                             }
                         }
-                        else if (timbre.Mode == SynthesizeMode.OnlyHead) {
+                        else if (timbre.Mode == SynthesizeMode.HeadOnly) {
                             if (timbre.SustainRange != null) {
                                 timbre.SustainRange = null;
                             }
@@ -385,7 +385,7 @@ public partial class QMidiProjectService {
                             }
                         }
                     }
-                    else if (percussion.ApplyTimbre.Mode == SynthesizeMode.OnlyHead) {
+                    else if (percussion.ApplyTimbre.Mode == SynthesizeMode.HeadOnly) {
                         if (percussion.ApplyTimbre.SustainRange != null) {
                             percussion.ApplyTimbre.SustainRange = null;
                         }

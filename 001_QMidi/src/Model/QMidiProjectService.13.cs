@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.Model
 {
@@ -1071,17 +1072,6 @@ namespace Q_Midi.Model
             }
 
             return messages;
-        }
-
-        private static bool IsPathInsideDirectory(string baseDirectory, string path)
-        {
-            string fullBase = Path.GetFullPath(baseDirectory);
-            if (!fullBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
-            {
-                fullBase += Path.DirectorySeparatorChar;
-            }
-            string fullPath = Path.GetFullPath(path);
-            return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -763,7 +763,7 @@ namespace Q_Midi.Model
 
         private ToolInformation GetNewMprFileToolInformation()
         {
-            Q_Midi.Model.ToolInformation toolInformation = new ToolInformation();
+            Q_Midi.ToolInformation toolInformation = new ToolInformation();
             toolInformation.Name = "Q-MIDI";
             toolInformation.Version = GetToolVersion();
 

@@ -13,22 +13,15 @@ using Nyquest.MIDIConverter.Core;
 
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 
-using QTransAudio;
 
-using IcSeries = Q_Midi.Model.IcSeries;
-using MidiFile = Nyquest.Audio.Midi.NormalMidiFile;
+using IcSeries = Q_Midi.IcSeries;
 using Nyquest.Bin;
-using Nyquest.SpiEncoder.Domain.Models;
-using Nyquest.SpiEncoder.Domain.Bases;
-using Nyquest.SpiEncoder.Domain.Enums;
-using Q_Midi.Model.QMid;
 using System.ComponentModel;
 using System.Timers;
-using Nyquest.Audio.Qvf;
 using System.Xml.Linq;
 using GalaSoft.MvvmLight.Threading;
-using Q_Midi.Controller;
 using QMelody;
 using Q_Midi.WCFService;
 using System.Xml.Serialization;
@@ -37,6 +30,8 @@ using Q_Midi.SharedComponent;
 
 namespace Q_Midi.Model
 {
+    using MidiFile = Nyquest.Audio.Midi.NormalMidiFile;
+
     public partial class QMidiProjectService
     {
         #region Get Qmd Convert Setting

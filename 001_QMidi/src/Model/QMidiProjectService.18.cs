@@ -1,8 +1,8 @@
 namespace Q_Midi.Model
 {
- using Quaneno.Audio.Idb2;
- using Quaneno.Audio.Midi;
- using Quaneno.MIDIConverter.Core;
+ using Nyquest.Audio.Idb2;
+ using Nyquest.Audio.Midi;
+ using Nyquest.MIDIConverter.Core;
  using Q_Midi.Converters;
  using System;
  using System.ComponentModel;
@@ -336,15 +336,15 @@ namespace Q_Midi.Model
                 {
                     Directory.CreateDirectory(md2FileResult.FileDirectory);
                 }
-                Quaneno.Md2FileConverter.Md2File md2File = new Quaneno.Md2FileConverter.Md2File(new MemoryStream(File.ReadAllBytes(md2FileResult.Md2File)));
-                md2File.IdbFile = new Quaneno.Md2FileConverter.TransIdbFileV2(md2File.IdbFileName, true, null);
+                Nyquest.Md2FileConverter.Md2File md2File = new Nyquest.Md2FileConverter.Md2File(new MemoryStream(File.ReadAllBytes(md2FileResult.Md2File)));
+                md2File.IdbFile = new Nyquest.Md2FileConverter.TransIdbFileV2(md2File.IdbFileName, true, null);
                 string md2FileCoreName = Path.GetFileNameWithoutExtension(md2FileResult.Md2File);
                 process = 30d;
                 _md2FileBackgroundWorker.ReportProgress((int)(process));
                 string idbFileName = md2FileCoreName + ".idb3";
                 string idbFilePath = Path.Combine(md2FileResult.FileDirectory, idbFileName);
                 var configure = GetConvertIdbSettings(md2FileResult.FileDirectory, idbFileName);
-                if (!Quaneno.Audio.AudioManager.ConvertToIdb3File(md2File.IdbFile, configure))
+                if (!Nyquest.Audio.AudioManager.ConvertToIdb3File(md2File.IdbFile, configure))
                 {
                     Message message = new Message() { Type = MessageType.Error, Description = idbFileName + " convert failed." };
                     messages.Add(message);
@@ -353,10 +353,10 @@ namespace Q_Midi.Model
                 _md2FileBackgroundWorker.ReportProgress((int)(process));
                 List<string> midNames = new List<string>();
                 double mp2MidProcess = (90d - process) / md2File.MidiFiles.Count;
-                foreach (Quaneno.Md2FileConverter.Core.Md2MidiFile m2Midi in md2File.MidiFiles)
+                foreach (Nyquest.Md2FileConverter.Core.Md2MidiFile m2Midi in md2File.MidiFiles)
                 {
                     string m2MidPath = Path.Combine(md2FileResult.FileDirectory, m2Midi.FileName);
-                    if (Quaneno.Audio.AudioManager.ConvertToNY5MIDIFile(m2Midi, m2MidPath) &&
+                    if (Nyquest.Audio.AudioManager.ConvertToNY5MIDIFile(m2Midi, m2MidPath) &&
                         File.Exists(m2MidPath))
                     {
                         midNames.Add(m2MidPath);
@@ -423,7 +423,7 @@ namespace Q_Midi.Model
             SetThreadCulture(Q_Midi.Service.UiService.LanguageType);
             ConvertIdbConfig config = e.Argument as ConvertIdbConfig;
             _convertIdbToIdb3BackgroundWorker.ReportProgress((int)(5));
-            Quaneno.Md2FileConverter.SoundFile.IdbFile2 file = new Quaneno.Md2FileConverter.SoundFile.IdbFile2();
+            Nyquest.Md2FileConverter.SoundFile.IdbFile2 file = new Nyquest.Md2FileConverter.SoundFile.IdbFile2();
             config.ConvertResult = file.Open(config.IdbFilePath);
             if (!config.ConvertResult)
             {
@@ -455,17 +455,17 @@ namespace Q_Midi.Model
                 }
             }
             _convertIdbToIdb3BackgroundWorker.ReportProgress((int)(10));
-            string tempDir = Q_Midi.Utility.AppUtility.GetTempDirectory();
+            string tempDir = Q_Midi.SharedComponent.Utility.AppUtility.GetTempDirectory();
             if (!Directory.Exists(tempDir))
             {
                 Directory.CreateDirectory(tempDir);
             }
             string tempFilePath = Path.Combine(tempDir, config.OutputFileName);
             string destFilePath = Path.Combine(config.OutputDirectory, config.OutputFileName);
-            Quaneno.Md2FileConverter.TransIdbFileV2 file2 = new Quaneno.Md2FileConverter.TransIdbFileV2(config.IdbFilePath, true, null);
+            Nyquest.Md2FileConverter.TransIdbFileV2 file2 = new Nyquest.Md2FileConverter.TransIdbFileV2(config.IdbFilePath, true, null);
             var setting = GetConvertIdbSettings(tempDir, config.OutputFileName);
             setting.ProgressChanged += ConvertSettings_ProgressChanged;
-            config.ConvertResult = Quaneno.Audio.AudioManager.ConvertToIdb3File(file2, setting);
+            config.ConvertResult = Nyquest.Audio.AudioManager.ConvertToIdb3File(file2, setting);
             if (!config.ConvertResult)
             {
                 string fileName = Path.GetFileName(config.IdbFilePath);
@@ -700,7 +700,7 @@ namespace Q_Midi.Model
                 List<string> messages = new List<string>();
                 try
                 {                    
-                    mcr = Quaneno.MIDIConverter.MIDIConverterManager.Convert(mco);
+                    mcr = Nyquest.MIDIConverter.MIDIConverterManager.Convert(mco);
                     mco.ProgressChange -= ConvertOptions_ProgressChange;
                     GC.Collect();
                 }
@@ -753,8 +753,8 @@ namespace Q_Midi.Model
                             {
                                 foreach (SubPatchDataBase subPatch in patch.SubPatches)
                                 {
-                                    if (subPatch.HeadAudioSourceEncodeMode == Quaneno.Core.VoiceEncodingAlgorithm.Hq_4T5B ||
-                                        subPatch.TailAudioSourceEncodeMode == Quaneno.Core.VoiceEncodingAlgorithm.Hq_4T5B)
+                                    if (subPatch.HeadAudioSourceEncodeMode == Nyquest.Core.VoiceEncodingAlgorithm.Hq_4T5B ||
+                                        subPatch.TailAudioSourceEncodeMode == Nyquest.Core.VoiceEncodingAlgorithm.Hq_4T5B)
                                     {
                                         existHqCompress = true;
                                         break;
@@ -787,7 +787,7 @@ namespace Q_Midi.Model
                         _convertQmdProcessPercentage = 90;
                         _convertQmdBackgroundWorker.ReportProgress((int)(_convertQmdProcessPercentage));
                         //move and delete
-                        Quaneno.Core.IOUtils.SafeDeleteDirectory(Path.GetDirectoryName(ret));
+                        Nyquest.Core.IOUtils.SafeDeleteDirectory(Path.GetDirectoryName(ret));
                     }
 
                 }
@@ -797,7 +797,7 @@ namespace Q_Midi.Model
                 if (removeMidFilesPath != string.Empty &&
                     Directory.Exists(removeMidFilesPath))
                 {
-                    Quaneno.Core.IOUtils.SafeDeleteDirectory(removeMidFilesPath);
+                    Nyquest.Core.IOUtils.SafeDeleteDirectory(removeMidFilesPath);
                 }
                 if (File.Exists(optionXmlPath))
                 {

@@ -15,29 +15,17 @@ using Nyquest.Tools;
 using Nyquest.Tools.QCode;
 using Nyquest.Tools.QCode.BuildService;
 using Nyquest.Tools.Nyasm;
-using Nyquest.Tools.Qm;
-using Nyquest.Tools.Qs;
 using Nyquest.SpiEncoder.Domain;
 using Nyquest.QFile;
 using Nyquest.Bin;
 using Nyquest.Bin.Html;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 
-using Nyquest.Core.ToolsHelper.Qa;
-using Nyquest.Core.ToolsHelper.Qm;
-using Nyquest.Core.ToolsHelper.Qs;
 
-using Q_Midi.DomainModel;
-using Q_Midi.DomainModel.IFactory;
-using Q_Midi.Repository.Setting;
 using Q_Midi.Service;
-using Q_Midi.Service.OperationService.QMidiUi;
-using Q_Midi.State;
-using Q_Midi.Sutility;
-using Q_Midi.Utility.MidiChannelHelper;
 
 using GalaSoft.MvvmLight.Messaging;
-using Q_Midi.M3u8FileConverter;
 
 namespace Q_Midi.Model
 {

@@ -1,16 +1,8 @@
 namespace Q_Midi.Model
 {
-    using Q_Midi.Base;
-    using Q_Midi.Def;
-    using Q_Midi.IO.Converter;
-    using Q_Midi.Res;
     using Q_Midi.Service;
     using Q_Midi.Utility;
-    using Q_Midi.WCFService.QMidi;
-    using QFile.IO.Reader;
-    using QFile.IO.Writer;
-    using QFileDef;
-    using QFileDef.Model;
+    using Q_Midi.SharedComponent.Utility;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -52,14 +44,14 @@ namespace Q_Midi.Model
                             if (error.IsCpuLoading && (convertResult.Result == ConvertResult.Success))
                             {
                                 convertResult.Result = ConvertResult.Error;
-                                Q_Midi.Model.Message message = MessageService.GetMessage(60, MessageType.Error);
+                                Q_Midi.Message message = MessageService.GetMessage(60, MessageType.Error);
                                 convertResult.Messages.Add(message);
                                 isSuccess = false;
                                 continue;
                             }
                             if (error.IsWarning)
                             {
-                                Q_Midi.Model.Message message2 = new Q_Midi.Model.Message
+                                Q_Midi.Message message2 = new Q_Midi.Message
                                 {
                                     Type = MessageType.Warnning,
                                     Description = error.FullDescription
@@ -161,14 +153,14 @@ namespace Q_Midi.Model
                             if (error.IsCpuLoading)
                             {
                                 convertResult.Result = ConvertResult.Error;
-                                Q_Midi.Model.Message message = MessageService.GetMessage(60, MessageType.Error);
+                                Q_Midi.Message message = MessageService.GetMessage(60, MessageType.Error);
                                 convertResult.Messages.Add(message);
                                 isSuccess = false;
                                 continue;
                             }
                             if (error.IsWarning)
                             {
-                                Q_Midi.Model.Message message2 = new Q_Midi.Model.Message
+                                Q_Midi.Message message2 = new Q_Midi.Message
                                 {
                                     Type = MessageType.Warnning,
                                     Description = error.FullDescription
@@ -184,14 +176,14 @@ namespace Q_Midi.Model
                             }
                             else
                             {
-                                Q_Midi.Model.Message message3 = null;
+                                Q_Midi.Message message3 = null;
                                 if (error.IsCpuLoading)
                                 {
                                     message3 = MessageService.GetMessage(60, MessageType.Error);
                                 }
                                 else
                                 {
-                                    message3 = new Q_Midi.Model.Message
+                                    message3 = new Q_Midi.Message
                                     {
                                         Type = MessageType.Error,
                                         Description = error.FullDescription
@@ -226,14 +218,14 @@ namespace Q_Midi.Model
                                 if (error.IsCpuLoading && (convertResult.Result == ConvertResult.Success))
                                 {
                                     convertResult.Result = ConvertResult.Error;
-                                    Q_Midi.Model.Message message = MessageService.GetMessage(60, MessageType.Error);
+                                    Q_Midi.Message message = MessageService.GetMessage(60, MessageType.Error);
                                     convertResult.Messages.Add(message);
                                     isSuccess = false;
                                     continue;
                                 }
                                 if (error.IsWarning)
                                 {
-                                    Q_Midi.Model.Message message2 = new Q_Midi.Model.Message
+                                    Q_Midi.Message message2 = new Q_Midi.Message
                                     {
                                         Type = MessageType.Warnning,
                                         Description = error.FullDescription
@@ -335,14 +327,14 @@ namespace Q_Midi.Model
                                 if (error.IsCpuLoading)
                                 {
                                     convertResult.Result = ConvertResult.Error;
-                                    Q_Midi.Model.Message message = MessageService.GetMessage(60, MessageType.Error);
+                                    Q_Midi.Message message = MessageService.GetMessage(60, MessageType.Error);
                                     convertResult.Messages.Add(message);
                                     isSuccess = false;
                                     continue;
                                 }
                                 if (error.IsWarning)
                                 {
-                                    Q_Midi.Model.Message message2 = new Q_Midi.Model.Message
+                                    Q_Midi.Message message2 = new Q_Midi.Message
                                     {
                                         Type = MessageType.Warnning,
                                         Description = error.FullDescription
@@ -358,14 +350,14 @@ namespace Q_Midi.Model
                                 }
                                 else
                                 {
-                                    Q_Midi.Model.Message message3 = null;
+                                    Q_Midi.Message message3 = null;
                                     if (error.IsCpuLoading)
                                     {
                                         message3 = MessageService.GetMessage(60, MessageType.Error);
                                     }
                                     else
                                     {
-                                        message3 = new Q_Midi.Model.Message
+                                        message3 = new Q_Midi.Message
                                         {
                                             Type = MessageType.Error,
                                             Description = error.FullDescription
@@ -392,7 +384,7 @@ namespace Q_Midi.Model
                     {
                         foreach (string msg in result.ErrorMessages)
                         {
-                            Q_Midi.Model.Message message4 = new Q_Midi.Model.Message {
+                            Q_Midi.Message message4 = new Q_Midi.Message {
                                 Type = MessageType.Error,
                                 Description = msg
                             };

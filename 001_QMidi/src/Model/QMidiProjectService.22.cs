@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Quaneno.MIDIConverter.Model;
 using Ionic.Zip;
 using Ionic.Zlib;
-using Quaneno.Tools;
+using Nyquest.Tools;
 using System.Globalization;
-using Quaneno.Audio.WavFileIO;
 
 namespace Q_Midi.Model
 {

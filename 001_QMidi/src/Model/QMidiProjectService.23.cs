@@ -8,36 +8,26 @@
  * end events. Any .wav files left in a bank folder are deleted after each bank conversion.
  */
 using Nyquest.Audio;
-using Nyquest.Audio.Idb;
-using Nyquest.Audio.Idb3;
 using Nyquest.Audio.Midi;
 using Nyquest.Core;
 using Nyquest.Md2FileConverter;
 using Nyquest.Md2FileConverter.SoundFile;
-using Nyquest.Md2FileConverter.Utils;
 using Nyquest.SpiEncoder.Domain;
-using Nyquest.Tools.SmartConvert;
-using Nyquest.Tools.SmartConvert._2M;
 using Q_Midi.Service;
-using Q_Midi.ServiceModel;
 using Q_Midi.SharedComponent.Utility;
 using Q_Midi.Utility;
-using QMelody.Ui.Call;
 using QMelody.Ui.Data;
 using QMelody.Ui.Data.Idb;
 using QMelody.Ui.Data.Midi;
 using QMelody.Ui.File;
-using QMelody.Ui.File.Ipj;
-using QMelody.Ui.File.Ipj.V3;
 using QMelody.Ui.File.Mpj2Project;
 using QMelody.Ui.File.MpjProject;
-using QMelody.Ui.Melody;
-using QMelody.Ui.Melody.V3;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using Convert = System.Convert;
 
 namespace Q_Midi.Model
 {
@@ -199,7 +189,7 @@ namespace Q_Midi.Model
                     };
                     // The encoder settings object is chosen by the target series. Any series other
                     // than NXP, NY5Plus and NY6 gets the Ny7 algorithm.
-                    if (icSeries == IcSeries.NXP)
+                    if (icSeries == IcSeries.NX1)
                     {
                         pitchSection.NxpEncodeAlgorithm = new NxpEncodeAlgorithm();
                     }
@@ -409,7 +399,7 @@ namespace Q_Midi.Model
                     };
                     // The series choice matches the one made for pitch sections, with Ny7 as the
                     // fallback.
-                    if (icSeries == IcSeries.NXP)
+                    if (icSeries == IcSeries.NX1)
                     {
                         timbre.NxpEncodeAlgorithm = new NxpEncodeAlgorithm();
                     }
@@ -614,12 +604,12 @@ namespace Q_Midi.Model
                 else
                 {
                     MpjFileInfo fileInfo = tempFileInfo as MpjFileInfo;
-                    // Projects for NXP, NY5Plus and NY6 are refused with message 67. Only NH3
+                    // Projects for NY5A, NY2A/B and NY2C are refused with message 67. Only NY5B/5C
                     // projects are converted; any other series passes through with no files and no
                     // message.
-                    if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NXP
-                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NY5Plus
-                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NY6)
+                    if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny5A
+                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny2A2B
+                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny2C)
                     {
                         string content = MessageService.GetMessage(67);
                         var msg = new Message()
@@ -630,7 +620,7 @@ namespace Q_Midi.Model
                         param.Messages.Add(msg);
                         param.Result = ConvertResult.Error;
                     }
-                    else if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NH3)
+                    else if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny5B5C)
                     {
                         string v3TempDir;
                         string newIdbFileName;
@@ -654,7 +644,7 @@ namespace Q_Midi.Model
                                 string newMidFilePath = System.IO.Path.Combine(midFileDir, fileName);
                                 // A song that fails to convert or to reopen is skipped without a
                                 // message, but progress still advances.
-                                if (AudioManager.ConvertToNY5MIDIFile(new MidiFile(midiSetting.FilePath), newMidFilePath))
+                                if (AudioManager.ConvertToNY5MIDIFile(new NormalMidiFile(midiSetting.FilePath), newMidFilePath))
                                 {
                                     MidFile midFile = OpenMidi(newMidFilePath);
                                     if (midFile != null)
@@ -674,7 +664,7 @@ namespace Q_Midi.Model
 
                         // The temp folder is created before the bank conversion and handed to
                         // DeleteDirectory after it, whatever the result.
-                        v3TempDir = Q_Midi.Utility.AppUtility.GetTempDirectory();
+                        v3TempDir = Q_Midi.SharedComponent.Utility.AppUtility.GetTempDirectory();
                         if (!Directory.Exists(v3TempDir)) { Directory.CreateDirectory(v3TempDir); }
                         // The single bank named in the .mpj is converted into the project's bank
                         // folder with the same base name and the .idb3 extension.
@@ -737,11 +727,11 @@ namespace Q_Midi.Model
                 else
                 {
                     Mpj2FileInfo fileInfo = tempFileInfo as Mpj2FileInfo;
-                    // The same series check as for .mpj applies: NXP, NY5Plus and NY6 are refused
-                    // and only NH3 proceeds.
-                    if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NXP
-                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NY5Plus
-                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NY6)
+                    // The same series check as for .mpj applies: NY5A, NY2A/B and NY2C are refused
+                    // and only NY5B/5C proceeds.
+                    if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny5A
+                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny2A2B
+                        || fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny2C)
                     {
                         string content = MessageService.GetMessage(67);
                         var msg = new Message()
@@ -752,7 +742,7 @@ namespace Q_Midi.Model
                         param.Messages.Add(msg);
                         param.Result = ConvertResult.Error;
                     }
-                    else if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.NH3)
+                    else if (fileInfo.IcSeries == QMelody.Ui.Enum.IcSeries.Ny5B5C)
                     {
                         if (fileInfo.MidiInformation.Count > 0)
                         {
@@ -767,7 +757,7 @@ namespace Q_Midi.Model
                                 }
 
                                 string newMidFilePath = System.IO.Path.Combine(midFileDir, fileName);
-                                if (AudioManager.ConvertToNY5MIDIFile(new MidiFile(midiInfo.FilePath), newMidFilePath))
+                                if (AudioManager.ConvertToNY5MIDIFile(new NormalMidiFile(midiInfo.FilePath), newMidFilePath))
                                 {
                                     MidFile midFile = OpenMidi(newMidFilePath);
                                     if (midFile != null)
@@ -849,7 +839,7 @@ namespace Q_Midi.Model
                 IDemoSetting icSetting = null;
                 // The demo setting follows param.IcSeries, the chosen target series, not the
                 // series read from the old project. Any series not listed gets Ny7bcDemoSetting.
-                if (param.IcSeries == IcSeries.NXP)
+                if (param.IcSeries == IcSeries.NX1)
                 {
                     icSetting = new Nx1DemoSetting();
                 }

@@ -7,7 +7,7 @@ using System.Windows;
 
 namespace Q_Midi.Model
 {
-    public class QMidiProjectService
+    public partial class QMidiProjectService
     {
         private const string _envDirectoryName = "EnvFile";
         private QMidiProject _currentProject;

@@ -1,5 +1,3 @@
-using Quaneno.IDBConverter;
-using Q_Midi.Converter.Service;
 using Q_Midi.Service;
 using System;
 using System.Collections.Generic;

@@ -2,12 +2,13 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Quaneno.Audio;
-using Quaneno.Audio.Idb2;
-using Quaneno.Audio.Idb3;
-using Quaneno.Audio.Core;
+using Nyquest.Audio;
+using Nyquest.Audio.Idb2;
+using Nyquest.Audio.Idb3;
+using Nyquest.Audio.Core;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.Model
 {
@@ -77,7 +78,7 @@ namespace Q_Midi.Model
                 Idb3File idb3File = new Idb3File(oldIdbOrSf2FilePath);
                 Idb3XmlFile idb3XmlFile = idb3File.ReadIdbFile();
                 idbFile.FormatVersion = idb3XmlFile.FormatVersion;
-                if (idb3XmlFile.Type == Quaneno.Audio.Idb3.IdbType.ReducedMIDI)
+                if (idb3XmlFile.Type == Nyquest.Audio.Idb3.IdbType.ReducedMidi)
                 {
                     idbFile.Type = IdbType.ReducedMidi;
                 }
@@ -90,7 +91,7 @@ namespace Q_Midi.Model
                 string tempDirectoryPath = AppUtility.GetTempDirectory();
                 try
                 {
-                    idb3File.ExtractAllSourceFiles(new Quaneno.MIDIConverter.FileOutputStreamProvider(tempDirectoryPath));
+                    idb3File.ExtractAllSourceFiles(new Nyquest.MIDIConverter.FileOutputStreamProvider(tempDirectoryPath));
                 }
                 catch (Exception ex)
                 {
@@ -144,10 +145,10 @@ namespace Q_Midi.Model
                         {
                             AudioReadConfigure configure = new AudioReadConfigure()
                             {
-                                FileType = Quaneno.Core.FileType.WAV,
+                                FileType = Nyquest.Core.FileType.Wav,
                                 IsReadFormat = true,
                             };
-                            Quaneno.Audio.Core.WavFile wavFile = AudioManager.Read(sourceFile, configure).AudioSource as Quaneno.Audio.Core.WavFile;
+                            Nyquest.Audio.Core.WavFile wavFile = AudioManager.Read(sourceFile, configure).AudioSource as Nyquest.Audio.Core.WavFile;
 
                             WavFile wav = new WavFile();
                             wav.AverageBytesPerSecond = wavFile.Format.AverageBytesPerSecond;

@@ -1,15 +1,4 @@
-using Quaneno.MIDIConverter;
-using Quaneno.Redac.Nx;
-using Quaneno.Redac.Np;
-using Quaneno.Redac.Ny6;
-using Quaneno.Redac.Ny5Plus;
-using Quaneno.Redac.Ny7A;
-using Quaneno.Redac.Ny7Bc;
-using Quaneno.Tools.Log;
-using Quaneno.Tools.Settings;
-using Q_Midi.EventArgs;
-using Q_Midi.Message;
-using Q_Midi.Res;
+using Nyquest.MIDIConverter;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using QMelody.Ui.Model;
@@ -21,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MessageEventArgs = Q_Midi.EventArgs.MessageEventArgs;
 
 namespace Q_Midi.Model
 {
@@ -46,7 +34,7 @@ namespace Q_Midi.Model
             {
                 Exception ex = e.Result as Exception;
                 IdbFileEventArgs eventArgs = new IdbFileEventArgs();
-                global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                global::Q_Midi.Message message = new global::Q_Midi.Message()
                 {
                     Description = MessageService.GetMessage((short)MessageId.IDB00058),
                     Type = MessageType.Error
@@ -66,10 +54,10 @@ namespace Q_Midi.Model
                 List<IdbFile> idbFiles = eventArgs.IdbFiles;
                 if (_currentProject != null)
                 {
-                    List<global::Q_Midi.Message.Message> messages = new List<global::Q_Midi.Message.Message>();
+                    List<global::Q_Midi.Message> messages = new List<global::Q_Midi.Message>();
                     foreach (IdbFile idbFile in idbFiles)
                     {
-                        List<global::Q_Midi.Message.Message> ms = CanAddIdb(_currentProject.DemoSettings.Current, idbFile);
+                        List<global::Q_Midi.Message> ms = CanAddIdb(_currentProject.DemoSettings.Current, idbFile);
                         if (ms != null && ms.Count > 0)
                         {
                             messages.AddRange(ms);
@@ -95,15 +83,15 @@ namespace Q_Midi.Model
             }
         }
 
-        public List<global::Q_Midi.Message.Message> CanAddIdb(IDemoSetting demoSetting, IdbFile idbFile)
+        public List<global::Q_Midi.Message> CanAddIdb(IDemoSetting demoSetting, IdbFile idbFile)
         {
-            List<global::Q_Midi.Message.Message> messages = null;
+            List<global::Q_Midi.Message> messages = null;
             if (demoSetting == null || idbFile == null)
             {
                 return messages;
             }
 
-            messages = new List<global::Q_Midi.Message.Message>();
+            messages = new List<global::Q_Midi.Message>();
             if (idbFile.IcSeries == string.Empty)
             {
                 // レガシーのフォーマット
@@ -112,7 +100,7 @@ namespace Q_Midi.Model
                 if (demoSetting is Ny5PlusDemoSetting)
                 {
                     Ny5PlusDemoSetting ny5PlusDemoSetting = demoSetting as Ny5PlusDemoSetting;
-                    if (ny5PlusDemoSetting.Type == ProjectType.Compact)
+                    if (ny5PlusDemoSetting.Type == ProjectType.MIDI)
                     {
                         if (idbFile.Type == IdbType.ReducedMidi)
                         {
@@ -121,7 +109,7 @@ namespace Q_Midi.Model
                     }
                     else if (ny5PlusDemoSetting.Type == ProjectType.Lite)
                     {
-                        if (idbFile.Type == IdbType.Normal)
+                        if (idbFile.Type == IdbType.Midi)
                         {
                             isOk = false;
                         }
@@ -303,7 +291,7 @@ namespace Q_Midi.Model
                 if (!isOk)
                 {
                     string text = MessageService.GetMessage((short)MessageId.IDB00080);
-                    global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                    global::Q_Midi.Message message = new global::Q_Midi.Message()
                     {
                         Type = MessageType.Error,
                         Description = text
@@ -319,7 +307,7 @@ namespace Q_Midi.Model
                 if (demoSetting is Ny5PlusDemoSetting)
                 {
                     Ny5PlusDemoSetting demoSetting2 = demoSetting as Ny5PlusDemoSetting;
-                    if (demoSetting2.Type == ProjectType.Compact)
+                    if (demoSetting2.Type == ProjectType.MIDI)
                     {
                         // NY5+のコンパクトは、Renobuの場合、NY5+のMDB/SUBで作成されているかチェックする
                         if (idbFile.IcSeries == "NY5Plus" && idbFile.Type == IdbType.ReducedMidi)
@@ -330,7 +318,7 @@ namespace Q_Midi.Model
                             string[] sentences2 = new string[] { rhythmName, icSeriesName };
                             string text = MessageService.GetMessage((short)2016, sentences2);
 
-                            global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                            global::Q_Midi.Message message = new global::Q_Midi.Message()
                             {
                                 Type = MessageType.Error,
                                 Number = (short)154,
@@ -365,7 +353,7 @@ namespace Q_Midi.Model
                             string[] sentences2 = new string[] { rhythmName, icSeriesName };
                             string text = MessageService.GetMessage((short)2016, sentences2);
 
-                            global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                            global::Q_Midi.Message message = new global::Q_Midi.Message()
                             {
                                 Type = MessageType.Error,
                                 Number = (short)154,
@@ -389,7 +377,7 @@ namespace Q_Midi.Model
                             string[] sentences2 = new string[] { rhythmName, icSeriesName };
                             string text = MessageService.GetMessage((short)2016, sentences2);
 
-                            global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                            global::Q_Midi.Message message = new global::Q_Midi.Message()
                             {
                                 Type = MessageType.Error,
                                 Number = (short)154,
@@ -408,7 +396,7 @@ namespace Q_Midi.Model
                                     string[] sentences2 = new string[] { rhythmName, icSeriesName };
                                     string text = MessageService.GetMessage((short)2016, sentences2);
 
-                                    global::Q_Midi.Message.Message message = new global::Q_Midi.Message.Message()
+                                    global::Q_Midi.Message message = new global::Q_Midi.Message()
                                     {
                                         Type = MessageType.Error,
                                         Number = (short)154,
@@ -429,7 +417,7 @@ namespace Q_Midi.Model
             if (actualFirmVer > allowableVer)
             {
                 string[] sentences = new string[] { "Q-MIDI" };
-                global::Q_Midi.Message.Message message = MessageService.GetMessage((short)MessageId.IDB01047, MessageType.Error, sentences);
+                global::Q_Midi.Message message = MessageService.GetMessage((short)MessageId.IDB01047, MessageType.Error, sentences);
                 messages.Add(message);
             }
             return messages;

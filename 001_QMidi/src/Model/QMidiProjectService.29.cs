@@ -1,14 +1,10 @@
-using Quaneno.Audio.Idb2;
+using Nyquest.Audio.Idb2;
 using GalaSoft.MvvmLight.Messaging;
-using Quaneno.Audio.Midi;
-using Quaneno.Gui.FileBrowser.Bean;
-using Quaneno.Gui.FileBrowser.Message;
-using Quaneno.Gui.FileBrowser.Service;
-using Q_Midi.Resources;
+using Nyquest.Audio.Midi;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using Q_Midi.ViewModel;
-using Q_Midi.Wav;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -18,10 +14,8 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Timers;
 using System.Windows;
-using Quaneno.Audio.Idb3;
-using Quaneno.Audio.FileHandle;
-using Quaneno.QFile;
-using Quaneno.Tools.Utilitys;
+using Nyquest.Audio.Idb3;
+using Nyquest.QFile;
 
 namespace Q_Midi.Model
 {
@@ -82,7 +76,7 @@ namespace Q_Midi.Model
             idb.ToolInformation = this.GetNewIdbFileToolInformation();
             if (idbFile.Type == IdbType.ReducedMidi)
             {
-                idb.Type = Quaneno.Audio.Idb3.IdbType.RedMidi;
+                idb.Type = Nyquest.Audio.Idb3.IdbType.ReducedMidi;
             }
 
             IDemoSetting demoSetting = this.GetCurrentDemoSetting();
@@ -94,11 +88,11 @@ namespace Q_Midi.Model
             List<string> sourceFiles = new List<string>();
             foreach (WavFile file in idbFile.SourceFiles)
             {
-                Quaneno.Audio.Idb3.SourceFile sourceFile = new Quaneno.Audio.Idb3.SourceFile();
+                Nyquest.Audio.Idb3.SourceFile sourceFile = new Nyquest.Audio.Idb3.SourceFile();
                 sourceFile.Name = file.Name;
                 if (file.LoopRange != null)
                 {
-                    sourceFile.LoopRange = new Quaneno.Audio.Idb2.Range(
+                    sourceFile.LoopRange = new Nyquest.Audio.Idb2.Range(
                         file.LoopRange.Start,
                         file.LoopRange.End);
                 }
@@ -112,17 +106,17 @@ namespace Q_Midi.Model
 
             foreach (var file in idbFile.Ev1Files)
             {
-                Quaneno.Audio.Idb3.EvFile evFile = new Quaneno.Audio.Idb3.EvFile();
+                Nyquest.Audio.Idb3.EvFile evFile = new Nyquest.Audio.Idb3.EvFile();
                 evFile.Name = System.IO.Path.GetFileName(file.FilePath);
 
                 if (file.WavFile != null)
                 {
-                    Quaneno.Audio.Idb3.SourceFile evWaveFile = new Quaneno.Audio.Idb3.SourceFile();
+                    Nyquest.Audio.Idb3.SourceFile evWaveFile = new Nyquest.Audio.Idb3.SourceFile();
                     evWaveFile.Name = file.WavFile.Name;
                     evWaveFile.BasePitch = file.WavFile.BasePitch.ToString();
                     if (file.WavFile.LoopRange != null)
                     {
-                        evWaveFile.LoopRange = new Quaneno.Audio.Idb2.Range(
+                        evWaveFile.LoopRange = new Nyquest.Audio.Idb2.Range(
                             file.WavFile.LoopRange.Start,
                             file.WavFile.LoopRange.End);
                     }
@@ -133,10 +127,10 @@ namespace Q_Midi.Model
 
                 foreach (var node in file.EnvNodes)
                 {
-                    Quaneno.Audio.Idb2.AmplitudeNode amplitude = new Quaneno.Audio.Idb2.AmplitudeNode();
+                    Nyquest.Audio.Idb2.AmplitudeNode amplitude = new Nyquest.Audio.Idb2.AmplitudeNode();
                     if (node is CurveNode)
                     {
-                        amplitude.Type = Quaneno.Audio.Idb2.AmplitudeNodeType.Lever;
+                        amplitude.Type = Nyquest.Audio.Idb2.AmplitudeNodeType.Curve;
                     }
                     amplitude.Time = node.Abscissa;
                     amplitude.Percentage = node.Ordinate;
@@ -149,17 +143,17 @@ namespace Q_Midi.Model
 
             foreach (var file in idbFile.Ev2Files)
             {
-                Quaneno.Audio.Idb3.EvFile evFile = new Quaneno.Audio.Idb3.EvFile();
+                Nyquest.Audio.Idb3.EvFile evFile = new Nyquest.Audio.Idb3.EvFile();
                 evFile.Name = System.IO.Path.GetFileName(file.FilePath);
 
                 if (file.WavFile != null)
                 {
-                    Quaneno.Audio.Idb3.SourceFile evWaveFile = new Quaneno.Audio.Idb3.SourceFile();
+                    Nyquest.Audio.Idb3.SourceFile evWaveFile = new Nyquest.Audio.Idb3.SourceFile();
                     evWaveFile.Name = file.WavFile.Name;
                     evWaveFile.BasePitch = file.WavFile.BasePitch.ToString();
                     if (file.WavFile.LoopRange != null)
                     {
-                        evWaveFile.LoopRange = new Quaneno.Audio.Idb2.Range(
+                        evWaveFile.LoopRange = new Nyquest.Audio.Idb2.Range(
                             file.WavFile.LoopRange.Start,
                             file.WavFile.LoopRange.End);
                     }
@@ -170,10 +164,10 @@ namespace Q_Midi.Model
 
                 foreach (var node in file.EnvNodes)
                 {
-                    Quaneno.Audio.Idb2.AmplitudeNode amplitude = new Quaneno.Audio.Idb2.AmplitudeNode();
+                    Nyquest.Audio.Idb2.AmplitudeNode amplitude = new Nyquest.Audio.Idb2.AmplitudeNode();
                     if (node is CurveNode)
                     {
-                        amplitude.Type = Quaneno.Audio.Idb2.AmplitudeNodeType.Lever;
+                        amplitude.Type = Nyquest.Audio.Idb2.AmplitudeNodeType.Curve;
                     }
                     amplitude.Time = node.Abscissa;
                     amplitude.Percentage = node.Ordinate;
@@ -182,28 +176,28 @@ namespace Q_Midi.Model
 
                 if (file.ADSR != null)
                 {
-                    evFile.ADSR = new Quaneno.Audio.Idb3.AdsrSynthesize();
+                    evFile.ADSR = new Nyquest.Audio.Idb3.AdsrSynthesize();
                     if (file.ADSR.Attack != null)
                     {
-                        evFile.ADSR.Attack = new Quaneno.Audio.Idb2.Range(
+                        evFile.ADSR.Attack = new Nyquest.Audio.Idb2.Range(
                             file.ADSR.Attack.Start,
                             file.ADSR.Attack.End);
                     }
                     if (file.ADSR.Decay != null)
                     {
-                        evFile.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                        evFile.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                             file.ADSR.Decay.Start,
                             file.ADSR.Decay.End);
                     }
                     if (file.ADSR.Sustain != null)
                     {
-                        evFile.ADSR.Sustain = new Quaneno.Audio.Idb2.Range(
+                        evFile.ADSR.Sustain = new Nyquest.Audio.Idb2.Range(
                             file.ADSR.Sustain.Start,
                             file.ADSR.Sustain.End);
                     }
                     if (file.ADSR.Release != null)
                     {
-                        evFile.ADSR.Release = new Quaneno.Audio.Idb2.Range(
+                        evFile.ADSR.Release = new Nyquest.Audio.Idb2.Range(
                             file.ADSR.Release.Start,
                             file.ADSR.Release.End);
                     }
@@ -241,15 +235,15 @@ namespace Q_Midi.Model
 
             foreach (var file in idbFile.EnvFiles)
             {
-                Quaneno.Audio.Idb3.EvFile evFile = new Quaneno.Audio.Idb3.EvFile();
+                Nyquest.Audio.Idb3.EvFile evFile = new Nyquest.Audio.Idb3.EvFile();
                 evFile.Name = System.IO.Path.GetFileName(file.FilePath);
 
                 foreach (var node in file.EnvNodes)
                 {
-                    Quaneno.Audio.Idb2.AmplitudeNode amplitude = new Quaneno.Audio.Idb2.AmplitudeNode();
+                    Nyquest.Audio.Idb2.AmplitudeNode amplitude = new Nyquest.Audio.Idb2.AmplitudeNode();
                     if (node.Type == EnvNodeType.Curve)
                     {
-                        amplitude.Type = Quaneno.Audio.Idb2.AmplitudeNodeType.Lever;
+                        amplitude.Type = Nyquest.Audio.Idb2.AmplitudeNodeType.Curve;
                     }
                     amplitude.Time = node.Abscissa;
                     amplitude.Percentage = node.Ordinate;
@@ -264,13 +258,13 @@ namespace Q_Midi.Model
 
             foreach (Instrument instrumentk in idbFile.Instruments)
             {
-                Quaneno.Audio.Idb3.Patch patch = new Quaneno.Audio.Idb3.Patch();
+                Nyquest.Audio.Idb3.Patch patch = new Nyquest.Audio.Idb3.Patch();
                 patch.Number = instrumentk.Number;
                 patch.Name = instrumentk.Name;
 
                 foreach (PitchSection section in instrumentk.PitchSections)
                 {
-                    Quaneno.Audio.Idb3.SubPatch subPatch = new Quaneno.Audio.Idb3.SubPatch();
+                    Nyquest.Audio.Idb3.SubPatch subPatch = new Nyquest.Audio.Idb3.SubPatch();
                     subPatch.Name = section.Name;
                     subPatch.SourceFile = System.IO.Path.GetFileName(section.SourceFile.FilePath);
                     if (section.Mode == SynthesizeMode.HeadAndTail)
@@ -291,7 +285,7 @@ namespace Q_Midi.Model
 
                     if (section.LoopRange != null)
                     {
-                        subPatch.LoopRange = new Quaneno.Audio.Idb2.Range(
+                        subPatch.LoopRange = new Nyquest.Audio.Idb2.Range(
                             section.LoopRange.Start,
                             section.LoopRange.End);
                     }
@@ -321,7 +315,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Attack = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Attack = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
                     if (section.SustainRange != null)
@@ -349,7 +343,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Sustain = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Sustain = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
                     if (section.ReleaseRange != null)
@@ -377,7 +371,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Release = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Release = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
 
@@ -385,13 +379,13 @@ namespace Q_Midi.Model
                     {
                         if (subPatch.ADSR.Sustain != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 subPatch.ADSR.Attack.EndIndex,
                                 subPatch.ADSR.Sustain.StartIndex);
                         }
                         else if (subPatch.ADSR.Release != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 subPatch.ADSR.Attack.EndIndex,
                                 subPatch.ADSR.Release.StartIndex);
                         }
@@ -400,13 +394,13 @@ namespace Q_Midi.Model
                     {
                         if (subPatch.ADSR.Sustain != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 0,
                                 subPatch.ADSR.Sustain.StartIndex);
                         }
                         else if (subPatch.ADSR.Release != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 0,
                                 subPatch.ADSR.Release.StartIndex);
                         }
@@ -452,11 +446,11 @@ namespace Q_Midi.Model
                             section.SourceFile.SampleRate);
                         double level = WavUtility.SampleValueToPercentage(node.Ordinate);
 
-                        Quaneno.Audio.Idb2.AmplitudeNode amplitude =
-                            new Quaneno.Audio.Idb2.AmplitudeNode(
+                        Nyquest.Audio.Idb2.AmplitudeNode amplitude =
+                            new Nyquest.Audio.Idb2.AmplitudeNode(
                             time,
                             level,
-                            Quaneno.Audio.Idb2.AmplitudeNodeType.Line);
+                            Nyquest.Audio.Idb2.AmplitudeNodeType.Line);
                         subPatch.SourceNodes.Add(amplitude);
                     }
                     foreach (INode node in section.SynthesizeAmplitudeNodes)
@@ -466,11 +460,11 @@ namespace Q_Midi.Model
                             section.SourceFile.SampleRate);
                         double level = WavUtility.SampleValueToPercentage(node.Ordinate);
 
-                        Quaneno.Audio.Idb2.AmplitudeNode amplitude =
-                            new Quaneno.Audio.Idb2.AmplitudeNode(
+                        Nyquest.Audio.Idb2.AmplitudeNode amplitude =
+                            new Nyquest.Audio.Idb2.AmplitudeNode(
                             time,
                             level,
-                            Quaneno.Audio.Idb2.AmplitudeNodeType.Line);
+                            Nyquest.Audio.Idb2.AmplitudeNodeType.Line);
 
 
                         subPatch.SynthesizeNodes.Add(amplitude);
@@ -483,15 +477,15 @@ namespace Q_Midi.Model
                         subPatch.SynthesizeNodes.Clear();
                         foreach (EnvNode node in section.EnvFile.EnvNodes)
                         {
-                            Quaneno.Audio.Idb2.AmplitudeNode amplitude =
-                            new Quaneno.Audio.Idb2.AmplitudeNode(
+                            Nyquest.Audio.Idb2.AmplitudeNode amplitude =
+                            new Nyquest.Audio.Idb2.AmplitudeNode(
                             node.Abscissa,
                             node.Ordinate,
-                            Quaneno.Audio.Idb2.AmplitudeNodeType.Line);
+                            Nyquest.Audio.Idb2.AmplitudeNodeType.Line);
 
                             if (node.Type == EnvNodeType.Curve)
                             {
-                                amplitude.Type = Quaneno.Audio.Idb2.AmplitudeNodeType.Lever;
+                                amplitude.Type = Nyquest.Audio.Idb2.AmplitudeNodeType.Curve;
                             }
                             subPatch.SynthesizeNodes.Add(amplitude);
                         }
@@ -517,14 +511,14 @@ namespace Q_Midi.Model
 
             foreach (Percussion percussion in idbFile.Percussions)
             {
-                Quaneno.Audio.Idb3.Patch patch = new Quaneno.Audio.Idb3.Patch();
+                Nyquest.Audio.Idb3.Patch patch = new Nyquest.Audio.Idb3.Patch();
                 patch.Number = percussion.Number;
                 patch.Name = percussion.Name;
 
                 if (percussion.ApplyTimbre != null)
                 {
                     Timbre section = percussion.ApplyTimbre;
-                    Quaneno.Audio.Idb3.SubPatch subPatch = new Quaneno.Audio.Idb3.SubPatch();
+                    Nyquest.Audio.Idb3.SubPatch subPatch = new Nyquest.Audio.Idb3.SubPatch();
                     subPatch.Name = section.Name;
                     subPatch.SourceFile = System.IO.Path.GetFileName(section.SourceFile.FilePath);
 
@@ -544,7 +538,7 @@ namespace Q_Midi.Model
 
                     if (section.LoopRange != null)
                     {
-                        subPatch.LoopRange = new Quaneno.Audio.Idb2.Range(
+                        subPatch.LoopRange = new Nyquest.Audio.Idb2.Range(
                             section.LoopRange.Start,
                             section.LoopRange.End);
                     }
@@ -574,7 +568,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Attack = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Attack = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
                     if (section.SustainRange != null)
@@ -602,7 +596,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Sustain = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Sustain = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
                     if (section.ReleaseRange != null)
@@ -630,7 +624,7 @@ namespace Q_Midi.Model
 
                         if (startIndex != -1 && endIndex != -1)
                         {
-                            subPatch.ADSR.Release = new Quaneno.Audio.Idb2.Range(startIndex, endIndex);
+                            subPatch.ADSR.Release = new Nyquest.Audio.Idb2.Range(startIndex, endIndex);
                         }
                     }
 
@@ -638,13 +632,13 @@ namespace Q_Midi.Model
                     {
                         if (subPatch.ADSR.Sustain != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 subPatch.ADSR.Attack.EndIndex,
                                 subPatch.ADSR.Sustain.StartIndex);
                         }
                         else if (subPatch.ADSR.Release != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 subPatch.ADSR.Attack.EndIndex,
                                 subPatch.ADSR.Release.StartIndex);
                         }
@@ -653,13 +647,13 @@ namespace Q_Midi.Model
                     {
                         if (subPatch.ADSR.Sustain != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 0,
                                 subPatch.ADSR.Sustain.StartIndex);
                         }
                         else if (subPatch.ADSR.Release != null)
                         {
-                            subPatch.ADSR.Decay = new Quaneno.Audio.Idb2.Range(
+                            subPatch.ADSR.Decay = new Nyquest.Audio.Idb2.Range(
                                 0,
                                 subPatch.ADSR.Release.StartIndex);
                         }
@@ -705,11 +699,11 @@ namespace Q_Midi.Model
                             section.SourceFile.SampleRate);
                         double level = WavUtility.SampleValueToPercentage(node.Ordinate);
 
-                        Quaneno.Audio.Idb2.AmplitudeNode amplitude =
-                            new Quaneno.Audio.Idb2.AmplitudeNode(
+                        Nyquest.Audio.Idb2.AmplitudeNode amplitude =
+                            new Nyquest.Audio.Idb2.AmplitudeNode(
                             time,
                             level,
-                            Quaneno.Audio.Idb2.AmplitudeNodeType.Line);
+                            Nyquest.Audio.Idb2.AmplitudeNodeType.Line);
                         subPatch.SourceNodes.Add(amplitude);
                     }
                     foreach (INode node in section.SynthesizeAmplitudeNodes)
@@ -719,11 +713,11 @@ namespace Q_Midi.Model
                             section.SourceFile.SampleRate);
                         double level = WavUtility.SampleValueToPercentage(node.Ordinate);
 
-                        Quaneno.Audio.Idb2.AmplitudeNode amplitude =
-                            new Quaneno.Audio.Idb2.AmplitudeNode(
+                        Nyquest.Audio.Idb2.AmplitudeNode amplitude =
+                            new Nyquest.Audio.Idb2.AmplitudeNode(
                             time,
                             level,
-                            Quaneno.Audio.Idb2.AmplitudeNodeType.Line);
+                            Nyquest.Audio.Idb2.AmplitudeNodeType.Line);
 
 
                         subPatch.SynthesizeNodes.Add(amplitude);
@@ -741,7 +735,7 @@ namespace Q_Midi.Model
 
             try
             {
-                Quaneno.Audio.Idb3.Idb3File saveFile = new Idb3File();
+                Nyquest.Audio.Idb3.Idb3File saveFile = new Idb3File();
 
                 saveFile.AddWaveSourceFiles(sourceFiles);
 

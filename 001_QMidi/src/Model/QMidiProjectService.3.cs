@@ -1,33 +1,15 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
-using Quaneno.Audio.Bin2Html;
-using Quaneno.Audio.Idb3;
-using Quaneno.Audio.Wibls;
-using Quaneno.Audio.Html;
-using Quaneno.Core;
-using Quaneno.Gui;
-using Quaneno.Md2FileConverter;
+using Nyquest.Audio.Idb3;
+using Nyquest.Core;
+using Nyquest.Gui;
+using Nyquest.Md2FileConverter;
 using Q_Midi.Converters;
-using Q_Midi.ParseMelody.Service;
-using Q_Midi.ParseMelody.Ui.SheetMusic;
-using Q_Midi.ParseMelody.Ui.SheetMusic.UiPhraseItems;
 using Q_Midi.Service;
-using Q_Midi.Shared;
 using Q_Midi.Utility;
 using Q_Midi.View;
 using Q_Midi.ViewModel;
-using QMelody.Models.MelodyGeneration.Enums;
 using QMelody.Ui.ViewModel;
-using QMelody.UIComponentPlugin.Core;
-using QMelody.UIComponentPlugin.Models;
-using QMelody.UIComponentPlugin.Models.Beams;
-using QMelody.UIComponentPlugin.Models.Clefs;
-using QMelody.UIComponentPlugin.Models.RhythmBeams;
-using QMelody.UIComponentPlugin.Models.Slurs;
-using QMelody.UIComponentPlugin.Models.TiedNotes;
-using QMelody.UIComponentPlugin.Models.Triplets;
-using QMelody.UIComponentPlugin.Models.Tuplets;
-using QMelody.UIComponentPlugin.Ui;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -142,7 +124,7 @@ namespace Q_Midi.Model
                 var minSupportedPitchNumber = PitchUtility.SupportedMinPitchNumber;
                 var maxSupportedPitchNumber = PitchUtility.SupportedMaxPitchNumber;
                 var icSeries = GetIcSeries(_currentProject.DemoSettings.Current);
-                if (icSeries == IcSeries.Nx1)
+                if (icSeries == IcSeries.NX1)
                 {
                     minSupportedPitchNumber = PitchUtility.Nx1SupportedMinPitchNumber;
                     maxSupportedPitchNumber = PitchUtility.Nx1SupportedMaxPitchNumber;
@@ -635,7 +617,7 @@ namespace Q_Midi.Model
                 var minSupportedPitchNumber = PitchUtility.SupportedMinPitchNumber;
                 var maxSupportedPitchNumber = PitchUtility.SupportedMaxPitchNumber;
                 var icSeries = GetIcSeries(_currentProject.DemoSettings.Current);
-                if (icSeries == IcSeries.Nx1)
+                if (icSeries == IcSeries.NX1)
                 {
                     minSupportedPitchNumber = PitchUtility.Nx1SupportedMinPitchNumber;
                     maxSupportedPitchNumber = PitchUtility.Nx1SupportedMaxPitchNumber;

@@ -1,9 +1,6 @@
 using GalaSoft.MvvmLight;
 using Nyquest.MIDIConverter;
-using Q_Midi.Extensions;
 using Q_Midi.Model;
-using Q_Midi.Model.QMidiTree;
-using QMidi;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;

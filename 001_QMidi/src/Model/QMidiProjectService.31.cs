@@ -1,42 +1,25 @@
 using NAudio.Wave;
 
 using Nyquest.Audio.Encode;
-using Nyquest.Audio.Encode.Config;
-using Nyquest.Audio.Encode.ADSR;
-using Nyquest.Audio.Encode.EOP;
-using Nyquest.Audio.Encode.NY6;
-using Nyquest.Audio.Encode.NY7;
 using Nyquest.Audio.Decode;
-using Nyquest.Audio.Decode.NY6;
-using Nyquest.Audio.Decode.NY7;
 using Nyquest.Core;
 using Nyquest.MIDIConverter;
 
 using Nyquest.QFile;
 using Nyquest.SpiEncoder.Domain;
-using Q_Midi.Common;
-using Q_Midi.SFC;
-using QMelody.Ui.MusicFilesConvertor;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 
-using static Q_Midi.Common.Constant;
 using System.IO;
 using System.Windows;
-using Q_Midi.Common.Extension;
-using Nyquest.Audio.Decode.TTS;
-using Q_Midi.SharedComponent.VoiceLibrary;
 
-using Q_Midi.Language;
 using GalaSoft.MvvmLight.Messaging;
 using Q_Midi.SharedComponent;
-using Q_Midi.SharedComponent.Util;
 using System.Runtime.Remoting;
 
-using Q_Midi.Model.Extronparam;
 
 namespace Q_Midi.Model
 {
@@ -66,7 +49,7 @@ namespace Q_Midi.Model
 
 			#region 如果是NY6格式, 样点长度要求为5的倍数
 			
-			bool isn6SampleRangeNeedModify = (encodeAlgorithm.Tail == EncodeAlgorithm.NY6) && (loopRange != null) &&
+			bool isn6SampleRangeNeedModify = (encodeAlgorithm.Tail == EncodeAlgorithm.PCM) && (loopRange != null) &&
 				(mode != SynthesizeMode.HeadOnly) && ((loopRange.End - loopRange.Start + 1) % ny6Multiple != 0);
 			
 			if (isn6SampleRangeNeedModify)
@@ -121,7 +104,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor voiceFactor = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Head == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Head == EncodeAlgorithm.PCM)
 					{
 						voiceFactor = VoiceEncodingFactor.G711_64000;
 					}
@@ -174,7 +157,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor tailVoiceFactor = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Tail == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Tail == EncodeAlgorithm.PCM)
 					{
 						tailVoiceFactor = VoiceEncodingFactor.G711_64000;
 					}
@@ -263,7 +246,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor voiceFactor1 = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Head == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Head == EncodeAlgorithm.PCM)
 					{
 						voiceFactor1 = VoiceEncodingFactor.G711_128000;
 					}
@@ -337,7 +320,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor tailVoiceFactor1 = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Tail == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Tail == EncodeAlgorithm.PCM)
 					{
 						tailVoiceFactor1 = VoiceEncodingFactor.G711_128000;
 					}
@@ -643,7 +626,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor voiceFactor1 = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Head == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Head == EncodeAlgorithm.PCM)
 					{
 						voiceFactor1 = VoiceEncodingFactor.G711_128000;
 					}
@@ -717,7 +700,7 @@ namespace Q_Midi.Model
 
 					VoiceEncodingFactor tailVoiceFactor1 = VoiceEncodingFactor.G723_3200;
 
-					if (encodeAlgorithm.Tail == EncodeAlgorithm.NY6)
+					if (encodeAlgorithm.Tail == EncodeAlgorithm.PCM)
 					{
 						tailVoiceFactor1 = VoiceEncodingFactor.G711_128000;
 					}

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using Quaneno.Audio.Midi;
+using Nyquest.Audio.Midi;
 using Q_Midi.Utility;
 
 namespace Q_Midi.Model

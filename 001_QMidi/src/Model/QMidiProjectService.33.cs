@@ -14,22 +14,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Quaneno.Audio.Midi;
-using Quaneno.QFile.Md2Md.BitMap.Midi.v6;
+using Nyquest.Audio.Midi;
 using System.Windows;
 using System.ComponentModel;
 using Q_Midi.Utility;
 using GalaSoft.MvvmLight;
-using Quaneno.QFile.QMidiExtension.Sod;
-using Quaneno.Tools;
-using Quaneno.Audio;
-using Quaneno.Gui;
-using Quaneno.DataFile.IdbFile;
+using Nyquest.Tools;
+using Nyquest.Audio;
+using Nyquest.Gui;
 using Microsoft.Win32;
-using Quaneno.QFile.QMidiExtension.Wav.StreamTransfer;
 using System.Windows.Controls;
-using Quaneno.QFile.QMidiExtension.Wav.Simulation;
-using Quaneno.QFile.QMidiExtension.Md2Md;
 
 namespace Q_Midi.Model
 {
@@ -306,7 +300,7 @@ namespace Q_Midi.Model
                         {
                             // ApplyTimbre supplies the source, envelopes, loop and ranges that a
                             // pitch section supplies for instruments, and the same steps follow.
-                            Quaneno.DataFile.IdbFile.Timbre timbre = percussion.ApplyTimbre;
+                            Timbre timbre = percussion.ApplyTimbre;
                             // The loaded samples stay on the timbre's SourceFile for every later
                             // hit of this percussion.
                             if (timbre.SourceFile.Samples == null || timbre.SourceFile.Samples.Count <= 0)
@@ -754,7 +748,7 @@ namespace Q_Midi.Model
                         if (info.PatchId == percussion.Number)
                         {
                             // The percussion's ApplyTimbre provides all of its sound settings.
-                            Quaneno.DataFile.IdbFile.Timbre timbre = percussion.ApplyTimbre;
+                            Timbre timbre = percussion.ApplyTimbre;
                             // Loaded samples are cached on the timbre's SourceFile for later hits.
                             if (timbre.SourceFile.Samples == null || timbre.SourceFile.Samples.Count <= 0)
                             {

@@ -1,15 +1,8 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
-using Nyquest.BinHtml;
-using Q_Midi.Constants;
-using Q_Midi.Global;
-using Q_Midi.Messages;
 using Q_Midi.Properties;
-using Q_Midi.Services;
 using Q_Midi.Utility;
 using Q_Midi.ViewModel;
-using QMelody.Ui.Domain.Xg;
-using QMelody.Ui.ViewModel.Editor;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

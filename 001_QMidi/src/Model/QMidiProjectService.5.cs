@@ -4,9 +4,7 @@ using System.IO;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
-using ProjectType = Quaneno.Gui.Common.ProjectType;
 using Q_Midi.Service;
-using Q_Midi.UserControls;
 using Q_Midi.Utility;
 using Q_Midi.ViewModel;
 

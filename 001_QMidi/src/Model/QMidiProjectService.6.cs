@@ -837,13 +837,13 @@ namespace Q_Midi.Model
 
                 foreach (var item in _idbTempDirectories)
                 {
-                    Quaneno.Core.IOUtils.SafeDeleteDirectory(item);
+                    Nyquest.Core.IOUtils.SafeDeleteDirectory(item);
                 }
                 _idbTempDirectories.Clear();
 
                 foreach (var item in _midTempDirectories)
                 {
-                    Quaneno.Core.IOUtils.SafeDeleteDirectory(item);
+                    Nyquest.Core.IOUtils.SafeDeleteDirectory(item);
                 }
                 _midTempDirectories.Clear();
             }

@@ -9,29 +9,20 @@ using System.Threading;
 using Microsoft.Win32;
 using System.Reflection;
 
-using Quaneno.Core;
-using Quaneno.Audio.Spi;
-using Quaneno.Audio.Idb2;
-using Quaneno.Audio.Idb3;
-using Quaneno.Md2FileConverter;
-using Quaneno.Md2FileConverter.SoundFile;
-using Quaneno.Gui;
+using Nyquest.Core;
+using Nyquest.Audio.Idb2;
+using Nyquest.Audio.Idb3;
+using Nyquest.Md2FileConverter.SoundFile;
+using Nyquest.Gui;
 
 using Q_Midi.Service;
 using Q_Midi.Utility;
-using Q_Midi.IdbxFile;
-using Q_Midi.ProjectCenter;
-using Q_Midi.ProjectService;
+using Q_Midi.SharedComponent.Utility;
 using System.Linq.Expressions;
 using System.Drawing.Imaging;
 using System.Media;
-using QMelody.Melody;
 using NAudio.Midi;
-using QMelody.Vst3Helper;
 using WPath = System.Windows.Shapes.Path;
-using QMelody.Support;
-using QMelody.Views;
-using QMelody.Emx2;
 
 namespace Q_Midi.Model
 {
@@ -150,11 +141,11 @@ namespace Q_Midi.Model
                                 if (subpatch.SourceNodes.IndexOf(ampNode) == subpatch.SourceNodes.Count - 1 && abscissa != sampleDataCount - 1)
                                     abscissa = sampleDataCount - 1;
                                 int sampleValue = WavUtility.PercentageToSampleValue(ampNode.Percentage);
-                                if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line)
+                                if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                 {
                                     tmpNode = new LineNode(abscissa, sampleValue);
                                 }
-                                else if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve)
+                                else if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                 {
                                     tmpNode = new CurveNode(abscissa, sampleValue);
                                 }
@@ -184,11 +175,11 @@ namespace Q_Midi.Model
                                 abscissa = 0;
                             }
                             int sampleValue = WavUtility.PercentageToSampleValue(ampNode.Percentage);
-                            if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line)
+                            if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                             {
                                 tmpNode = new LineNode(abscissa, sampleValue);
                             }
-                            else if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve)
+                            else if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                             {
                                 tmpNode = new CurveNode(abscissa, sampleValue);
                             }
@@ -355,11 +346,11 @@ namespace Q_Midi.Model
                                 if (subpatch.SourceNodes.IndexOf(ampNode) == subpatch.SourceNodes.Count - 1 && abscissa != sampleDataCount - 1)
                                     abscissa = sampleDataCount - 1;
                                 int sampleValue = WavUtility.PercentageToSampleValue(ampNode.Percentage);
-                                if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line)
+                                if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                 {
                                     tmpNode = new LineNode(abscissa, sampleValue);
                                 }
-                                else if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve)
+                                else if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                 {
                                     tmpNode = new CurveNode(abscissa, sampleValue);
                                 }
@@ -389,11 +380,11 @@ namespace Q_Midi.Model
                                 abscissa = 0;
                             }
                             int sampleValue = WavUtility.PercentageToSampleValue(ampNode.Percentage);
-                            if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line)
+                            if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                             {
                                 tmpNode = new LineNode(abscissa, sampleValue);
                             }
-                            else if (ampNode.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve)
+                            else if (ampNode.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                             {
                                 tmpNode = new CurveNode(abscissa, sampleValue);
                             }
@@ -562,17 +553,17 @@ namespace Q_Midi.Model
                         }
                         else
                         {
-                            MessageBox.Show(MessageService.GetMessage(MessageType.IdbFileNameConflict), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            MessageBox.Show(MessageService.GetMessage(8), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
                         }
                     }
                     else
                     {
-                        MessageBox.Show(MessageService.GetMessage(MessageType.IdbFileNameConflict), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        MessageBox.Show(MessageService.GetMessage(8), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
                     }
                 }
                 else
                 {
-                    MessageBox.Show(MessageService.GetMessage(MessageType.DefaultIdbFileNoExist), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show(MessageService.GetMessage(6), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
             }
         }

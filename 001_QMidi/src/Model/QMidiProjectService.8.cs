@@ -8,13 +8,6 @@ using Nyquest.Audio.Idb3;
 using Nyquest.Core;
 using Nyquest.MIDIConverter;
 using Nyquest.Tools;
-using Q_Midi.Helper;
-using Q_Midi.Model.CodecNumberConverter;
-using Q_Midi.PannelMode;
-using Q_Midi.Resource;
-using Q_Midi.Security;
-using Q_Midi.Service.Bin;
-using Q_Midi.UserControls;
 using Q_Midi.ViewModel;
 using System;
 using System.Collections.Generic;
@@ -24,7 +17,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Xml.Serialization;
 using Mouse = System.Windows.Input.Mouse;
-using Q_MidiSynthesizer = Q_Midi.Model.Synthesizer.Synthesizer;
 
 namespace Q_Midi.Model
 {
@@ -51,7 +43,7 @@ namespace Q_Midi.Model
                 Idb3XmlFile Idb3XmlFile = null;
 
                 // 创建一个临时目录
-                string tempPath = Utility.AppUtility.GetTempDirectory();
+                string tempPath = SharedComponent.Utility.AppUtility.GetTempDirectory();
 
                 try
                 {
@@ -115,7 +107,7 @@ namespace Q_Midi.Model
                     {
                        
                         AudioReadConfigure audioConfig = new AudioReadConfigure(null, default) {
-                            FileType = FileType.WAV,
+                            FileType = FileType.Wav,
                             IsReadFormat = true,
                         };
 
@@ -181,7 +173,7 @@ namespace Q_Midi.Model
                         string name = Path.Combine(tempPath, envFile.Name);
                         if (File.Exists(name))
                         {
-                            Model.EnvFile env = OpenEnvFileEx(name);
+                            Q_Midi.EnvFile env = OpenEnvFileEx(name);
                             IdbFile.Ev1Files.Add(env);
                         }
                     }
@@ -457,11 +449,11 @@ namespace Q_Midi.Model
 
                                         if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                         {
-                                            Node = new Model.LineNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.LineNode(nodeIndex, yValue);
                                         }
                                         else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                         {
-                                            Node = new Model.CurveNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.CurveNode(nodeIndex, yValue);
                                         }
 
                                         if (Node != null)
@@ -493,11 +485,11 @@ namespace Q_Midi.Model
 
                                         if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                         {
-                                            Node = new Model.LineNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.LineNode(nodeIndex, yValue);
                                         }
                                         else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                         {
-                                            Node = new Model.CurveNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.CurveNode(nodeIndex, yValue);
                                         }
 
                                         if (Node != null)
@@ -621,11 +613,11 @@ namespace Q_Midi.Model
 
                                                 if (envNode.Type == EnvNodeType.Line)
                                                 {
-                                                    node = new Model.LineNode(nodeIndex, yValue);
+                                                    node = new Q_Midi.LineNode(nodeIndex, yValue);
                                                 }
                                                 else if (envNode.Type == EnvNodeType.Curve)
                                                 {
-                                                    node = new Model.CurveNode(nodeIndex, yValue);
+                                                    node = new Q_Midi.CurveNode(nodeIndex, yValue);
                                                 }
                                                 else
                                                 {
@@ -668,7 +660,7 @@ namespace Q_Midi.Model
                 #region 从Idb3XmlFile中获取打击乐信息
                 for (int i = 0; i < PercussionNames.Length; i++)
                 {
-                    Model.Percussion percussion = new Model.Percussion();
+                    Q_Midi.Percussion percussion = new Q_Midi.Percussion();
                     percussion.Name = PercussionNames[i];
                     percussion.Number = i;
 
@@ -679,7 +671,7 @@ namespace Q_Midi.Model
                             int number = 0;
                             foreach (Nyquest.Audio.Idb3.SubPatch subPatch in patch.SubPatches)
                             {
-                                Model.Timbre timbre = new Model.Timbre();
+                                Q_Midi.Timbre timbre = new Q_Midi.Timbre();
                                 timbre.BasePitch = Convert.ToInt32(subPatch.BasePitch);
                                 if (subPatch.LoopRange != null)
                                 {
@@ -892,11 +884,11 @@ namespace Q_Midi.Model
 
                                         if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                         {
-                                            Node = new Model.LineNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.LineNode(nodeIndex, yValue);
                                         }
                                         else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                         {
-                                            Node = new Model.CurveNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.CurveNode(nodeIndex, yValue);
                                         }
 
                                         if (Node != null)
@@ -928,11 +920,11 @@ namespace Q_Midi.Model
 
                                         if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line)
                                         {
-                                            Node = new Model.LineNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.LineNode(nodeIndex, yValue);
                                         }
                                         else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve)
                                         {
-                                            Node = new Model.CurveNode(nodeIndex, yValue);
+                                            Node = new Q_Midi.CurveNode(nodeIndex, yValue);
                                         }
 
                                         if (Node != null)

@@ -1,9 +1,5 @@
-using Nyquest.QFile.Setting;
-using Nyquest.QFile.Setting.IdbSetting;
-using Nyquest.Tools.Utils;
-using Q_Midi.Extensions;
-using Q_Midi.Media;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,25 +1,16 @@
 using GalaSoft.MvvmLight.Messaging;
-using Quaneno.Audio;
-using Quaneno.Audio.Idb2;
-using Quaneno.Audio.Idb3;
-using Quaneno.Audio.Midi;
-using Quaneno.Audio.Midi.Container;
-using Quaneno.Audio.Sample.Iidb.FilterInterpolation;
-using Quaneno.Bin;
-using Quaneno.Bin.Html;
-using Quaneno.MIDIConverter.Core;
-using Quaneno.QFile;
-using Quaneno.SpiEncoder.Domain.Models.SpiFile;
-using Quaneno.Tools.Audio;
-using Quaneno.Tools.Audio.Sampling;
-using QuanenoLib.Common.Wav;
+using Nyquest.Audio;
+using Nyquest.Audio.Idb2;
+using Nyquest.Audio.Idb3;
+using Nyquest.Audio.Midi;
+using Nyquest.Bin;
+using Nyquest.Bin.Html;
+using Nyquest.MIDIConverter.Core;
+using Nyquest.QFile;
 using Q_Midi.Converters;
-using Q_Midi.Messages;
-using Q_Midi.Resources.LanguageResource;
 using Q_Midi.Service;
 using Q_Midi.Utility;
-using Q_Midi_UI.Converters;
-using QMelody.UIComponent.Alert.Services;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -475,9 +466,9 @@ namespace Q_Midi.Model
             return messages;
         }
 
-        private Quaneno.Audio.Idb3.ToolInformation GetNewIdbFileToolInformation()
+        private Nyquest.Audio.Idb3.ToolInformation GetNewIdbFileToolInformation()
         {
-            Quaneno.Audio.Idb3.ToolInformation toolInformation = new Quaneno.Audio.Idb3.ToolInformation();
+            Nyquest.Audio.Idb3.ToolInformation toolInformation = new Nyquest.Audio.Idb3.ToolInformation();
             toolInformation.Name = "Q-MIDI";
             toolInformation.Version = GetToolVersion();
             return toolInformation;
@@ -495,7 +486,7 @@ namespace Q_Midi.Model
             string filePath = Path.Combine(tempFolder, Path.GetFileName(idbFilePath));
             File.Copy(idbFilePath, filePath, true);
             System.Threading.Thread.Sleep(100);
-            var file = new Quaneno.Audio.Idb3.Idb3File(filePath);
+            var file = new Nyquest.Audio.Idb3.Idb3File(filePath);
             GC.Collect();
             var idbFile = file.ReadIdbFile();
             foreach (var instrument in idbFile.Instruments)
@@ -601,8 +592,8 @@ namespace Q_Midi.Model
             {
                 usedWaveNames.AddRange(usedPatch.SubPatches.Select(subpatch => subpatch.SourceFileInfo.Name));
             }
-            List<Quaneno.Audio.Idb3.SourceFile> needToRemove =
-                new List<Quaneno.Audio.Idb3.SourceFile>();
+            List<Nyquest.Audio.Idb3.SourceFile> needToRemove =
+                new List<Nyquest.Audio.Idb3.SourceFile>();
             //編曲器LE的timbre所指定的source檔，編曲器解析時會錯誤，所以就把多餘的source檔刪掉
             foreach (var source in idbFile.SourceFiles)
             {
@@ -651,7 +642,7 @@ namespace Q_Midi.Model
             {
                 if (mid.MidiDataBase == null)
                 {
-                    mid.MidiDataBase = new Quaneno.Audio.Midi.NormalMidiFile(mid.FilePath);
+                    mid.MidiDataBase = new Nyquest.Audio.Midi.NormalMidiFile(mid.FilePath);
                 }
             }
             List<int> deletedSubPatches = new List<int>();

@@ -4,7 +4,6 @@ using Nyquest.Audio.Midi;
 using Nyquest.Audio.Wave;
 using Nyquest.Core;
 using Q_Midi.Service;
-using Q_Midi.TrackWindow;
 using Q_Midi.Utility;
 using QMelody.Ui;
 using System;

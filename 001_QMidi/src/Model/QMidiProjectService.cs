@@ -1,12 +1,9 @@
 using NAudio.Wave;
 using Nyquest.MIDIConverter;
-using Nyquest.MIDIConverter.MIDIReader;
-using Nyquest.MIDIConverter.QmdConverter;
 using Nyquest.Tools;
-using Nyquest.Tools.Q_Code;
-using Q_Midi.Log;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Windows;
 using System.Windows.Threading;
 using Q_Midi.WCFService;
-using Q_Midi.Resource;
 using System.Collections.ObjectModel;
 
 namespace Q_Midi.Model
@@ -194,7 +193,7 @@ namespace Q_Midi.Model
                                             }
                                         }
                                     }
-                                    else if (pitchSection.Mode == SynthesizeMode.Original)
+                                    else if (pitchSection.Mode == SynthesizeMode.HeadOnly)
                                     {
                                         if (pitchSection.SustainRange != null)
                                         {
@@ -354,7 +353,7 @@ namespace Q_Midi.Model
                                             }
                                         }
                                     }
-                                    else if (timbre.Mode == SynthesizeMode.Original)
+                                    else if (timbre.Mode == SynthesizeMode.HeadOnly)
                                     {
                                         if (timbre.SustainRange != null)
                                         {
@@ -509,7 +508,7 @@ namespace Q_Midi.Model
                                         }
                                     }
                                 }
-                                else if (percussion.ApplyTimbre.Mode == SynthesizeMode.Original)
+                                else if (percussion.ApplyTimbre.Mode == SynthesizeMode.HeadOnly)
                                 {
                                     if (percussion.ApplyTimbre.SustainRange != null)
                                     {

@@ -7,8 +7,8 @@ using System.Windows.Documents;
 using System.Xml.Linq;
 using System.Xml.XPath;
 
-using Quaneno.Audio;
-using Quaneno.MIDIConverter;
+using Nyquest.Audio;
+using Nyquest.MIDIConverter;
 
 using Q_Midi.Properties;
 using Q_Midi.Service;

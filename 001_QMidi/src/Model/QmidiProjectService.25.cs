@@ -1,18 +1,17 @@
 using Ionic.Zip;
-using Quaneno.Audio;
-using Quaneno.Audio.Core;
-using Quaneno.Audio.Encode;
-using Quaneno.Audio.Idb3;
-using Quaneno.Bin;
-using Quaneno.Bin.Html;
-using Quaneno.Core;
-using Quaneno.Gui;
-using Quaneno.MIDIConverter;
-using Quaneno.Tools;
-using Q_Midi.Model.Menu;
-using Q_Midi.Play;
+using Nyquest.Audio;
+using Nyquest.Audio.Core;
+using Nyquest.Audio.Encode;
+using Nyquest.Audio.Idb3;
+using Nyquest.Bin;
+using Nyquest.Bin.Html;
+using Nyquest.Core;
+using Nyquest.Gui;
+using Nyquest.MIDIConverter;
+using Nyquest.Tools;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using QMelody.Ui;
 using System;
 using System.Collections.Generic;
@@ -20,7 +19,7 @@ using System.IO;
 using System.Linq;
 using System.Speech.AudioFormat;
 using System.Windows;
-using IdbAmplitudeNode = Quaneno.Audio.Idb2.AmplitudeNode;
+using IdbAmplitudeNode = Nyquest.Audio.Idb2.AmplitudeNode;
 
 namespace Q_Midi.Model
 {
@@ -45,8 +44,8 @@ namespace Q_Midi.Model
 							Idb3File idb3File = new Idb3File(filePath);
 							Idb3XmlFile idb3XmlFile = idb3File.ReadIdbFile();
 							idbFile.FormatVersion = idb3XmlFile.FormatVersion;
-							if (idb3XmlFile.Type == Quaneno.Audio.Idb3.IdbType.ReducedMidi) {
-								idbFile.Type = Model.IdbType.ReducedMidi;
+							if (idb3XmlFile.Type == Nyquest.Audio.Idb3.IdbType.ReducedMidi) {
+								idbFile.Type = Q_Midi.IdbType.ReducedMidi;
 							}
 
 							if (idb3XmlFile.IdbFileInfo != null) {
@@ -80,7 +79,7 @@ namespace Q_Midi.Model
 								int minPitch = PitchUtility.SupportedMinPitchNumber;
 								int maxPitch = PitchUtility.SupportedMaxPitchNumber;
 								IcSeries icSeries = GetIcSeries(_currentProject.DemoSettings.Current);
-								if (icSeries == IcSeries.NX) {
+								if (icSeries == IcSeries.NX1) {
 									minPitch = PitchUtility.Nx1SupportedMinPitchNumber;
 									maxPitch = PitchUtility.Nx1SupportedMaxPitchNumber;
 								}
@@ -99,10 +98,10 @@ namespace Q_Midi.Model
 									if (File.Exists(wavFilePath)) {
 										var audioReadConfigure = new AudioReadConfigure()
 										{
-											FileType = FileType.WAV,
+											FileType = FileType.Wav,
 											IsReadFormat = true,
 										};
-										Quaneno.Audio.Core.WavFile audioSource = AudioManager.Read(wavFilePath, audioReadConfigure).AudioSource as Quaneno.Audio.Core.WavFile;
+										Nyquest.Audio.Core.WavFile audioSource = AudioManager.Read(wavFilePath, audioReadConfigure).AudioSource as Nyquest.Audio.Core.WavFile;
 										WavFile wavFile = new WavFile()
 										{
 											AverageBytesPerSecond = audioSource.Format.AverageBytesPerSecond,
@@ -192,10 +191,10 @@ namespace Q_Midi.Model
 									Instrument instrument = new Instrument();
 									instrument.Name = InstrumentPatchNames[i];
 									instrument.Number = i;
-									foreach (Quaneno.Audio.Idb3.Patch patch in idb3XmlFile.Instruments) {
+									foreach (Nyquest.Audio.Idb3.Patch patch in idb3XmlFile.Instruments) {
 										if (patch.Number == instrument.Number) {
 											int number = 0;
-											foreach (Quaneno.Audio.Idb3.SubPatch subpatch in patch.SubPatches) {
+											foreach (Nyquest.Audio.Idb3.SubPatch subpatch in patch.SubPatches) {
 												PitchSection pitchSection = new PitchSection();
 												pitchSection.BasePitch = Convert.ToInt32(subpatch.BasePitch);
 												pitchSection.MaxPitch = Convert.ToInt32(subpatch.MaxPitch);
@@ -345,10 +344,10 @@ namespace Q_Midi.Model
 														}
 
 														int ordinate = WavUtility.PercentageToSampleValue(node.Percentage);
-														if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line) {
+														if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line) {
 															item = new LineNode(abscissa, ordinate);
 														}
-														else if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve) {
+														else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve) {
 															item = new CurveNode(abscissa, ordinate);
 														}
 
@@ -374,10 +373,10 @@ namespace Q_Midi.Model
 														}
 
 														int ordinate = WavUtility.PercentageToSampleValue(node.Percentage);
-														if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line) {
+														if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line) {
 															item = new LineNode(abscissa, ordinate);
 														}
-														else if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve) {
+														else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve) {
 															item = new CurveNode(abscissa, ordinate);
 														}
 
@@ -491,10 +490,10 @@ namespace Q_Midi.Model
 									Percussion percussion = new Percussion();
 									percussion.Name = PercussionNames[i];
 									percussion.Number = i;
-									foreach (Quaneno.Audio.Idb3.Patch patch in idb3XmlFile.Percussions) {
+									foreach (Nyquest.Audio.Idb3.Patch patch in idb3XmlFile.Percussions) {
 										if (patch.Number == percussion.Number) {
 											int number = 0;
-											foreach (Quaneno.Audio.Idb3.SubPatch subpatch in patch.SubPatches) {
+											foreach (Nyquest.Audio.Idb3.SubPatch subpatch in patch.SubPatches) {
 												Timbre timbre = new Timbre();
 												timbre.BasePitch = Convert.ToInt32(subpatch.BasePitch);
 
@@ -639,10 +638,10 @@ namespace Q_Midi.Model
 														}
 
 														int ordinate = WavUtility.PercentageToSampleValue(node.Percentage);
-														if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line) {
+														if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line) {
 															item = new LineNode(abscissa, ordinate);
 														}
-														else if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve) {
+														else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve) {
 															item = new CurveNode(abscissa, ordinate);
 														}
 
@@ -668,10 +667,10 @@ namespace Q_Midi.Model
 														}
 
 														int ordinate = WavUtility.PercentageToSampleValue(node.Percentage);
-														if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Line) {
+														if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Line) {
 															item = new LineNode(abscissa, ordinate);
 														}
-														else if (node.Type == Quaneno.Audio.Idb2.AmplitudeNodeType.Curve) {
+														else if (node.Type == Nyquest.Audio.Idb2.AmplitudeNodeType.Curve) {
 															item = new CurveNode(abscissa, ordinate);
 														}
 

@@ -1,5 +1,3 @@
-using Nyquest.MIDIConverter.ExportFile;
-using Nyquest.MIDIConverter.Nx1;
 using System;
 using System.Collections;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using Nyquest.MIDIConverter.Nx1;
 using System;
 using System.Collections;
 using System.ComponentModel;

@@ -1,4 +1,3 @@
-using Nyquest.Tools.PropertyGrid;
 using Q_Midi.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

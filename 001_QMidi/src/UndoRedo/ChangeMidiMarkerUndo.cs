@@ -2,7 +2,7 @@
  * Undo record for changing one marker: Undo and Redo both pass the old and then the new marker to
  * the view model's matching method, and do nothing when the view model is null.
  */
-using Quaneno.Undo;
+using Nyquest.Undo;
 using Q_Midi.ViewModel;
 
 namespace Q_Midi.UndoRedo

@@ -2,7 +2,7 @@
  * Undo record for replacing a set of markers: Undo and Redo both pass the old and then the new
  * list to the view model's matching method, and do nothing when the view model is null.
  */
-using Quaneno.Undo;
+using Nyquest.Undo;
 using Q_Midi.ViewModel;
 using System.Collections.Generic;
 

@@ -2,7 +2,7 @@
  * Undo record for deleted markers: Undo and Redo pass the same stored list to the view model's
  * matching methods, and do nothing when the view model is null.
  */
-using Quaneno.Undo;
+using Nyquest.Undo;
 using Q_Midi.ViewModel;
 using System.Collections.Generic;
 

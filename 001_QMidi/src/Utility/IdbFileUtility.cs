@@ -12,20 +12,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Quaneno.Audio.Core;
-using Quaneno.Audio.Encode;
-using Quaneno.Audio.Idb;
-using Quaneno.Audio.Idb3;
-using Quaneno.Audio.InfoSource;
-using Quaneno.Audio.Wave;
-using Quaneno.Md2FileConverter.SoundFile;
-using Quaneno.MIDIConverter.Core;
-using Quaneno.Nc.Model;
-using Quaneno.QFile.IC;
-using IdbFile2 = Quaneno.Md2FileConverter.SoundFile.IdbFile2;
-using Patch = Quaneno.Md2FileConverter.SoundFile.Patch;
-using SubPatch = Quaneno.Audio.Idb3.SubPatch;
-using SourceFile = Quaneno.Audio.Idb3.SourceFile;
+using Nyquest.Audio.Core;
+using Nyquest.Audio.Encode;
+using Nyquest.Audio.Idb3;
+using Nyquest.Audio.Wave;
+using Nyquest.Md2FileConverter.SoundFile;
+using Nyquest.MIDIConverter.Core;
+using IdbFile2 = Nyquest.Md2FileConverter.SoundFile.IdbFile2;
+using Patch = Nyquest.Md2FileConverter.SoundFile.Patch;
+using SubPatch = Nyquest.Audio.Idb3.SubPatch;
+using SourceFile = Nyquest.Audio.Idb3.SourceFile;
 
 namespace Q_Midi.Utility
 {
@@ -498,7 +494,7 @@ namespace Q_Midi.Utility
         /// </summary>
         public static void WriteWavFile(double sampleRate, List<short> samples, string filePath)
         {
-            AbstractRawAudioSource vf = new Quaneno.Audio.Core.WavFile((int) sampleRate, samples.ToArray());
+            AbstractRawAudioSource vf = new Nyquest.Audio.Core.WavFile((int) sampleRate, samples.ToArray());
             vf.ToWaveFile(filePath);
         }
 
@@ -669,9 +665,9 @@ namespace Q_Midi.Utility
                         Number = i,
                         SourceFile = sourceFile
                     };
-                    // NY7 is the fallback, so any series other than Nxp, NY5Plus and NY6 gets the
+                    // NY7 is the fallback, so any series other than NX1, NY5Plus and NY6 gets the
                     // NY7 algorithm.
-                    if (icSeries == IcSeries.Nxp)
+                    if (icSeries == IcSeries.NX1)
                     {
                         pitchSection.NxpEncodeAlgorithm = new NxpEncodeAlgorithm();
                     }
@@ -906,7 +902,7 @@ namespace Q_Midi.Utility
                     };
                     // Chooses the encode algorithm from the series in the same way as for pitch
                     // sections, with NY7 as the fallback.
-                    if (icSeries == IcSeries.Nxp)
+                    if (icSeries == IcSeries.NX1)
                     {
                         timbre.NxpEncodeAlgorithm = new NxpEncodeAlgorithm();
                     }

@@ -1,13 +1,12 @@
-using Quaneno.Audio.Midi;
-using Quaneno.SpiEncoder.Domain;
+using Nyquest.Audio.Midi;
+using Nyquest.SpiEncoder.Domain;
 using Q_Midi.Converters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Q_Midi.MidiProject.Domain;
-using Quaneno.Audio.Idb3;
+using Nyquest.Audio.Idb3;
 using System.IO;
-using Quaneno.Audio.Idb2;
+using Nyquest.Audio.Idb2;
 
 namespace Q_Midi.Utility {
     public static class MidiUtility {

@@ -494,7 +494,7 @@ namespace Q_Midi.Utility
 
             int loopLength = 0;
 
-            if (mode != SynthesizeMode.OneShot)
+            if (mode != SynthesizeMode.HeadOnly)
             {
                 if (loopRange != null)
                 {

@@ -1,9 +1,10 @@
-using Quaneno.Tools;
+using Nyquest.Tools;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Q_Midi.SharedComponent.Utility;
 
 
 namespace Q_Midi.Utility
@@ -207,7 +208,7 @@ namespace Q_Midi.Utility
             else if (demoSetting is Nx1DemoSetting)
             {
                 var nx1DemoSetting = demoSetting as Nx1DemoSetting;
-                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX12P64A)
+                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX1OTP)
                 {
                     int hz = (int)(nx1DemoSetting.HighClockFrequency / 1000000);
                     string clock = hz.ToString() + "MHz";
@@ -713,7 +714,7 @@ namespace Q_Midi.Utility
                 {
                     stream.WriteLine("Voice Output = PWM");
                     stream.WriteLine("PWM Current = " + nx1DemoSetting.PwmCurrent.ToString());
-                    if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX12P64A)
+                    if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX1OTP)
                     {
                         int speakerValue = 8;
                         if (nx1DemoSetting.SpeakerImpedance == SpeakerImpedance.Ohm_16)
@@ -728,7 +729,7 @@ namespace Q_Midi.Utility
 
                 string highClockDisplayFreq = ((int)(nx1DemoSetting.HighClockFrequency / 1000000)).ToString() + "MHz";
                 stream.WriteLine("High_Clock_Frequency = " + highClockDisplayFreq);
-                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX12P64A)
+                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX1OTP)
                 {
                     stream.WriteLine("High_Clock_Source = I_HRC");
                     stream.WriteLine("Low_Clock_Source = I_LRC");
@@ -751,7 +752,7 @@ namespace Q_Midi.Utility
                 }
                 stream.WriteLine("Interpolation = " + nx1DemoSetting.Interpolation.ToString());
 
-                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX12P64A)
+                if (nx1DemoSetting.Nx1IcBody == Nx1IcBody.NX1OTP)
                 {
                     var data = ToolInfoManager.GetInfo(ToolId.Data5);
                     bool isPower = false;
@@ -773,7 +774,7 @@ namespace Q_Midi.Utility
                     }
                     else
                     {
-                        if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX12P64A)
+                        if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX1OTP)
                         {
                             lvr = "1.8";
                         }
@@ -791,7 +792,7 @@ namespace Q_Midi.Utility
                     string lvrValue = "LVR = " + lvr + "V";
                     stream.WriteLine(lvrValue);
                 }
-                if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX12P64A)
+                if (nx1DemoSetting.Nx1IcBody != Nx1IcBody.NX1OTP)
                 {
                     stream.WriteLine("Reset_Pin = PA.8");
                 }
@@ -801,7 +802,7 @@ namespace Q_Midi.Utility
 
                 string melodyDbName = "[Memory]";
                 string melodySetFileName = "SPI0_File = " + Path.GetFileName(spiProject);
-                if (nx1DemoSetting.DataStorage == DataStorage.StaticApp)
+                if (nx1DemoSetting.DataStorage == DataStorage.EmbeddedFlash)
                 {
                     melodyDbName = "[Melody Database]";
                     melodySetFileName = Path.GetFileName(qmdFile);
@@ -934,7 +935,7 @@ namespace Q_Midi.Utility
                 stream.WriteLine();
                 stream.WriteLine("[Path]");
                 string defaultPlay = "SPIPlay";
-                if (nx1DemoSetting.DataStorage == DataStorage.StaticApp)
+                if (nx1DemoSetting.DataStorage == DataStorage.EmbeddedFlash)
                 {
                     defaultPlay = "PlayM";
                 }
@@ -942,7 +943,7 @@ namespace Q_Midi.Utility
                 stream.WriteLine();
                 stream.WriteLine(";Power On");
                 string poweron = "PowerOn:Input0, Vol=" + nx1DemoSetting.Volume.ToString() + ", X0=0, ";
-                if (nx1DemoSetting.DataStorage == DataStorage.StaticApp)
+                if (nx1DemoSetting.DataStorage == DataStorage.EmbeddedFlash)
                 {
                     poweron = poweron + "MIDI_Count=" + fileIndex.ToString();
                 }

@@ -8,11 +8,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Quaneno.Core;
-using Quaneno.Audio.Core;
-using Quaneno.Audio.Encode;
+using Nyquest.Core;
+using Nyquest.Audio.Core;
+using Nyquest.Audio.Encode;
 using NAudio.Wave;
-using Quaneno.Audio.Commom;
 using System.Windows;
 using NAudio.MediaFoundation;
 using NAudio.Wave.SampleProviders;
@@ -430,7 +429,7 @@ namespace Q_Midi.Utility
         public static void WriteWavFile(double sampleRate, List<short> samples, string filePath)
         {
             // sampleRate is truncated to int when the file is built.
-            WavFile wavFile = new WavFile((int)sampleRate, samples.ToArray(), null);
+            Nyquest.Audio.Core.WavFile wavFile = new Nyquest.Audio.Core.WavFile((int)sampleRate, samples.ToArray(), null);
             wavFile.ToWaveFile(filePath);
         }
 
@@ -438,7 +437,7 @@ namespace Q_Midi.Utility
         private static void RestoreNy6EncodeDataToWavFile(string wavFile, EncodeAlgorithm encodeAlgorithm)
         {
             AudioReadConfigure readConfig = new AudioReadConfigure(null) { FileType = FileType.Wav };
-            AudioSourceResult wavResult = Quaneno.Audio.AudioManager.Read(wavFile, readConfig);
+            AudioSourceResult wavResult = Nyquest.Audio.AudioManager.Read(wavFile, readConfig);
             if (wavResult.IsReadOk)
             {
                 var wav = wavResult.AudioSource;
@@ -457,7 +456,7 @@ namespace Q_Midi.Utility
         private static void RestoreNy7EncodeDataToWavFile(string wavFile, EncodeAlgorithm encodeAlgorithm)
         {
             AudioReadConfigure readConfig = new AudioReadConfigure(null) { FileType = FileType.Wav };
-            AudioSourceResult wavResult = Quaneno.Audio.AudioManager.Read(wavFile, readConfig);
+            AudioSourceResult wavResult = Nyquest.Audio.AudioManager.Read(wavFile, readConfig);
             if (wavResult.IsReadOk)
             {
                 var wav = wavResult.AudioSource;
@@ -476,7 +475,7 @@ namespace Q_Midi.Utility
         private static void RestoreNx1EncodeDataToWavFile(string wavFile, EncodeAlgorithm encodeAlgorithm)
         {
             AudioReadConfigure readConfig = new AudioReadConfigure(null) { FileType = FileType.Wav };
-            AudioSourceResult wavResult = Quaneno.Audio.AudioManager.Read(wavFile, readConfig);
+            AudioSourceResult wavResult = Nyquest.Audio.AudioManager.Read(wavFile, readConfig);
             if (wavResult.IsReadOk)
             {
                 var wav = wavResult.AudioSource;

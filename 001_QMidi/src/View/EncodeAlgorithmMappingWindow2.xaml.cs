@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Quaneno.Core;
+using Nyquest.Core;
 
 namespace Q_Midi.View
 {

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.CommandWpf;
 using Nyquest.Audio.Midi;
 using Q_Midi.Utility;
-using QMelody.Library;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -574,7 +574,7 @@ namespace Q_Midi.ViewModel
             // the same instance.
             _trackNumbers.Clear();
 
-            if (_markerType == MarkerType.EventMarker)
+            if (_markerType == MarkerType.EnvelopeMarker)
             {
                 _trackNumbers.Add(1);
                 _trackNumbers.Add(2);
@@ -614,7 +614,7 @@ namespace Q_Midi.ViewModel
 
             _markerItems.Clear();
 
-            if (_markerType == MarkerType.EventMarker)
+            if (_markerType == MarkerType.EnvelopeMarker)
             {
                 for (int number = 0; number <= 15; number++)
                 {
@@ -786,13 +786,13 @@ namespace Q_Midi.ViewModel
 
 
         /// <summary>
-        /// Only the MBT and Tick units filter input. For any other unit Handled is left unchanged
-        /// and every character gets through. MBT allows a decimal point, e.g. "1.5"; Tick allows
+        /// Only the Beat and Tick units filter input. For any other unit Handled is left unchanged
+        /// and every character gets through. Beat allows a decimal point, e.g. "1.5"; Tick allows
         /// whole numbers only.
         /// </summary>
         private void ExecuteConditionLengthTextParsing(TextCompositionEventArgs e)
         {
-            if (_noteIntervalUnit == NoteIntervalUnit.MBT)
+            if (_noteIntervalUnit == NoteIntervalUnit.Beat)
             {
                 Regex re = new Regex( "^[0-9.]*$");
 
@@ -1800,7 +1800,7 @@ namespace Q_Midi.ViewModel
             }
 
             // PitchTable can throw for text it cannot read. The error blocks OK only when the
-            // pitch condition is enabled and set to Melody; otherwise PitchConditionNumber keeps
+            // pitch condition is enabled and set to Pitch; otherwise PitchConditionNumber keeps
             // its earlier value and OK continues.
             try
             {
@@ -1808,7 +1808,7 @@ namespace Q_Midi.ViewModel
             }
             catch (Exception exception)
             {
-                if (_enablePitchCondition && _pitchCondition == EnumPitchCondition.Melody)
+                if (_enablePitchCondition && _pitchCondition == EnumPitchCondition.Pitch)
                 {
                     string exceptionMessage = exception.Message;
 

@@ -162,7 +162,7 @@ namespace Q_Midi.ViewModel
 
         private void RefreshTrackItems()
         {
-            if (this._markerType == MarkerType.ExtendMarker)
+            if (this._markerType == MarkerType.EnvelopeMarker)
             {
                 this._trackItems = new ObservableCollection<int>() { 1, 2 };
                 this._track = 1;
@@ -193,7 +193,7 @@ namespace Q_Midi.ViewModel
                 _markerNumberMax = _midiMarkerNumberMax;
             }
 
-            if (this._markerType == MarkerType.ExtendMarker)
+            if (this._markerType == MarkerType.EnvelopeMarker)
             {
                 this._markerItems = new ObservableCollection<string>();
                 for (int i = 0; i <= 15; i++)

@@ -10,6 +10,7 @@ namespace Q_Midi.ViewModel
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.CommandWpf;
     using Q_Midi.Service;
+    using Q_Midi.SharedComponent.Utility;
 
     public class EditNameViewModel : ViewModelBase
     {

@@ -43,6 +43,7 @@ namespace Q_Midi.ViewModel
       _projectService.EnvelopeFileRemoved += ProjectService_EnvelopeFileRemoved;
       _projectService.EnvelopeFileIndexChanged += ProjectService_EnvelopeFileIndexChanged;
       _projectService.EnvelopeFileReplaced += ProjectService_EnvelopeFileReplaced;
+      _projectService.EnvChanged += ProjectService_EnvChanged;
       _dialogService = dialogService;
       _communicatingService = communicatingService;
       _envFileItems = new ObservableCollection<EnvFileItem>();

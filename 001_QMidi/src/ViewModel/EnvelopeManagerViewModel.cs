@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -77,6 +78,8 @@ namespace Q_Midi.ViewModel
                 new EventHandler<AdsrEnvFileEventArgs>(ProjectService_AdsrEnvFileIndexChanged);
             _projectService.AdsrEnvFileReplaced +=
                 new EventHandler<AdsrEnvFileEventArgs>(ProjectService_AdsrEnvFileReplaced);
+            _projectService.AdsrEnvChanged +=
+                new EventHandler<AdsrEnvChangedEventArgs>(ProjectService_AdsrEnvChanged);
             _projectService.CurrentIdbChanged +=
                 new EventHandler<IdbFileEventArgs>(ProjectService_CurrentIdbChanged);
             _projectService.IdbFileRemoved +=

@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Data;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.ViewModel
 {
@@ -86,6 +87,7 @@ namespace Q_Midi.ViewModel
 			_projectService.Ev1FileChanged += ProjectService_Ev1FileChanged;
 			_projectService.Ev1FileIndexChanged += ProjectService_Ev1FileIndexChanged;
 			_projectService.Ev1FileReplaced += ProjectService_Ev1FileReplaced;
+			_projectService.Ev1Changed += ProjectService_Ev1Changed;
 			_projectService.CurrentIdbChanged += ProjectService_CurrentIdbChanged;
 
 
@@ -489,7 +491,7 @@ namespace Q_Midi.ViewModel
 
 			foreach (string file in files)
 			{
-				if (!Utility.AppUtility.CheckSubpatchWavFileName( Path.GetFileNameWithoutExtension(file)))
+				if (!AppUtility.CheckSubpatchWavFileName( Path.GetFileNameWithoutExtension(file)))
 				{
 					support = false;
 					break;

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Q_Midi.Common;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;

@@ -13,9 +13,9 @@ namespace Q_Midi.ViewModel
     using GalaSoft.MvvmLight.CommandWpf;
 
     using Q_Midi.Model;
-    using Q_Midi.Screen;
     using Q_Midi.Service;
     using Q_Midi.Utility;
+    using Q_Midi.SharedComponent.Utility;
 
     public class Ev2FileManagerViewModel : ViewModelBase
     {
@@ -37,6 +37,7 @@ namespace Q_Midi.ViewModel
             this._projectService.Ev2FileChanged += new EventHandler<EnvFileEventArgs>(this.ProjectService_Ev2FileChanged);
             this._projectService.Ev2FileIndexChanged += new EventHandler<EnvFileEventArgs>(this.ProjectService_Ev2FileIndexChanged);
             this._projectService.Ev2FileReplaced += new EventHandler<EnvFileEventArgs>(this.ProjectService_Ev2FileReplaced);
+            this._projectService.Ev2Changed += new EventHandler<Ev2ChangedEventArgs>(this.ProjectService_Ev2Changed);
             this._projectService.CurrentIdbChanged += new EventHandler<IdbFileEventArgs>(this.ProjectService_CurrentIdbChanged);
             this._dialogService = dialogService;
             this._synchronizationContext = SynchronizationContext.Current;

@@ -1,5 +1,3 @@
-using Nyquest.QFile.Core;
-using Q_Midi.Domain;
 using System.Collections.ObjectModel;
 
 namespace Q_Midi.ViewModel

@@ -4,6 +4,7 @@ using Q_Midi.Utility;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.ViewModel
 {

@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.CommandWpf;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -144,6 +145,7 @@ namespace Q_Midi.ViewModel
 			_projectService.InstrumentFileRemoved += ProjectService_InstrumentFileRemoved;
 			_projectService.InstrumentFileIndexChanged += ProjectService_InstrumentFileIndexChanged;
 			_projectService.InstrumentFileReplaced += ProjectService_InstrumentFileReplaced;
+			_projectService.InsChanged += ProjectService_InsChanged;
 			
 			_dialogService = dialogService;
 			_communicatingService = communicatingService;

@@ -206,7 +206,7 @@ namespace Q_Midi.ViewModel
             }
             _synthesizeEditorEditMarkCanvas.Children.Clear();
 
-            if (_synthesizeEditorSynthesizeMode != SynthesizeMode.Generate) // 合成時のみループ範囲編集可
+            if (_synthesizeEditorSynthesizeMode != SynthesizeMode.HeadOnly) // 合成時のみループ範囲編集可
             {
                 if (_synthesizeEditorLoopRange != null)
                 {

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Speech.Recognition;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -14,7 +13,6 @@ using StreamReader = System.IO.StreamReader;
 using HwndSource = System.Windows.Interop.HwndSource;
 using Matrix = System.Windows.Media.Matrix;
 using Point = System.Windows.Point;
-using SynthesizeMode = Nyquest.Bin.SynthesizeMode;
 
 #endregion
 

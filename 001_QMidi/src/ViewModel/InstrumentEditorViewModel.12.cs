@@ -7,12 +7,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Nyquest.Audio;
-using Nyquest.Gui.UserControl;
-using Nyquest.Gui.UserControl.Ruler;
-using Nyquest.Tools;
-using Q_Midi.Common;
-using Utility = Nyquest.Gui.Utility;
 
 namespace Q_Midi.ViewModel
 {

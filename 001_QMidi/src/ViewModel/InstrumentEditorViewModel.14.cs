@@ -8,18 +8,9 @@ using System.Windows.Resources;
 using System.Windows.Shapes;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Q_Midi.Document;
 using Q_Midi.Utility;
 using Microsoft.Win32;
-using Nyquest.Synthesizer.Base;
 using Q_Midi.WCFService;
-using Nyquest.MIDIConverter.Cvt;
-using Nyquest.Md2FileConverter.Cvt;
-using Nyquest.Audio.Play;
-using Nyquest.Spi;
-using QMelody.Ui;
-using Nyquest.Tools.Console;
-using Nyquest.QFile;
 
 namespace Q_Midi.ViewModel
 {

@@ -1,9 +1,6 @@
 #region Using Directives
 
-using Nyquest.Audio;
-using Nyquest.Tools;
 using Q_Midi.Model;
-using Q_Midi.Resources.Localization;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using System;
@@ -149,6 +146,7 @@ namespace Q_Midi.ViewModel
             _projectService.WavFileRemoved += this.ProjectService_WavFileRemoved;
             _projectService.AdsrEnvFileReplaced += this.ProjectService_AdsrEnvFileReplaced;
             _projectService.AdsrEnvFileRemoved += this.ProjectService_AdsrEnvFileRemoved;
+            _projectService.AdsrEnvChanged += this.ProjectService_AdsrEnvChanged;
 
             // init Common Servive use CommunicatingService
             _communicatingService = communicatingService;

@@ -20,12 +20,7 @@ using System.Windows.Media.TextFormatting;
 
 using Q_Midi;
 using Q_Midi.Utility;
-using Q_Midi.IAccessService;
-using Q_Midi.ServiceImplement;
-using Q_Midi.ServiceImplement.Messages;
-using Q_Midi.PlayerServiceLib;
 
-using QuanenoSite.Lib.QFile.QFile_MDX;
 
 namespace Q_Midi.ViewModel
 {
@@ -145,7 +140,7 @@ namespace Q_Midi.ViewModel
             }
 
 
-            if (_synthesizeEditorSynthesizeMode == SynthesizeMode.Waveform)
+            if (_synthesizeEditorSynthesizeMode == SynthesizeMode.HeadOnly)
             {
                 // 波形合成时，_synthesizeSampleCount与合成波形的长度相同
                 if (_synthesizeSampleCount < _wavFile.Samples.Count)
@@ -259,7 +254,7 @@ namespace Q_Midi.ViewModel
                     if (lastNode.Abscissa < _wavFile.Samples.Count - 1)
                     {
                         // 末尾补1个节点
-                        INode newNode = new Q_Midi.Utility.LineNode(_wavFile.Samples.Count - 1, lastNode.Ordinate);
+                        INode newNode = new LineNode(_wavFile.Samples.Count - 1, lastNode.Ordinate);
                         _tailEditorAmplitudeNodes.Add(newNode);
                     }
                     else
@@ -272,7 +267,7 @@ namespace Q_Midi.ViewModel
                                 INode lastNode2 = _tailEditorAmplitudeNodes[_tailEditorAmplitudeNodes.Count - 1];
                                 if (lastNode2.Abscissa < _wavFile.Samples.Count - 1)
                                 {
-                                    INode newNode = new Q_Midi.Utility.LineNode(_wavFile.Samples.Count - 1, lastNode2.Ordinate);
+                                    INode newNode = new LineNode(_wavFile.Samples.Count - 1, lastNode2.Ordinate);
                                     _tailEditorAmplitudeNodes.Add(newNode);
                                 }
                                 break;

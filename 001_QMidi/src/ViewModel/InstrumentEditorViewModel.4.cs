@@ -1,17 +1,9 @@
 using System;
-using System.Speech.Synthesis;
 using GalaSoft.MvvmLight;
-using Nyquest.Audio.Device;
-using Nyquest.Audio.Mp3;
-using Nyquest.Audio.Wav;
-using Nyquest.Bin.Helper;
-using Nyquest.Bin.Melody;
-using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using Q_Midi.View;
-using Q_Midi.ViewModel.Setting;
 
 namespace Q_Midi.ViewModel
 {

@@ -9,13 +9,10 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows;
 using System.Windows.Input;
-using Nyquest.QFile;
-using Nyquest.Tools;
-using Nyquest.MIDIConverter;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
-using Nyquest.Audio.Core;
+using Q_Midi.SharedComponent.Utility;
 using System.Windows.Controls;
 using NAudio.Wave;
 using Path = System.IO.Path;
@@ -93,7 +90,7 @@ namespace Q_Midi.ViewModel
                                     {
                                         break;
                                     }
-                                    if (_tailEditorVRulerProperties.Unit == CoordinatePointUnit.Dunit)
+                                    if (_tailEditorVRulerProperties.Unit == VerticalScaleUnit.dB)
                                     {
                                         // 限制下界，不能小于 -96dB 
                                         double minDb = -96;
@@ -165,7 +162,7 @@ namespace Q_Midi.ViewModel
                             }
                         }
                         break;
-                    case EditMode.Selector:
+                    case EditMode.Select:
                         long start1 = 0;
                         long end1 = _wavFile.SampleDataLength / 2 - 1;
                         if (_tailEditorLoopRange is not null)
@@ -667,7 +664,7 @@ namespace Q_Midi.ViewModel
                                 data[i] = (short)targetSampleList[i];
                             }
 
-                            WavFile envWavFile = new WavFile(_wavFile.SampleRate, data, null);
+                            Nyquest.Audio.Core.WavFile envWavFile = new Nyquest.Audio.Core.WavFile(_wavFile.SampleRate, data, null);
                             string fileName = Path.GetFileNameWithoutExtension(_wavFile.FilePath);
                             fileName += "_Env.wav";
                             string tmpWavFileAsStream = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

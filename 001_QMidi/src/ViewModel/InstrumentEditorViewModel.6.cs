@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.ViewModel
 {
@@ -909,7 +910,7 @@ namespace Q_Midi.ViewModel
 
                         if (path.ToLower().EndsWith(".ev2"))
                         {
-                            result = Utility.AppUtility.CheckSubpatchWavFileName(System.IO.Path.GetFileNameWithoutExtension(path));
+                            result = AppUtility.CheckSubpatchWavFileName(System.IO.Path.GetFileNameWithoutExtension(path));
 
                             if (!result) { return result; }
 

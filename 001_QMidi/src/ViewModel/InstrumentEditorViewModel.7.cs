@@ -1,13 +1,11 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using Nyquest.Audio;
-using Nyquest.SpiEncoder.Domain;
-using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using Q_Midi.View;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -334,8 +332,8 @@ namespace Q_Midi.ViewModel
                         var polygonName = polygon.Name;
                         switch (_synthesizeEditorSynthesizeMode)
                         {
-                            case SynthesizeMode.AttackDecaySustain:
-                            case SynthesizeMode.AttackDecayRelease:
+                            case SynthesizeMode.HeadAndTail:
+                            case SynthesizeMode.TailOnly:
                                 {
                                     if (polygonName == _sustainStartMarkName || polygonName == _sustainEndMarkName || polygonName == _releaseStartMarkName || polygonName == _releaseEndMarkName)
                                     {
@@ -470,7 +468,7 @@ namespace Q_Midi.ViewModel
                                     }
                                 }
                                 break;
-                            case SynthesizeMode.AttackDecayLoop:
+                            case SynthesizeMode.HeadOnly:
                                 {
                                     if (polygonName == _releaseStartMarkName || polygonName == _releaseEndMarkName)
                                     {

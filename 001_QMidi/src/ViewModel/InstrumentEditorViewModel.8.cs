@@ -1,11 +1,6 @@
 using Microsoft.Win32;
-using Nyquest.Bin;
-using Nyquest.Gui;
-using Nyquest.Tools;
-using QMelody.Ui;
 using System;
 using System.Collections.Generic;
-using System.Speech.Synthesis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -79,7 +74,7 @@ namespace Q_Midi.ViewModel
                         }
                     }
                 }
-                else if (_synthesizeEditorSynthesizeMode == SynthesizeMode.LoopOnly)
+                else if (_synthesizeEditorSynthesizeMode == SynthesizeMode.HeadOnly)
                 {
                     if (_synthesizeEditorReleaseRange != null)
                     {
@@ -767,7 +762,7 @@ namespace Q_Midi.ViewModel
             {
                 if (_synthesizeEditorVRulerProperties != null)
                 {
-                    if (_synthesizeEditorVRulerProperties.Unit == VerticalScaleUnit.LinearAmplitude)
+                    if (_synthesizeEditorVRulerProperties.Unit == VerticalScaleUnit.dB)
                     {
                         _synthesizeEditorVRulerProperties.Unit = VerticalScaleUnit.Percentage;
                     }

@@ -1,20 +1,10 @@
 #region NameSpaces
 
 using GalaSoft.MvvmLight.CommandWpf;
-using Quaneno.Audio.Core;
-using Quaneno.Audio.Wave;
-using Quaneno.Bin.Html;
-using Quaneno.MIDIConverter.MidiGenerator;
-using Quaneno.QFile.FileFormat;
-using Quaneno.QTools.Serializer;
-using Q_Midi.Conversion;
 using Q_Midi.Model;
 using Q_Midi.Service;
-using Q_Midi.Service.AudioService;
-using Q_Midi.Service.AudioService.SpiService;
-using Q_Midi.Service.ProgramSettingService;
 using Q_Midi.Utility;
-using Q_Midi.Utility.Argument;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -453,7 +443,7 @@ namespace Q_Midi.ViewModel
               {
                 streamShortSamples[i] = (short)streamSamples[i];
               }
-              Quaneno.Audio.Core.WavFile wavFile = new Quaneno.Audio.Core.WavFile(_wavFile.SampleRate, streamShortSamples, null);
+              Nyquest.Audio.Core.WavFile wavFile = new Nyquest.Audio.Core.WavFile(_wavFile.SampleRate, streamShortSamples, null);
               string fileName = System.IO.Path.GetFileNameWithoutExtension(_wavFile.FilePath);
               fileName = fileName + "_Env.wav";
               string randomPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
@@ -475,7 +465,7 @@ namespace Q_Midi.ViewModel
           catch (Exception ex)
           {
             ExecuteSynthesizeEditorStop();
-            Utility.AppUtility.CreateLogFile(ex.Message);
+            AppUtility.CreateLogFile(ex.Message);
             MessageBox.Show(MessageService.GetMessage(19), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Error);
           }
         }

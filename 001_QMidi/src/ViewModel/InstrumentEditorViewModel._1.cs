@@ -7,12 +7,9 @@ using System.Windows.Controls;
 using System.Collections.Generic;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Nyquest.Tools.Utility;
-using Q_Midi.Common;
-using Q_Midi.Database;
 using Q_Midi.Service;
-using Q_Midi.Helper;
 using Q_Midi.Utility;
+using Q_Midi.SharedComponent.Utility;
 using Ellipse = System.Windows.Shapes.Ellipse;
 using Line = System.Windows.Shapes.Line;
 
@@ -379,7 +376,7 @@ namespace Q_Midi.ViewModel
 
 		private void GenerateSynthesizeEditorSynthesizeSamplesWithVibrato()
 		{
-			if (_enableVibrato && _vibratoNodes.Count > 1)
+			if (EnableVibrato && _vibratoNodes.Count > 1)
 			{
 				INode sustainStartNode = _vibratoNodes[0];  // 获取持续区起点节点
 				INode sustainEndNode = _vibratoNodes[_vibratoNodes.Count - 1]; // 获取持续区结束节点
@@ -631,7 +628,7 @@ namespace Q_Midi.ViewModel
 						int[] newSamples = new int[loopLength];
 						_tailEditorSynthesizeSamples.CopyTo((int)start, newSamples, 0, (int)loopLength);
 
-						if (_synthesizeEditorTimbreType == TimbreType.Normal)
+						if (_synthesizeEditorTimbreType == TimbreType.Long)
 						{
 							if (_synthesizeSampleCount < newSamples.Length)
 							{

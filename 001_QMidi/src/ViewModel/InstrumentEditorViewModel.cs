@@ -10,7 +10,6 @@ using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using Q_Midi.View;
-using QMelody.Ui.Export;
 
 namespace Q_Midi.ViewModel
 {
@@ -35,38 +34,13 @@ namespace Q_Midi.ViewModel
         private Range _synthesizeEditorAttackDecayRange = null;
         private Range _synthesizeEditorSustainRange = null;
         private Range _synthesizeEditorReleaseRange = null;
-        private EditMode _synthesizeEditorMode = EditMode.Unknown;
+        private EditMode _synthesizeEditorMode = EditMode.Select;
         private long _synthesizeEditorCurrentSampleIndex = 0;
         private Range _synthesizeEditorSelectedSampleRange = null;
         private List<INode> _synthesizeEditorAmplitudeNodes = new List<INode>();
         private long _synthesizeSampleCount = 0;
         private bool _synthesizeEditorIsPlaying = false;
         private double _synthesizeEditorHScrollbarValue = 0;
-        private Size _editWavAreaSize = new Size(0, 0);
-        private SynthesizeMode _synthesizeEditorSynthesizeMode = SynthesizeMode.Unknown;
-        private double _synthesizeEditorHScrollbarMaximum = 0;
-        private double _synthesizeEditorHScrollbarMinimum = 0;
-        private double _synthesizeEditorHScrollbarViewportSize = 0;
-
-
-        /// <summary>
-        /// 视图模型的属性：是否同步。
-        /// </summary>
-        public bool IsSync { get; set; }
-
-        /// <summary>
-        /// 视图模型的属性：音色名。
-        /// </summary>
-        public string InstrumentName { get; set; }
-
-        /// <summary>
-        /// 视图模型的属性：声音合成器的编辑模式。
-        /// zh-CN:属性名必须和视图层的绑定语句中的指定的项目名称一致。
-        /// zh-TW:属性名必須和視圖層的綁定語句中的指定的項目名稱一致。
-        /// en-US:The property name must be consistent with the specified
-        /// "path=" attribute in the bind statement of the "View" layer.
-        /// </summary>
-        public EditMode SynthesizeEditorMode { get; set; }
 
         private void AdjustADSR()
         {
@@ -659,7 +633,7 @@ namespace Q_Midi.ViewModel
                                 var mode = EditMode.Select;
                                 SynthesizeEditorMode = mode;
                             }
-                            var msg = MessageService.GetMessage(MessageType.HempTonicEditingTipOne);
+                            var msg = MessageService.GetMessage(14);
                             _dialogService.ShowMessageBox(msg, "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                     }

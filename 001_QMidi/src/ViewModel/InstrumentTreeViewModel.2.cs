@@ -1,4 +1,3 @@
-using System.Windows.Interactivity;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -8,31 +7,19 @@ using System.Windows.Input;
 using Q_Midi.Utility;
 using System.Windows;
 using Q_Midi.View;
-using System.Speech.Synthesis;
-using System.Speech.AudioFormat;
 using System.Collections.Specialized;
 using System.IO;
 using Q_Midi.Service;
 using Q_Midi.Model;
-using Q_Midi.Executor;
 using System;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using System.Linq;
-using Q_Midi.Application;
 using System.Windows.Documents;
-using static Q_Midi.Constants.Def;
-using Q_Midi.Helper;
-using Q_Midi.Model.Enum;
 using Dispatcher = System.Windows.Threading.Dispatcher;
-using Q_Midi.AspectAttributes;
-using Q_Midi.Aspect;
-using Q_Midi.Define;
 using Q_Midi.ViewModel;
 using Q_Midi.SharedComponent;
-using Q_Midi.FileAccess;
-using Q_Midi.IdbFileModel;
-using static Q_Midi.Define.Def;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.ViewModel
 {

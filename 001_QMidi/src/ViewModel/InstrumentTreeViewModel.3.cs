@@ -8,15 +8,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using Quaneno.Tools;
-using Q_Midi.Action;
-using Q_Midi.MessageDefine;
 using Q_Midi.Service;
 using System.Xml.Serialization;
 using Microsoft.Win32;
-using Client.MusicSecurityServicesService;
 using Q_Midi.Utility;
-using Quaneno.Gui.UndoRedoActionFramework;
 
 namespace Q_Midi.ViewModel
 {

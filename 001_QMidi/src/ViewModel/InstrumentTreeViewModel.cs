@@ -66,7 +66,7 @@ namespace Q_Midi.ViewModel
 					bool containsOtherType = true;
 					foreach (ICustomTreeNode node1 in _newIdbTreeSelectedNodes)
 					{
-						if ((node1 is PatchTypeNode) || (node1 is IdbFileNode))
+						if ((node1 is PatchTypeNode) || (node1 is IdbNode))
 						{
 							containsOtherType = false;
 							break;
@@ -541,7 +541,7 @@ namespace Q_Midi.ViewModel
 		/// <param name="e"></param>
 		private void ExecuteNewIdbTreeMouseMove(MouseEventArgs e)
 		{
-			ExecuteNewIdbTreeMouseMove4(e);
+			ExecuteNewIdbTreeMouseMove3(e);
 		}
 
 		/// <summary>
@@ -889,7 +889,7 @@ namespace Q_Midi.ViewModel
 				tree.ReleaseMouseCapture();
 			}
 
-			_dragEffects = System.Windows.DragDropEffects.None;
+			_dragDropEffects = System.Windows.DragDropEffects.None;
 		}
 
 		private void ExecuteNewIdbTreeMouseUp2(MouseButtonEventArgs e)

@@ -5,7 +5,7 @@ namespace Q_Midi.ViewModel
     /// </summary>
     public enum MeasureCondition
     {
-        Note,
+        Serial,
         Beat
     }
 }

@@ -13,10 +13,8 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
-using Quaneno.Audio.Message;
-using Quaneno.Audio.Midi;
-using Quaneno.Tools;
-using Q_Midi.MVVMLight.Messenger.NotificationMessages;
+using Nyquest.Audio.Midi;
+using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;

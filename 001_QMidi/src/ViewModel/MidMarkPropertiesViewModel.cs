@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Q_Midi.UserControls;
 using Q_Midi.View;
 
 namespace Q_Midi.ViewModel

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Q_Midi.UserControls;
 using Q_Midi.View;
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,10 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Quaneno.Audio.Midi;
-using Quaneno.Gui;
-using Quaneno.Tools;
-using Quaneno.Undo;
-using Q_Midi.Control;
+using Nyquest.Audio.Midi;
+using Nyquest.Tools;
+using Nyquest.Undo;
 using Q_Midi.Converters;
-using Q_Midi.Manager;
 using Q_Midi.Model;
-using Q_Midi.Parser;
 using Q_Midi.Properties;
 using Q_Midi.Utility;
 using System;
@@ -64,7 +60,7 @@ namespace Q_Midi.ViewModel
                 if (_midFile.MidiDataBase == null)
                 {
                     // 音符情報を補足する
-                    Quaneno.Audio.Midi.NormalMidiFile db = new Quaneno.Audio.Midi.NormalMidiFile(_midFile.FilePath);
+                    Nyquest.Audio.Midi.NormalMidiFile db = new Nyquest.Audio.Midi.NormalMidiFile(_midFile.FilePath);
                     _midFile.MidiDataBase = db;
                 }
 
@@ -82,7 +78,7 @@ namespace Q_Midi.ViewModel
                 List<MidMarker> newMarkerList = new List<MidMarker>();
                 if (_icSeries == IcSeries.NY8L)
                 {
-                    foreach (Quaneno.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
+                    foreach (Nyquest.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
                     {
                         MidMarker mark = MarkerUtility.GenerateNy8LSupportedMark(ev.Text, ev.AbsoluteTime);
                         if (mark != null)
@@ -99,7 +95,7 @@ namespace Q_Midi.ViewModel
                 }
                 else
                 {
-                    foreach (Quaneno.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
+                    foreach (Nyquest.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
                     {
                         MidMarker mark = MarkerUtility.GenerateMusicMark(ev.Text, ev.AbsoluteTime);
                         if (mark != null)
@@ -274,7 +270,7 @@ namespace Q_Midi.ViewModel
                 MidFileName = Path.GetFileName(midiFilePath);
 
                 // 音符情報を補足する
-                Quaneno.Audio.Midi.NormalMidiFile db = new Quaneno.Audio.Midi.NormalMidiFile(_midFile.FilePath);
+                Nyquest.Audio.Midi.NormalMidiFile db = new Nyquest.Audio.Midi.NormalMidiFile(_midFile.FilePath);
                 _midFile.MidiDataBase = db;
 
                 foreach (KeyValuePair<int, List<NoteOnEventInfo>> pair in _midFile.MidiDataBase.NoteOnEventsByTrack)
@@ -291,7 +287,7 @@ namespace Q_Midi.ViewModel
                 List<MidMarker> newMarkerList = new List<MidMarker>();
                 if (_icSeries == IcSeries.NY8L)
                 {
-                    foreach (Quaneno.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
+                    foreach (Nyquest.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
                     {
                         MidMarker mark = MarkerUtility.GenerateNy8LSupportedMark(ev.Text, ev.AbsoluteTime);
                         if (mark != null)
@@ -308,7 +304,7 @@ namespace Q_Midi.ViewModel
                 }
                 else
                 {
-                    foreach (Quaneno.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
+                    foreach (Nyquest.Audio.Midi.TextEvent ev in _midFile.MidiDataBase.MarkerEvents)
                     {
                         MidMarker mark = MarkerUtility.GenerateMusicMark(ev.Text, ev.AbsoluteTime);
                         if (mark != null)
@@ -562,7 +558,7 @@ namespace Q_Midi.ViewModel
         }
         void RefreshTrackItems()
         {
-            if (_markerType == MarkerType.EffectMarker)
+            if (_markerType == MarkerType.EnvelopeMarker)
             {
                 _trackItems = new ObservableCollection<int>() { 1, 2 };
                 _track = 1;
@@ -593,7 +589,7 @@ namespace Q_Midi.ViewModel
             }
 
             _markerItems.Clear();
-            if (_markerType == MarkerType.EffectMarker)
+            if (_markerType == MarkerType.EnvelopeMarker)
             {
                 for (int i = 0; i < 16; i++)
                 {

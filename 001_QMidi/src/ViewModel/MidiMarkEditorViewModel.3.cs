@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Q_Midi.Utility;
 using Nyquest.Tools;
-using Nyquest.Tools.Lib;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Nyquest.Undo;

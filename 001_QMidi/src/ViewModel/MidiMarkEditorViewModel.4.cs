@@ -3,10 +3,6 @@ using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
 using NAudio.Wave;
 using Nyquest.Audio.Midi;
-using Nyquest.Tools.Log;
-using QMelody.Ui.Control;
-using QMelody.Ui.Dialog;
-using Q_Midi.Command;
 using Q_Midi.Converters;
 using Q_Midi.Utility;
 using System;
@@ -49,7 +45,7 @@ namespace Q_Midi.ViewModel
       int minpitch = PitchUtility.SupportedMinPitchNumber;
       int maxpitch = PitchUtility.SupportedMaxPitchNumber;
 
-      if (_icSeries == IcSeries.Nx1)
+      if (_icSeries == IcSeries.NX1)
       {
         minpitch = PitchUtility.Nx1SupportedMinPitchNumber;
         maxpitch = PitchUtility.Nx1SupportedMaxPitchNumber;
@@ -98,7 +94,7 @@ namespace Q_Midi.ViewModel
         int minpitch = PitchUtility.SupportedMinPitchNumber;
         int maxpitch = PitchUtility.SupportedMaxPitchNumber;
 
-        if (_icSeries == IcSeries.Nx1)
+        if (_icSeries == IcSeries.NX1)
         {
           minpitch = PitchUtility.Nx1SupportedMinPitchNumber;
           maxpitch = PitchUtility.Nx1SupportedMaxPitchNumber;
@@ -223,7 +219,7 @@ namespace Q_Midi.ViewModel
         int minpitch = PitchUtility.SupportedMinPitchNumber;
         int maxpitch = PitchUtility.SupportedMaxPitchNumber;
 
-        if (_icSeries == IcSeries.Nx1)
+        if (_icSeries == IcSeries.NX1)
         {
           minpitch = PitchUtility.Nx1SupportedMinPitchNumber;
           maxpitch = PitchUtility.Nx1SupportedMaxPitchNumber;
@@ -473,7 +469,7 @@ namespace Q_Midi.ViewModel
       int minpitch = PitchUtility.SupportedMinPitchNumber;
       int maxpitch = PitchUtility.SupportedMaxPitchNumber;
 
-      if (_icSeries == IcSeries.Nx1)
+      if (_icSeries == IcSeries.NX1)
       {
         minpitch = PitchUtility.Nx1SupportedMinPitchNumber;
         maxpitch = PitchUtility.Nx1SupportedMaxPitchNumber;

@@ -11,11 +11,10 @@ using System.Linq;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 
-using Quaneno.Tools;
-using Quaneno.Audio;
-using Quaneno.Audio.Midi;
-using Quaneno.Audio.IC;
-using Quaneno.Undo;
+using Nyquest.Tools;
+using Nyquest.Audio;
+using Nyquest.Audio.Midi;
+using Nyquest.Undo;
 
 using Q_Midi.Model;
 using Q_Midi.Service;
@@ -161,12 +160,12 @@ namespace Q_Midi.ViewModel
             }
             if (this._midiTimeUnit == MidiTimeUnit.MBT)
             {
-                MidiLocation location = ((AbstractQuanenoMidiFile)this._midFile.MidiDataBase).TickToLocation(tick);
+                MidiLocation location = ((AbstractNyquestMidiFile)this._midFile.MidiDataBase).TickToLocation(tick);
                 this._midiNoteLocation = location.Measure.ToString() + " : " + location.Beat.ToString("D2") + " : " + location.Tick.ToString("D3");
             }
             else if (this._midiTimeUnit == MidiTimeUnit.HMSM)
             {
-                double time = ((AbstractQuanenoMidiFile)this._midFile.MidiDataBase).CalculateTickToTime(tick); // Mdi時刻(msec)に変換する。
+                double time = ((AbstractNyquestMidiFile)this._midFile.MidiDataBase).CalculateTickToTime(tick); // Mdi時刻(msec)に変換する。
                 TimeHMSM timeHMSM = TimeToHMSM(time);
                 this._midiNoteLocation = timeHMSM.Hour.ToString() + " : " + timeHMSM.Minute.ToString("D2")
                     + " : " + timeHMSM.Second.ToString("D2") + " : " + timeHMSM.Millisecond.ToString("D2");
@@ -428,7 +427,7 @@ namespace Q_Midi.ViewModel
                                     string oldText = CombineMarkerEventText(mkr.Text, mkr.Color, mkr.MarkerType, mkr.Track);
                                     this._projectService.EditMarkerProperties(this._midFile, oldText, mkr.AbsoluteTime, oldText, newtick);
 
-                                    MidiLocation oldlocation = ((AbstractQuanenoMidiFile)this._midFile.MidiDataBase).TickToLocation(newtick);
+                                    MidiLocation oldlocation = ((AbstractNyquestMidiFile)this._midFile.MidiDataBase).TickToLocation(newtick);
 
                                     #region マーカー編集Undoオブジェクトの作成、設定
                                     MidMarker oldMarker = mkr.Clone();
@@ -513,7 +512,7 @@ namespace Q_Midi.ViewModel
         {
             if ((this._midFile != null) && (this._midFile.MidiDataBase != null))
             {
-                MidiLocation loc = ((AbstractQuanenoMidiFile)this._midFile.MidiDataBase).TickToLocation(this._cursorLineTicks);
+                MidiLocation loc = ((AbstractNyquestMidiFile)this._midFile.MidiDataBase).TickToLocation(this._cursorLineTicks);
                 MidMarker value = this._dialogService.InsertMidiMarker(this._marker, loc.Measure, loc.Beat, loc.Tick, this._icSeries, this._markerType, this._track, this._midFile.MidiDataBase);
                 if (value != null)
                 {
@@ -693,7 +692,7 @@ namespace Q_Midi.ViewModel
                 MidMarker mkr = this._selectMarkerPolygon.Tag as MidMarker; // 変更前マーカー
                 string mkrTxt = CombineMarkerEventText(mkr.Text, mkr.Color, mkr.MarkerType, mkr.Track);
 
-                MidiLocation loc = ((AbstractQuanenoMidiFile)this._midFile.MidiDataBase).TickToLocation(mkr.AbsoluteTime);
+                MidiLocation loc = ((AbstractNyquestMidiFile)this._midFile.MidiDataBase).TickToLocation(mkr.AbsoluteTime);
                 MidMarker editedMkr = this._dialogService.EditMidiMarker(mkr.Text, loc.Measure, loc.Beat, loc.Tick, mkr.Color, this._icSeries, mkr.MarkerType, mkr.Track, this._midFile.MidiDataBase);
                 if (editedMkr != null)
                 {

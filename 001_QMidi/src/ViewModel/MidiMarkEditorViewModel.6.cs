@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows.Input;
 using QCommand = System.Windows.Input.ICommand;
 using System.Windows.Media;
-using Nyquest.Exception;
 using Nyquest.Undo;
 
 namespace Q_Midi.ViewModel
@@ -189,7 +188,7 @@ namespace Q_Midi.ViewModel
 										}
 									}
 								}
-								else if (settings.PitchCompare == MathematicalCompare.IsGreaterThanOrEqualTo)
+								else if (settings.PitchCompare == MathematicalCompare.IsMoreThanOrEqualTo)
 								{
 									foreach (var item in noteEvents)
 									{
@@ -244,7 +243,7 @@ namespace Q_Midi.ViewModel
 											}
 										}
 									}
-									else if (settings.PitchIntervalCompare == MathematicalCompare.IsGreaterThanOrEqualTo)
+									else if (settings.PitchIntervalCompare == MathematicalCompare.IsMoreThanOrEqualTo)
 									{
 										for (int i = 1; i < noteEvents.Count; i++)
 										{
@@ -287,7 +286,7 @@ namespace Q_Midi.ViewModel
 											}
 										}
 									}
-									else if (settings.PitchIntervalCompare == MathematicalCompare.IsGreaterThanOrEqualTo)
+									else if (settings.PitchIntervalCompare == MathematicalCompare.IsMoreThanOrEqualTo)
 									{
 										for (int i = 1; i < noteEvents.Count; i++)
 										{
@@ -322,7 +321,7 @@ namespace Q_Midi.ViewModel
 						if (settings.EnableNoteCondition)
 						{
 							List<int> indexes = new List<int>();
-							if (settings.NoteCondition==NoteCondition.Length)
+							if (settings.NoteCondition==NoteCondition.Duration)
 							{
 								if (settings.NoteCompare==MathematicalCompare.IsEqualTo)
 								{
@@ -368,7 +367,7 @@ namespace Q_Midi.ViewModel
 										}
 									}
 								}
-								else if(settings.NoteCompare == MathematicalCompare.IsGreaterThanOrEqualTo)
+								else if(settings.NoteCompare == MathematicalCompare.IsMoreThanOrEqualTo)
 								{
 									foreach (var item in noteEvents)
 									{
@@ -439,7 +438,7 @@ namespace Q_Midi.ViewModel
 										}
 									}
 								}
-								else if (settings.NoteIntervalCompare == MathematicalCompare.IsGreaterThanOrEqualTo)
+								else if (settings.NoteIntervalCompare == MathematicalCompare.IsMoreThanOrEqualTo)
 								{
 									for (int i = 1; i < noteEvents.Count; i++)
 									{
@@ -476,7 +475,7 @@ namespace Q_Midi.ViewModel
 						if (settings.EnableMeasureCondition)
 						{
 							List<int> indexes = new List<int>();
-							if (settings.MeasureCondition == MeasureCondition.SerialNotes)
+							if (settings.MeasureCondition == MeasureCondition.Serial)
 							{
 								//按小节分组
 								Dictionary<int, List<NoteOnEventInfo>> noteEventsByMeasure = new Dictionary<int, List<NoteOnEventInfo>>();

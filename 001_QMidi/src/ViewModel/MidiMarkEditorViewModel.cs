@@ -12,7 +12,7 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
-using Quaneno.Undo;
+using Nyquest.Undo;
 using Q_Midi.Model;
 using Q_Midi.Player;
 using Q_Midi.Service;
@@ -30,7 +30,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Quaneno.Gui;
 using NAudio.Wave;
 using Microsoft.Win32;
 using System.Media;

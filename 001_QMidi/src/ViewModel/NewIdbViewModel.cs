@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows;
 using System.IO;
 using System.Windows.Forms;
+using Q_Midi.SharedComponent.Utility;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Q_Midi.ViewModel
@@ -124,7 +125,7 @@ namespace Q_Midi.ViewModel
 
         private void ExecuteOk(Window window)
         {
-            if (Utility.AppUtility.ContainsInvalidFileNameChars(_idbFileName))
+            if (AppUtility.ContainsInvalidFileNameChars(_idbFileName))
             {
                 MessageBox.Show(Service.MessageService.GetMessage(42, null), "Q-MIDI",
                     MessageBoxButton.OK, MessageBoxImage.Error);
@@ -132,14 +133,14 @@ namespace Q_Midi.ViewModel
             }
 
             string filePathName = Path.Combine(_idbFileDirectory, _idbFileName);
-            if (Utility.AppUtility.ContainsInvalidPathChars(filePathName))
+            if (AppUtility.ContainsInvalidPathChars(filePathName))
             {
                 MessageBox.Show(Service.MessageService.GetMessage(42, null), "Q-MIDI",
                      MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
-            if (!Utility.AppUtility.IsValidFilePathLength(filePathName))
+            if (!AppUtility.IsValidFilePathLength(filePathName))
             {
                 MessageBox.Show(Service.MessageService.GetMessage(75, null), "Q-MIDI",
                     MessageBoxButton.OK, MessageBoxImage.Error);

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using Q_Midi.Converters;
-using Q_Midi.Resources.Properties;
 using Q_Midi.Service;
 
 namespace Q_Midi.ViewModel

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Quaneno.QFile.Domain;
 using System.Collections.ObjectModel;
 using System.Windows;
 

@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
-using Quaneno.Audio.Midi;
+using Nyquest.Audio.Midi;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using System;
@@ -13,6 +13,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
+using Q_Midi.SharedComponent.Utility;
 
 namespace Q_Midi.ViewModel
 {
@@ -918,7 +919,7 @@ namespace Q_Midi.ViewModel
                     // 检查并创建MIDI文件解析数据库实例
                     if (midFile.MidiDataBase == null)
                     {
-                        midFile.MidiDataBase = new Quaneno.Audio.Midi.NormalMidiFile(midFile.FilePath);
+                        midFile.MidiDataBase = new Nyquest.Audio.Midi.NormalMidiFile(midFile.FilePath);
                     }
 
                     processValue += increment / 2;
@@ -1011,7 +1012,7 @@ namespace Q_Midi.ViewModel
                         // 检查并创建MIDI文件解析数据库实例
                         if (midFile.MidiDataBase == null)
                         {
-                            midFile.MidiDataBase = new Quaneno.Audio.Midi.NormalMidiFile(midFile.FilePath);
+                            midFile.MidiDataBase = new Nyquest.Audio.Midi.NormalMidiFile(midFile.FilePath);
                         }
 
                         midFiles.Add(midFile);
@@ -1103,7 +1104,7 @@ namespace Q_Midi.ViewModel
                 _loadingBackgroundWorker.ReportProgress(50);
 
                 // 合并编码方式
-                List<NxpEncodeAlgorithm> nxpCodecAlgs = new List<NxpEncodeAlgorithm>();
+                List<IEncodeAlgorithm> nxpCodecAlgs = new List<IEncodeAlgorithm>();
                 double maxMLawMLaw = 0.0, maxMLawPcm = 0.0, maxPcmPcm = 0.0;
                 foreach (PitchSection pitchSection in pitchSections)
                 {

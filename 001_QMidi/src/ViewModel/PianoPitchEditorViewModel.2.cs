@@ -554,9 +554,9 @@ namespace Q_Midi.ViewModel
                 UserControl uc = e.Source as UserControl;
                 Point pos = e.GetPosition(uc);
                 Polygon selectedRangePolygon = null;
-                for (int i = _pitchRangePolygons.Count - 1; i >= 0; i--)
+                for (int i = _pitchRangePolygons2.Count - 1; i >= 0; i--)
                 {
-                    Polygon rangePolygon = _pitchRangePolygons[i];
+                    Polygon rangePolygon = _pitchRangePolygons2[i];
                     double lx = Canvas.GetLeft(rangePolygon);
                     double ly = Canvas.GetTop(rangePolygon);
                     if (lx - 7 <= pos.X && pos.X <= lx + (rangePolygon.ActualWidth) && ly <= pos.Y && pos.Y <= ly + (rangePolygon.ActualHeight))
@@ -575,7 +575,7 @@ namespace Q_Midi.ViewModel
                 }
 
                 uc.CaptureMouse();
-                int selectedPitchSectionIndex = _pitchRangePolygons.IndexOf(selectedRangePolygon);
+                int selectedPitchSectionIndex = _pitchRangePolygons2.IndexOf(selectedRangePolygon);
                 if (selectedPitchSectionIndex != -1)
                 {
                     _selectedPitchSection = _instrument.PitchSections[selectedPitchSectionIndex];

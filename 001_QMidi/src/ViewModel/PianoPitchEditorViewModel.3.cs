@@ -10,15 +10,11 @@ using System.Windows.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using Q_Midi.Model;
-using Q_Midi.Command;
-using Q_Midi.Event;
 using Q_Midi.Service;
 using Q_Midi.Converters;
 using Q_Midi.Utility;
 using NAudio.Midi;
 using NAudio.Wave;
-using Q_Midi.SharedComponent.SMS;
-using Q_Midi.Midi;
 
 
 namespace Q_Midi.ViewModel

@@ -1,11 +1,10 @@
 using NAudio.Wave;
-using Nyquest.Audio.Wave;
-using Q_Midi.Command;
 using Q_Midi.Converters;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
 using Q_Midi.View;
+using Q_Midi.SharedComponent.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Xml.XPath;
-using Timbre = Q_Midi.Model.Timbre;
 
 namespace Q_Midi.ViewModel
 {
@@ -225,13 +223,13 @@ namespace Q_Midi.ViewModel
 
                     if (loopRange == null)
                     {
-                        if (mode == SynthesizeMode.WithoutHead)
+                        if (mode == SynthesizeMode.TailOnly)
                         {
                             loopRange = new Range(0, srcWavFile.Samples.Count - 1);
                         }
                         else
                         {
-                            MessageBox.Show(MessageService.GetMessage(EnumMessageProperty.MessageId.M100), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            MessageBox.Show(MessageService.GetMessage((int)MessageId.M100), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
 
                             if (rectangle.Width == _whiteKeySize.Width && rectangle.Height == _whiteKeySize.Height)
                             {
@@ -611,13 +609,13 @@ namespace Q_Midi.ViewModel
 
             if (loopRange == null)
             {
-                if (mode == SynthesizeMode.WithoutHead)
+                if (mode == SynthesizeMode.TailOnly)
                 {
                     loopRange = new Range(0, srcWavFile.Samples.Count - 1);
                 }
                 else
                 {
-                    MessageBox.Show(MessageService.GetMessage(EnumMessageProperty.MessageId.M100), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show(MessageService.GetMessage((int)MessageId.M100), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;
                 }
             }
@@ -721,7 +719,7 @@ namespace Q_Midi.ViewModel
             }
 
             int forceReleaseTime = 0;
-            if (_icSeries == IcSeries.DefIc)
+            if (_icSeries == IcSeries.NY7)
             {
                 forceReleaseTime = (int)(0.1 * newSampleRate);
             }
@@ -751,7 +749,7 @@ namespace Q_Midi.ViewModel
                     loop.Add((short)srcSmps[i]);
                 }
 
-                if (mode == SynthesizeMode.WithoutHead)
+                if (mode == SynthesizeMode.TailOnly)
                 {
                     for (int i = 0; i < srcSmps.Count; i++)
                     {
@@ -1056,7 +1054,7 @@ namespace Q_Midi.ViewModel
 
                 loopRngWaveFile = new Range(0, srcSmps.Count - 1);
             }
-            else if (mode == SynthesizeMode.WithoutHead)
+            else if (mode == SynthesizeMode.TailOnly)
             {
                 //release
                 if (releaseRange == null)
@@ -1159,7 +1157,7 @@ namespace Q_Midi.ViewModel
                 EnvNodes = newEnvNodes
             };
 
-            if (_icSeries == IcSeries.DefIc)
+            if (_icSeries == IcSeries.NY7)
             {
                 _adsrWaveProvider.ForceReleaseDuration = 20;
             }

@@ -1,12 +1,10 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using NAudio.Wave;
-using Quaneno.QFile;
 using Q_Midi.Converters;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;
-using Q_Midi.Utility.UtilityClass;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -33,9 +31,9 @@ namespace Q_Midi.ViewModel
 
         List<Percussion> _percussions = null;
         Instrument _instrument = null;
-        Q_Midi.Model.Percussion _percussion = null;
+        Percussion _percussion = null;
         PitchSection _pitchSection = null;
-        Q_Midi.Model.Timbre _timbre = null;
+        Timbre _timbre = null;
 
         WaveOut _voiceOutputDevice = null;
         AdsrWaveProvider _adsrWaveProvider = null;
@@ -57,8 +55,8 @@ namespace Q_Midi.ViewModel
 
         int _selectedPitch = -1;
 
-        DragPitchRange _dragPitchRangeStatus = null;
-        DragPitchInfo _dragPitchInfo = null;
+        DragPitchRange _dragPitchRangeStatus = DragPitchRange.None;
+        DragPitchInfo _dragPitchInfo = DragPitchInfo.None;
 
 
         bool _showPitchRange = true;
@@ -197,7 +195,7 @@ namespace Q_Midi.ViewModel
             int minPitch = PitchUtility.SupportedMinPitchNumber;
             int minToningPitch = PitchUtility.SupportedMinPitchNumber;
             int maxToningPitch = PitchUtility.SupportedMaxPitchNumber;
-            if (_icSeries == IcSeries.NY1)
+            if (_icSeries == IcSeries.NX1)
             {
                 minPitch = PitchUtility.Nx1SupportedMinPitchNumber;
                 minToningPitch = PitchUtility.Nx1SupportedMinPitchNumber;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
-using Q_Midi.Message;
 using System.Reflection;
 
 namespace Q_Midi.ViewModel
@@ -23,7 +22,7 @@ namespace Q_Midi.ViewModel
         private VoiceOutputModeEnum _voiceOutput = VoiceOutputModeEnum.PushPull;
         private double _outputVolume = 100d;
         private bool _noiseFilter = false;
-        private PwmCurrentType _pwmCurrent = PwmCurrentType.mA15;
+        private PwmCurrentType _pwmCurrent = PwmCurrentType.Normal;
         private bool _isEngineerMode = false;
         private bool _encryption = true;
         private bool _crossFade = false;
@@ -179,7 +178,7 @@ namespace Q_Midi.ViewModel
                 }
                 _currentChip = value;
                 RaisePropertyChanged("CurrentChip");
-                if (_currentChip == ChipSeriesEnum.NY7B_A)
+                if (_currentChip == ChipSeriesEnum.NY7A)
                 {
                     if (_voiceOutput != VoiceOutputModeEnum.AutoDetect)
                     {

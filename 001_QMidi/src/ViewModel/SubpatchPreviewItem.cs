@@ -1,4 +1,3 @@
-using Quaneno.Core;
 using Q_Midi.ViewModel;
 using System;
 using GalaSoft.MvvmLight;
@@ -7,6 +6,7 @@ using GalaSoft.MvvmLight.Command;
 using Q_Midi.Model;
 using Q_Midi.Utility;
 using Q_Midi.View;
+using Q_Midi.SharedComponent.Utility;
 using System.ComponentModel;
 using System.IO;
 

@@ -1,6 +1,5 @@
 using CommonServiceLocator;
 using GalaSoft.MvvmLight.Ioc;
-using Nyquest.Tools.Common;
 using Q_Midi.Model;
 using Q_Midi.Service;
 
@@ -135,6 +134,14 @@ namespace Q_Midi.ViewModel
             }
         }
 
+        public BuildInfoWindowViewModel BuildInfoWindow
+        {
+            get
+            {
+                return SimpleIoc.Default.GetInstance<BuildInfoWindowViewModel>();
+            }
+        }
+
 
 
         public PropertyGridViewModel PropertyGrid
@@ -250,6 +257,9 @@ namespace Q_Midi.ViewModel
             SimpleIoc.Default.Unregister<StatusbarViewModel>();
 
 
+            SimpleIoc.Default.Unregister<BuildInfoWindowViewModel>();
+
+
 
             SimpleIoc.Default.Unregister<PropertyGridViewModel>();
 
@@ -334,6 +344,9 @@ namespace Q_Midi.ViewModel
 
 
             SimpleIoc.Default.Register<StatusbarViewModel>();
+
+
+            SimpleIoc.Default.Register<BuildInfoWindowViewModel>();
 
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Nyquest.Audio.Idb;
 using Nyquest.Audio.Midi;
 using Nyquest.Core;
 using Nyquest.Md2FileConverter;
@@ -21,6 +20,8 @@ using QMelody.Ui.Utils;
 
 namespace QMelody.Ui.Encode
 {
+    using File = System.IO.File;
+
     #region Encoder
 
     /// <summary>
@@ -59,7 +60,7 @@ namespace QMelody.Ui.Encode
                     File.Copy(option.IdbPath, iara, true);
 
                     //中間書き出しファイル
-                    var midiFileProvider = new FileOutputStreamProvider(config.ProjectDir);
+                    var midiFileProvider = new Nyquest.MIDIConverter.FileOutputStreamProvider(config.ProjectDir);
 
                     var ioptions = new Md2FileConverterOptions(midiFileProvider);
                     Md2FileConvertToM5XFileResult result
@@ -245,7 +246,7 @@ namespace QMelody.Ui.Encode
         private List<GmEncodeData> ConvertToGmEncodeDataList(IM5XFileInfo m5XFile)
         {
             List<GmEncodeData> gmList = new List<GmEncodeData>();
-            foreach (IdbFileV2Patch usedPatch in m5XFile.UsedPatches)
+            foreach (Nyquest.Audio.Idb2.IdbFileV2Patch usedPatch in m5XFile.UsedPatches)
             {
                 foreach (PatchContent subPatch in usedPatch.SubPatches)
                 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using QMelody.Ui.Encode.Result;
 using QMelody.Ui.Enum;
-using QMelody.Ui.Interface;
 using QMelody.Ui.Model.Audio;
-using QMelody.Ui.NyquestClass;
 using Application = System.Windows.Application;
 
 namespace QMelody.Ui.Service;

@@ -10,6 +10,8 @@ using System.Windows;
 
 namespace QMelody.Ui.Service
 {
+    using File = System.IO.File;
+
     internal class IdbService
     {
         /// <summary>

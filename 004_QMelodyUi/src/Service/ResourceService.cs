@@ -39,7 +39,7 @@ namespace QMelody.Ui.Service
                 SetIconResource(executingAssembly);
 
                 //設定語言資源。
-                SetLanguageResource(Enum.LanguageType.EnUs);
+                SetLanguageResource(Enum.LanguageType.English);
             }
             catch (Exception ex)
             {
@@ -133,11 +133,11 @@ namespace QMelody.Ui.Service
         {
             switch (language)
             {
-                case LanguageType.ZhTw:
+                case LanguageType.TraditionalChinese:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-zh-TW.xaml";
-                case LanguageType.ZhCn:
+                case LanguageType.SimplifiedChinese:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-zh-CN.xaml";
-                case LanguageType.EnUs:
+                case LanguageType.English:
                 default:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-en-US.xaml";
             }
@@ -150,11 +150,11 @@ namespace QMelody.Ui.Service
         {
             switch (language)
             {
-                case LanguageType.ZhTw:
+                case LanguageType.TraditionalChinese:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-UI-zh-TW.xaml";
-                case LanguageType.ZhCn:
+                case LanguageType.SimplifiedChinese:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-UI-zh-CN.xaml";
-                case LanguageType.EnUs:
+                case LanguageType.English:
                 default:
                     return "pack://application:,,,/QMelody.Ui;component/Language/QMelody-UI-en-US.xaml";
             }

@@ -31,7 +31,6 @@ using QMelody.Ui.Model.Instrument;
 using QMelody.Ui.Model.Project;
 using QMelody.Ui.Model.Track;
 using QMelody.Ui.Model.TreeNode;
-using QMelody.Ui.Resources;
 using QMelody.Ui.Utils;
 using System;
 using System.Collections.Generic;
@@ -1647,7 +1646,7 @@ namespace QMelody.Ui.Service
 				}
 				if (data != null)
 				{
-					m.IsTempoMessage = data.IsInstMessage;
+					m.IsTempoMessage = data.IsTempoMessage;
 					m.IsChecked = data.IsSelected;
 					SettingTrackUsed(m, data);
 					SettingPatchChangeList(m, data);

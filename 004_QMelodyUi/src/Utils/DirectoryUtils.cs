@@ -5,6 +5,11 @@ namespace QMelody.Ui.Utils
 {
     public class DirectoryUtils
     {
+        public static void CreateDirectory(string directoryPath)
+        {
+            CreateDirectory(directoryPath, false);
+        }
+
         public static void CreateDirectory(string directoryPath, bool isDeleteFile)
         {
             try

@@ -5,7 +5,9 @@ using System.Reflection;
 
 namespace QMelody.Ui.Utils
 {
-    class EnumHelp
+    using Enum = System.Enum;
+
+    static class EnumHelp
     {
         public static Array GetValues(Type enumeration)
         {
@@ -69,7 +71,7 @@ namespace QMelody.Ui.Utils
             throw new ArgumentException("Not found.", description ?? "");
         }
 
-        public static string GetString(Enum type)
+        public static string GetString(this Enum type)
         {
             object[] objs = type.GetType().GetField(type.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (objs.Length == 0)

@@ -4,6 +4,8 @@ using System.IO;
 
 namespace QMelody.Ui.Utils
 {
+    using File = System.IO.File;
+
     public class FileUtility
     {
         public static void DeleteFiles(List<string> files)

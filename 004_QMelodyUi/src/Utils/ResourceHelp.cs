@@ -5,9 +5,9 @@ using System.Windows;
 
 namespace QMelody.Ui.Utils
 {
-    internal class ResourceHelp
+    internal static class ResourceHelp
     {
-        public static T GetResourceValue<T>(object key) where T : class
+        public static T GetResourceValue<T>(this object key) where T : class
         {
             try
             {

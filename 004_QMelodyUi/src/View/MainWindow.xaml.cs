@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
+using QMelody.Ui.ViewModel;
 
 namespace QMelody.Ui.View
 {
@@ -13,6 +14,7 @@ namespace QMelody.Ui.View
         public MainWindow()
         {
             InitializeComponent();
+            DataContext = ((QMelodyLocator)FindResource("Locator")).MainViewModel;
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionHandler);
         }
 

@@ -15,6 +15,8 @@ using QMelody.Ui.Utils;
 
 namespace QMelody.Ui.ViewModel
 {
+    using File = System.IO.File;
+
     public class ChangeFileNameViewModel : ViewModelBase
     {
         private DialogService DialogService { get; } = new DialogService();

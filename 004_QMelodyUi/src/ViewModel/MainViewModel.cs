@@ -26,8 +26,8 @@ namespace QMelody.Ui.ViewModel
     using System.Windows.Input;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.CommandWpf;
-    using Quaneno.Audio.Core;
-    using Quaneno.Tools;
+    using Nyquest.Audio.Core;
+    using Nyquest.Tools;
     using Q_Midi.SharedComponent;
     using QMelody.Ui.Enum;
     using QMelody.Ui.Model.Audio;
@@ -1066,7 +1066,7 @@ namespace QMelody.Ui.ViewModel
             #endregion
 
             var resouceService = new ResourceService();
-            var productName = resouceService.GetQuanenoLongProductName();
+            var productName = resouceService.GetNyquestLongProductName();
             if (string.IsNullOrEmpty(productName))
             {
                 return;
@@ -1092,12 +1092,12 @@ namespace QMelody.Ui.ViewModel
         private void NewProject()
         {
             var uiDataService = DataService;
-            var newProjectModel = new NewProjectViewModel
+            var newProjectModel = new Q_Midi.SharedComponent.ViewModel.NewProjectViewModel
             {
                 IcSeries = IcSeriesConvert(uiDataService.IcSeries),
                 Name = "MyProject",
                 Directory = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory),
-                ApplyIdbType = ApplyIdbType.Default,
+                ApplyIdbType = ApplyIdbType.DefaultIdb,
                 CurrentUICulture = Thread.CurrentThread.CurrentUICulture
             };
 
@@ -1130,9 +1130,9 @@ namespace QMelody.Ui.ViewModel
 
             switch (setting.IcSeries)
             {
-                case Q_Midi.SharedComponent.IcSeries.Ny5B5C:
-                case Q_Midi.SharedComponent.IcSeries.Ny2A2B:
-                case Q_Midi.SharedComponent.IcSeries.Ny2C:
+                case Q_Midi.SharedComponent.IcSeries.NY5:
+                case Q_Midi.SharedComponent.IcSeries.NY2AB:
+                case Q_Midi.SharedComponent.IcSeries.NY2C:
                     break;
                 default:
                     return;
@@ -2381,11 +2381,11 @@ namespace QMelody.Ui.ViewModel
             switch (icSeries)
             {
                 case IcSeries.Ny2A2B:
-                    return Q_Midi.SharedComponent.IcSeries.Ny2A2B;
+                    return Q_Midi.SharedComponent.IcSeries.NY2AB;
                 case IcSeries.Ny2C:
-                    return Q_Midi.SharedComponent.IcSeries.Ny2C;
+                    return Q_Midi.SharedComponent.IcSeries.NY2C;
                 default:
-                    return Q_Midi.SharedComponent.IcSeries.Ny5B5C;
+                    return Q_Midi.SharedComponent.IcSeries.NY5;
             }
         }
 
@@ -2393,9 +2393,9 @@ namespace QMelody.Ui.ViewModel
         {
             switch (icSeries)
             {
-                case Q_Midi.SharedComponent.IcSeries.Ny2A2B:
+                case Q_Midi.SharedComponent.IcSeries.NY2AB:
                     return IcSeries.Ny2A2B;
-                case Q_Midi.SharedComponent.IcSeries.Ny2C:
+                case Q_Midi.SharedComponent.IcSeries.NY2C:
                     return IcSeries.Ny2C;
                 default:
                     return IcSeries.Ny5B5C;
@@ -2409,9 +2409,9 @@ namespace QMelody.Ui.ViewModel
         {
             switch (idbType)
             {
-                case ApplyIdbType.New:
+                case ApplyIdbType.NewIdb:
                     return IdbSourceType.New;
-                case ApplyIdbType.Link:
+                case ApplyIdbType.LinkIdb:
                     return IdbSourceType.Link;
                 default:
                     return IdbSourceType.Default;

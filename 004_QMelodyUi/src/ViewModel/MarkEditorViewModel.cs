@@ -28,13 +28,14 @@ using QMelody.Ui.Infomation;
 using System.Windows.Shapes;
 using QMelody.Ui.Model.Piano;
 using QMelody.Ui.Model.Project;
-using Nyquest.QFile.Md2;
 using QMelody.Ui.Model.Audio;
 using QMelody.Ui.Model.UndoRedo;
 using QMelody.Ui.Model.UndoRedo.Data;
 
 namespace QMelody.Ui.ViewModel
 {
+    using File = System.IO.File;
+
     public class MarkEditorViewModel : ViewModelBase
     {
         #region Fields
@@ -1892,12 +1893,12 @@ namespace QMelody.Ui.ViewModel
                 noteOnInfo = Tuple.Create(item.Key, item.Value);
             }
             if (noteOnInfo == null) return;
-            var noteOn = noteOnInfo.Item1;
-            var locationDiff = midiModel.DataBase.TickToLocation(noteOn.AbsoluteTime);
+            var selectNoteOn = noteOnInfo.Item1;
+            var locationDiff = midiModel.DataBase.TickToLocation(selectNoteOn.AbsoluteTime);
             var displayMarkModel = new MarkModel() 
             { 
                 TrackIndex = trackModel.Index,
-                AbsoluteTime = noteOn.AbsoluteTime, 
+                AbsoluteTime = selectNoteOn.AbsoluteTime, 
                 Index = number,
                 MarkColor = color.Clone(),
                 Type = markTypeValue, 
@@ -2646,7 +2647,7 @@ namespace QMelody.Ui.ViewModel
             var startY = PianoPanelTop;
             foreach (var track in trackItemList)
             {
-                foreach (var source in track.NoteData)
+                foreach (NoteOnEventInfo source in track.NoteData)
                 {
                     var positionX = ConvertToPositionX(source.AbsoluteTime, rulerPixelPerTick, startX);
                     var pianoModel = FindPianoModel(source.NoteNumber);

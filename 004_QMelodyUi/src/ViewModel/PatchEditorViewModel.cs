@@ -2419,7 +2419,7 @@ namespace QMelody.Ui.ViewModel
                 {
                     // For sub-patches the first child with the requested mode is returned; a copy
                     // of Children is iterated.
-                    foreach (var child in subPatch.Children.ToList())
+                    foreach (var child in subPatch.Children.Cast<AudioPatchModel>().ToList())
                     {
                         if (child.Mode == mode)
                         {

@@ -298,7 +298,7 @@ public class EnvFile : IFile
         }
     }
 
-    private List<Point> ReCalEnvNodeList(List<Point> envList, int newStep, int newInterval)
+    internal static List<Point> ReCalEnvNodeList(List<Point> envList, int newStep, int newInterval)
     {
         var oldEnvelopeList = envList;
         var rate = (double)CalEnvLength((newStep * newInterval)) / oldEnvelopeList[oldEnvelopeList.Count - 1].X;
@@ -329,7 +329,7 @@ public class EnvFile : IFile
         return newEnvelopeList;
     }
 
-    private int CalEnvLength(int envLength)
+    private static int CalEnvLength(int envLength)
     {
         var length = envLength;
 

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Media;
 using GalaSoft.MvvmLight;
 using QMelody.Ui.Model.Mark;
-using QMelody.Ui.NyquestClass;
 using QMelody.Ui.Utils;
 
 namespace QMelody.Ui.Model.Track;

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using QMelody.Ui.Interface;
 using QMelody.Ui.Model.TreeNode;
 
 namespace QMelody.Ui.Model.Track;

@@ -1,4 +1,3 @@
-using QMelody.Ui.Interface;
 
 namespace QMelody.Ui.Model.TreeNode;
 

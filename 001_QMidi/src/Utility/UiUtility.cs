@@ -1,0 +1,113 @@
+/*
+ * Walks the WPF element trees for the view models' mouse and drag handlers: the nearest ancestor of
+ * a type, the element of a type under a point, and the first descendant of a type.
+ */
+using System.Windows;
+using System.Windows.Media;
+
+namespace Q_Midi.Utility
+{
+    public static class UiUtility
+    {
+        /// <summary>
+        /// Returns the nearest ancestor of child that is a T, or null when there is none. Content
+        /// elements that are not visuals (a Run in a TextBlock) are followed through their logical parent.
+        /// </summary>
+        public static T TryFindParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            DependencyObject parent = GetParentObject(child);
+            while (parent != null)
+            {
+                T found = parent as T;
+                if (found != null)
+                {
+                    return found;
+                }
+
+                parent = GetParentObject(parent);
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Returns the element of type T that holds the topmost element hit at point (relative to
+        /// reference), which may be the hit element itself, or null when nothing of type T is there.
+        /// </summary>
+        public static T TryFindFromPoint<T>(UIElement reference, Point point) where T : DependencyObject
+        {
+            if (reference == null)
+            {
+                return null;
+            }
+
+            DependencyObject element = reference.InputHitTest(point) as DependencyObject;
+            if (element == null)
+            {
+                return null;
+            }
+
+            T found = element as T;
+            if (found != null)
+            {
+                return found;
+            }
+
+            return TryFindParent<T>(element);
+        }
+
+        /// <summary>
+        /// Returns the first descendant of parent that is a T, searching the visual tree depth first,
+        /// or null when there is none.
+        /// </summary>
+        public static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            if (parent == null)
+            {
+                return null;
+            }
+
+            int count = VisualTreeHelper.GetChildrenCount(parent);
+            for (int i = 0; i < count; i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                T found = child as T;
+                if (found != null)
+                {
+                    return found;
+                }
+
+                found = FindVisualChild<T>(child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+
+        private static DependencyObject GetParentObject(DependencyObject child)
+        {
+            if (child == null)
+            {
+                return null;
+            }
+
+            ContentElement contentElement = child as ContentElement;
+            if (contentElement != null)
+            {
+                DependencyObject parent = ContentOperations.GetParent(contentElement);
+                if (parent != null)
+                {
+                    return parent;
+                }
+
+                FrameworkContentElement frameworkContentElement = contentElement as FrameworkContentElement;
+                return frameworkContentElement != null ? frameworkContentElement.Parent : null;
+            }
+
+            return VisualTreeHelper.GetParent(child);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace QMelody.Ui.Encode;
+
+/// <summary>
+/// エンコードオプション
+/// </summary>
+internal interface IEncodeOption
+{
+}

@@ -1,0 +1,12 @@
+namespace QMelody.Ui.Enum
+{
+    /// <summary>
+    /// 建置訊息類型
+    /// </summary>
+    public enum BuildMessageType
+    {
+        Information,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,13 @@
+namespace QMelody.Ui.Enum
+{
+    /// <summary>
+    /// 專案檔案類型
+    /// </summary>
+    public enum ProjectFileType
+    {
+        UnKnow,
+        Mpj,
+        Mpj2,
+        Spr
+    }
+}

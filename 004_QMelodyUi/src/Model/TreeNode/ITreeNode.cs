@@ -1,0 +1,8 @@
+namespace QMelody.Ui.Model.TreeNode;
+
+/// <summary>
+/// 專案樹的節點
+/// </summary>
+public interface ITreeNode
+{
+}

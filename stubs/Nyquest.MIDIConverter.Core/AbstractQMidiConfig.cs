@@ -1,0 +1,112 @@
+// Stand-in for the maker's Nyquest.MIDIConverter.Core library: the settings of a MIDI conversion to .qmd.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using Nyquest.Core;
+
+namespace Nyquest.MIDIConverter.Core
+{
+    public abstract class AbstractQMidiConfig
+    {
+        protected AbstractQMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider)
+        {
+            MidiFilePaths = midiFilePaths ?? new List<string>();
+            IdbFilePath = idbFilePath;
+            OutputStreamProvider = outputStreamProvider;
+        }
+
+        public event EventHandler<ProgressChangedEventArgs> ProgressChange;
+
+        public List<string> MidiFilePaths { get; }
+
+        public string IdbFilePath { get; }
+
+        public IOutputStreamProvider OutputStreamProvider { get; }
+
+        /// <summary>
+        /// The settings of the other IC families, for a conversion that serves several.
+        /// </summary>
+        public Dictionary<ChipFamily, AbstractQMidiConfig> OtherOptions { get; } = new Dictionary<ChipFamily, AbstractQMidiConfig>();
+
+        public double EnvelopeDecayTime { get; set; }
+
+        public double EnvelopeServiceTime { get; set; }
+
+        public int InitialVolume { get; set; }
+
+        public bool NoiseFilter { get; set; }
+
+        public VoiceOutput VoiceOutput { get; set; }
+
+        public bool DynamicAllocation { get; set; }
+
+        public byte PitchShift { get; set; }
+
+        public int PushPullGainIndex { get; set; }
+
+        public MidiFormatVersion MidiFormatVersion { get; set; }
+    }
+
+    public class NX1QMidiConfig : AbstractQMidiConfig
+    {
+        public NX1QMidiConfig(List<string> midiFilePaths, string idbFilePath, MaskRomId maskRomId,
+            IOutputStreamProvider outputStreamProvider, bool isFullMidi)
+            : base(midiFilePaths, idbFilePath, outputStreamProvider)
+        {
+            MaskRomId = maskRomId;
+            IsFullMidi = isFullMidi;
+        }
+
+        public MaskRomId MaskRomId { get; }
+
+        public bool IsFullMidi { get; set; }
+
+        public int MIDIChannel { get; set; }
+
+        public int OutputSampleRate { get; set; }
+
+        public int SystemClock { get; set; }
+
+        public bool EnableCpuLoadingInfo { get; set; }
+
+        public MidiChipSeries ChipSeries { get; set; }
+
+        public SpiAccessMode SPIAccessMode { get; set; }
+    }
+
+    public class NY5PlusQMidiConfig : AbstractQMidiConfig
+    {
+        public NY5PlusQMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider, bool isFullMidi)
+            : base(midiFilePaths, idbFilePath, outputStreamProvider)
+        {
+            IsFullMidi = isFullMidi;
+        }
+
+        public bool IsFullMidi { get; set; }
+
+        public int SubPatchLimitCount { get; set; }
+    }
+
+    public class NY6QMidiConfig : AbstractQMidiConfig
+    {
+        public NY6QMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider, bool isFullMidi)
+            : base(midiFilePaths, idbFilePath, outputStreamProvider)
+        {
+            IsFullMidi = isFullMidi;
+        }
+
+        public bool IsFullMidi { get; set; }
+    }
+
+    public class NY7QMidiConfig : AbstractQMidiConfig
+    {
+        public NY7QMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider)
+            : base(midiFilePaths, idbFilePath, outputStreamProvider)
+        {
+        }
+
+        public MidiChipSeries ChipSeries { get; set; }
+
+        public bool IsLinearVelocity { get; set; }
+    }
+}

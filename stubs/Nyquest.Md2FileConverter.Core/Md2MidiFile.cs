@@ -1,0 +1,29 @@
+// Stand-in for the maker's Nyquest.Md2FileConverter.Core library: a MIDI file of an MD2 package, with the
+// settings it is converted with.
+using Nyquest.QFile;
+
+namespace Nyquest.Md2FileConverter.Core
+{
+    public class Md2MidiFile
+    {
+        public Md2MidiFile(string fileName)
+        {
+            FileName = fileName;
+        }
+
+        /// <summary>
+        /// The file: a path, or a file name within a package.
+        /// </summary>
+        public string FileName { get; }
+
+        public bool EnableAdSmooth { get; set; }
+
+        public TimeBase TimeBase { get; set; } = TimeBase.Ms2048;
+
+        public bool EnableInstrumentMessage { get; set; }
+
+        public bool EnableTempoMessage { get; set; }
+
+        public int OutputChannel { get; set; }
+    }
+}
