@@ -13,6 +13,7 @@
 
 
 [assembly: System.Resources.NeutralResourcesLanguage("en")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Q_Midi.Tests")]
 
 internal class AssemblyInfo
 {

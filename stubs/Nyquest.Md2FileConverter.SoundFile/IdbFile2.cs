@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Nyquest.Core;
@@ -114,7 +115,7 @@ namespace Nyquest.Md2FileConverter.SoundFile
         {
             Patch patch = new Patch
             {
-                ID = (string)element.Attribute("ID"),
+                ID = ReadPatchId((string)element.Attribute("ID")),
                 Name = (string)element.Attribute("Name")
             };
             patch.SubPatchs.AddRange(element.Elements("SubPatch").Select(s => new SubPatch
@@ -126,6 +127,17 @@ namespace Nyquest.Md2FileConverter.SoundFile
             }));
             patch.PatchDatas.AddRange(element.Elements("Nyw").Select(ReadNywPatch));
             return patch;
+        }
+
+        /// <summary>
+        /// A patch ID is written as it is given: a kind (IG timbre, IP percussion), the one-digit index of the
+        /// IDB in its project and the patch number, e.g. IG05. It is read back as the patch number ("5");
+        /// a plain number stays as it is.
+        /// </summary>
+        private static string ReadPatchId(string id)
+        {
+            Match match = Regex.Match(id ?? string.Empty, @"^I[GP]\d(\d+)$");
+            return match.Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) : id;
         }
 
         private static XElement WriteNywPatch(NYWPatch patch)

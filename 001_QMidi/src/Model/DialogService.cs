@@ -85,6 +85,7 @@ namespace Q_Midi.Model
             QMidiProject project = null;
 
             ViewModel.NewProjectViewModel vm = new ViewModel.NewProjectViewModel();
+            vm.Initialize(icSeries);
 
             string exeDirectory = AppUtility.GetExeDirectory();
 

@@ -136,9 +136,9 @@ namespace Q_Midi.ViewModel
         }
         private void ExecuteCancel(Window win)
         {
+            // The start window is shown modeless, so it is closed without a DialogResult.
             if (win != null)
             {
-                win.DialogResult = false;
                 win.Close();
             }
         }

@@ -1,13 +1,14 @@
 /*
  * The view model of the Q_Midi editor window (MainWindow). Its menu commands are thin calls into
  * DialogService (the dialogs) and QMidiProjectService (the work): new, open, save and close a
- * project, recent files, build to .qmd, M8LX, download, resource export, demo settings, IC series,
- * encode-algorithm mapping, engineer mode, MIDI packages, merging and converting IDBs, CPU loading
- * and the language. The service's long work runs on background workers that announce themselves
- * through ProcessBegin/ProcessValueChanged/ProcessEnd; this class shows the modal process window
- * for them. App creates the window, pushes the start language into Language, routes a project of
- * the other editor through RaiseCreateIcSeriesProject/RaiseOpenIcSeriesProject and opens files
- * given on the command line through OpenProjectFile.
+ * project, recent files, build to .qmd, M8LX, download, resource export, convert channels, demo
+ * settings, IC series, encode-algorithm mapping, engineer mode, converting IDBs, MD2 files, CPU
+ * loading and the language; the project tree's view model holds the IDB, MIDI and MIDI-package
+ * commands. The service's long work runs on background workers that announce themselves through
+ * ProcessBegin/ProcessValueChanged/ProcessEnd; this class shows the modal process window for them.
+ * App creates the window, pushes the start language into Language, routes a project of the other
+ * editor through RaiseCreateIcSeriesProject/RaiseOpenIcSeriesProject and opens files given on the
+ * command line through OpenProjectFile.
  */
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,13 @@ namespace Q_Midi.ViewModel
         private const string _programTitle = "Q-MIDI 4.60";
         private const string _idbDirectoryName = "Instrument DataBase";
         private const string _defaultIdbDirectoryName = "Example";
+
+        /// <summary>
+        /// The most GM and percussion channels a MIDI file converts: the NY5+ limits that the
+        /// convert-channel dialog starts with.
+        /// </summary>
+        private const int _gmChannelMaxCount = 4;
+        private const int _percChannelMaxCount = 1;
 
         private QMidiProjectService _projectService;
         private DialogService _dialogService;
@@ -73,14 +81,12 @@ namespace Q_Midi.ViewModel
         private RelayCommand _download;
         private RelayCommand _exportResources;
         private RelayCommand _exportSettings;
+        private RelayCommand _convertChannelSettings;
         private RelayCommand _demoSettings;
         private RelayCommand<IcSeries> _selectIcSeries;
         private RelayCommand _encodeAlgorithmMapping;
         private RelayCommand _saveEncodeMappingIdbAs;
         private RelayCommand<Window> _engineerMode;
-        private RelayCommand _addMidiPackage;
-        private RelayCommand _exportMidiPackage;
-        private RelayCommand _mergeIdb;
         private RelayCommand _convertNy5Idb;
         private RelayCommand _convertIdbPatchList;
         private RelayCommand _openMd2File;
@@ -296,6 +302,11 @@ namespace Q_Midi.ViewModel
             get { return _exportSettings ?? (_exportSettings = new RelayCommand(ExecuteExportSettings, () => IsProjectOpened)); }
         }
 
+        public RelayCommand ConvertChannelSettingsCommand
+        {
+            get { return _convertChannelSettings ?? (_convertChannelSettings = new RelayCommand(ExecuteConvertChannelSettings, () => IsProjectOpened)); }
+        }
+
         public RelayCommand DemoSettingsCommand
         {
             get { return _demoSettings ?? (_demoSettings = new RelayCommand(ExecuteDemoSettings, () => IsProjectOpened)); }
@@ -319,21 +330,6 @@ namespace Q_Midi.ViewModel
         public RelayCommand<Window> EngineerModeCommand
         {
             get { return _engineerMode ?? (_engineerMode = new RelayCommand<Window>(ExecuteEngineerMode)); }
-        }
-
-        public RelayCommand AddMidiPackageCommand
-        {
-            get { return _addMidiPackage ?? (_addMidiPackage = new RelayCommand(ExecuteAddMidiPackage, () => IsProjectOpened)); }
-        }
-
-        public RelayCommand ExportMidiPackageCommand
-        {
-            get { return _exportMidiPackage ?? (_exportMidiPackage = new RelayCommand(ExecuteExportMidiPackage, () => IsProjectOpened)); }
-        }
-
-        public RelayCommand MergeIdbCommand
-        {
-            get { return _mergeIdb ?? (_mergeIdb = new RelayCommand(ExecuteMergeIdb, () => IsProjectOpened)); }
         }
 
         public RelayCommand ConvertNy5IdbCommand
@@ -653,6 +649,38 @@ namespace Q_Midi.ViewModel
             }
         }
 
+        /// <summary>
+        /// Chooses which channels of the project's MIDI files are converted.
+        /// </summary>
+        private void ExecuteConvertChannelSettings()
+        {
+            List<MidFile> currentMidFiles = _projectService.GetCurrentMidFiles();
+            if (currentMidFiles == null || currentMidFiles.Count == 0)
+            {
+                return;
+            }
+            List<string> midFilePaths = new List<string>();
+            foreach (MidFile midFile in currentMidFiles)
+            {
+                midFilePaths.Add(midFile.FilePath);
+            }
+            Dictionary<string, Dictionary<int, bool>> midDic = new Dictionary<string, Dictionary<int, bool>>();
+            foreach (MidFile midFile in _projectService.GetMidiConvertChannels(midFilePaths))
+            {
+                Dictionary<int, bool> channels = new Dictionary<int, bool>();
+                foreach (MidChannel midChannel in midFile.MidiChannels)
+                {
+                    channels[midChannel.Number] = midChannel.IsConverted;
+                }
+                midDic[Path.GetFileName(midFile.FilePath)] = channels;
+            }
+            Dictionary<string, Dictionary<int, bool>> convertDic = _dialogService.EditConvertMidiSettings(midDic, _gmChannelMaxCount, _percChannelMaxCount);
+            if (convertDic != null)
+            {
+                _projectService.EditMidiConvertChannels(convertDic);
+            }
+        }
+
         private void ExecuteDemoSettings()
         {
             IDemoSetting setting = _dialogService.EditCurrentDemoSetting(_projectService.GetCurrentDemoSetting(), IsEngineerMode, _currentProject);
@@ -708,54 +736,6 @@ namespace Q_Midi.ViewModel
             IsAgentsMode = result.ContainsKey("IsAgentsMode");
             _communicatingService.ReportEngineerMode(IsEngineerMode);
             _communicatingService.ReportAgentMode(IsAgentsMode);
-        }
-
-        private void ExecuteAddMidiPackage()
-        {
-            string filePath = _dialogService.AddMidiPackage(_projectService.GetMidPackageFileDirectory());
-            if (filePath == string.Empty)
-            {
-                return;
-            }
-            List<Message> messages = _projectService.AddMidiPackFile2(filePath);
-            ReportMessages(messages);
-        }
-
-        /// <summary>
-        /// Packs the project's MIDI files into a .mpk file.
-        /// </summary>
-        private void ExecuteExportMidiPackage()
-        {
-            string filePath = _dialogService.ExportMidiPackage();
-            if (filePath == string.Empty)
-            {
-                return;
-            }
-            List<string> midFiles = new List<string>();
-            List<MidFile> currentMidFiles = _projectService.GetCurrentMidFiles();
-            if (currentMidFiles != null)
-            {
-                foreach (MidFile midFile in currentMidFiles)
-                {
-                    midFiles.Add(midFile.FilePath);
-                }
-            }
-            bool result = _projectService.ExportMidiPackage(midFiles, filePath);
-            _dialogService.ShowMessageBox(MessageService.GetMessage(result ? 54 : 55), Constants.ProgramTitle, MessageBoxButton.OK,
-                result ? MessageBoxImage.Information : MessageBoxImage.Error);
-        }
-
-        /// <summary>
-        /// Merges an IDB file into the current IDB; a timbre of the same patch is asked about
-        /// through ReplaceTimbre.
-        /// </summary>
-        private void ExecuteMergeIdb()
-        {
-            string filePath = _dialogService.OpenIdb2(_projectService.GetIdbFileDirectory());
-            if (filePath != string.Empty)
-            {
-                _projectService.CombineIdb(filePath);
-            }
         }
 
         /// <summary>

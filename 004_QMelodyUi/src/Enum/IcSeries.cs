@@ -13,8 +13,6 @@ namespace QMelody.Ui.Enum
         Ny5B5C,
         [Description("NY2A/B")]
         Ny2A2B,
-        [Description("NY2B")]
-        Ny2B,
         [Description("NY2C")]
         Ny2C,
         NyNone

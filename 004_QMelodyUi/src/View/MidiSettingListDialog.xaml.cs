@@ -11,5 +11,14 @@ namespace QMelody.Ui.View
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// The list edits the MIDI models directly and its view model has no OK command, so the
+        /// OK button closes the dialog with a true result here.
+        /// </summary>
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }

@@ -1866,7 +1866,7 @@ namespace QMelody.Ui.ViewModel
                 var endLocation = midiModel.DataBase.TickToLocation(noteOn.AbsoluteTime);
                 if (markTypeValue == MarkType.CombineMark)
                 {
-                    if ((infomation.IcSeries == IcSeries.Ny2B || infomation.IcSeries == IcSeries.Ny2C) &&
+                    if ((infomation.IcSeries == IcSeries.Ny2A2B || infomation.IcSeries == IcSeries.Ny2C) &&
                         noteOnEvents.IndexOf(noteOn) == 0)
                     {
                         continue;
@@ -1935,7 +1935,7 @@ namespace QMelody.Ui.ViewModel
             foreach (var noteOn in noteOnEvents.Where(noteOn => noteOn.NoteNumber == infomation.PitchIndex))
             {
                 if ((markTypeValue == MarkType.CombineMark) &&
-                    (infomation.IcSeries == IcSeries.Ny2B || infomation.IcSeries == IcSeries.Ny2C) &&
+                    (infomation.IcSeries == IcSeries.Ny2A2B || infomation.IcSeries == IcSeries.Ny2C) &&
                     noteOnEvents.IndexOf(noteOn) == 0)
                 {
                     // ティンパニのみのパーカッションは火花が1音目から出るようにする
@@ -1986,7 +1986,7 @@ namespace QMelody.Ui.ViewModel
             {
                 if (noteOn.Velocity <= 0) continue;
                 if ((markTypeValue == MarkType.CombineMark) &&
-                    (infomation.IcSeries == IcSeries.Ny2B || infomation.IcSeries == IcSeries.Ny2C) &&
+                    (infomation.IcSeries == IcSeries.Ny2A2B || infomation.IcSeries == IcSeries.Ny2C) &&
                     noteOnEvents.IndexOf(noteOn) == 0)
                 {
                     // ティンパニのみのパーカッションは火花が1音目から出るようにする
@@ -2036,7 +2036,7 @@ namespace QMelody.Ui.ViewModel
             foreach (var noteOn in noteOnEvents)
             {
                 if ((markTypeValue == MarkType.CombineMark) &&
-                    (infomation.IcSeries == IcSeries.Ny2B || infomation.IcSeries == IcSeries.Ny2C) &&
+                    (infomation.IcSeries == IcSeries.Ny2A2B || infomation.IcSeries == IcSeries.Ny2C) &&
                     noteOnEvents.IndexOf(noteOn) == 0)
                 {
                     // ティンパニのみのパーカッションは火花が1音目から出るようにする
@@ -2116,7 +2116,7 @@ namespace QMelody.Ui.ViewModel
             {
                 if (noteOn.NoteLength != deltaTicks) continue;
                 if ((markTypeValue == MarkType.CombineMark) &&
-                    (infomation.IcSeries == IcSeries.Ny2B || infomation.IcSeries == IcSeries.Ny2C) &&
+                    (infomation.IcSeries == IcSeries.Ny2A2B || infomation.IcSeries == IcSeries.Ny2C) &&
                     noteOnEvents.IndexOf(noteOn) == 0)
                 {
                     // ティンパニのみのパーカッションは火花が1音目から出るようにする
@@ -2605,7 +2605,7 @@ namespace QMelody.Ui.ViewModel
         {
             switch (series)
             {
-                case IcSeries.Ny2B:
+                case IcSeries.Ny2A2B:
                 case IcSeries.Ny2C:
                     UpdateNy2TrackItem(items);
                     break;
