@@ -22,10 +22,10 @@ namespace Q_Midi.Tests.Melody
             string path = folder.Combine("Lead.env");
             var patch = new AudioPatchModel
             {
-                Step = 50,
+                Step = 256,
                 Interval = 8,
                 Tempo = 120,
-                EnvelopeCollection = new ObservableCollection<Point> { new Point(0, 0), new Point(100, 255), new Point(400, 0) },
+                EnvelopeCollection = new ObservableCollection<Point> { new Point(0, 0), new Point(500, 255), new Point(2000, 0) },
             };
             bool exported = false;
 
@@ -37,7 +37,7 @@ namespace Q_Midi.Tests.Melody
             var read = Assert.IsType<EnvFileInfo>(new EnvFile().Read(m => error = m, path));
             Assert.Equal(string.Empty, error);
             Assert.Equal(patch.EnvelopeCollection, read.EnvelopeList);
-            Assert.Equal((120, 50, 8), (read.Tempo, read.Step, read.Interval));
+            Assert.Equal((120, 256, 8), (read.Tempo, read.Step, read.Interval));
         }
 
         [Fact]
@@ -48,17 +48,17 @@ namespace Q_Midi.Tests.Melody
             var info = new EnvFileInfo
             {
                 FilePath = path,
-                Step = 100,
+                Step = 256,
                 Interval = 4,
                 Tempo = 90,
-                EnvelopeList = new List<Point> { new Point(0, 255), new Point(200, 100), new Point(400, 0) },
+                EnvelopeList = new List<Point> { new Point(0, 255), new Point(200, 100), new Point(1000, 0) },
             };
             Assert.True(new EnvFile().Write(m => Assert.Fail(m), info));
 
             var read = (EnvFileInfo)new EnvFile().Read(m => Assert.Fail(m), path);
 
             Assert.Equal(8, read.Interval);
-            Assert.Equal(new[] { new Point(0, 255), new Point(400, 100), new Point(800, 0) }, read.EnvelopeList);
+            Assert.Equal(new[] { new Point(0, 255), new Point(400, 100), new Point(2000, 0) }, read.EnvelopeList);
         }
 
         [Fact]

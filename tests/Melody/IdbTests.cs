@@ -45,7 +45,7 @@ namespace Q_Midi.Tests.Melody
                 RomSize = 3,
                 Factor = 4,
                 Interval = interval,
-                Step = 50,
+                Step = 256,
                 Tempo = 120,
                 SampleData = new List<short> { 1, -2, 300 },
                 EnvelopeCollection = new ObservableCollection<Point>(envelope),
@@ -137,7 +137,7 @@ namespace Q_Midi.Tests.Melody
             Assert.Equal((60, 48, 72), (readSub.BasePitch, readSub.MinPitch, readSub.MaxPitch));
             var head = readSub.GetAudioPatchModel(SynthesizedMode.Head);
             Assert.Equal(new short[] { 1, -2, 300 }, head.SampleData);
-            Assert.Equal((16000, 16, 4, 50, 120), (head.SampleRate, head.BitsPerSample, head.Factor, head.Step, head.Tempo));
+            Assert.Equal((16000, 16, 4, 256, 120), (head.SampleRate, head.BitsPerSample, head.Factor, head.Step, head.Tempo));
             Assert.Equal(new[] { new Point(0, 0), new Point(16, 255) }, head.EnvelopeCollection);
             // an envelope stored with interval 4 comes back with interval 8 and twice its times
             var tail = readSub.GetAudioPatchModel(SynthesizedMode.Tail);

@@ -2,11 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Resources;
 using System.Text;
 using QMelody.Ui.Enum;
 using QMelody.Ui.Service;
+using QMelody.Ui.Utils;
 using Xunit;
 
 namespace Q_Midi.Tests.Melody
@@ -50,7 +50,7 @@ namespace Q_Midi.Tests.Melody
         }
 
         [Fact]
-        public void EachLanguageHasItsDictionariesWithEveryMessageAndTitle()
+        public void EachLanguageHasItsDictionariesWithEveryMessageAndInterfaceKey()
         {
             var pages = CompiledPages();
             var service = new ResourceService();
@@ -63,7 +63,10 @@ namespace Q_Midi.Tests.Melody
                     Assert.True(Holds(messages, key.ToString()), language + " has no " + key);
                 }
                 byte[] ui = Page(pages, service.GetUiSourceString(language));
-                Assert.True(Holds(ui, "Title"), language + " has no Title");
+                foreach (UiResourceType key in System.Enum.GetValues(typeof(UiResourceType)))
+                {
+                    Assert.True(Holds(ui, EnumHelp.GetString(key)), language + " has no " + key);
+                }
             }
             Assert.NotEqual(service.GetLanguageSourceString(LanguageType.English), service.GetLanguageSourceString(LanguageType.TraditionalChinese));
             Assert.NotEqual(service.GetUiSourceString(LanguageType.SimplifiedChinese), service.GetUiSourceString(LanguageType.TraditionalChinese));

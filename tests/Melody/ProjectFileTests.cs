@@ -100,6 +100,23 @@ namespace Q_Midi.Tests.Melody
             Assert.False(setting.IsAdSrSmooth);
             Assert.Equal(TimeBaseType.Ms4096, setting.TimeBase);
             Assert.Equal(folder.Combine("Song.md2"), setting.DestinationPath);
+
+            service.CloseProject();
+            Assert.Equal(string.Empty, service.ProjectPath);
+            Assert.Empty(service.ProjectSettingDictionary);
+        }
+
+        [Fact]
+        public void OpenProjectTakesTheExtensionInAnyCaseAsTheStartDoes()
+        {
+            using var folder = new TempFolder();
+            string path = folder.Combine("SONG.MPJ2");
+            Write(NewProjectInfo(path, IcSeries.Ny5B5C));
+            var service = new UiDataService();
+
+            Assert.Equal(ProjectFileType.Mpj2, service.ConvertToProjectType(Path.GetExtension(path)));
+            Assert.True(service.OpenProject((ok, messages) => { }, this, path));
+            Assert.Equal(path, service.ProjectPath);
         }
 
         [Fact]

@@ -810,6 +810,13 @@ namespace Q_Midi.Model
         private void SaveIdbFileBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             this.RaiseProcessEndEvent();
+
+            SaveIdbFileEventArgs eventArgs = e.Result as SaveIdbFileEventArgs;
+            if (eventArgs != null)
+            {
+                IdbFileEventArgs args = new IdbFileEventArgs() { IdbFile = eventArgs.IdbFile, Messages = eventArgs.Messages, Result = eventArgs.Result };
+                this.IdbFileSaved?.Invoke(this, args);
+            }
         }
 
         #region 打开MIDI工程

@@ -229,6 +229,7 @@ namespace Q_Midi.Model
         public event EventHandler<IdbFileEventArgs> IdbFileAdded;
         public event EventHandler<IdbFileEventArgs> IdbFileRemoved;
         public event EventHandler<IdbFileEventArgs> IdbFileIndexChanged;
+        public event EventHandler<IdbFileEventArgs> IdbFileSaved;
         public event EventHandler<IdbFileEventArgs> CurrentIdbChanged;
         public event EventHandler<IdbFileEventArgs> InstrumentAdded;
         public event EventHandler<IdbFileEventArgs> InstrumentChanged;
@@ -430,7 +431,7 @@ namespace Q_Midi.Model
                     }
                     else
                     {
-                        Message message = new Message() { Type = MessageType.Error, Description = MessageService.GetMessage(201, patchName, idbFileName) };
+                        Message message = new Message() { Type = MessageType.Error, Description = MessageService.GetMessage(2001, patchName, idbFileName) };
                         MessageService.AddMessage(messages, message);
                     }
                 }

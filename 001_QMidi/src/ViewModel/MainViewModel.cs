@@ -1,14 +1,14 @@
 /*
  * The view model of the Q_Midi editor window (MainWindow). Its menu commands are thin calls into
- * DialogService (the dialogs) and QMidiProjectService (the work): new, open, save and close a
- * project, recent files, build to .qmd, M8LX, download, resource export, convert channels, demo
- * settings, IC series, encode-algorithm mapping, engineer mode, converting IDBs, MD2 files, CPU
- * loading and the language; the project tree's view model holds the IDB, MIDI and MIDI-package
- * commands. The service's long work runs on background workers that announce themselves through
- * ProcessBegin/ProcessValueChanged/ProcessEnd; this class shows the modal process window for them.
- * App creates the window, pushes the start language into Language, routes a project of the other
- * editor through RaiseCreateIcSeriesProject/RaiseOpenIcSeriesProject and opens files given on the
- * command line through OpenProjectFile.
+ * DialogService (the dialogs) and QMidiProjectService (the work): new, open, convert (.mpj), save
+ * and close a project, recent files, build to .qmd, M8LX, download, resource export, convert
+ * channels, demo settings, IC series, encode-algorithm mapping, engineer mode, converting IDBs,
+ * MD2 files, CPU loading and the language; the project tree's view model holds the IDB, MIDI and
+ * MIDI-package commands. The service's long work runs on background workers that announce
+ * themselves through ProcessBegin/ProcessValueChanged/ProcessEnd; this class shows the modal
+ * process window for them. App creates the window, pushes the start language into Language, routes
+ * a project of the other editor through RaiseCreateIcSeriesProject/RaiseOpenIcSeriesProject and
+ * opens files given on the command line through OpenProjectFile.
  */
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
@@ -28,6 +29,7 @@ using Q_Midi.Service;
 using Q_Midi.SharedComponent;
 using Q_Midi.SharedComponent.Utility;
 using Q_Midi.Utility;
+using QMelody.Ui.File.MpjProject;
 
 namespace Q_Midi.ViewModel
 {
@@ -70,6 +72,7 @@ namespace Q_Midi.ViewModel
         private RelayCommand<Window> _newProject;
         private RelayCommand<Window> _newIcSeriesProject;
         private RelayCommand<Window> _openProject;
+        private RelayCommand<Window> _convertOldProject;
         private RelayCommand _saveProject;
         private RelayCommand _saveProjectAs;
         private RelayCommand _closeProject;
@@ -247,6 +250,11 @@ namespace Q_Midi.ViewModel
             get { return _openProject ?? (_openProject = new RelayCommand<Window>(ExecuteOpenProject)); }
         }
 
+        public RelayCommand<Window> ConvertOldProjectCommand
+        {
+            get { return _convertOldProject ?? (_convertOldProject = new RelayCommand<Window>(ExecuteConvertOldProject)); }
+        }
+
         public RelayCommand SaveProjectCommand
         {
             get { return _saveProject ?? (_saveProject = new RelayCommand(ExecuteSaveProject, () => IsProjectOpened)); }
@@ -372,7 +380,8 @@ namespace Q_Midi.ViewModel
         #region Public Method
 
         /// <summary>
-        /// Opens a .mpr or .mpr3 project file in this editor. A missing file shows message 105.
+        /// Opens a .mpr or .mpr3 project file in this editor. A missing file shows message 1005 and
+        /// leaves the recent-file list.
         /// </summary>
         public void OpenProjectFile(string filePath)
         {
@@ -382,7 +391,7 @@ namespace Q_Midi.ViewModel
             }
             if (!File.Exists(filePath))
             {
-                _dialogService.ShowMessageBox(MessageService.GetMessage(105, filePath), Constants.ProgramTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                _dialogService.ShowMessageBox(MessageService.GetMessage(1005, filePath), Constants.ProgramTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                 RegistryHandler.RemoveRecentFile(filePath);
                 LoadRecentFiles();
                 return;
@@ -544,11 +553,12 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// .mpr and .mpr3 open here; the other editor's projects (.mpj, .mpj2, .spr) go to the host.
+        /// .mpr and .mpr3 open here; the other editor's projects (.mpj, .mpj2, .spr) are offered only
+        /// when a host (App) takes them, and go to it.
         /// </summary>
         private void ExecuteOpenProject(Window owner)
         {
-            string filePath = _dialogService.OpenProject2(owner);
+            string filePath = RaiseOpenIcSeriesProject != null ? _dialogService.OpenProject2(owner) : _dialogService.OpenProject(owner);
             if (filePath == string.Empty)
             {
                 return;
@@ -564,6 +574,56 @@ namespace Q_Midi.ViewModel
                 return;
             }
             OpenProjectFile(filePath);
+        }
+
+        /// <summary>
+        /// Converts a Q-Melody .mpj project into a new .mpr3 project of the current IC series. MIDI
+        /// files whose names hold other characters than a-z, A-Z, 0-9, '_' and '.' are renamed first.
+        /// </summary>
+        private void ExecuteConvertOldProject(Window owner)
+        {
+            string oldFilePath = _dialogService.OpenProject2(owner);
+            if (!oldFilePath.ToLower().EndsWith(".mpj"))
+            {
+                return;
+            }
+            if (!ConfirmSaveProject())
+            {
+                return;
+            }
+            string newFilePath = _dialogService.SaveProject();
+            if (newFilePath == string.Empty)
+            {
+                return;
+            }
+
+            Dictionary<string, string> renameMidFiles = null;
+            string message = string.Empty;
+            MpjFileInfo fileInfo = new MpjFile().Read(m => message = m, oldFilePath) as MpjFileInfo;
+            if (fileInfo != null)
+            {
+                Dictionary<string, string> renameDic = new Dictionary<string, string>();
+                string time = DateTime.Now.ToString("yyyyMMddHHmm");
+                foreach (MpjMidiSetting midiSetting in fileInfo.MidiList)
+                {
+                    string fileName = Path.GetFileName(midiSetting.FilePath);
+                    if (!Regex.IsMatch(fileName, "^[0-9a-zA-Z_.]*$") && !renameDic.ContainsKey(fileName))
+                    {
+                        renameDic.Add(fileName, "M" + time + renameDic.Count.ToString());
+                    }
+                }
+                if (renameDic.Count > 0)
+                {
+                    renameMidFiles = _dialogService.RenameFiles(renameDic);
+                    if (renameMidFiles == null)
+                    {
+                        return;
+                    }
+                }
+            }
+
+            List<Message> messages = _projectService.OpenOldProject(oldFilePath, newFilePath, renameMidFiles, GetCurrentIcSeries());
+            ReportMessages(messages);
         }
 
         private void ExecuteSaveProject()

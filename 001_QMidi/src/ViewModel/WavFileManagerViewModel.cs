@@ -253,7 +253,7 @@ namespace Q_Midi.ViewModel
             }
             if (_projectService.WavIsUsed(wavFile))
             {
-                string message = MessageService.GetMessage(103, new string[] { wavFile.Name });
+                string message = MessageService.GetMessage(1003, new string[] { wavFile.Name });
                 if (_dialogService.ShowMessageBox(message, "Q-MIDI", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
                     return;

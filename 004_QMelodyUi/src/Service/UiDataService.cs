@@ -1742,7 +1742,7 @@ namespace QMelody.Ui.Service
 
 		public ProjectFileType ConvertToProjectType(string extension)
 		{
-			switch (extension)
+			switch (extension?.ToLower())
 			{
 				case ".mpj":
 					return ProjectFileType.Mpj;
