@@ -7,15 +7,11 @@ namespace Nyquest.Audio.Core
 {
     public class AudioReadConfigure
     {
+        /// <param name="progress">where the reading would report progress (a file is read at once)</param>
+        /// <param name="cancellationToken">would stop the reading (a file is read at once)</param>
         public AudioReadConfigure(IProgress<int> progress = null, CancellationToken cancellationToken = default)
         {
-            Progress = progress;
-            CancellationToken = cancellationToken;
         }
-
-        public IProgress<int> Progress { get; }
-
-        public CancellationToken CancellationToken { get; }
 
         public FileType FileType { get; set; }
 

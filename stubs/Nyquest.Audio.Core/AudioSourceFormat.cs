@@ -26,7 +26,6 @@ namespace Nyquest.Audio.Core
             BitsPerSample = bitsPerSample;
             ChannelCount = channelCount;
             AverageBytesPerSecond = averageBytesPerSecond;
-            SourceCount = sourceCount;
             BlockAlign = blockAlign;
         }
 
@@ -39,8 +38,6 @@ namespace Nyquest.Audio.Core
         public int AverageBytesPerSecond { get; }
 
         public int BlockAlign { get; }
-
-        public int SourceCount { get; }
 
         /// <summary>
         /// The number of 16-bit samples of the source.

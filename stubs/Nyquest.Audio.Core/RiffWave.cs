@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Core library: reads and writes RIFF wave files (PCM 8/16-bit,
-// float 32-bit; the sampler chunk's unity note and first loop; the patch settings chunk of a .nyw file).
+// Stand-in for the maker's Nyquest.Audio.Core library: reads and writes RIFF wave files and .nyw audio patches.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -11,6 +10,10 @@ using System.Xml.Linq;
 
 namespace Nyquest.Audio.Core
 {
+    /// <summary>
+    /// Reads PCM 8/16-bit and float 32-bit wave files with the sampler chunk's unity note and first loop, and
+    /// the patch settings chunk of a .nyw file; writes 16-bit PCM.
+    /// </summary>
     internal static class RiffWave
     {
         private const string PatchChunkId = "nyw ";

@@ -5,9 +5,6 @@ namespace Nyquest.Audio.Decode
     {
         public DecodingConfigure(string encodedFilePath)
         {
-            EncodedFilePath = encodedFilePath;
         }
-
-        public string EncodedFilePath { get; }
     }
 }

@@ -13,10 +13,7 @@ namespace Nyquest.Audio.Encode
             bool option1, bool option2, NoiseFilterEqOptimizerType noiseFilter, bool option3, object option4, object option5,
             IOutputStreamProvider outputStreamProvider)
         {
-            SourceFilePath = sourceFilePath;
         }
-
-        public string SourceFilePath { get; }
     }
 
     /// <summary>
@@ -27,10 +24,7 @@ namespace Nyquest.Audio.Encode
         public NX1ULawEncodingConfigure(string sourceFilePath, bool option1, bool option2, NoiseFilterEqOptimizerType noiseFilter,
             bool option3, IOutputStreamProvider outputStreamProvider)
         {
-            SourceFilePath = sourceFilePath;
         }
-
-        public string SourceFilePath { get; }
     }
 
     /// <summary>
@@ -42,10 +36,7 @@ namespace Nyquest.Audio.Encode
             bool option1 = false, bool option2 = false, NoiseFilterEqOptimizerType noiseFilter = NoiseFilterEqOptimizerType.Smart,
             bool option3 = false, object option4 = null, object option5 = null, IOutputStreamProvider outputStreamProvider = null)
         {
-            SourceFilePath = sourceFilePath;
         }
-
-        public string SourceFilePath { get; }
     }
 
     /// <summary>
@@ -57,10 +48,7 @@ namespace Nyquest.Audio.Encode
             int count = 1, bool option1 = false, bool option2 = false, bool option3 = false,
             NoiseFilterEqOptimizerType noiseFilter = NoiseFilterEqOptimizerType.Smart, IOutputStreamProvider outputStreamProvider = null)
         {
-            SourceFilePath = sourceFilePath;
         }
-
-        public string SourceFilePath { get; }
     }
 
     /// <summary>
@@ -71,9 +59,6 @@ namespace Nyquest.Audio.Encode
         public NY7MakeADSREncodingConfigure(string sourceFilePath, VoiceEncodingFactor factor, int count, bool option1, bool option2,
             bool option3, NoiseFilterEqOptimizerType noiseFilter, IOutputStreamProvider outputStreamProvider, bool option4)
         {
-            SourceFilePath = sourceFilePath;
         }
-
-        public string SourceFilePath { get; }
     }
 }

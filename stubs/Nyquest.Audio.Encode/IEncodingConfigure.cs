@@ -3,6 +3,5 @@ namespace Nyquest.Audio.Encode
 {
     public interface IEncodingConfigure
     {
-        string SourceFilePath { get; }
     }
 }

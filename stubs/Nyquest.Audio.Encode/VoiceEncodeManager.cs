@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Encode library: the chips' voice encoders, which are programs
-// of their own and are not rebuilt.
+// Stand-in for the maker's Nyquest.Audio.Encode library: the chips' voice encoders, which are not rebuilt.
 namespace Nyquest.Audio.Encode
 {
     public static class VoiceEncodeManager

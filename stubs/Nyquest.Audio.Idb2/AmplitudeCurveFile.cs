@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Idb2 library: the envelope files (.ev1, .ev2) the parts write and
-// read with XmlSerializer.
+// Stand-in for the maker's Nyquest.Audio.Idb2 library: the envelope files (.ev1, .ev2), written with XmlSerializer.
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

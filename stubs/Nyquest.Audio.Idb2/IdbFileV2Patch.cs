@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Idb2 library: a patch that a MIDI conversion used, as the
-// converters report it.
+// Stand-in for the maker's Nyquest.Audio.Idb2 library: a patch that a MIDI conversion used, as the converters report it.
 using System.Collections.Generic;
 using Nyquest.Audio.Midi;
 using Nyquest.Core;

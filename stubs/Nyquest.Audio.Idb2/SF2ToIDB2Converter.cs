@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Idb2 library: the SoundFont converter, a program of its own that
-// is not rebuilt.
+// Stand-in for the maker's Nyquest.Audio.Idb2 library: the SoundFont converter, which is not rebuilt.
 using System;
 
 namespace Nyquest.Audio.Idb2

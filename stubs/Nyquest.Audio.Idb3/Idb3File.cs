@@ -1,6 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Idb3 library: the .idb3 package, which holds a bank's description
-// (Idb3XmlFile) and its source wave and envelope files. This stand-in writes it as a plain binary package of
-// its own: "IDB3", the description as XML, then each file as name and bytes.
+// Stand-in for the maker's Nyquest.Audio.Idb3 library: the .idb3 package of an instrument bank.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +8,10 @@ using Nyquest.MIDIConverter;
 
 namespace Nyquest.Audio.Idb3
 {
+    /// <summary>
+    /// The .idb3 package: a bank's description (Idb3XmlFile) and its source wave and envelope files. This stand-in
+    /// writes a plain binary package of its own: "IDB3", the description as XML, then each file as name and bytes.
+    /// </summary>
     public class Idb3File : IDisposable
     {
         private const string Magic = "IDB3";

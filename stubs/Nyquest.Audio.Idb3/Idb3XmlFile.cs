@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Idb3 library: the description of an instrument bank (.idb3), kept as
-// XML (XmlSerializer) inside the .idb3 package and in the default banks that Q_Midi embeds.
+// Stand-in for the maker's Nyquest.Audio.Idb3 library: the description of an instrument bank (.idb3), kept as XML.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio.Midi library: one rendered note of a simulation, and the mixer
-// that merges the notes into one wave.
+// Stand-in for the maker's Nyquest.Audio.Midi library: the rendered notes of a simulation and the mixer that merges them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Audio library: reads and writes audio files; the IDB and MIDI
-// converters of the library are not rebuilt.
+// Stand-in for the maker's Nyquest.Audio library: reads and writes audio files; its converters are not rebuilt.
 using System;
 using System.IO;
 using Nyquest.Audio.Core;

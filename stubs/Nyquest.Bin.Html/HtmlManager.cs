@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Bin.Html library: the HTML report of a built .bin file, part of the
-// build tools that are not rebuilt.
+// Stand-in for the maker's Nyquest.Bin.Html library: the HTML report of a built .bin file, which is not rebuilt.
 namespace Nyquest.Bin.Html
 {
     public static class HtmlManager

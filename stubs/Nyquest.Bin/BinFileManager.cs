@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Bin library: edits the .bin files that the Q-Code build makes; with the
-// build service not rebuilt there is no such file, and nothing is changed.
+// Stand-in for the maker's Nyquest.Bin library: edits the .bin files of the Q-Code build, which is not rebuilt.
 namespace Nyquest.Bin
 {
     public static class BinFileManager

@@ -3,6 +3,5 @@ namespace Nyquest.Core
 {
     public interface IProgressHandler
     {
-        void ReportProgress(int percentage);
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Gui.Wpf library: the About window, showing the running program's title,
-// version and copyright.
+// Stand-in for the maker's Nyquest.Gui.Wpf library: the About window, showing the running program's title and version.
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;

@@ -8,20 +8,14 @@ namespace Nyquest.MIDIConverter.Core
 {
     public abstract class AbstractQMidiConfig
     {
+        /// <param name="midiFilePaths">the MIDI files to convert</param>
+        /// <param name="idbFilePath">the instrument bank they play with</param>
+        /// <param name="outputStreamProvider">where the converter writes</param>
         protected AbstractQMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider)
         {
-            MidiFilePaths = midiFilePaths ?? new List<string>();
-            IdbFilePath = idbFilePath;
-            OutputStreamProvider = outputStreamProvider;
         }
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChange;
-
-        public List<string> MidiFilePaths { get; }
-
-        public string IdbFilePath { get; }
-
-        public IOutputStreamProvider OutputStreamProvider { get; }
 
         /// <summary>
         /// The settings of the other IC families, for a conversion that serves several.
@@ -53,13 +47,7 @@ namespace Nyquest.MIDIConverter.Core
             IOutputStreamProvider outputStreamProvider, bool isFullMidi)
             : base(midiFilePaths, idbFilePath, outputStreamProvider)
         {
-            MaskRomId = maskRomId;
-            IsFullMidi = isFullMidi;
         }
-
-        public MaskRomId MaskRomId { get; }
-
-        public bool IsFullMidi { get; set; }
 
         public int MIDIChannel { get; set; }
 
@@ -92,10 +80,7 @@ namespace Nyquest.MIDIConverter.Core
         public NY6QMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider, bool isFullMidi)
             : base(midiFilePaths, idbFilePath, outputStreamProvider)
         {
-            IsFullMidi = isFullMidi;
         }
-
-        public bool IsFullMidi { get; set; }
     }
 
     public class NY7QMidiConfig : AbstractQMidiConfig

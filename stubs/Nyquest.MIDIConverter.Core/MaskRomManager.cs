@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.MIDIConverter.Core library: the mask ROM bodies and the MIDI option data
-// made from them, part of the converter that is not rebuilt.
+// Stand-in for the maker's Nyquest.MIDIConverter.Core library: mask ROM bodies and MIDI option data, part of the converter.
 namespace Nyquest.MIDIConverter.Core
 {
     /// <summary>
@@ -7,19 +6,16 @@ namespace Nyquest.MIDIConverter.Core
     /// </summary>
     public class MaskRomBody
     {
-        public MaskRomBody(MaskRomId id)
-        {
-            Id = id;
-        }
-
-        public MaskRomId Id { get; }
     }
 
     public static class MaskRomManager
     {
+        /// <summary>
+        /// The body of a mask ROM; what it holds belongs to the converter, which is not rebuilt.
+        /// </summary>
         public static MaskRomBody GetBody(MaskRomId id)
         {
-            return new MaskRomBody(id);
+            return new MaskRomBody();
         }
     }
 

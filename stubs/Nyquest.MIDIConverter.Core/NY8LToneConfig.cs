@@ -5,18 +5,12 @@ namespace Nyquest.MIDIConverter.Core
 {
     public class NY8LToneConfig
     {
+        /// <param name="midiFilePaths">the MIDI files to convert</param>
+        /// <param name="instruments">the instrument waves they play with</param>
+        /// <param name="outputStreamProvider">where the converter writes</param>
         public NY8LToneConfig(List<string> midiFilePaths, List<Ny8LInstrumentFile> instruments, IOutputStreamProvider outputStreamProvider)
         {
-            MidiFilePaths = midiFilePaths ?? new List<string>();
-            Instruments = instruments ?? new List<Ny8LInstrumentFile>();
-            OutputStreamProvider = outputStreamProvider;
         }
-
-        public List<string> MidiFilePaths { get; }
-
-        public List<Ny8LInstrumentFile> Instruments { get; }
-
-        public IOutputStreamProvider OutputStreamProvider { get; }
 
         /// <summary>
         /// The oscillator frequency in hertz.

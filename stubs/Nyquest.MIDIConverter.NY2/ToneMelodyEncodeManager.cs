@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.MIDIConverter.NY2 library: the NY2 melody encoder, a program of its own
-// that is not rebuilt.
+// Stand-in for the maker's Nyquest.MIDIConverter.NY2 library: the NY2 melody encoder, which is not rebuilt.
 using System.Collections.Generic;
 
 namespace Nyquest.MIDIConverter.NY2
@@ -17,8 +16,7 @@ namespace Nyquest.MIDIConverter.NY2
 
     public enum NY2MessageTypes
     {
-        Error,
-        Warning
+        Error
     }
 
     public enum MessageCode
@@ -41,12 +39,9 @@ namespace Nyquest.MIDIConverter.NY2
             bool option1, bool option2, int trackCount)
         {
             MidiFilePath = midiFilePath;
-            Body = body;
         }
 
         public string MidiFilePath { get; }
-
-        public NY2Body Body { get; }
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.MIDIConverter.Utils library: shifts the pitch of a sound without changing
-// its length (a phase vocoder).
+// Stand-in for the maker's Nyquest.MIDIConverter.Utils library: shifts a sound's pitch without changing its length.
 using System;
 
 namespace Nyquest.MIDIConverter.Utils

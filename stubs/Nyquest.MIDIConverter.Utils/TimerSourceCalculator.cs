@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.MIDIConverter.Utils library: the pitches an NY5+ timer source can play a
-// sample at.
+// Stand-in for the maker's Nyquest.MIDIConverter.Utils library: the pitches an NY5+ timer source can play a sample at.
 using System;
 using Nyquest.Audio.Midi;
 

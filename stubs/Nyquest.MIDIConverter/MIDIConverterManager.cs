@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.MIDIConverter library: the MIDI converter, a program of its own that is
-// not rebuilt.
+// Stand-in for the maker's Nyquest.MIDIConverter library: the MIDI converter, which is not rebuilt.
 using Nyquest.MIDIConverter.Core;
 
 namespace Nyquest.MIDIConverter

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Md2FileConverter.Core library: a MIDI file of an MD2 package, with the
-// settings it is converted with.
+// Stand-in for the maker's Nyquest.Md2FileConverter.Core library: a MIDI file of an MD2 package, with its convert settings.
 using Nyquest.QFile;
 
 namespace Nyquest.Md2FileConverter.Core

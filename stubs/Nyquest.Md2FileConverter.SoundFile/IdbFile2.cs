@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Md2FileConverter.SoundFile library: an NY5 IDB file (.idb); this
-// stand-in keeps it as XML, which round-trips what the parts write.
+// Stand-in for the maker's Nyquest.Md2FileConverter.SoundFile library: an NY5 IDB file (.idb).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -13,6 +12,9 @@ using Nyquest.Core;
 
 namespace Nyquest.Md2FileConverter.SoundFile
 {
+    /// <summary>
+    /// An NY5 IDB file; this stand-in keeps it as XML, which round-trips what the parts write.
+    /// </summary>
     public class IdbFile2
     {
         public string Date { get; set; } = string.Empty;

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Md2FileConverter library: the converter to M5X, a program of its own that
-// is not rebuilt.
+// Stand-in for the maker's Nyquest.Md2FileConverter library: the converter to M5X, which is not rebuilt.
 using System.Collections.Generic;
 using Nyquest.Md2FileConverter.Core;
 
@@ -20,11 +19,9 @@ namespace Nyquest.Md2FileConverter
 
     public class Md2FileConverterOptions
     {
+        /// <param name="outputStreamProvider">where the converter writes</param>
         public Md2FileConverterOptions(MIDIConverter.IOutputStreamProvider outputStreamProvider)
         {
-            OutputStreamProvider = outputStreamProvider;
         }
-
-        public MIDIConverter.IOutputStreamProvider OutputStreamProvider { get; }
     }
 }

@@ -1,6 +1,4 @@
-// Stand-in for the maker's Nyquest.Md2FileConverter library: the MD2 package (an IDB file and MIDI files with
-// their convert settings), written by Md2FileManager and read by Md2File. This stand-in uses a plain binary
-// package of its own: "MD2S", then each file as kind, name, settings and bytes.
+// Stand-in for the maker's Nyquest.Md2FileConverter library: the MD2 package of an IDB file and MIDI files.
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -54,6 +52,10 @@ namespace Nyquest.Md2FileConverter
         public TimeBase TimeBase { get; set; } = TimeBase.Ms2048;
     }
 
+    /// <summary>
+    /// Writes MD2 packages. This stand-in uses a plain binary package of its own: "MD2S", then each file as kind,
+    /// name, settings and bytes.
+    /// </summary>
     public static class Md2FileManager
     {
         internal const string Magic = "MD2S";

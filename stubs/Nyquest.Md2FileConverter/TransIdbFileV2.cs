@@ -3,15 +3,12 @@ namespace Nyquest.Md2FileConverter
 {
     public class TransIdbFileV2
     {
+        /// <param name="filePath">the .idb file</param>
+        /// <param name="readOnly">whether the file is only read</param>
+        /// <param name="progressHandler">where the reading would report progress</param>
         public TransIdbFileV2(string filePath, bool readOnly, object progressHandler = null)
         {
-            FilePath = filePath;
-            ReadOnly = readOnly;
         }
-
-        public string FilePath { get; }
-
-        public bool ReadOnly { get; }
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
-// Stand-in for the maker's Nyquest.QFile library: the .qmd file, which packs a build's MIDI files, IDB file
-// and option file. This stand-in writes a plain binary package of its own: "QMD ", the format version, then
-// each file as name and bytes.
+// Stand-in for the maker's Nyquest.QFile library: the .qmd file, which packs a build's MIDI, IDB and option files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,6 +6,10 @@ using System.Text;
 
 namespace Nyquest.QFile
 {
+    /// <summary>
+    /// The files of a .qmd package. This stand-in writes a plain binary package of its own: "QMD ", the format
+    /// version, then each file as name and bytes.
+    /// </summary>
     public class QmdFile
     {
         public QmdFile(List<string> filePaths)

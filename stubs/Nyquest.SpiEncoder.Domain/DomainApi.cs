@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.SpiEncoder.Domain library: the SPI encoder's API. Its licence check stays
-// in force: no licence is at hand, so loading always refuses and nothing behind it runs.
+// Stand-in for the maker's Nyquest.SpiEncoder.Domain library: the SPI encoder's API, whose licence check refuses.
 using System;
 using System.Collections.Generic;
 using Nyquest.Core;

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Tools.QCode.BuildService library: the Q-Code build service, a program of
-// its own that is not rebuilt.
+// Stand-in for the maker's Nyquest.Tools.QCode.BuildService library: the Q-Code build service, which is not rebuilt.
 using Nyquest.Tools.QCode;
 
 namespace Nyquest.Tools.QCode.BuildService

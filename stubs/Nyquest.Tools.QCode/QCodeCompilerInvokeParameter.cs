@@ -1,5 +1,4 @@
-// Stand-in for the maker's Nyquest.Tools.QCode library: what the Q-Code build is started with, and the
-// messages it reports.
+// Stand-in for the maker's Nyquest.Tools.QCode library: what the Q-Code build is started with, and its messages.
 using System;
 using Nyquest.Tools.Nyasm;
 
@@ -7,16 +6,14 @@ namespace Nyquest.Tools.QCode
 {
     public class QCodeCompilerInvokeParameter
     {
+        /// <param name="qcFilePath">the Q-Code project to build</param>
         public QCodeCompilerInvokeParameter(string qcFilePath)
         {
-            QcFilePath = qcFilePath;
         }
 
         public event EventHandler<QCodeConsoleMessage> Message;
 
         public event EventHandler<NyasmConsoleProgress> ProgressChange;
-
-        public string QcFilePath { get; }
 
         /// <summary>
         /// The name of the tool that asks for the build.

@@ -5,18 +5,11 @@ namespace Nyquest.Tools.QWriter
 {
     public class QWriterInvokeParameter
     {
+        /// <param name="filePath">the file to write to the device</param>
+        /// <param name="uiCulture">the language of the tool's window</param>
         public QWriterInvokeParameter(string filePath, CultureInfo uiCulture)
         {
-            FilePath = filePath;
-            UiCulture = uiCulture;
         }
-
-        /// <summary>
-        /// The file to write to the device.
-        /// </summary>
-        public string FilePath { get; }
-
-        public CultureInfo UiCulture { get; }
 
         public bool ShowDialog { get; set; }
     }

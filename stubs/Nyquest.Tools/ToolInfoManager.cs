@@ -1,6 +1,4 @@
-// Stand-in for the maker's Nyquest.Tools library: the registry of the maker's installed tools (converters,
-// assembler, compiler, SPI encoder, Q-Code, Q-Writer, auto-update...). The tools are programs of their own
-// and none is installed with this build, so the registry finds none.
+// Stand-in for the maker's Nyquest.Tools library: the registry of the maker's installed tools (none is installed here).
 using System.Globalization;
 
 namespace Nyquest.Tools
@@ -83,15 +81,11 @@ namespace Nyquest.Tools
     /// </summary>
     public class AutoUpdateInvokeParameter
     {
+        /// <param name="productName">the product to look for updates of</param>
+        /// <param name="arguments">more arguments for the tool</param>
         public AutoUpdateInvokeParameter(string productName, string arguments = null)
         {
-            ProductName = productName;
-            Arguments = arguments;
         }
-
-        public string ProductName { get; }
-
-        public string Arguments { get; }
 
         public bool CheckForUpdates { get; set; }
 

@@ -73,11 +73,5 @@ namespace Nyquest.Undo
             undoable.Redo();
             _undoList.AddLast(undoable);
         }
-
-        public void Clear()
-        {
-            _undoList.Clear();
-            _redoStack.Clear();
-        }
     }
 }

@@ -1,22 +1,22 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.Threading;
-using QMelody.Ui.Data.Midi;
-using QMelody.Ui.Demo.Config;
-using QMelody.Ui.Encode.Infomation;
-using QMelody.Ui.Encode.Result;
-using QMelody.Ui.Encode.Result.Midi;
-using QMelody.Ui.Enum;
-using QMelody.Ui.Infomation;
-using QMelody.Ui.Service;
-using QMelody.Ui.ViewModel;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Reflection;
+    using System.Threading;
+    using QMelody.Ui.Data.Midi;
+    using QMelody.Ui.Demo.Config;
+    using QMelody.Ui.Encode.Infomation;
+    using QMelody.Ui.Encode.Result;
+    using QMelody.Ui.Encode.Result.Midi;
+    using QMelody.Ui.Enum;
+    using QMelody.Ui.Infomation;
+    using QMelody.Ui.Service;
+    using QMelody.Ui.ViewModel;
+    using Xunit;
+
     /// <summary>
     /// Jobs 80-82: converting the project, the demo script that a download builds, and the panels that
     /// show the results.
@@ -37,7 +37,7 @@ namespace Q_Midi.Tests.Melody
         {
             bool? result = null;
             using var done = new ManualResetEventSlim();
-            System.EventHandler<ConvertEventArgs> converted = (sender, e) =>
+            EventHandler<ConvertEventArgs> converted = (sender, e) =>
             {
                 result = e.Result;
                 done.Set();
@@ -59,7 +59,8 @@ namespace Q_Midi.Tests.Melody
         }
 
         /// <summary>
-        /// Raises what a finished convert hands on (UiDataService's own private raiser).
+        /// Hands on results as a finished convert does, through UiDataService's own private raiser: a
+        /// convert that has messages needs the WPF application resources for them, which Mono lacks.
         /// </summary>
         private static void Report(UiDataService service, string raiser, object results)
         {

@@ -1,15 +1,15 @@
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.IO;
-using System.Text;
-using System.Windows;
-using QMelody.Ui.File.Envelope;
-using QMelody.Ui.Model.Instrument;
-using QMelody.Ui.Service;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.IO;
+    using System.Text;
+    using System.Windows;
+    using QMelody.Ui.File.Envelope;
+    using QMelody.Ui.Model.Instrument;
+    using QMelody.Ui.Service;
+    using Xunit;
+
     /// <summary>
     /// Job 77 and the envelope sources of job 78: .env files written from a patch and read back.
     /// </summary>

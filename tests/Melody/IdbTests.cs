@@ -1,17 +1,17 @@
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.IO;
-using System.Linq;
-using System.Windows;
-using QMelody.Ui.Enum;
-using QMelody.Ui.Infomation;
-using QMelody.Ui.Model.Instrument;
-using QMelody.Ui.Model.Project;
-using QMelody.Ui.Service;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.IO;
+    using System.Linq;
+    using System.Windows;
+    using QMelody.Ui.Enum;
+    using QMelody.Ui.Infomation;
+    using QMelody.Ui.Model.Instrument;
+    using QMelody.Ui.Model.Project;
+    using QMelody.Ui.Service;
+    using Xunit;
+
     /// <summary>
     /// Jobs 68, 69 and 83: the IC series, the project's IDB files, saving and reloading them.
     /// </summary>

@@ -1,16 +1,16 @@
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Resources;
-using System.Text;
-using QMelody.Ui.Enum;
-using QMelody.Ui.Service;
-using QMelody.Ui.Utils;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Resources;
+    using System.Text;
+    using QMelody.Ui.Enum;
+    using QMelody.Ui.Service;
+    using QMelody.Ui.Utils;
+    using Xunit;
+
     /// <summary>
     /// Job 84: the language dictionaries that ResourceService.SetLanguageResource loads.
     /// </summary>

@@ -1,12 +1,12 @@
-using System.Collections.Generic;
-using System.Linq;
-using QMelody.Ui.Enum;
-using QMelody.Ui.Model.UndoRedo;
-using QMelody.Ui.Service;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System.Collections.Generic;
+    using System.Linq;
+    using QMelody.Ui.Enum;
+    using QMelody.Ui.Model.UndoRedo;
+    using QMelody.Ui.Service;
+    using Xunit;
+
     /// <summary>
     /// Jobs 73 and 74: the marks that the mark editor offers (MarkService) and undo/redo of mark edits.
     /// </summary>

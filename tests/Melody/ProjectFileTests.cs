@@ -1,23 +1,23 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using QMelody.Ui.Data.Audio;
-using QMelody.Ui.Data.Convert;
-using QMelody.Ui.Data.Envelope;
-using QMelody.Ui.Data.Idb;
-using QMelody.Ui.Data.Midi;
-using QMelody.Ui.Data.Track;
-using QMelody.Ui.Data.Version;
-using QMelody.Ui.Enum;
-using QMelody.Ui.File.Mpj2Project;
-using QMelody.Ui.Infomation;
-using QMelody.Ui.Model.Project;
-using QMelody.Ui.Service;
-using Xunit;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using QMelody.Ui.Data.Audio;
+    using QMelody.Ui.Data.Convert;
+    using QMelody.Ui.Data.Envelope;
+    using QMelody.Ui.Data.Idb;
+    using QMelody.Ui.Data.Midi;
+    using QMelody.Ui.Data.Track;
+    using QMelody.Ui.Data.Version;
+    using QMelody.Ui.Enum;
+    using QMelody.Ui.File.Mpj2Project;
+    using QMelody.Ui.Infomation;
+    using QMelody.Ui.Model.Project;
+    using QMelody.Ui.Service;
+    using Xunit;
+
     /// <summary>
     /// Jobs 63-65: new, open and save a QMelody project (.mpj2) through UiDataService and Mpj2File.
     /// </summary>
@@ -56,6 +56,8 @@ namespace Q_Midi.Tests.Melody
                 IsCreateIdbList = true,
             });
 
+            // the .mpj2 itself is written by SaveProject, whose tool version comes from the entry
+            // assembly (the program; the test host has none): Mpj2File is tested below
             Assert.Equal(folder.Combine("Song", "Song.mpj2"), service.ProjectPath);
             Assert.Equal(folder.Combine("Song", "Song.md2"), ((Ny5BcProjectSettingModel)service.ProjectSetting).DestinationPath);
             var idb = Assert.Single(service.IdbList);

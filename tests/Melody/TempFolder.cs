@@ -1,8 +1,8 @@
-using System;
-using System.IO;
-
 namespace Q_Midi.Tests.Melody
 {
+    using System;
+    using System.IO;
+
     /// <summary>
     /// A new folder under the temp path for one test's files, deleted afterwards.
     /// </summary>

@@ -62,6 +62,7 @@ namespace Q_Midi.ViewModel
             _projectService.ProjectLoaded += ProjectService_ProjectLoaded;
             _projectService.ProjectBuilded += ProjectService_ProjectBuilded;
             _projectService.ProjectClosed += ProjectService_ProjectClosed;
+            _projectService.IdbFileSaved += ProjectService_IdbFileSaved;
 
             // 沟通服务对象及其事件
             _communicatingService = communicatingService;

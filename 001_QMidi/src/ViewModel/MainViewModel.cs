@@ -93,6 +93,7 @@ namespace Q_Midi.ViewModel
         private RelayCommand _convertNy5Idb;
         private RelayCommand _convertIdbPatchList;
         private RelayCommand _openMd2File;
+        private RelayCommand _extractMd2File;
         private RelayCommand _cpuLoading;
         private RelayCommand _estimateCpuLoading;
         private RelayCommand<LanguageType> _applyLanguage;
@@ -353,6 +354,11 @@ namespace Q_Midi.ViewModel
         public RelayCommand OpenMd2FileCommand
         {
             get { return _openMd2File ?? (_openMd2File = new RelayCommand(ExecuteOpenMd2File)); }
+        }
+
+        public RelayCommand ExtractMd2FileCommand
+        {
+            get { return _extractMd2File ?? (_extractMd2File = new RelayCommand(ExecuteExtractMd2File)); }
         }
 
         public RelayCommand CpuLoadingCommand
@@ -690,8 +696,18 @@ namespace Q_Midi.ViewModel
             _projectService.ConvertToM8LX(Application.Current.MainWindow);
         }
 
+        /// <summary>
+        /// Downloads only when the tools it runs (converter, assembler, compiler, encoder, writer)
+        /// are installed and new enough; otherwise their messages go to the error list.
+        /// </summary>
         private void ExecuteDownload()
         {
+            List<Message> messages = _projectService.CheckToolChain();
+            if (messages.Count > 0)
+            {
+                ReportMessages(messages);
+                return;
+            }
             _projectService.Download(Application.Current.MainWindow);
         }
 
@@ -842,6 +858,28 @@ namespace Q_Midi.ViewModel
             }
             List<Message> messages = _projectService.OpenMd2File(filePath, projectFilePath);
             ReportMessages(messages);
+        }
+
+        /// <summary>
+        /// Extracts the MIDI files and the IDB of an .md2 file into a chosen folder (messages 70/71).
+        /// </summary>
+        private void ExecuteExtractMd2File()
+        {
+            string filePath = _dialogService.OpenMd2File(_projectService.GetProjectDirectory());
+            if (filePath == string.Empty)
+            {
+                return;
+            }
+            string directory = _dialogService.SaveProject2();
+            if (directory == string.Empty)
+            {
+                return;
+            }
+            Md2FileExtractResult result = _projectService.ExtractMd2File(filePath, directory);
+            ReportMessages(result.ErrorMessages);
+            bool success = result.ErrorMessages.Count == 0;
+            _dialogService.ShowMessageBox(MessageService.GetMessage(success ? 70 : 71), Constants.ProgramTitle, MessageBoxButton.OK,
+                success ? MessageBoxImage.Information : MessageBoxImage.Error);
         }
 
         private void ExecuteCpuLoading()
