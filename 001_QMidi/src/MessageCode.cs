@@ -1,12 +1,12 @@
 namespace Q_Midi
 {
     /// <summary>
-    /// Numbers of the project service's messages in the message dictionaries (see Utility/MessageBook.cs).
+    /// Numbers of the project service's messages in the message dictionaries (Language/Message_*.xaml).
     /// </summary>
     public static class MessageCode
     {
-        public const int UpgradeIdb = 104;
-        public const int CreateDirectoryFail = 123;
-        public const int OpenIdbFail = 128;
+        public const int UpgradeIdb = 1004;
+        public const int CreateDirectoryFail = 1023;
+        public const int OpenIdbFail = 1028;
     }
 }

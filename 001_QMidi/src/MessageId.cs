@@ -1,7 +1,7 @@
 namespace Q_Midi
 {
     /// <summary>
-    /// Numbers of messages in the message dictionaries (see Utility/MessageBook.cs).
+    /// Numbers of messages in the message dictionaries (Language/Message_*.xaml).
     /// </summary>
     public enum MessageId
     {

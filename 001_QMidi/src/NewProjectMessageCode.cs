@@ -1,7 +1,7 @@
 namespace Q_Midi
 {
     /// <summary>
-    /// Numbers of the new-project messages in the message dictionaries (see Utility/MessageBook.cs).
+    /// Numbers of the new-project messages in the message dictionaries (Language/Message_*.xaml).
     /// </summary>
     public enum NewProjectMessageCode
     {

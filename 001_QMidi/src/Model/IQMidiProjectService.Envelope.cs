@@ -630,6 +630,7 @@ namespace Q_Midi.Model
                 catch (Exception ex)
                 {
                     string errorMessage = ex.Message;
+                    envFile = null;
                 }
             }
 

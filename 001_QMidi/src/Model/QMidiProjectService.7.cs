@@ -540,6 +540,10 @@ namespace Q_Midi.Model
                                     {
                                         SetIdbFileEncodeAlgorithm(idbFile, IcSeries.NY5Plus, EncodeAlgorithm.PCM);
                                     }
+                                    else if (currentDemoSetting is Ny6DemoSetting)
+                                    {
+                                        LoadNy6DefaultIdb(idbFile, type);
+                                    }
                                     else
                                     {
 

@@ -12,12 +12,19 @@ namespace Q_Midi.ViewModel
         private string _title = string.Empty;
         private string _message = string.Empty;
         private bool _applyAll;
-        private MessageBoxResult _result = MessageBoxResult.No;
+        private MessageBoxResult _result;
         private RelayCommand<Window> _yes;
         private RelayCommand<Window> _no;
 
         public CustomMessageBoxViewModel()
+            : this(MessageBoxResult.No)
         {
+        }
+
+        /// <param name="closedResult">The Result when the window is closed without a button.</param>
+        protected CustomMessageBoxViewModel(MessageBoxResult closedResult)
+        {
+            _result = closedResult;
         }
 
         public string Title
@@ -66,7 +73,8 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// The button pressed; No when the window is closed without one.
+        /// The button pressed; No (Cancel where the box has a Cancel button) when the window is
+        /// closed without one.
         /// </summary>
         public MessageBoxResult Result
         {
@@ -77,7 +85,7 @@ namespace Q_Midi.ViewModel
         {
             get
             {
-                return _yes ?? (_yes = new RelayCommand<Window>(ExecuteYes));
+                return _yes ?? (_yes = new RelayCommand<Window>(window => Answer(window, MessageBoxResult.Yes)));
             }
         }
 
@@ -85,22 +93,16 @@ namespace Q_Midi.ViewModel
         {
             get
             {
-                return _no ?? (_no = new RelayCommand<Window>(ExecuteNo));
+                return _no ?? (_no = new RelayCommand<Window>(window => Answer(window, MessageBoxResult.No)));
             }
         }
 
-        private void ExecuteYes(Window window)
+        /// <summary>
+        /// Keeps the button pressed and closes the window.
+        /// </summary>
+        protected void Answer(Window window, MessageBoxResult result)
         {
-            _result = MessageBoxResult.Yes;
-            if (window != null)
-            {
-                window.Close();
-            }
-        }
-
-        private void ExecuteNo(Window window)
-        {
-            _result = MessageBoxResult.No;
+            _result = result;
             if (window != null)
             {
                 window.Close();

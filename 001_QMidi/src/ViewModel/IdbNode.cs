@@ -1,17 +1,12 @@
 using System.Collections.ObjectModel;
-using GalaSoft.MvvmLight;
 
 namespace Q_Midi.ViewModel
 {
     /// <summary>
     /// IDB node of the instrument tree: its tag is the IdbFile.
     /// </summary>
-    public class IdbNode : ObservableObject, ICustomTreeNode
+    public class IdbNode : CustomTreeNode
     {
-        private string _text = string.Empty;
-        private object _tag;
-        private bool _focused;
-        private bool _selected;
         private ObservableCollection<PatchTypeNode> _patchTypeNodes = new ObservableCollection<PatchTypeNode>();
 
         public IdbNode()
@@ -19,83 +14,8 @@ namespace Q_Midi.ViewModel
         }
 
         public IdbNode(string text, object tag)
+            : base(text, tag)
         {
-            _text = text;
-            _tag = tag;
-        }
-
-        /// <summary>
-        /// Text shown in the tree.
-        /// </summary>
-        public string Text
-        {
-            get
-            {
-                return _text;
-            }
-            set
-            {
-                if (_text == value)
-                {
-                    return;
-                }
-                _text = value;
-                RaisePropertyChanged("Text");
-            }
-        }
-
-        /// <summary>
-        /// The IdbFile.
-        /// </summary>
-        public object Tag
-        {
-            get
-            {
-                return _tag;
-            }
-            set
-            {
-                if (_tag == value)
-                {
-                    return;
-                }
-                _tag = value;
-                RaisePropertyChanged("Tag");
-            }
-        }
-
-        public bool Focused
-        {
-            get
-            {
-                return _focused;
-            }
-            set
-            {
-                if (_focused == value)
-                {
-                    return;
-                }
-                _focused = value;
-                RaisePropertyChanged("Focused");
-            }
-        }
-
-        public bool Selected
-        {
-            get
-            {
-                return _selected;
-            }
-            set
-            {
-                if (_selected == value)
-                {
-                    return;
-                }
-                _selected = value;
-                RaisePropertyChanged("Selected");
-            }
         }
 
         /// <summary>

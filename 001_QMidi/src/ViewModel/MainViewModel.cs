@@ -680,6 +680,8 @@ namespace Q_Midi.ViewModel
                 e.Cancel = true;
                 return;
             }
+            // The editors' players (wave preview, MIDI) stop with the window.
+            _communicatingService.ReportStopPlay();
             if (_currentProject != null)
             {
                 _projectService.CloseNewProject();

@@ -1,43 +1,9 @@
-using GalaSoft.MvvmLight;
-
 namespace Q_Midi.ViewModel
 {
-    public class Ny7EncodeAlgorithmViewModel : ViewModelBase, IEncodeAlgorithmViewModel
+    /// <summary>
+    /// The NY7 group of the encode algorithm mapping: the same switch as the NX1 group.
+    /// </summary>
+    public class Ny7EncodeAlgorithmViewModel : Nx1EncodeAlgorithmViewModel
     {
-        #region Fields
-
-        #endregion
-
-        #region Properties
-
-        bool _enable;
-        public bool EnableMapping
-        {
-            get { return this._enable; }
-            set
-            {
-                if (this._enable == value)
-                {
-                    return;
-                }
-                this._enable = value;
-                this.RaisePropertyChanged("EnableMapping");
-            }
-        }
-
-        #endregion
-
-        #region Commands
-
-        #endregion
-
-        #region Methods
-
-        public Ny7EncodeAlgorithmViewModel()
-        {
-
-        }
-
-        #endregion
     }
 }

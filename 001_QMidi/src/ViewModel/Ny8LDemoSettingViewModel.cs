@@ -1,14 +1,10 @@
-using System.Windows;
-using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.CommandWpf;
-
 namespace Q_Midi.ViewModel
 {
     /// <summary>
     /// Demo (chip) settings of an NY8L project: the oscillator and the patch points of the two
-    /// tones.
+    /// tones. Of its base it uses only the OK and Cancel commands.
     /// </summary>
-    public class Ny8LDemoSettingViewModel : ViewModelBase
+    public class Ny8LDemoSettingViewModel : ProjectSettingsViewModel
     {
         private Ny8LOscillator _oscillator = Ny8LOscillator.Osc_8000000;
         private Ny8LTonePatchPoint _tone1PatchPoint = Ny8LTonePatchPoint.Point_4;
@@ -16,42 +12,6 @@ namespace Q_Midi.ViewModel
         public Ny8LDemoSettingViewModel()
         {
         }
-        #region command
-        private RelayCommand<Window> _ok;
-        private void ExecuteOk(Window window)
-        {
-            if (window == null)
-            {
-                return;
-            }
-            window.DialogResult = true;
-            window.Close();
-        }
-        private RelayCommand<Window> _cancel;
-        private void ExecuteCancel(Window window)
-        {
-            if (window == null)
-            {
-                return;
-            }
-            window.DialogResult = false;
-            window.Close();
-        }
-        public RelayCommand<Window> OkCommand
-        {
-            get
-            {
-                return _ok ?? (_ok = new RelayCommand<Window>(ExecuteOk));
-            }
-        }
-        public RelayCommand<Window> CancelCommand
-        {
-            get
-            {
-                return _cancel ?? (_cancel = new RelayCommand<Window>(ExecuteCancel));
-            }
-        }
-        #endregion
         #region property
         public Ny8LOscillator Oscillator
         {

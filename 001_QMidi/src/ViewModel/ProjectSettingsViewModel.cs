@@ -22,13 +22,14 @@ namespace Q_Midi.ViewModel
         private VoiceOutputModeEnum _voiceOutput = VoiceOutputModeEnum.PushPull;
         private double _outputVolume = 100d;
         private bool _noiseFilter = false;
-        private PwmCurrentType _pwmCurrent = PwmCurrentType.Normal;
+        private PwmCurrent _pwmCurrent = PwmCurrent.Normal;
         private bool _isEngineerMode = false;
         private bool _encryption = true;
         private bool _crossFade = false;
         private bool _linearVelocity = false;
         private ObservableCollection<double> _timeIntervals;
         private double _timeInterval = 5.120d;
+        private int _decayTime = 50;
         public ProjectSettingsViewModel()
         {
             _timeIntervals = new ObservableCollection<double>();
@@ -238,7 +239,7 @@ namespace Q_Midi.ViewModel
             get { return _noiseFilter; }
         }
 
-        public PwmCurrentType PwmCurrent
+        public PwmCurrent PwmCurrent
         {
             set
             {
@@ -335,6 +336,20 @@ namespace Q_Midi.ViewModel
             {
                 return _timeInterval;
             }
+        }
+
+        public int DecayTime
+        {
+            set
+            {
+                if (_decayTime == value)
+                {
+                    return;
+                }
+                _decayTime = value;
+                RaisePropertyChanged("DecayTime");
+            }
+            get { return _decayTime; }
         }
 
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
@@ -27,9 +28,11 @@ namespace Q_Midi.ViewModel
         private IdbFile _currentIdbFile = null;
         private ObservableCollection<MidFile> _midFiles = new ObservableCollection<MidFile>();
         private ObservableCollection<MidPackFile> _midPackFiles = new ObservableCollection<MidPackFile>();
+        private SynchronizationContext _synchronizationContext;
 
         private RelayCommand _newIdb;
         private RelayCommand _addIdb;
+        private RelayCommand _addNy5Idb;
         private RelayCommand<IdbFile> _removeIdb;
         private RelayCommand<IdbFile> _moveUpIdb;
         private RelayCommand<IdbFile> _moveDownIdb;
@@ -79,9 +82,11 @@ namespace Q_Midi.ViewModel
             _projectService.MidPackFileMidIndexChanged += ProjectService_MidPackFilesChanged;
             _projectService.MidPackFileMidiFileAdded += ProjectService_MidPackFilesChanged;
             _projectService.MidPackFileMidiFileRemoved += ProjectService_MidPackFilesChanged;
+            _projectService.MidChanged += ProjectService_MidChanged;
 
             _dialogService = dialogService;
             _communicatingService = communicatingService;
+            _synchronizationContext = SynchronizationContext.Current;
         }
 
         #endregion
@@ -132,6 +137,14 @@ namespace Q_Midi.ViewModel
         public RelayCommand AddIdbCommand
         {
             get { return _addIdb ?? (_addIdb = new RelayCommand(ExecuteAddIdb)); }
+        }
+
+        /// <summary>
+        /// Converts an NY5 IDB into an .idb3 file in the project's IDB folder and adds it.
+        /// </summary>
+        public RelayCommand AddNy5IdbCommand
+        {
+            get { return _addNy5Idb ?? (_addNy5Idb = new RelayCommand(ExecuteAddNy5Idb)); }
         }
 
         public RelayCommand<IdbFile> RemoveIdbCommand
@@ -294,6 +307,58 @@ namespace Q_Midi.ViewModel
             RefreshMidFiles();
         }
 
+        /// <summary>
+        /// The file watcher reports a project MIDI file changed, renamed or deleted on disk; it runs on
+        /// another thread, so the project is updated on the thread that created this view model.
+        /// </summary>
+        private void ProjectService_MidChanged(object sender, MidChangedEventArgs e)
+        {
+            _synchronizationContext.Send(SyncMidFile, e);
+        }
+
+        /// <summary>
+        /// A changed file is reloaded and a renamed one follows its new name; for a deleted file the
+        /// user may pick another MIDI file in its place (message 1006), else it leaves the project.
+        /// </summary>
+        private void SyncMidFile(object obj)
+        {
+            MidChangedEventArgs e = obj as MidChangedEventArgs;
+            if (e == null || _projectService.GetCurrentMidFiles() == null)
+            {
+                return;
+            }
+
+            string filePath = e.OldFullPath != string.Empty ? e.OldFullPath : e.FullPath;
+            MidFile midFile = _projectService.GetCurrentMidFiles().FirstOrDefault(file => file.FilePath == filePath);
+            if (midFile == null)
+            {
+                return;
+            }
+
+            if (e.OldFullPath != string.Empty)
+            {
+                _projectService.ReplaceMidFile(midFile, e.OldFullPath, e.FullPath);
+            }
+            else if (File.Exists(e.FullPath))
+            {
+                _projectService.ReloadMidFile(midFile);
+            }
+            else
+            {
+                string message = MessageService.GetMessage(1006, Path.GetFileName(e.FullPath));
+                if (_dialogService.ShowMessageBox(message, "Q-MIDI", MessageBoxButton.YesNo, MessageBoxImage.Hand) == MessageBoxResult.Yes)
+                {
+                    string newFilePath = _dialogService.OpenMidi(Path.GetDirectoryName(e.FullPath));
+                    if (newFilePath != string.Empty)
+                    {
+                        _projectService.ReplaceMidFile(midFile, e.FullPath, newFilePath);
+                        return;
+                    }
+                }
+                _projectService.DeleteMidFile(e.FullPath);
+            }
+        }
+
         #endregion
 
         #region IDB
@@ -352,6 +417,19 @@ namespace Q_Midi.ViewModel
             _projectService.AddOldNewIdbFiles(new string[] { filePath });
         }
 
+        private void ExecuteAddNy5Idb()
+        {
+            if (!CanEdit())
+            {
+                return;
+            }
+            string filePath = _dialogService.AddNy5Idb();
+            if (filePath != string.Empty)
+            {
+                _projectService.AddNewIdb(_projectService.OpenNy5Idb(filePath));
+            }
+        }
+
         private void ExecuteRemoveIdb(IdbFile idbFile)
         {
             if (idbFile != null && CanEdit())
@@ -398,7 +476,8 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// Merges another IDB into the current one.
+        /// Merges another IDB into the current one, unless its files clash with the current IDB's
+        /// (the clashes go to the error list); the other panes then show the merged IDB.
         /// </summary>
         private void ExecuteMergeIdb()
         {
@@ -407,10 +486,23 @@ namespace Q_Midi.ViewModel
                 return;
             }
             string filePath = _dialogService.OpenIdb2(_projectService.GetIdbFileDirectory());
-            if (filePath != string.Empty)
+            if (filePath == string.Empty)
             {
-                _projectService.CombineIdb(filePath);
+                return;
             }
+            IdbFile idbFile = _projectService.OpenNewIdbFile(filePath);
+            if (idbFile == null)
+            {
+                return;
+            }
+            List<Message> messages = _projectService.CheckMergeIdb(idbFile);
+            if (messages.Count > 0)
+            {
+                _communicatingService.ReportMessages(messages);
+                return;
+            }
+            _projectService.CombineIdb(idbFile);
+            _communicatingService.ReportIdbFileMerged(_projectService.GetCurrentIdbFile());
         }
 
         private void ExecuteAddDefaultIdb(DefaultIdbType type)

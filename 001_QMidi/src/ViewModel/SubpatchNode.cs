@@ -1,99 +1,17 @@
-using GalaSoft.MvvmLight;
-
 namespace Q_Midi.ViewModel
 {
     /// <summary>
     /// Subpatch node of the instrument tree: its tag is a PitchSection or a Timbre.
     /// </summary>
-    public class SubpatchNode : ObservableObject, ICustomTreeNode
+    public class SubpatchNode : CustomTreeNode
     {
-        private string _text = string.Empty;
-        private object _tag;
-        private bool _focused;
-        private bool _selected;
-
         public SubpatchNode()
         {
         }
 
         public SubpatchNode(string text, object tag)
+            : base(text, tag)
         {
-            _text = text;
-            _tag = tag;
-        }
-
-        /// <summary>
-        /// Text shown in the tree.
-        /// </summary>
-        public string Text
-        {
-            get
-            {
-                return _text;
-            }
-            set
-            {
-                if (_text == value)
-                {
-                    return;
-                }
-                _text = value;
-                RaisePropertyChanged("Text");
-            }
-        }
-
-        /// <summary>
-        /// The PitchSection or Timbre.
-        /// </summary>
-        public object Tag
-        {
-            get
-            {
-                return _tag;
-            }
-            set
-            {
-                if (_tag == value)
-                {
-                    return;
-                }
-                _tag = value;
-                RaisePropertyChanged("Tag");
-            }
-        }
-
-        public bool Focused
-        {
-            get
-            {
-                return _focused;
-            }
-            set
-            {
-                if (_focused == value)
-                {
-                    return;
-                }
-                _focused = value;
-                RaisePropertyChanged("Focused");
-            }
-        }
-
-        public bool Selected
-        {
-            get
-            {
-                return _selected;
-            }
-            set
-            {
-                if (_selected == value)
-                {
-                    return;
-                }
-                _selected = value;
-                RaisePropertyChanged("Selected");
-            }
         }
     }
 }

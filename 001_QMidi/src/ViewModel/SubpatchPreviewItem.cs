@@ -626,10 +626,10 @@ namespace Q_Midi.ViewModel
                             var pitsection = _content as PitchSection;
                             RefreshHeadTailSamples(pitsection);
                         }
-                        else if (_content is Percussion)
+                        else if (_content is Timbre)
                         {
-                            var percussion = _content as Percussion;
-                            RefreshHeadTailSamples(percussion.ApplyTimbre);
+                            var timbre = _content as Timbre;
+                            RefreshHeadTailSamples(timbre);
                         }
                         break;
                     }
@@ -720,10 +720,10 @@ namespace Q_Midi.ViewModel
                             var pitsection = _content as PitchSection;
                             RefreshHeadTailSamples(pitsection);
                         }
-                        else if (_content is Percussion)
+                        else if (_content is Timbre)
                         {
-                            var percussion = _content as Percussion;
-                            RefreshHeadTailSamples(percussion.ApplyTimbre);
+                            var timbre = _content as Timbre;
+                            RefreshHeadTailSamples(timbre);
                         }
                         break;
                     }

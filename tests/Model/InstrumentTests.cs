@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Q_Midi.Model;
+using Q_Midi.Tests.Melody;
+using Q_Midi.Utility;
+using Xunit;
+
+namespace Q_Midi.Tests.Model
+{
+    /// <summary>
+    /// Jobs 14, 15 and 17: wave files into instruments and percussions, instrument tree edits and the
+    /// pitch ranges of the piano.
+    /// </summary>
+    [Collection("Model")]
+    public class InstrumentTests
+    {
+        [Fact]
+        public void ImportedWavesBecomePitchSectionsInBasePitchOrderAndLeaveWithTheirWave()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            string high = TestWave.Write(folder.Combine("high.wav"), 16000, TestWave.Ramp(1000), 72, 200, 900);
+            string low = TestWave.Write(folder.Combine("low.wav"), 16000, TestWave.Ramp(64010), 60);
+            var wavAdded = new List<WavFile>();
+            var sectionsAdded = new List<PitchSection>();
+            var sectionsRemoved = new List<PitchSection>();
+            service.WavFileAdded += (s, e) => wavAdded.AddRange(e.WavFiles);
+            service.PitchSectionAdded += (s, e) => sectionsAdded.AddRange(e.PitchSections);
+            service.PitchSectionRemoved += (s, e) => sectionsRemoved.AddRange(e.PitchSections);
+
+            service.AddWav(new[] { high, low });
+            List<WavFile> sources = project.CurrentIdbFile.SourceFiles;
+            Assert.Equal(new[] { high, low }, sources.Select(w => w.FilePath));
+            Assert.Equal(sources, wavAdded);
+            Instrument piano = project.CurrentIdbFile.Instruments[0];
+            service.AddPitchSection2(piano, sources.ToList());
+
+            Assert.Equal(new[] { 60, 72 }, piano.PitchSections.Select(p => p.BasePitch));
+            Assert.Equal(sectionsAdded, new[] { piano.PitchSections[1], piano.PitchSections[0] });
+            PitchSection lowSection = piano.PitchSections[0];
+            PitchSection highSection = piano.PitchSections[1];
+            Assert.Equal("Acoustic Grand Piano_60", lowSection.Name);
+            Assert.Equal((60, 60), (lowSection.MinPitch, lowSection.MaxPitch));
+            Assert.Equal(4001, lowSection.SynthesizeWavTime);
+            Assert.Equal(4000, highSection.SynthesizeWavTime);
+            Assert.NotNull(lowSection.Ny7EncodeAlgorithm);
+            Assert.Null(lowSection.NxpEncodeAlgorithm);
+            Assert.Equal((200L, 900L), (highSection.LoopRange.Start, highSection.LoopRange.End));
+            Assert.Equal(new[] { 0.0, 200.0, 63999.0 }, highSection.SynthesizeAmplitudeNodes.Select(n => n.Abscissa));
+            Assert.True(project.IsDirty);
+
+            service.RemoveWav(sources[0]);
+
+            Assert.Equal(new[] { lowSection }, piano.PitchSections);
+            Assert.Equal(new[] { highSection }, sectionsRemoved);
+            Assert.Equal(new[] { low }, sources.Select(w => w.FilePath));
+        }
+
+        [Fact]
+        public void WaveImportedIntoAPercussionBecomesItsAppliedTimbre()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            WavFile wav = service.OpenWavFile(TestWave.Write(folder.Combine("snare.wav"), 8000, TestWave.Ramp(1000), 60, 100, 999));
+            Percussion snare = project.CurrentIdbFile.Percussions[38];
+            var added = new List<Timbre>();
+            service.TimbreAdded += (s, e) => added.AddRange(e.Timbres);
+
+            service.NewTimbre(snare, wav);
+
+            Timbre timbre = Assert.Single(snare.Timbres);
+            Assert.Same(timbre, snare.ApplyTimbre);
+            Assert.Equal(new[] { timbre }, added);
+            Assert.Equal("Acoustic Snare_38", timbre.Name);
+            Assert.Equal(38, timbre.BasePitch);
+            Assert.Same(wav, timbre.SourceFile);
+            Assert.Equal(4000, timbre.SynthesizeWavTime);
+            Assert.Equal(new[] { 0.0, 100.0, 31999.0 }, timbre.SynthesizeAmplitudeNodes.Select(n => n.Abscissa));
+            Assert.NotNull(timbre.Ny7EncodeAlgorithm);
+        }
+
+        [Fact]
+        public void PastedPitchSectionIsRenamedClampedAndGetsACopyOfItsWaveUnderAFreeName()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            IdbFile idb = project.CurrentIdbFile;
+            string own = TestWave.Write(Path.Combine(idb.TempDirectory, "piano.wav"), 8000, TestWave.Ramp(100), 60);
+            service.AddWav(new[] { own });
+            string other = TestWave.Write(folder.Combine("Other", "piano.wav"), 8000, TestWave.Ramp(300), 30);
+            var section = new PitchSection { Name = "Other_30", SourceFile = service.OpenWavFile(other), BasePitch = 10, MinPitch = 5, MaxPitch = 40 };
+            var changed = new List<Instrument>();
+            service.InstrumentChanged += (s, e) => changed.Add(e.ChangedInstrument);
+
+            Instrument strings = idb.Instruments[48];
+            service.PastePitchSections(strings, new List<PitchSection> { section });
+
+            Assert.Same(section, Assert.Single(strings.PitchSections));
+            Assert.Equal("String Ensemble 1_24", section.Name);
+            Assert.Equal((24, 24, 40), (section.BasePitch, section.MinPitch, section.MaxPitch));
+            string copy = Path.Combine(idb.TempDirectory, "piano_1.wav");
+            Assert.Equal(copy, section.SourceFile.FilePath);
+            Assert.True(File.Exists(copy));
+            Assert.Equal(new[] { own, copy }, idb.SourceFiles.Select(w => w.FilePath));
+            Assert.Equal(new[] { strings }, changed);
+        }
+
+        [Fact]
+        public void PitchSectionsMoveDownAndExchangePlaces()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            Instrument piano = project.CurrentIdbFile.Instruments[0];
+            PitchSection a = new PitchSection { Name = "a" }, b = new PitchSection { Name = "b" }, c = new PitchSection { Name = "c" };
+            foreach (PitchSection section in new[] { a, b, c })
+            {
+                piano.PitchSections.Add(section);
+            }
+            var indexes = new List<string>();
+            service.PitchSectionIndexChanged += (s, e) => indexes.Add(e.OldIndex + ">" + e.NewIndex);
+
+            service.MoveDownPitchSections(piano, new List<PitchSection> { a, c });
+            Assert.Equal(new[] { b, a, c }, piano.PitchSections);
+            service.ExchangePitchSectionIndex(piano, 2, 0);
+            Assert.Equal(new[] { c, b, a }, piano.PitchSections);
+            Assert.Equal(new[] { "2>0" }, indexes);
+            Assert.True(project.IsDirty);
+        }
+
+        [Fact]
+        public void AutoPitchRangeSplitsTheSupportedKeysInBasePitchOrder()
+        {
+            var instrument = new Instrument { Name = "Piano" };
+            PitchSection high = new PitchSection { BasePitch = 96 }, low = new PitchSection { BasePitch = 36 }, middle = new PitchSection { BasePitch = 60 };
+            foreach (PitchSection section in new[] { high, low, middle })
+            {
+                instrument.PitchSections.Add(section);
+            }
+
+            PitchUtility.AutoPitchRange(instrument);
+
+            Assert.Equal((24, 55), (low.MinPitch, low.MaxPitch));
+            Assert.Equal((56, 87), (middle.MinPitch, middle.MaxPitch));
+            Assert.Equal((88, 119), (high.MinPitch, high.MaxPitch));
+        }
+    }
+}

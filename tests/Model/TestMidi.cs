@@ -1,0 +1,33 @@
+using System.IO;
+using NAudio.Midi;
+
+namespace Q_Midi.Tests.Model
+{
+    /// <summary>
+    /// Writes a one-track Standard MIDI File (480 ticks a quarter, 120 bpm) whose notes all play one
+    /// program on one channel.
+    /// </summary>
+    internal static class TestMidi
+    {
+        public static string Write(string path, int channel, int program, params (int note, long start, int length)[] notes)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var events = new MidiEventCollection(1, 480);
+            events.AddTrack();
+            events.AddEvent(new TempoEvent(500000, 0), 0);
+            events.AddEvent(new PatchChangeEvent(0, channel, program), 0);
+            long end = 0;
+            foreach (var (note, start, length) in notes)
+            {
+                var on = new NoteOnEvent(start, channel, note, 100, length);
+                events.AddEvent(on, 0);
+                events.AddEvent(on.OffEvent, 0);
+                end = System.Math.Max(end, start + length);
+            }
+            events.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, end), 0);
+            events.PrepareForExport();
+            NAudio.Midi.MidiFile.Export(path, events);
+            return path;
+        }
+    }
+}
