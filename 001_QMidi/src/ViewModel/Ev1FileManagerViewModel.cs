@@ -275,7 +275,7 @@ namespace Q_Midi.ViewModel
 						if (result == MessageBoxResult.Yes)
 						{
 							string dir = System.IO.Path.GetDirectoryName(e.FullPath);
-							string newPath = _dialogService.AddSingleEnvFile(dir);
+							string newPath = _dialogService.OpenEv1(dir);
 							if (newPath != string.Empty)
 							{
 								_projectService.ReplaceEv1(e.FullPath, newPath);

@@ -420,7 +420,7 @@ namespace Q_Midi.ViewModel
                     if (deleteResult == MessageBoxResult.Yes)
                     {
                         string dirName = Path.GetDirectoryName(newEvArgs.FullPath);
-                        string refixEv2 = this._dialogService.AddSingleEnvFile(dirName);
+                        string refixEv2 = this._dialogService.OpenEv2(dirName);
                         if (refixEv2 != string.Empty)
                         {
                             this._projectService.ReplaceEv2(newEvArgs.FullPath, refixEv2);

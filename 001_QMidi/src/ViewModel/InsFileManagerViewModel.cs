@@ -684,7 +684,7 @@ namespace Q_Midi.ViewModel
 					if (_dialogService.ShowMessageBox(message, "Q-MIDI", MessageBoxButton.YesNo, MessageBoxImage.Hand) == MessageBoxResult.Yes)
 					{
 						string dir = Path.GetDirectoryName(args.FullPath);
-						string newInsFile = _dialogService.AddSingleEnvFile(dir);
+						string newInsFile = _dialogService.AddSingleInsFile(dir);
 						
 						if (newInsFile != string.Empty)
 							_projectService.ReplaceInsFile(args.FullPath, newInsFile);

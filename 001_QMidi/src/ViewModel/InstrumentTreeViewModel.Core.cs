@@ -84,6 +84,7 @@ namespace Q_Midi.ViewModel
             _communicatingService.ClearAll += CommunicatingService_ClearAll;
             _communicatingService.IdbFileMerged += CommunicatingService_IdbFileMerged;
             _communicatingService.AgentMode += CommunicatingService_AgentMode;
+            _communicatingService.ErrorInstrument += CommunicatingService_ErrorInstrument;
         }
 
         #endregion
@@ -324,6 +325,29 @@ namespace Q_Midi.ViewModel
         private void CommunicatingService_AgentMode(object sender, AgentModeEventArgs e)
         {
             _isAgentsMode = e.AgentMode;
+        }
+
+        /// <summary>
+        /// The error list jumps to the instrument an error names: its node becomes the selected one
+        /// and the editors follow it.
+        /// </summary>
+        private void CommunicatingService_ErrorInstrument(object sender, EditInstrumentEventArgs e)
+        {
+            PatchNode patchNode = GetPatchNode(e.EditInstrument);
+            if (patchNode == null)
+            {
+                return;
+            }
+            foreach (ICustomTreeNode node in _newIdbTreeSelectedNodes)
+            {
+                node.Focused = false;
+                node.Selected = false;
+            }
+            _newIdbTreeSelectedNodes.Clear();
+            patchNode.Focused = true;
+            patchNode.Selected = true;
+            _newIdbTreeSelectedNodes.Add(patchNode);
+            _communicatingService.ReportEditInstrument(e.EditInstrument);
         }
 
         #endregion
