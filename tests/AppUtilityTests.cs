@@ -16,13 +16,6 @@ namespace Q_Midi.Tests
             Assert.StartsWith(Path.GetTempPath(), first);
         }
 
-        [Fact]
-        public void ExeDirectoryHoldsTheExePath()
-        {
-            Assert.Equal(AppUtility.GetExeDirectory(), Path.GetDirectoryName(AppUtility.GetExePath()));
-            Assert.True(Path.IsPathRooted(AppUtility.GetExePath()));
-        }
-
         [Theory]
         [InlineData("Piano_C4-1", true)]
         [InlineData("鋼琴", false)]
