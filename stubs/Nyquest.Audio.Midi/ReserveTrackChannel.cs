@@ -12,12 +12,10 @@ namespace Nyquest.Audio.Midi
     /// </summary>
     public class ReserveTrackChannel : IMidiModify
     {
-        private readonly ModifyMidiEventBy _modifyBy;
         private readonly List<int> _usedTracks;
 
         public ReserveTrackChannel(ModifyMidiEventBy modifyBy, List<int> usedTracks)
         {
-            _modifyBy = modifyBy;
             _usedTracks = usedTracks ?? new List<int>();
         }
 

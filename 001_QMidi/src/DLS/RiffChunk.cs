@@ -21,13 +21,10 @@ namespace Q_Midi.DLS
         {
             _reader = reader;
             ChunkID = chunkID;
-            Size = size;
             _endPosition = reader.BaseStream.Position + size;
         }
 
         public string ChunkID { get; private set; }
-
-        public long Size { get; private set; }
 
         /// <summary>
         /// Reads the chunk header at the reader's position: the ID and the little-endian size.

@@ -12,7 +12,6 @@ namespace Q_Midi.ViewModel
     /// </summary>
     public class PasswordWindowViewModel : ViewModelBase
     {
-        private string _password = string.Empty;
         private bool _isEngineerMode;
         private bool _isAgentsMode;
         private RelayCommand<Window> _ok;
@@ -20,20 +19,6 @@ namespace Q_Midi.ViewModel
 
         public PasswordWindowViewModel()
         {
-        }
-
-        public string Password
-        {
-            get { return _password; }
-            set
-            {
-                if (_password == value)
-                {
-                    return;
-                }
-                _password = value;
-                RaisePropertyChanged("Password");
-            }
         }
 
         public bool IsEngineerMode

@@ -1,5 +1,3 @@
-using QMelody.Ui.Encode.Result;
-
 namespace QMelody.Ui.Encode;
 
 /// <summary>
@@ -7,5 +5,4 @@ namespace QMelody.Ui.Encode;
 /// </summary>
 internal interface IEncode
 {
-    IEncodeResult Encode(EncodeConfig encodeConfig);
 }

@@ -11,10 +11,5 @@ namespace QMelody.Ui.File
         /// 讀取檔案，失敗時以 message 回報並傳回 null
         /// </summary>
         IFileInfo Read(Action<string> message, string path);
-
-        /// <summary>
-        /// 寫入檔案，失敗時以 message 回報並傳回 false
-        /// </summary>
-        bool Write(Action<string> message, IFileInfo fileInfo);
     }
 }

@@ -5,9 +5,5 @@ namespace QMelody.Ui.File
     /// </summary>
     public interface IFileInfo
     {
-        /// <summary>
-        /// 檔案路徑
-        /// </summary>
-        string FilePath { get; set; }
     }
 }

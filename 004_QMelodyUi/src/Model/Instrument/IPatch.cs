@@ -1,5 +1,3 @@
-using QMelody.Ui.Enum;
-
 namespace QMelody.Ui.Model.Instrument
 {
     /// <summary>
@@ -11,11 +9,6 @@ namespace QMelody.Ui.Model.Instrument
         /// 名稱
         /// </summary>
         string Name { get; }
-
-        /// <summary>
-        /// 音色類型
-        /// </summary>
-        PatchType Type { get; }
 
         /// <summary>
         /// 更改名稱
