@@ -22,6 +22,7 @@ using Nyquest.Tools;
 using Q_Midi.Service;
 using Q_Midi.SharedComponent;
 using Q_Midi.SharedComponent.EventArg;
+using Q_Midi.Utility;
 using Q_Midi.SharedComponent.Utility;
 using Q_Midi.View;
 using Q_Midi.ViewModel;

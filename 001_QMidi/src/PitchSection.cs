@@ -1,4 +1,5 @@
 using GalaSoft.MvvmLight;
+using Nyquest.Gui;
 using Nyquest.Tools;
 using Q_Midi.Properties;
 using System;

@@ -7,6 +7,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using Nyquest.Audio;
+using Nyquest.Tools;
 
 namespace Q_Midi.ViewModel
 {

@@ -15,6 +15,7 @@ using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Win32;
 using Q_Midi.Service;
 using Q_Midi.Utility;
+using QMelody.Ui;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -11,6 +11,8 @@ using GalaSoft.MvvmLight.Command;
 using Q_Midi.Utility;
 using Microsoft.Win32;
 using Q_Midi.WCFService;
+using QMelody.Ui;
+using Nyquest.QFile;
 
 namespace Q_Midi.ViewModel
 {

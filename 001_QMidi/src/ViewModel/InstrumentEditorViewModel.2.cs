@@ -1,4 +1,6 @@
 #region Using Directives
+using Nyquest.Audio;
+using Nyquest.Tools;
 
 using Q_Midi.Model;
 using Q_Midi.Service;

@@ -1,5 +1,7 @@
 using System;
+using System.Speech.Synthesis;
 using GalaSoft.MvvmLight;
+using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;

@@ -1,6 +1,9 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
+using Nyquest.Audio;
+using Nyquest.SpiEncoder.Domain;
+using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;

@@ -1,6 +1,11 @@
 using Microsoft.Win32;
+using Nyquest.Bin;
+using Nyquest.Gui;
+using Nyquest.Tools;
+using QMelody.Ui;
 using System;
 using System.Collections.Generic;
+using System.Speech.Synthesis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

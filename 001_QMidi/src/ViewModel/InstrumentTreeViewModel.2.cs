@@ -1,3 +1,4 @@
+using System.Windows.Interactivity;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
@@ -7,6 +8,8 @@ using System.Windows.Input;
 using Q_Midi.Utility;
 using System.Windows;
 using Q_Midi.View;
+using System.Speech.Synthesis;
+using System.Speech.AudioFormat;
 using System.Collections.Specialized;
 using System.IO;
 using Q_Midi.Service;

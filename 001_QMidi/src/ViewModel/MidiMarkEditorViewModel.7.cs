@@ -5,6 +5,7 @@ using Nyquest.Undo;
 using Q_Midi.Model;
 using Q_Midi.UndoRedo;
 using Q_Midi.Utility;
+using QMelody.Ui;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

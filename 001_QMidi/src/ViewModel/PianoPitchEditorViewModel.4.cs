@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using Nyquest.Audio.Wave;
 using Q_Midi.Converters;
 using Q_Midi.Model;
 using Q_Midi.Service;
