@@ -283,14 +283,14 @@ namespace Q_Midi.Tests.Model
             loaded.ConvertAllIdbPatchList();
 
             string[] lines = File.ReadAllLines(folder.Combine("Instrument DataBase", "Song.lst"));
-            Assert.Equal("000 : Acoustic Grand Piano", lines[1]);
+            Assert.Equal("000 : Acoustic_Grand_Piano", lines[1]);
             Assert.StartsWith("Piano_48  NY6 Rom Size = ", lines[3]);
             Assert.StartsWith("Piano_48  NY7 Rom Size = ", lines[4]);
             Assert.StartsWith("-----", lines[5]);
             Assert.StartsWith("Piano_72  NY6 Rom Size = ", lines[6]);
-            Assert.Contains("038 : Acoustic Snare", lines);
+            Assert.Contains("038 : Acoustic_Snare", lines);
             Assert.Contains(lines, line => line.StartsWith("Snare_38  NY7 Rom Size = ") && line.EndsWith(" Words"));
-            Assert.DoesNotContain(lines, line => line.Contains("Bright Acoustic Piano"));
+            Assert.DoesNotContain(lines, line => line.Contains("Bright_Acoustic_Piano"));
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(sectionsAdded, new[] { piano.PitchSections[1], piano.PitchSections[0] });
             PitchSection lowSection = piano.PitchSections[0];
             PitchSection highSection = piano.PitchSections[1];
-            Assert.Equal("Acoustic Grand Piano_60", lowSection.Name);
+            Assert.Equal("Acoustic_Grand_Piano_60", lowSection.Name);
             Assert.Equal((60, 60), (lowSection.MinPitch, lowSection.MaxPitch));
             Assert.Equal(4001, lowSection.SynthesizeWavTime);
             Assert.Equal(4000, highSection.SynthesizeWavTime);
@@ -72,7 +72,7 @@ namespace Q_Midi.Tests.Model
             Timbre timbre = Assert.Single(snare.Timbres);
             Assert.Same(timbre, snare.ApplyTimbre);
             Assert.Equal(new[] { timbre }, added);
-            Assert.Equal("Acoustic Snare_38", timbre.Name);
+            Assert.Equal("Acoustic_Snare_38", timbre.Name);
             Assert.Equal(38, timbre.BasePitch);
             Assert.Same(wav, timbre.SourceFile);
             Assert.Equal(4000, timbre.SynthesizeWavTime);
@@ -97,7 +97,7 @@ namespace Q_Midi.Tests.Model
             service.PastePitchSections(strings, new List<PitchSection> { section });
 
             Assert.Same(section, Assert.Single(strings.PitchSections));
-            Assert.Equal("String Ensemble 1_24", section.Name);
+            Assert.Equal("String_Ensemble_1_24", section.Name);
             Assert.Equal((24, 24, 40), (section.BasePitch, section.MinPitch, section.MaxPitch));
             string copy = Path.Combine(idb.TempDirectory, "piano_1.wav");
             Assert.Equal(copy, section.SourceFile.FilePath);

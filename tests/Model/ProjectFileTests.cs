@@ -47,11 +47,11 @@ namespace Q_Midi.Tests.Model
             IdbFile read = service.OpenNewIdbFile(idbPath);
             Assert.NotNull(read);
             Assert.Equal(128, read.Instruments.Count);
-            Assert.Equal("Acoustic Grand Piano", read.Instruments[0].Name);
+            Assert.Equal("Acoustic_Grand_Piano", read.Instruments[0].Name);
             Assert.Equal(127, read.Instruments[127].Number);
             Assert.Equal("Gunshot", read.Instruments[127].Name);
             Assert.Equal(128, read.Percussions.Count);
-            Assert.Equal("Acoustic Bass Drum", read.Percussions[35].Name);
+            Assert.Equal("Acoustic_Bass_Drum", read.Percussions[35].Name);
 
             MprFile mpr = new MprFileReader().Read(project.FilePath);
             Assert.Equal(new[] { "NY7A", "NY7BC" }, mpr.DemoConfigs.Select(c => c.Name));
