@@ -565,7 +565,7 @@ namespace Q_Midi.ViewModel
 
         /// <summary>
         /// Writes _track directly rather than through Track, then raises both notifications by hand
-        /// so the view gets the new list and its default together. Event markers offer tracks 1 and
+        /// so the view gets the new list and its default together. Envelope markers offer tracks 1 and
         /// 2 with default 1. Instrument markers offer only 3. Any other type offers only 1.
         /// </summary>
         private void RefreshTrackNumbers()
@@ -597,7 +597,7 @@ namespace Q_Midi.ViewModel
 
         /// <summary>
         /// Sets the highest M number from the IC series, then rebuilds the items in place and
-        /// always reselects the first one. Event markers get "E0" to "E15" and instrument markers
+        /// always reselects the first one. Envelope markers get "E0" to "E15" and instrument markers
         /// "I0" to "I15" (16 items each). Other types get "M1" up to "M" plus the maximum, the only
         /// list the maximum affects.
         /// </summary>

@@ -13,10 +13,6 @@ namespace Q_Midi.ViewModel
         private bool _focused;
         private bool _selected;
 
-        protected CustomTreeNode()
-        {
-        }
-
         protected CustomTreeNode(string text, object tag)
         {
             _text = text;
@@ -32,15 +28,6 @@ namespace Q_Midi.ViewModel
             {
                 return _text;
             }
-            set
-            {
-                if (_text == value)
-                {
-                    return;
-                }
-                _text = value;
-                RaisePropertyChanged("Text");
-            }
         }
 
         /// <summary>
@@ -51,15 +38,6 @@ namespace Q_Midi.ViewModel
             get
             {
                 return _tag;
-            }
-            set
-            {
-                if (_tag == value)
-                {
-                    return;
-                }
-                _tag = value;
-                RaisePropertyChanged("Tag");
             }
         }
 

@@ -9,10 +9,6 @@ namespace Q_Midi.ViewModel
     {
         private ObservableCollection<PatchTypeNode> _patchTypeNodes = new ObservableCollection<PatchTypeNode>();
 
-        public IdbNode()
-        {
-        }
-
         public IdbNode(string text, object tag)
             : base(text, tag)
         {

@@ -1,7 +1,7 @@
 #region Using Directives
+
 using Nyquest.Audio;
 using Nyquest.Tools;
-
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.Utility;

@@ -1334,34 +1334,6 @@ namespace Q_Midi.ViewModel
             get { return _tailEditorHRulerProperties != null && _tailEditorHRulerProperties.Ratio != 1.0; }
         }
 
-        public bool TailEditorCanZoomInHorizontally
-        {
-            get
-            {
-                int index = (int)_tailEditorHRulerProperties.StartValue;
-                return TailEditorSampleIndexToPosX(index + 1) - TailEditorSampleIndexToPosX(index) <= maximumSampleInterval;
-            }
-        }
-
-        public bool TailEditorCanZoomOutHorizontally
-        {
-            get { return _tailEditorHRulerProperties.Ratio > 1.0; }
-        }
-
-        public bool TailEditorCanZoomInVertically
-        {
-            get
-            {
-                double maxRatio = Math.Pow(_tailEditorVRulerProperties.ZoomRatio, 6.0);
-                return _tailEditorVRulerProperties.Ratio * _tailEditorVRulerProperties.ZoomRatio <= maxRatio;
-            }
-        }
-
-        public bool TailEditorCanZoomOutVertically
-        {
-            get { return _tailEditorVRulerProperties.Ratio / _tailEditorVRulerProperties.ZoomRatio >= 1.0; }
-        }
-
         /// <summary>
         /// Localized label of the unit of the horizontal ruler.
         /// </summary>
@@ -1379,18 +1351,6 @@ namespace Q_Midi.ViewModel
                     key += "Ms";
                 }
                 return UiService.GetValueByKey(key);
-            }
-        }
-
-        public HorizontalScaleUnit TailEditorHorizontalRulerUnit
-        {
-            get
-            {
-                if (_tailEditorHRulerProperties == null)
-                {
-                    return HorizontalScaleUnit.Sample;
-                }
-                return _tailEditorHRulerProperties.Unit;
             }
         }
 
@@ -1418,18 +1378,6 @@ namespace Q_Midi.ViewModel
                     return TailEditorSampleIndexToUnit(_tailEditorCurrentSampleIndex);
                 }
                 return TailEditorSampleIndexToUnit(Math.Max(_tailEditorSelectedSampleRange.Start, _tailEditorSelectedSampleRange.End));
-            }
-        }
-
-        public long TailEditorSelectRangeDuration
-        {
-            get
-            {
-                if (_tailEditorSelectedSampleRange == null)
-                {
-                    return 0;
-                }
-                return TailEditorSampleCountToUnit(Math.Abs(_tailEditorSelectedSampleRange.End - _tailEditorSelectedSampleRange.Start) + 1);
             }
         }
 
@@ -1469,33 +1417,6 @@ namespace Q_Midi.ViewModel
                     return -1;
                 }
                 return TailEditorSampleIndexToUnit(Math.Max(_tailEditorLoopRange.Start, _tailEditorLoopRange.End));
-            }
-        }
-
-        public long TailEditorLoopRangeDuration
-        {
-            get
-            {
-                if (_tailEditorLoopRange == null)
-                {
-                    return 0;
-                }
-                return TailEditorSampleCountToUnit(Math.Abs(_tailEditorLoopRange.End - _tailEditorLoopRange.Start) + 1);
-            }
-        }
-
-        /// <summary>
-        /// Last sample of the source wave.
-        /// </summary>
-        public long TailEditorSourceEnd
-        {
-            get
-            {
-                if (_wavFile == null)
-                {
-                    return 0;
-                }
-                return TailEditorSampleIndexToUnit(_wavFile.SampleDataLength / 2 - 1);
             }
         }
 

@@ -17,10 +17,6 @@ namespace Q_Midi.ViewModel
         private string _listFile = string.Empty;
         private double _cpuLoading;
 
-        public MidiCpuLoadingEstimation()
-        {
-        }
-
         public MidiCpuLoadingEstimation(MidFile midFile)
         {
             _midFile = midFile;
@@ -29,16 +25,6 @@ namespace Q_Midi.ViewModel
         public MidFile MidFile
         {
             get { return _midFile; }
-            set
-            {
-                if (_midFile == value)
-                {
-                    return;
-                }
-                _midFile = value;
-                RaisePropertyChanged("MidFile");
-                RaisePropertyChanged("FileName");
-            }
         }
 
         public string FileName

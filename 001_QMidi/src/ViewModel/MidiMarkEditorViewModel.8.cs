@@ -20,7 +20,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -70,7 +69,6 @@ namespace Q_Midi.ViewModel
         public RelayCommand<Line> PlayMidiCommand => _playMidi ?? (_playMidi = new RelayCommand<Line>(ExecutePlayMidi));
         public RelayCommand StopMidiCommand => _stopMidi ?? (_stopMidi = new RelayCommand(ExecuteStopMidi));
         public RelayCommand<Line> HotkeyPlayMidiCommand => _hotkeyPlayMidi ?? (_hotkeyPlayMidi = new RelayCommand<Line>(ExecuteHotkeyPlayMidi));
-        public RelayCommand<ComboBox> DropDownClosedCommand => _dropDownClosed ?? (_dropDownClosed = new RelayCommand<ComboBox>(ExecuteDropDownClosed));
         #endregion
 
         #region 属性
@@ -948,19 +946,6 @@ namespace Q_Midi.ViewModel
             else
             {
                 ExecutePlayMidi(playLine);
-            }
-        }
-
-        private void ExecuteDropDownClosed(ComboBox comboBox)
-        {
-            if (comboBox == null)
-            {
-                return;
-            }
-            BindingExpression selectedBinding = comboBox.GetBindingExpression(ComboBox.SelectedItemProperty);
-            if (selectedBinding != null)
-            {
-                selectedBinding.UpdateSource();
             }
         }
 

@@ -17,10 +17,6 @@ namespace Q_Midi.ViewModel
         private RelayCommand<Window> _ok;
         private RelayCommand<Window> _cancel;
 
-        public PasswordWindowViewModel()
-        {
-        }
-
         public bool IsEngineerMode
         {
             get { return _isEngineerMode; }
@@ -49,8 +45,6 @@ namespace Q_Midi.ViewModel
 
         private void ExecuteOk(Window window)
         {
-            _isEngineerMode = false;
-            _isAgentsMode = false;
             MessageBox.Show(MessageService.GetMessage(29), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
         }
 

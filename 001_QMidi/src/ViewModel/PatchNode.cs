@@ -9,10 +9,6 @@ namespace Q_Midi.ViewModel
     {
         private ObservableCollection<SubpatchNode> _subpatchNodes = new ObservableCollection<SubpatchNode>();
 
-        public PatchNode()
-        {
-        }
-
         public PatchNode(string text, object tag)
             : base(text, tag)
         {

@@ -10,10 +10,6 @@ namespace Q_Midi.ViewModel
     {
         private ObservableCollection<PatchNode> _patchNodes = new ObservableCollection<PatchNode>();
 
-        public PatchTypeNode()
-        {
-        }
-
         public PatchTypeNode(string text, object tag)
             : base(text, tag)
         {

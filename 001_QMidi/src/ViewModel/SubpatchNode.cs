@@ -5,10 +5,6 @@ namespace Q_Midi.ViewModel
     /// </summary>
     public class SubpatchNode : CustomTreeNode
     {
-        public SubpatchNode()
-        {
-        }
-
         public SubpatchNode(string text, object tag)
             : base(text, tag)
         {

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Nyquest.Audio.Idb2;
 using Nyquest.Audio.Midi;
 using Nyquest.Core;
+using Nyquest.MIDIConverter;
 using Nyquest.Md2FileConverter;
 using Nyquest.Md2FileConverter.Core;
 using Nyquest.QFile;
@@ -60,7 +62,7 @@ namespace QMelody.Ui.Encode
                     File.Copy(option.IdbPath, iara, true);
 
                     //中間書き出しファイル
-                    var midiFileProvider = new Nyquest.MIDIConverter.FileOutputStreamProvider(config.ProjectDir);
+                    var midiFileProvider = new FileOutputStreamProvider(config.ProjectDir);
 
                     var ioptions = new Md2FileConverterOptions(midiFileProvider);
                     Md2FileConvertToM5XFileResult result
@@ -246,7 +248,7 @@ namespace QMelody.Ui.Encode
         private List<GmEncodeData> ConvertToGmEncodeDataList(IM5XFileInfo m5XFile)
         {
             List<GmEncodeData> gmList = new List<GmEncodeData>();
-            foreach (Nyquest.Audio.Idb2.IdbFileV2Patch usedPatch in m5XFile.UsedPatches)
+            foreach (IdbFileV2Patch usedPatch in m5XFile.UsedPatches)
             {
                 foreach (PatchContent subPatch in usedPatch.SubPatches)
                 {
