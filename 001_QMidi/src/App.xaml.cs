@@ -102,7 +102,7 @@ namespace Q_Midi
         /// Starts the auto-update tool. It does nothing in the portable version or when
         /// ToolInfoManager has no entry for the AutoUpdate tool.
         /// </summary>
-        private void InvokeAutoUpdate()
+        internal void InvokeAutoUpdate()
         {
             if (AppUtility.IsPortableVersion())
             {

@@ -17,11 +17,5 @@ namespace Q_Midi.View
             DialogResult = true;
             Close();
         }
-
-        private void cancelButton_Click(object sender, RoutedEventArgs e)
-        {
-            DialogResult = false;
-            Close();
-        }
     }
 }

@@ -17,13 +17,11 @@ using System.ComponentModel;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using Nyquest.Audio.Midi;
-using Nyquest.Tools;
 using Q_Midi.Model;
 using Q_Midi.Service;
 using Q_Midi.SharedComponent;
@@ -38,7 +36,6 @@ namespace Q_Midi.ViewModel
         #region Fields
 
         private const string _programTitle = "Q-MIDI 4.60";
-        private const string _idbDirectoryName = "Instrument DataBase";
         private const string _defaultIdbDirectoryName = "Example";
 
         /// <summary>
@@ -66,7 +63,6 @@ namespace Q_Midi.ViewModel
         private string _title = _programTitle;
         private bool _checkForUpdatesIsEnabled = true;
         private bool _isEngineerMode;
-        private bool _isAgentsMode;
         private ObservableCollection<string> _recentFiles = new ObservableCollection<string>();
 
         private RelayCommand<Window> _newProject;
@@ -210,20 +206,6 @@ namespace Q_Midi.ViewModel
                 }
                 _isEngineerMode = value;
                 RaisePropertyChanged("IsEngineerMode");
-            }
-        }
-
-        public bool IsAgentsMode
-        {
-            get { return _isAgentsMode; }
-            set
-            {
-                if (_isAgentsMode == value)
-                {
-                    return;
-                }
-                _isAgentsMode = value;
-                RaisePropertyChanged("IsAgentsMode");
             }
         }
 
@@ -476,7 +458,7 @@ namespace Q_Midi.ViewModel
             IdbFile idbFile = new IdbFile();
             if (settings.ApplyIdbType == SharedComponent.ApplyIdbType.NewIdb)
             {
-                idbFile.FilePath = Path.Combine(Path.Combine(projectDirectory, _idbDirectoryName), settings.Name + ".idb3");
+                idbFile.FilePath = Path.Combine(Path.Combine(projectDirectory, _projectService.GetIdbFileDirectoryName()), settings.Name + ".idb3");
                 if (File.Exists(idbFile.FilePath))
                 {
                     File.Delete(idbFile.FilePath);
@@ -811,9 +793,8 @@ namespace Q_Midi.ViewModel
                 return;
             }
             IsEngineerMode = result.ContainsKey("IsEngineerMode");
-            IsAgentsMode = result.ContainsKey("IsAgentsMode");
             _communicatingService.ReportEngineerMode(IsEngineerMode);
-            _communicatingService.ReportAgentMode(IsAgentsMode);
+            _communicatingService.ReportAgentMode(result.ContainsKey("IsAgentsMode"));
         }
 
         /// <summary>
@@ -933,18 +914,11 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// Starts the auto-update tool to look for a newer version; nothing happens when the tool is
-        /// not installed.
+        /// Starts the auto-update tool to look for a newer version, as the start does.
         /// </summary>
         private void ExecuteCheckForUpdates()
         {
-            var toolInfo = ToolInfoManager.GetInfo(ToolId.AutoUpdate);
-            if (toolInfo == null)
-            {
-                return;
-            }
-            var invokePara = new AutoUpdateInvokeParameter(_programTitle, null) { UiCulture = Thread.CurrentThread.CurrentUICulture };
-            toolInfo.Invoke(invokePara);
+            ((App)Application.Current).InvokeAutoUpdate();
         }
 
         #endregion
