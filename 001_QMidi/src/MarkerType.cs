@@ -9,7 +9,6 @@ namespace Q_Midi
         [Description("Instrument")]
         InstrumentMarker,
         [Description("Music")]
-        MusicMarker,
-        LoopMarker
+        MusicMarker
     }
 }

@@ -121,7 +121,7 @@ namespace Q_Midi.Model
             _newProjectBackgroundWorker = CreateBackgroundWorker(NewProjectBackgroundWorker_DoWork, NewProjectBackgroundWorker_ProgressChanged, NewProjectBackgroundWorker_RunWorkerCompleted);
             _convertNy5ProjectBackgroundWorker = CreateBackgroundWorker(ConvertNy5ProjectBackgroundWorker_DoWork, ConvertNy5ProjectBackgroundWorker_ProgressChanged, ConvertNy5ProjectBackgroundWorker_RunWorkerCompleted);
             _midFileBackgroundWorker = CreateBackgroundWorker(MidFileBackgroundWorker_DoWork, MidFileBackgroundWorker_ProgressChanged, MidFileBackgroundWorker_RunWorkerCompleted);
-            _midPackFileBackgroundWorker = CreateBackgroundWorker(MidPackFileBackgroundWorker_DoWork, MidPackFileBackgroundWorker_ProgressChanged, MidPackFileBackgroundWorker_RunWorkerCompleted);
+            _midPackFileBackgroundWorker = CreateBackgroundWorker(MidPackFileBackgroundWorker_DoWork, MidFileBackgroundWorker_ProgressChanged, MidPackFileBackgroundWorker_RunWorkerCompleted);
             _newIdbFileBackgroundWorker = CreateBackgroundWorker(NewIdbFileBackgroundWorker_DoWork, NewIdbFileBackgroundWorker_ProgressChanged, NewIdbFileBackgroundWorker_RunWorkerCompleted);
             _saveIdbFileBackgroundWorker = CreateBackgroundWorker(SaveIdbFileBackgroundWorker_DoWork, SaveIdbFileBackgroundWorker_ProgressChanged, SaveIdbFileBackgroundWorker_RunWorkerCompleted);
             _addIdbFilesBackgroundWorker = CreateBackgroundWorker(AddIdbFilesBackgroundWorker_DoWork, AddIdbFilesBackgroundWorker_ProgressChanged, AddIdbFilesBackgroundWorker_RunWorkerCompleted);
@@ -445,14 +445,6 @@ namespace Q_Midi.Model
             e.Result = eventArgs;
         }
 
-        private void MidPackFileBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
-        {
-            ProcessEventArgs args = new ProcessEventArgs();
-            args.Value = e.ProgressPercentage;
-
-            this.ProcessValueChanged?.Invoke(this, args);
-        }
-
         private void MidPackFileBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             MidPackFileEventArgs eventArgs = e.Result as MidPackFileEventArgs;
@@ -540,16 +532,6 @@ namespace Q_Midi.Model
             this.InsChanged?.Invoke(this, args);
         }
 
-        private void InsFileWatcher_Deleted(object sender, FileSystemEventArgs e)
-        {
-            InsChangedEventArgs args = new InsChangedEventArgs
-            {
-                FullPath = e.FullPath,
-                Type = e.ChangeType
-            };
-            this.InsChanged?.Invoke(this, args);
-        }
-
         private void InsFileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
             InsChangedEventArgs args = new InsChangedEventArgs
@@ -581,7 +563,7 @@ namespace Q_Midi.Model
                     Filter = Path.GetFileName(filePath)
                 };
                 watcher.Changed += new FileSystemEventHandler(this.InsFileWatcher_Changed);
-                watcher.Deleted += new FileSystemEventHandler(this.InsFileWatcher_Deleted);
+                watcher.Deleted += new FileSystemEventHandler(this.InsFileWatcher_Changed);
                 watcher.Renamed += new RenamedEventHandler(this.InsFileWatcher_Renamed);
                 watcher.EnableRaisingEvents = true;
                 this._insFileWatchers.Add(watcher);
@@ -611,16 +593,6 @@ namespace Q_Midi.Model
         }
 
         private void EnvelopeFileWatcher_Changed(object sender, FileSystemEventArgs e)
-        {
-            EnvChangedEventArgs args = new EnvChangedEventArgs
-            {
-                FullPath = e.FullPath,
-                Type = e.ChangeType
-            };
-            this.EnvChanged?.Invoke(this, args);
-        }
-
-        private void EnvelopeFileWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
             EnvChangedEventArgs args = new EnvChangedEventArgs
             {
@@ -661,7 +633,7 @@ namespace Q_Midi.Model
                     Filter = Path.GetFileName(filePath)
                 };
                 watcher.Changed += new FileSystemEventHandler(this.EnvelopeFileWatcher_Changed);
-                watcher.Deleted += new FileSystemEventHandler(this.EnvelopeFileWatcher_Deleted);
+                watcher.Deleted += new FileSystemEventHandler(this.EnvelopeFileWatcher_Changed);
                 watcher.Renamed += new RenamedEventHandler(this.EnvelopeFileWatcher_Renamed);
                 watcher.EnableRaisingEvents = true;
                 this._envelopeFileWatchers.Add(watcher);
@@ -691,16 +663,6 @@ namespace Q_Midi.Model
         }
 
         private void Ev1FileWatcher_Changed(object sender, FileSystemEventArgs e)
-        {
-            Ev1ChangedEventArgs args = new Ev1ChangedEventArgs
-            {
-                FullPath = e.FullPath,
-                Type = e.ChangeType
-            };
-            this.Ev1Changed?.Invoke(this, args);
-        }
-
-        private void Ev1FileWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
             Ev1ChangedEventArgs args = new Ev1ChangedEventArgs
             {
@@ -741,7 +703,7 @@ namespace Q_Midi.Model
                     Filter = Path.GetFileName(filePath)
                 };
                 watcher.Changed += new FileSystemEventHandler(this.Ev1FileWatcher_Changed);
-                watcher.Deleted += new FileSystemEventHandler(this.Ev1FileWatcher_Deleted);
+                watcher.Deleted += new FileSystemEventHandler(this.Ev1FileWatcher_Changed);
                 watcher.Renamed += new RenamedEventHandler(this.Ev1FileWatcher_Renamed);
                 watcher.EnableRaisingEvents = true;
                 this._ev1FileWatchers.Add(watcher);
@@ -771,16 +733,6 @@ namespace Q_Midi.Model
         }
 
         private void Ev2FileWatcher_Changed(object sender, FileSystemEventArgs e)
-        {
-            Ev2ChangedEventArgs args = new Ev2ChangedEventArgs
-            {
-                FullPath = e.FullPath,
-                Type = e.ChangeType
-            };
-            this.Ev2Changed?.Invoke(this, args);
-        }
-
-        private void Ev2FileWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
             Ev2ChangedEventArgs args = new Ev2ChangedEventArgs
             {
@@ -821,7 +773,7 @@ namespace Q_Midi.Model
                     Filter = Path.GetFileName(filePath)
                 };
                 watcher.Changed += new FileSystemEventHandler(this.Ev2FileWatcher_Changed);
-                watcher.Deleted += new FileSystemEventHandler(this.Ev2FileWatcher_Deleted);
+                watcher.Deleted += new FileSystemEventHandler(this.Ev2FileWatcher_Changed);
                 watcher.Renamed += new RenamedEventHandler(this.Ev2FileWatcher_Renamed);
                 watcher.EnableRaisingEvents = true;
                 this._ev2FileWatchers.Add(watcher);
@@ -851,16 +803,6 @@ namespace Q_Midi.Model
         }
 
         private void AdsrEnvFileWatcher_Changed(object sender, FileSystemEventArgs e)
-        {
-            AdsrEnvChangedEventArgs args = new AdsrEnvChangedEventArgs
-            {
-                FullPath = e.FullPath,
-                Type = e.ChangeType
-            };
-            this.AdsrEnvChanged?.Invoke(this, args);
-        }
-
-        private void AdsrEnvFileWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
             AdsrEnvChangedEventArgs args = new AdsrEnvChangedEventArgs
             {
@@ -901,7 +843,7 @@ namespace Q_Midi.Model
                     Filter = Path.GetFileName(filePath)
                 };
                 watcher.Changed += new FileSystemEventHandler(this.AdsrEnvFileWatcher_Changed);
-                watcher.Deleted += new FileSystemEventHandler(this.AdsrEnvFileWatcher_Deleted);
+                watcher.Deleted += new FileSystemEventHandler(this.AdsrEnvFileWatcher_Changed);
                 watcher.Renamed += new RenamedEventHandler(this.AdsrEnvFileWatcher_Renamed);
                 watcher.EnableRaisingEvents = true;
                 this._adsrEnvFileWatchers.Add(watcher);
@@ -1011,17 +953,7 @@ namespace Q_Midi.Model
 
         private void TryToDeleteFile(string filePath)
         {
-            try
-            {
-                if (File.Exists(filePath))
-                {
-                    File.Delete(filePath);
-                }
-            }
-            catch (Exception ex)
-            {
-                string message = ex.Message;
-            }
+            QMelody.Ui.Utils.FileUtility.DeleteFile(filePath);
         }
 
         /// <summary>

@@ -1,33 +1,22 @@
 /*
  * Walks the WPF element trees for the view models' mouse and drag handlers: the nearest ancestor of
- * a type, the element of a type under a point, and the first descendant of a type.
+ * a type and the element of a type under a point (through QMelody.Ui's UiHelpers), and the first
+ * descendant of a type.
  */
 using System.Windows;
 using System.Windows.Media;
+using QMelody.Ui.Utils;
 
 namespace Q_Midi.Utility
 {
     public static class UiUtility
     {
         /// <summary>
-        /// Returns the nearest ancestor of child that is a T, or null when there is none. Content
-        /// elements that are not visuals (a Run in a TextBlock) are followed through their logical parent.
+        /// Returns the nearest ancestor of child that is a T, or null when there is none.
         /// </summary>
         public static T TryFindParent<T>(DependencyObject child) where T : DependencyObject
         {
-            DependencyObject parent = GetParentObject(child);
-            while (parent != null)
-            {
-                T found = parent as T;
-                if (found != null)
-                {
-                    return found;
-                }
-
-                parent = GetParentObject(parent);
-            }
-
-            return null;
+            return UiHelpers.TryFindParent<T>(child);
         }
 
         /// <summary>
@@ -36,24 +25,7 @@ namespace Q_Midi.Utility
         /// </summary>
         public static T TryFindFromPoint<T>(UIElement reference, Point point) where T : DependencyObject
         {
-            if (reference == null)
-            {
-                return null;
-            }
-
-            DependencyObject element = reference.InputHitTest(point) as DependencyObject;
-            if (element == null)
-            {
-                return null;
-            }
-
-            T found = element as T;
-            if (found != null)
-            {
-                return found;
-            }
-
-            return TryFindParent<T>(element);
+            return UiHelpers.TryFindFromPoint<T>(reference, point);
         }
 
         /// <summary>
@@ -85,29 +57,6 @@ namespace Q_Midi.Utility
             }
 
             return null;
-        }
-
-        private static DependencyObject GetParentObject(DependencyObject child)
-        {
-            if (child == null)
-            {
-                return null;
-            }
-
-            ContentElement contentElement = child as ContentElement;
-            if (contentElement != null)
-            {
-                DependencyObject parent = ContentOperations.GetParent(contentElement);
-                if (parent != null)
-                {
-                    return parent;
-                }
-
-                FrameworkContentElement frameworkContentElement = contentElement as FrameworkContentElement;
-                return frameworkContentElement != null ? frameworkContentElement.Parent : null;
-            }
-
-            return VisualTreeHelper.GetParent(child);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace QMelody.Ui.Converter;
 /// <summary>
 /// 將座標點列表 (List、ObservableCollection) 轉換為 PointCollection，供 Polyline 與 WaveFormPolyLine 繪製
 /// </summary>
-class PointsToPointCollectionConverter : IValueConverter
+public class PointsToPointCollectionConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
