@@ -12,13 +12,13 @@ namespace Nyquest.Audio.Midi
         string FilePath { get; }
 
         /// <summary>
-        /// The CPU loading of the song, by channel count.
+        /// The CPU loading of the song, by pitch shift in semitones (0: unshifted).
         /// </summary>
         Dictionary<int, CpuLoadingResult> CpuLoading { get; }
     }
 
     /// <summary>
-    /// A CPU-loading curve: time (ms) and load (percent) as nodes.
+    /// A CPU-loading curve: tick (as Time) and load (percent) as nodes.
     /// </summary>
     public class CpuLoadingResult
     {

@@ -281,29 +281,40 @@ namespace Nyquest.Audio.Midi
             list.Add(info);
         }
 
-        /// <summary>
-        /// Sweeps the notes in tick order (a note ending at a tick is off before one starting there).
-        /// </summary>
         private void FindMaxPolyphony(out int maxCount, out long maxTick)
         {
+            maxCount = 0;
+            maxTick = 0;
+            foreach (KeyValuePair<long, int> count in SoundingNoteCounts(AllNotes()))
+            {
+                if (count.Value > maxCount)
+                {
+                    maxCount = count.Value;
+                    maxTick = count.Key;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sweeps the notes in tick order (a note ending at a tick is off before one starting there): the
+        /// number of notes sounding after each note starts or ends, with its tick.
+        /// </summary>
+        internal static List<KeyValuePair<long, int>> SoundingNoteCounts(IEnumerable<NoteOnEventInfo> notes)
+        {
             List<KeyValuePair<long, int>> changes = new List<KeyValuePair<long, int>>();
-            foreach (NoteOnEventInfo note in AllNotes())
+            foreach (NoteOnEventInfo note in notes)
             {
                 changes.Add(new KeyValuePair<long, int>(note.AbsoluteTime, 1));
                 changes.Add(new KeyValuePair<long, int>(note.AbsoluteTime + note.NoteLength, -1));
             }
-            maxCount = 0;
-            maxTick = 0;
+            List<KeyValuePair<long, int>> counts = new List<KeyValuePair<long, int>>();
             int count = 0;
             foreach (KeyValuePair<long, int> change in changes.OrderBy(c => c.Key).ThenBy(c => c.Value))
             {
                 count += change.Value;
-                if (count > maxCount)
-                {
-                    maxCount = count;
-                    maxTick = change.Key;
-                }
+                counts.Add(new KeyValuePair<long, int>(change.Key, count));
             }
+            return counts;
         }
     }
 

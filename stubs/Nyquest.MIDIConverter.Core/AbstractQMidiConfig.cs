@@ -13,9 +13,18 @@ namespace Nyquest.MIDIConverter.Core
         /// <param name="outputStreamProvider">where the converter writes</param>
         protected AbstractQMidiConfig(List<string> midiFilePaths, string idbFilePath, IOutputStreamProvider outputStreamProvider)
         {
+            MidiFilePaths = midiFilePaths;
+            IdbFilePath = idbFilePath;
+            OutputStreamProvider = outputStreamProvider;
         }
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChange;
+
+        internal List<string> MidiFilePaths { get; }
+
+        internal string IdbFilePath { get; }
+
+        internal IOutputStreamProvider OutputStreamProvider { get; }
 
         /// <summary>
         /// The settings of the other IC families, for a conversion that serves several.
@@ -39,6 +48,11 @@ namespace Nyquest.MIDIConverter.Core
         public int PushPullGainIndex { get; set; }
 
         public MidiFormatVersion MidiFormatVersion { get; set; }
+
+        internal void ReportProgress(int percentage)
+        {
+            ProgressChange?.Invoke(this, new ProgressChangedEventArgs(percentage, null));
+        }
     }
 
     public class NX1QMidiConfig : AbstractQMidiConfig

@@ -88,19 +88,17 @@ namespace Nyquest.MIDIConverter.Core
     }
 
     /// <summary>
-    /// The result of a conversion that did not run.
+    /// The result of a conversion: whether it ran, its messages, and what it found and made.
     /// </summary>
-    internal class FailedMidiConvertResult : IMidiConvertFullResult
+    internal class MidiConvertResult : IMidiConvertFullResult
     {
-        public FailedMidiConvertResult(string description)
+        public MidiConvertResult(bool isConvertOK, params MidiConverterError[] messages)
         {
-            Message = new List<MidiConverterError> { new MidiConverterError(description, false, false) };
+            IsConvertOK = isConvertOK;
+            Message = messages.ToList();
         }
 
-        public bool IsConvertOK
-        {
-            get { return false; }
-        }
+        public bool IsConvertOK { get; }
 
         public List<MidiConverterError> Message { get; }
 
@@ -109,5 +107,21 @@ namespace Nyquest.MIDIConverter.Core
         public List<IMxFileInfo> MxFileFacts { get; } = new List<IMxFileInfo>();
 
         public ConvertedMidiInfo ConvertedMidiInfo { get; } = new ConvertedMidiInfo();
+    }
+
+    internal class MxFileInfo : IMxFileInfo
+    {
+        public string Name { get; set; }
+
+        public int Length { get; set; }
+
+        public List<IdbFileV2Patch> UsedPatches { get; } = new List<IdbFileV2Patch>();
+    }
+
+    internal class MidiInfoResult : IMidiInfoResult
+    {
+        public string FilePath { get; set; }
+
+        public Dictionary<int, CpuLoadingResult> CpuLoading { get; } = new Dictionary<int, CpuLoadingResult>();
     }
 }

@@ -10,7 +10,16 @@ namespace Nyquest.MIDIConverter.Core
         /// <param name="outputStreamProvider">where the converter writes</param>
         public NY8LToneConfig(List<string> midiFilePaths, List<Ny8LInstrumentFile> instruments, IOutputStreamProvider outputStreamProvider)
         {
+            MidiFilePaths = midiFilePaths;
+            Instruments = instruments;
+            OutputStreamProvider = outputStreamProvider;
         }
+
+        internal List<string> MidiFilePaths { get; }
+
+        internal List<Ny8LInstrumentFile> Instruments { get; }
+
+        internal IOutputStreamProvider OutputStreamProvider { get; }
 
         /// <summary>
         /// The oscillator frequency in hertz.

@@ -1,4 +1,5 @@
-// Stand-in for the maker's Nyquest.MIDIConverter library: writes the files a tool makes into a directory.
+// Stand-in for the maker's Nyquest.MIDIConverter library: writes the files a tool makes into a directory (a name may
+// hold a subdirectory).
 using System.IO;
 
 namespace Nyquest.MIDIConverter
@@ -19,11 +20,8 @@ namespace Nyquest.MIDIConverter
 
         public Stream CreateStream(string fileName)
         {
-            if (!Directory.Exists(_directory))
-            {
-                Directory.CreateDirectory(_directory);
-            }
             FilePath = Path.Combine(_directory, fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             return File.Create(FilePath);
         }
     }

@@ -9,7 +9,10 @@ namespace Nyquest.Tools.QCode
         /// <param name="qcFilePath">the Q-Code project to build</param>
         public QCodeCompilerInvokeParameter(string qcFilePath)
         {
+            QcFilePath = qcFilePath;
         }
+
+        internal string QcFilePath { get; }
 
         public event EventHandler<QCodeConsoleMessage> Message;
 
@@ -24,6 +27,16 @@ namespace Nyquest.Tools.QCode
         /// Whether the SPI data is packed into the result.
         /// </summary>
         public bool PackSpi { get; set; }
+
+        internal void ReportProgress(int progress)
+        {
+            ProgressChange?.Invoke(this, new NyasmConsoleProgress(progress, null));
+        }
+
+        internal void ReportMessage(string text)
+        {
+            Message?.Invoke(this, new QCodeConsoleMessage(text));
+        }
     }
 
     public class QCodeConsoleMessage : EventArgs

@@ -9,7 +9,13 @@ namespace Nyquest.Tools.QWriter
         /// <param name="uiCulture">the language of the tool's window</param>
         public QWriterInvokeParameter(string filePath, CultureInfo uiCulture)
         {
+            FilePath = filePath;
+            UiCulture = uiCulture;
         }
+
+        internal string FilePath { get; }
+
+        internal CultureInfo UiCulture { get; }
 
         public bool ShowDialog { get; set; }
     }

@@ -1,5 +1,9 @@
-// Stand-in for the maker's Nyquest.Tools library: the registry of the maker's installed tools (none is installed here).
+// Stand-in for the maker's Nyquest.Tools library: the registry of the maker's installed tools. The tools (the writer
+// drives a device, auto-update asks a server) are not rebuilt: each is listed as installed with the program, and starting
+// it returns at once.
+using System;
 using System.Globalization;
+using System.IO;
 
 namespace Nyquest.Tools
 {
@@ -59,20 +63,40 @@ namespace Nyquest.Tools
     public static class ToolInfoManager
     {
         /// <summary>
-        /// The installed tool; null because none is installed.
+        /// The version that every tool is listed with: newer than any version the program asks for.
+        /// </summary>
+        private const string ListedVersion = "9.00";
+
+        /// <summary>
+        /// The tool, installed in the program's folder.
         /// </summary>
         public static IToolInfo GetInfo(ToolId toolId)
         {
-            return null;
+            return new ToolInfo();
         }
 
-        /// <summary>
-        /// False because no tool is installed.
-        /// </summary>
         public static bool TryGetInfo(ToolId toolId, out IToolInfo toolInfo)
         {
             toolInfo = GetInfo(toolId);
             return toolInfo != null;
+        }
+
+        private class ToolInfo : IToolInfo
+        {
+            public ToolVersion Version { get; } = new ToolVersion(ListedVersion);
+
+            public string InstallDir { get; } = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+            /// <summary>
+            /// The tool is not rebuilt: nothing is started.
+            /// </summary>
+            public void Invoke(object parameter)
+            {
+            }
+
+            public void WaitForExit()
+            {
+            }
         }
     }
 
@@ -85,7 +109,13 @@ namespace Nyquest.Tools
         /// <param name="arguments">more arguments for the tool</param>
         public AutoUpdateInvokeParameter(string productName, string arguments = null)
         {
+            ProductName = productName;
+            Arguments = arguments;
         }
+
+        internal string ProductName { get; }
+
+        internal string Arguments { get; }
 
         public bool CheckForUpdates { get; set; }
 

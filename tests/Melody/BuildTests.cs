@@ -6,6 +6,9 @@ namespace Q_Midi.Tests.Melody
     using System.Linq;
     using System.Reflection;
     using System.Threading;
+    using Nyquest.Tools;
+    using Nyquest.Tools.QCode;
+    using Nyquest.Tools.QCode.BuildService;
     using QMelody.Ui.Data.Midi;
     using QMelody.Ui.Demo.Config;
     using QMelody.Ui.Encode.Infomation;
@@ -18,8 +21,8 @@ namespace Q_Midi.Tests.Melody
     using Xunit;
 
     /// <summary>
-    /// Jobs 80-82: converting the project, the demo script that a download builds, and the panels that
-    /// show the results.
+    /// Jobs 80-82: converting the project, the demo script that a download builds and its build to the
+    /// .bin, and the panels that show the results.
     /// </summary>
     public class BuildTests
     {
@@ -147,6 +150,21 @@ namespace Q_Midi.Tests.Melody
             Assert.Contains("Song_Cnt = 0x0002", lines);
             Assert.Contains("Pre_Song_CntL = 0x01", lines);
             Assert.Contains("Tracks: {\n[3,1]\n}", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void DownloadBuildsTheDemoScriptAndTheMelodyDatabaseItNamesIntoTheBin()
+        {
+            using var folder = new TempFolder();
+            string path = folder.Combine("Demo5B.qc");
+            File.WriteAllText(folder.Combine("Song.md2"), "md2");
+            var config = new Ny5BcDemoConfig { ProjectPath = path, MdbFilePath = folder.Combine("Song.md2"), MidiList = new List<MidiData> { new MidiData { FilePath = folder.Combine("MIDI", "a.mid"), OutputChannelCount = 1 } } };
+            Assert.True(new DemoService().Export(config));
+
+            // as UiDataService's download worker (which names Application) builds the script
+            Assert.True(QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.QCode)).Build(new QCodeCompilerInvokeParameter(path)));
+
+            Assert.True(File.Exists(Path.ChangeExtension(path, "bin")));
         }
     }
 }

@@ -1,17 +1,22 @@
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Nyquest.Core;
+using Nyquest.MIDIConverter;
 using Nyquest.MIDIConverter.Core;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
+using Q_Midi.Tests.ViewModel;
+using Q_Midi.ViewModel;
 using Xunit;
 
 namespace Q_Midi.Tests.Model
 {
     /// <summary>
-    /// Job 52: the project's own part of the .qmd build, the converter settings taken from the demo
-    /// settings and the .qmd package of the converter's files.
+    /// Jobs 52, 54 and 56: the .qmd build, the converter settings taken from the demo settings, the .qmd
+    /// package of the converter's files, the build report that the build fills, and the resource export.
     /// </summary>
     [Collection("Model")]
     public class BuildTests
@@ -73,6 +78,73 @@ namespace Q_Midi.Tests.Model
                     Assert.Equal(new[] { "a.mid", "a.idb3", "a.cfg" }, names);
                 }
             }
+        }
+
+        /// <summary>
+        /// An NY7 B/C project whose current IDB has two piano sections on one wave, and a song on the upper one.
+        /// </summary>
+        private static QMidiProjectService PianoSongProject(TempFolder folder, out QMidiProject project)
+        {
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out project);
+            IdbFile idb = project.CurrentIdbFile;
+            WavFile wav = service.OpenWavFile(TestWave.Write(folder.Combine("piano.wav"), 16000, TestWave.Ramp(800), 60));
+            idb.SourceFiles.Add(wav);
+            idb.Instruments[0].PitchSections.Add(new PitchSection { Name = "Piano_48", SourceFile = wav, BasePitch = 48, MinPitch = 0, MaxPitch = 59 });
+            idb.Instruments[0].PitchSections.Add(new PitchSection { Name = "Piano_72", SourceFile = wav, BasePitch = 72, MinPitch = 60, MaxPitch = 127 });
+            service.SaveNewIdbFile(idb, idb.FilePath);
+            project.MidFiles.Add(TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "song.mid"), 1, 0, (64, 0, 480), (67, 240, 480))));
+            return service;
+        }
+
+        [Fact]
+        public void BuildPacksTheMidiTheIdbReducedToThePlayedSectionAndTheOptionsAndFillsTheReport()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
+            var report = new BuildInfoWindowViewModel(service);
+
+            // the steps of ConvertQmdBackgroundWorker_DoWork, then what its completion (which reads
+            // MessageService) reports
+            object[] args = { null };
+            IMidiConvertFullResult result = MIDIConverterManager.Convert((AbstractQMidiConfig)ServiceAccess.Call(service, "GetQmdConvertSettings2", args));
+            string reducedIdb = (string)ServiceAccess.Call(service, "ReduceIdbFileSizeAfterConverted", project.CurrentIdbFile.FilePath, result);
+            ServiceAccess.Call(service, "GenerateQmdFile", (List<string>)args[0], reducedIdb, folder.Combine("midiOption.xml"), folder.Combine("Song.qmd"), false, false);
+            Reach.Raise(service, "ProjectBuilded", new ProjectEventArgs { ConvertResult = new ProjectConvertResult { ConvertInfo = result } });
+
+            var packed = new Dictionary<string, byte[]>();
+            using (var reader = new BinaryReader(File.OpenRead(folder.Combine("Song.qmd")), Encoding.UTF8))
+            {
+                reader.ReadBytes(8);
+                for (int count = reader.ReadInt32(); packed.Count < count;)
+                {
+                    packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
+                }
+            }
+            Assert.Equal(new[] { "song.mid", "Song.idb3", "midiOption.xml" }, packed.Keys);
+            File.WriteAllBytes(folder.Combine("Reduced.idb3"), packed["Song.idb3"]);
+            Assert.Equal(new[] { "Piano_72" }, service.OpenNewIdbFile(folder.Combine("Reduced.idb3")).Instruments.SelectMany(i => i.PitchSections).Select(p => p.Name));
+            DataRow row = Assert.Single(report.BuildInfoDataView.Table.Rows.Cast<DataRow>());
+            Assert.Equal(("song.mid", "000", "piano.wav"), ((string)row["Midi"], (string)row["GmNumber"], (string)row["Source"]));
+            // the completion hands the song's CPU-loading curve on to its MidFile for the CPU-loading window
+            Assert.Equal(25, Assert.Single(result.ConvertedMidiInfo.MidiFileInfo, i => i.FilePath == "song.mid").CpuLoading[0].Details.Max(n => n.Percentage));
+        }
+
+        [Fact]
+        public void ExportedResourcesAreTheSongsNotesAndThePlayedWaveInTheProjectFolder()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
+            ProjectConvertResult exported = null;
+            service.ProjectResourcesExported += (s, e) => exported = e.ConvertResult;
+
+            // the step of ExportResourcesBackgroundWorker_DoWork (which reads UiService), then its completion
+            object[] args = { null };
+            IMidiConvertFullResult result = MIDIConverterManager.Convert((AbstractQMidiConfig)ServiceAccess.Call(service, "GetQmdConvertSettings2", args));
+            ServiceAccess.Complete(service, "ExportResourcesBackgroundWorker_RunWorkerCompleted", result);
+
+            Assert.Equal(ConvertResult.Success, exported.Result);
+            Assert.Equal(new[] { "song.mx" }, Directory.GetFiles(folder.Combine("Midi_Lib")).Select(Path.GetFileName));
+            Assert.Equal(new[] { "piano.wav" }, Directory.GetFiles(folder.Combine("Inst_Lib")).Select(Path.GetFileName));
         }
     }
 }

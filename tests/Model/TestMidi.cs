@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
+using System.Runtime.Serialization;
 using NAudio.Midi;
 
 namespace Q_Midi.Tests.Model
@@ -28,6 +31,27 @@ namespace Q_Midi.Tests.Model
             events.PrepareForExport();
             NAudio.Midi.MidiFile.Export(path, events);
             return path;
+        }
+
+        /// <summary>
+        /// A MIDI file of the project, selected or not, read where the file exists. MidFile's constructor
+        /// makes its marker collection, whose item type holds a WPF Color that Mono cannot load, so the
+        /// file is made without its constructor.
+        /// </summary>
+        public static MidFile Song(string path, bool selected = true)
+        {
+            var song = (MidFile)FormatterServices.GetUninitializedObject(typeof(MidFile));
+            song.FileName = Path.GetFileName(path);
+            song.FilePath = path;
+            song.IsSelected = selected;
+            song.MidiTracks = new ObservableCollection<MidTrack>();
+            song.MidiChannels = new ObservableCollection<MidChannel>();
+            song.CpuLoadings = new Dictionary<int, List<INode>>();
+            if (File.Exists(path))
+            {
+                song.MidiDataBase = new Nyquest.Audio.Midi.NormalMidiFile(path);
+            }
+            return song;
         }
     }
 }

@@ -1,31 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
+using Nyquest.Tools;
+using Nyquest.Tools.QCode;
+using Nyquest.Tools.QCode.BuildService;
 using Q_Midi.Tests.Melody;
+using Q_Midi.Tests.Model;
 using Xunit;
 
 namespace Q_Midi.Tests.Utility
 {
     /// <summary>
     /// Job 55: the .qc demo script that a download writes beside the project (QcFile, called by
-    /// QMidiProjectService.Download for the project's current chip).
+    /// QMidiProjectService.Download for the project's current chip), and its build to the .bin.
     /// </summary>
     public class QcFileTests
     {
-        /// <summary>
-        /// A MIDI file of the project. MidFile's constructor makes its marker collection, whose item
-        /// type holds a WPF Color that Mono cannot load; the script reads only the name and the
-        /// selection, so the file is made without its constructor.
-        /// </summary>
-        private static MidFile Song(string name, bool selected = true)
-        {
-            var song = (MidFile)FormatterServices.GetUninitializedObject(typeof(MidFile));
-            song.FileName = name;
-            song.IsSelected = selected;
-            return song;
-        }
-
         private static QMidiProject Project(TempFolder folder, IDemoSetting setting)
         {
             var project = new QMidiProject(folder.Combine("Song.mpr3"));
@@ -62,11 +54,11 @@ namespace Q_Midi.Tests.Utility
             using var folder = new TempFolder();
             var setting = new Ny7bcDemoSetting { Volume = 3, PushPullGain = 1, SystemClock = 2000000.0, DynamicAllocation = false };
             QMidiProject project = Project(folder, setting);
-            project.MidFiles.Add(Song("a.mid"));
-            project.MidFiles.Add(Song("skipped.mid", false));
-            project.MidFiles.Add(Song("b.mid"));
+            project.MidFiles.Add(TestMidi.Song("a.mid"));
+            project.MidFiles.Add(TestMidi.Song("skipped.mid", false));
+            project.MidFiles.Add(TestMidi.Song("b.mid"));
             var package = new MidPackFile { FileName = "Pack.mpk" };
-            package.MidFiles.Add(Song("c.mid"));
+            package.MidFiles.Add(TestMidi.Song("c.mid"));
             project.MidPackFiles.Add(package);
 
             string[] lines = Generate("GenerateDemoQcFile", folder.Combine("Song.qc"), folder.Combine("Build", "Song.qmd"), project);
@@ -92,7 +84,7 @@ namespace Q_Midi.Tests.Utility
             using var folder = new TempFolder();
             var setting = new Ny5PlusDemoSetting { VoiceOutput = Ny5PlusVoiceOutput.PWM, PwmCurrent = PwmCurrent2.Large, EnableShiftPitch = true, ShiftSemitone = 2, Volume = 5 };
             QMidiProject project = Project(folder, setting);
-            project.MidFiles.Add(Song("a.mid"));
+            project.MidFiles.Add(TestMidi.Song("a.mid"));
 
             string[] lines = Generate("GenerateDemoQcFile", folder.Combine("Song.qc"), folder.Combine("Song.qmd"), project);
 
@@ -112,15 +104,15 @@ namespace Q_Midi.Tests.Utility
             using var folder = new TempFolder();
             var setting = new Nx1DemoSetting { Nx1IcBody = Nx1IcBody.NX13FM54A, PushPullGain = 5, Volume = 4 };
             QMidiProject project = Project(folder, setting);
-            project.MidFiles.Add(Song("a.mid"));
-            project.MidFiles.Add(Song("b.mid"));
+            project.MidFiles.Add(TestMidi.Song("a.mid"));
+            project.MidFiles.Add(TestMidi.Song("b.mid"));
 
             string[] lines = Generate("GenerateNx1DemoQcFile", folder.Combine("Song.qc"), folder.Combine("Song.qmd"), project, folder.Combine("Song.spiprj"));
 
             Assert.Contains("ICBody = NX13FM54A", lines);
             Assert.Contains("Voice Output = Push-Pull", lines);
             Assert.Contains("High_Clock_Frequency = 16MHz", lines);
-            Assert.Contains("SPI_Data_Access_Mode = Single", lines);
+            Assert.Contains("SPI0_Data_Access_Mode = Single", lines);
             Assert.Contains("Reset_Pin = PA.8", lines);
             Assert.Equal("SPI0_File = Song.spiprj", After(lines, "[Memory]"));
             Assert.Equal(new[] { ";M0 = a.mid", ";M1 = b.mid" }, Array.FindAll(lines, l => l.StartsWith(";M0") || l.StartsWith(";M1")));
@@ -136,9 +128,9 @@ namespace Q_Midi.Tests.Utility
             using var folder = new TempFolder();
             var setting = new Nx1DemoSetting { Nx1IcBody = Nx1IcBody.NX11FS21A, DataStorage = DataStorage.EmbeddedFlash, VoiceOutput = VoiceOutputModeEnum.PWM, SpeakerImpedance = SpeakerImpedance.Ohm_16 };
             QMidiProject project = Project(folder, setting);
-            project.MidFiles.Add(Song("a.mid"));
-            project.MidFiles.Add(Song("b.mid"));
-            project.MidFiles.Add(Song("c.mid", false));
+            project.MidFiles.Add(TestMidi.Song("a.mid"));
+            project.MidFiles.Add(TestMidi.Song("b.mid"));
+            project.MidFiles.Add(TestMidi.Song("c.mid", false));
 
             string[] lines = Generate("GenerateNx1DemoQcFile", folder.Combine("Song.qc"), folder.Combine("Song.qmd"), project, folder.Combine("Song.spiprj"));
 
@@ -152,6 +144,25 @@ namespace Q_Midi.Tests.Utility
             Assert.Contains("PowerOn:Input0, Vol=6, X0=0, MIDI_Count=2", lines);
             Assert.Contains("Check_Play:Stop, PlayM(ch0, X0), Stop", lines);
             Assert.DoesNotContain(lines, l => l.StartsWith("TR8"));
+        }
+
+        [Fact]
+        public void DownloadBuildsThePackBinOfAnNx13fm54aScriptAndTheSongsItNamesBesideTheProject()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = Project(folder, new Nx1DemoSetting { Nx1IcBody = Nx1IcBody.NX13FM54A, DataStorage = DataStorage.EmbeddedFlash });
+            project.MidFiles.Add(TestMidi.Song("a.mid"));
+            File.WriteAllText(folder.Combine("Song.qmd"), "qmd");
+            Generate("GenerateNx1DemoQcFile", folder.Combine("Song.qc"), folder.Combine("Song.qmd"), project, folder.Combine("Song.spiprj"));
+            var progress = new List<int>();
+            var parameter = new QCodeCompilerInvokeParameter(folder.Combine("Song.qc")) { ToolName = "Q-MIDI 4.60", PackSpi = true };
+            parameter.ProgressChange += (s, e) => progress.Add(e.Progress);
+
+            // as QMidiProjectService's download worker (which names Application) builds the script
+            Assert.True(QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.NyquestProjectBuilder)).Build(parameter));
+
+            Assert.True(File.Exists(folder.Combine("Song_Pack.bin")));
+            Assert.Equal(100, progress.Last());
         }
     }
 }
