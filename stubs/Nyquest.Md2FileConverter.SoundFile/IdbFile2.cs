@@ -47,13 +47,21 @@ namespace Nyquest.Md2FileConverter.SoundFile
         }
 
         /// <summary>
-        /// Reads the file; false when it is missing or not an IDB file.
+        /// Reads the file, or the IDB file that an MD2 package (.md2) holds; false when it is missing or not an
+        /// IDB file.
         /// </summary>
         public bool Open(string filePath, IProgressHandler progressHandler, CancellationToken cancellationToken)
         {
+            string packageDirectory = null;
             try
             {
-                XElement root = XElement.Load(filePath);
+                string idbFilePath = filePath;
+                if (string.Equals(Path.GetExtension(filePath), ".md2", StringComparison.OrdinalIgnoreCase))
+                {
+                    idbFilePath = new Md2File(File.OpenRead(filePath)).IdbFileName;
+                    packageDirectory = Path.GetDirectoryName(idbFilePath);
+                }
+                XElement root = XElement.Load(idbFilePath);
                 if (root.Name != "Idb")
                 {
                     return false;
@@ -72,9 +80,16 @@ namespace Nyquest.Md2FileConverter.SoundFile
                 return true;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Xml.XmlException
-                || ex is FormatException || ex is ArgumentException)
+                || ex is FormatException || ex is ArgumentException || ex is InvalidDataException)
             {
                 return false;
+            }
+            finally
+            {
+                if (packageDirectory != null)
+                {
+                    IOUtils.SafeDeleteDirectory(packageDirectory);
+                }
             }
         }
 

@@ -107,7 +107,8 @@ namespace Nyquest.Md2FileConverter
                 {
                     bool isIdb = reader.ReadBoolean();
                     string name = Path.GetFileName(reader.ReadString());
-                    Md2MidiFile midi = new Md2MidiFile(name)
+                    string path = Path.Combine(directory, name);
+                    Md2MidiFile midi = new Md2MidiFile(name, path)
                     {
                         EnableAdSmooth = reader.ReadBoolean(),
                         EnableInstrumentMessage = reader.ReadBoolean(),
@@ -115,7 +116,6 @@ namespace Nyquest.Md2FileConverter
                         OutputChannel = reader.ReadInt32(),
                         TimeBase = (TimeBase)reader.ReadInt32()
                     };
-                    string path = Path.Combine(directory, name);
                     File.WriteAllBytes(path, reader.ReadBytes(reader.ReadInt32()));
                     if (isIdb)
                     {

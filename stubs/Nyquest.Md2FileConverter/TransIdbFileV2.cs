@@ -8,7 +8,13 @@ namespace Nyquest.Md2FileConverter
         /// <param name="progressHandler">where the reading would report progress</param>
         public TransIdbFileV2(string filePath, bool readOnly, object progressHandler = null)
         {
+            FilePath = filePath;
         }
+
+        /// <summary>
+        /// The .idb file the IDB converter reads.
+        /// </summary>
+        internal string FilePath { get; }
     }
 
     /// <summary>

@@ -6,13 +6,21 @@ namespace Q_Midi.Tests.Melody
     using System.Linq;
     using System.Reflection;
     using System.Threading;
+    using Nyquest.MIDIConverter;
+    using Nyquest.Md2FileConverter;
+    using Nyquest.Md2FileConverter.Core;
+    using Q_Midi.Tests.Model;
+    using QMelody.Ui.Data.Convert;
     using QMelody.Ui.Data.Midi;
     using QMelody.Ui.Demo.Config;
+    using QMelody.Ui.Encode;
     using QMelody.Ui.Encode.Infomation;
+    using QMelody.Ui.Encode.Option;
     using QMelody.Ui.Encode.Result;
     using QMelody.Ui.Encode.Result.Midi;
     using QMelody.Ui.Enum;
     using QMelody.Ui.Infomation;
+    using QMelody.Ui.Model.Instrument;
     using QMelody.Ui.Service;
     using QMelody.Ui.ViewModel;
     using Xunit;
@@ -80,6 +88,34 @@ namespace Q_Midi.Tests.Melody
 
             service.ChangeIcSeries(null, IcSeries.Ny5B5C);
             Assert.False(Convert(service));
+        }
+
+        [Fact]
+        public void Ny5BcConvertWritesEachSongAndTheMd2AndReportsTheirRomSizesAndPatches()
+        {
+            using var folder = new TempFolder();
+            string idbPath = folder.Combine("Song.idb");
+            new IdbService().SaveIdbFile((ok, message) => { }, 0, IdbTests.AddLeadAndKick(new IdbModel()), idbPath);
+            var option = new Ny5BcEncodeOption
+            {
+                ConvertData = new Ny5BcConvertData { DestinationPath = folder.Combine("Song.md2") },
+                IdbPath = idbPath,
+                MidiDataList = new List<MidiData> { new MidiData { FilePath = TestMidi.Write(folder.Combine("MIDI", "a.mid"), 1, 5, (60, 0, 480)), OutputChannelCount = 1 } },
+            };
+            var encoder = new Ny5BcEncoder();
+            using var work = new TempFolder();
+
+            // Ny5BcEncoder.Encode's steps as it joins them; its progress messages need the WPF application resources.
+            var songs = (List<Md2MidiFile>)ServiceAccess.Call(encoder, "ConvertToMd2MidiFiles", option, work.Path);
+            var result = Nyquest.Md2FileConverter.Convert.ToM5XFile(songs, idbPath, new Md2FileConverterOptions(new FileOutputStreamProvider(folder.Path)));
+            ServiceAccess.Call(encoder, "Md2FileWrite", result, songs, option);
+            var song = (Ny5BcMidiResult)Assert.Single((List<AbstractMidiResult>)ServiceAccess.Call(encoder, "ConvertToMidiResult", result, option));
+
+            Assert.True(File.Exists(folder.Combine("Song.md2")));
+            Assert.Equal(new FileInfo(folder.Combine("a.m5x")).Length / 2, song.RomSize);
+            var lead = Assert.Single(song.GmDataList);
+            Assert.Equal((5, "Lead", "Low", "H+T"), (lead.Number, lead.Name, lead.SubPatch, lead.Mode));
+            Assert.Equal(new[] { ("Tail.nyw", 3), ("Head.nyw", 3) }, lead.PatchList.Select(p => (p.Name, p.RomSize)));
         }
 
         [Fact]

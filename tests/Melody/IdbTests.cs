@@ -52,6 +52,26 @@ namespace Q_Midi.Tests.Melody
             };
         }
 
+        /// <summary>
+        /// Adds timbre 5 "Lead" (sub-patch "Low": 48-72 on 60, a head and a tail) and drum 36 "Kick" (a tail) to a bank.
+        /// </summary>
+        internal static IdbModel AddLeadAndKick(IdbModel idb)
+        {
+            var subPatch = new SubPatchModel
+            {
+                Name = "Low",
+                Type = PatchType.Timbre,
+                Children = new ObservableCollection<AudioPatchModel>
+                {
+                    Audio(SynthesizedMode.Head, 8, new Point(0, 0), new Point(16, 255)),
+                    Audio(SynthesizedMode.Tail, 4, new Point(0, 255), new Point(20, 128), new Point(40, 0)),
+                },
+            };
+            idb.Timbres.Add(new PatchModel { Id = 5, Name = "Lead", Type = PatchType.Timbre, SubPatchList = new ObservableCollection<SubPatchModel> { subPatch } });
+            idb.Percussion.Add(new PatchModel { Id = 36, Name = "Kick", Type = PatchType.Percussion, SubPatchList = new ObservableCollection<AudioPatchModel> { Audio(SynthesizedMode.Tail, 8, new Point(0, 255), new Point(16, 0)) } });
+            return idb;
+        }
+
         [Fact]
         public void EachIcSeriesKeepsItsOwnSettingAndIdbList()
         {
@@ -109,19 +129,7 @@ namespace Q_Midi.Tests.Melody
         {
             using var folder = new TempFolder();
             var service = NewProject(folder, IcSeries.Ny5B5C);
-            var idb = Assert.Single(service.IdbList);
-            var subPatch = new SubPatchModel
-            {
-                Name = "Low",
-                Type = PatchType.Timbre,
-                Children = new ObservableCollection<AudioPatchModel>
-                {
-                    Audio(SynthesizedMode.Head, 8, new Point(0, 0), new Point(16, 255)),
-                    Audio(SynthesizedMode.Tail, 4, new Point(0, 255), new Point(20, 128), new Point(40, 0)),
-                },
-            };
-            idb.Timbres.Add(new PatchModel { Id = 5, Name = "Lead", Type = PatchType.Timbre, SubPatchList = new ObservableCollection<SubPatchModel> { subPatch } });
-            idb.Percussion.Add(new PatchModel { Id = 36, Name = "Kick", Type = PatchType.Percussion, SubPatchList = new ObservableCollection<AudioPatchModel> { Audio(SynthesizedMode.Tail, 8, new Point(0, 255), new Point(16, 0)) } });
+            var idb = AddLeadAndKick(Assert.Single(service.IdbList));
             bool saved = false;
             string saveAs = folder.Combine("Copy.idb");
 

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Nyquest.Md2FileConverter;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
+using QMelody.Ui.Model.Instrument;
+using QMelody.Ui.Service;
 using Xunit;
 
 namespace Q_Midi.Tests.Model
@@ -110,6 +113,45 @@ namespace Q_Midi.Tests.Model
             Assert.True(project.IsDirty);
             Assert.True(service.ContainsIdbFile(path));
             Assert.True(service.ContainsIdb("OTHER.idb3"));
+        }
+
+        [Fact]
+        public void Ny5IdbAddedFromAnMd2PackageJoinsTheProjectAsAnIdb3Bank()
+        {
+            using var folder = new TempFolder();
+            string idbPath = folder.Combine("Song.idb");
+            new IdbService().SaveIdbFile((ok, message) => { }, 0, Melody.IdbTests.AddLeadAndKick(new IdbModel()), idbPath);
+            string md2Path = folder.Combine("Ny5.md2");
+            Md2FileManager.Write(md2Path, new List<AbstractFileData> { new IdbFileData(idbPath) });
+            QMidiProject project = NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting());
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+
+            service.AddNewIdb(service.OpenNy5Idb(md2Path));
+
+            IdbFile added = Assert.Single(project.IdbFiles);
+            Assert.True(File.Exists(folder.Combine("Instrument DataBase", "Ny5.idb3")));
+            PitchSection low = Assert.Single(added.Instruments.Single(i => i.Number == 5).PitchSections);
+            Assert.Equal((60, 48, 72), (low.BasePitch, low.MinPitch, low.MaxPitch));
+        }
+
+        [Fact]
+        public void Ny5IdbConvertsToAnIdb3BankBesideIt()
+        {
+            using var folder = new TempFolder();
+            string idbPath = folder.Combine("Bank.idb");
+            new IdbService().SaveIdbFile((ok, message) => { }, 0, Melody.IdbTests.AddLeadAndKick(new IdbModel()), idbPath);
+            QMidiProjectService service = ServiceAccess.WithProject(NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting()));
+
+            // the conversion step of the IDB conversion and .mpj workers, whose DoWork needs UiService
+            Assert.True((bool)ServiceAccess.Call(service, "ConvertNy5IdbToIdb3", idbPath));
+
+            IdbFile bank = service.OpenNewIdbFile(folder.Combine("Bank.idb3"));
+            PitchSection low = Assert.Single(bank.Instruments[5].PitchSections);
+            Assert.Equal((60, 48, 72, SynthesizeMode.HeadAndTail), (low.BasePitch, low.MinPitch, low.MaxPitch, low.Mode));
+            Assert.Equal((3, 5), (low.LoopRange.Start, low.LoopRange.End));
+            Assert.Equal(new Ny7EncodeAlgorithm(), low.Ny7EncodeAlgorithm);
+            Assert.Single(bank.Percussions[36].Timbres);
+            Assert.Empty(Directory.GetFiles(folder.Path, "*.wav"));
         }
 
         [Fact]
