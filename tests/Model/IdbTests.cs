@@ -334,5 +334,35 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(new Ny6EncodeAlgorithm { Head = EncodeAlgorithm.PCM, Tail = EncodeAlgorithm.ADPCM5 }, read.Instruments[0].PitchSections[0].Ny6EncodeAlgorithm);
             Assert.Equal(new Ny6EncodeAlgorithm { Head = EncodeAlgorithm.PCM, Tail = EncodeAlgorithm.PCM }, read.Instruments[1].PitchSections[0].Ny6EncodeAlgorithm);
         }
+
+        [Fact]
+        public void MappedIdbIsSavedWithTheDefaultChoiceWhenTheBanksFirstFamilyIsNotTheProjects()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            IdbFile idb = project.CurrentIdbFile;
+            WavFile wav = service.OpenWavFile(TestWave.Write(Path.Combine(idb.TempDirectory, "piano.wav"), 8000, TestWave.Ramp(100), 60));
+            idb.SourceFiles.Add(wav);
+            idb.Instruments[0].PitchSections.Add(new PitchSection
+            {
+                Name = "a", SourceFile = wav,
+                Ny6EncodeAlgorithm = new Ny6EncodeAlgorithm { Head = EncodeAlgorithm.ADPCM5, Tail = EncodeAlgorithm.PCM },
+                Ny7EncodeAlgorithm = new Ny7EncodeAlgorithm { Head = EncodeAlgorithm.DPCM, Tail = EncodeAlgorithm.DPCM },
+            });
+            Assert.Equal(new List<IcSeries> { IcSeries.NY6, IcSeries.NY7 }, service.GetEncodeAlgorithms(idb));
+            // What the mapping dialog initialized with (these families, NY7, NY7) returns on OK untouched (its model
+            // holds WPF commands and cannot load here): the NY7 pairs, each to the NY7 default, PCM + PCM.
+            var pcm = new Ny7EncodeAlgorithm { Head = EncodeAlgorithm.PCM, Tail = EncodeAlgorithm.PCM };
+            var byDefault = new Dictionary<IEncodeAlgorithm, IEncodeAlgorithm>
+            {
+                { new Ny7EncodeAlgorithm { Head = EncodeAlgorithm.DPCM, Tail = EncodeAlgorithm.DPCM }, pcm },
+                { new Ny7EncodeAlgorithm { Head = EncodeAlgorithm.PCM, Tail = EncodeAlgorithm.PCM }, pcm },
+            };
+            string mappedPath = folder.Combine("Instrument DataBase", "Mapped.idb3");
+
+            service.SaveEncodeMappingIdbAs(byDefault, mappedPath);
+
+            Assert.Equal(pcm, service.OpenNewIdbFile(mappedPath).Instruments[0].PitchSections[0].Ny7EncodeAlgorithm);
+        }
     }
 }

@@ -58,6 +58,24 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void PianoSubpatchIsAddedFromAWaveAndRemovedAgain()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            service.AddWav(new[] { TestWave.Write(folder.Combine("piano.wav"), 8000, TestWave.Ramp(100), 60) });
+            Instrument piano = project.CurrentIdbFile.Instruments[0];
+            var removed = new List<PitchSection>();
+            service.PitchSectionRemoved += (s, e) => removed.AddRange(e.PitchSections);
+            service.AddPitchSection2(piano, new List<WavFile> { project.CurrentIdbFile.SourceFiles[0] });
+            PitchSection section = Assert.Single(piano.PitchSections);
+
+            service.RemovePitchSection(section);
+
+            Assert.Empty(piano.PitchSections);
+            Assert.Equal(new[] { section }, removed);
+        }
+
+        [Fact]
         public void WaveImportedIntoAPercussionBecomesItsAppliedTimbre()
         {
             using var folder = new TempFolder();

@@ -507,6 +507,7 @@ namespace Q_Midi.Model
                         };
                         midFile2.MidiChannels.Add(midChannel);
                     }
+                    AddMidPatchChanges(midFileDb, midFile2.MidiChannels);
 
                     if (midFileDb.MaxChannelCountLocation != null)
                     {
@@ -592,6 +593,7 @@ namespace Q_Midi.Model
                         };
                         originalMidFile.MidiChannels.Add(midChannel);
                     }
+                    AddMidPatchChanges(newMidFile.MidiDataBase, originalMidFile.MidiChannels);
 
                     if (newMidFile.MidiDataBase.MaxChannelCountLocation != null)
                     {
@@ -666,6 +668,7 @@ namespace Q_Midi.Model
                             };
                             midFile.MidiChannels.Add(midChannel);
                         }
+                        AddMidPatchChanges(midFileDb, midFile.MidiChannels);
 
                         midFile.MidiTracks.Clear();
                         foreach (var track in midFileDb.DefaultTrackVolume)

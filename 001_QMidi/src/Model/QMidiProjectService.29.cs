@@ -835,6 +835,7 @@ namespace Q_Midi.Model
                     midiFile.FilePath = filePath;
                     midiFile.FileName = Path.GetFileName(filePath);
                     midiFile.MidiDataBase = midiFileData;
+                    AddMidPatchChanges(midiFileData, midiFile.MidiChannels);
 
                     foreach (var noteInfo in midiFileData.InstrumentPatchList)
                     {
@@ -884,6 +885,30 @@ namespace Q_Midi.Model
             }
 
             return midiFile;
+        }
+
+        /// <summary>
+        /// Adds to the channels each channel that the MIDI's notes use, with an entry for each patch played on it
+        /// (on channel 10 the drums), where they are not there yet; a new entry keeps its patch (NewPatch -1).
+        /// </summary>
+        private void AddMidPatchChanges(NormalMidiFile midiData, System.Collections.ObjectModel.ObservableCollection<MidChannel> midChannels)
+        {
+            foreach (var pair in midiData.NoteOnEventsByChannel.OrderBy(i => i.Key))
+            {
+                MidChannel midChannel = midChannels.FirstOrDefault(c => c.Number == pair.Key);
+                if (midChannel == null)
+                {
+                    midChannel = new MidChannel() { Number = pair.Key };
+                    midChannels.Add(midChannel);
+                }
+                foreach (int patch in pair.Value.Select(n => n.PatchId).Distinct().OrderBy(i => i))
+                {
+                    if (!midChannel.MidPatchChanges.Any(c => c.OriginalPatch == patch))
+                    {
+                        midChannel.MidPatchChanges.Add(new MidPatchChange() { IsPercussion = pair.Key == 10, OriginalPatch = patch });
+                    }
+                }
+            }
         }
 
         #region BackgroundWorker

@@ -437,6 +437,7 @@ namespace Q_Midi.Model
                                                 midFile.MidiMarkers.Add(qmidMarker);
                                             }
 
+                                            midFile.MidiChannels.Clear();
                                             foreach (var channel in file.Channels)
                                             {
                                                 MidChannel qmidChannel = new MidChannel() { Number = channel.Number, IsConverted = channel.IsConverted };
@@ -453,6 +454,7 @@ namespace Q_Midi.Model
 
                                                 midFile.MidiChannels.Add(qmidChannel);
                                             }
+                                            AddMidPatchChanges(midFile.MidiDataBase, midFile.MidiChannels);
 
                                             midFile.PropertyChanged += new PropertyChangedEventHandler(MidiFile_PropertyChanged);
                                             qmidProject.MidFiles.Add(midFile);
@@ -507,6 +509,7 @@ namespace Q_Midi.Model
                                                             midFile.MidiMarkers.Add(qmidMarker);
                                                         }
 
+                                                        midFile.MidiChannels.Clear();
                                                         foreach (var channel in midiFile.Channels)
                                                         {
                                                             MidChannel qmidChannel = new MidChannel() { Number = channel.Number, IsConverted = channel.IsConverted };
@@ -523,6 +526,7 @@ namespace Q_Midi.Model
 
                                                             midFile.MidiChannels.Add(qmidChannel);
                                                         }
+                                                        AddMidPatchChanges(midFile.MidiDataBase, midFile.MidiChannels);
 
                                                         break;
                                                     }

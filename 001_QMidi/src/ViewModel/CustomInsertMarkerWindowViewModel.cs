@@ -227,6 +227,12 @@ namespace Q_Midi.ViewModel
                 1,2,3
             };
             _track = 1;
+
+            // The hue bar's colours, top to bottom, evenly spaced.
+            foreach (Color hue in new[] { Colors.Red, Colors.Yellow, Colors.Lime, Colors.Cyan, Colors.Blue, Colors.Magenta, Colors.Red })
+            {
+                _markerColorGradientStops.Add(new GradientStop(hue, _markerColorGradientStops.Count / 6.0));
+            }
         }
 
         #endregion ========== Field ==========
@@ -2882,6 +2888,17 @@ namespace Q_Midi.ViewModel
         /// stop is compared only with the one after it.
         /// </summary>
         private GradientStopCollection _markerColorGradientStops = new GradientStopCollection();
+
+        /// <summary>
+        /// The hue bar's brush shows these stops.
+        /// </summary>
+        public GradientStopCollection MarkerColorGradientStops
+        {
+            get
+            {
+                return _markerColorGradientStops;
+            }
+        }
 
         /// <summary>
         /// Starts at 5, the same value as the lower clamp minY in ExecuteMarkerColorArrowMouseMove.

@@ -761,7 +761,7 @@ namespace Q_Midi.ViewModel
         private void ExecuteEncodeAlgorithmMapping()
         {
             IdbFile idbFile = _projectService.GetCurrentIdbFile();
-            Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> mapping = EditEncodeAlgorithmMapping(idbFile);
+            Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> mapping = EditEncodeAlgorithmMapping(idbFile, false);
             if (mapping != null)
             {
                 _projectService.GenerateMappingEncodeAlgorithm(idbFile, mapping);
@@ -773,7 +773,7 @@ namespace Q_Midi.ViewModel
         /// </summary>
         private void ExecuteSaveEncodeMappingIdbAs()
         {
-            Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> mapping = EditEncodeAlgorithmMapping(_projectService.GetCurrentIdbFile());
+            Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> mapping = EditEncodeAlgorithmMapping(_projectService.GetCurrentIdbFile(), true);
             if (mapping == null)
             {
                 return;
@@ -1049,7 +1049,12 @@ namespace Q_Midi.ViewModel
             return _projectService.GetIcSeries(setting);
         }
 
-        private Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> EditEncodeAlgorithmMapping(IdbFile idbFile)
+        /// <summary>
+        /// Asks for the mapping from the IDB's families to the project's series; with appliesCurrentIcSeries the
+        /// project's own series, where the IDB holds it, is the family applied by default (SaveEncodeMappingIdbAs
+        /// reads the keys as the project's series).
+        /// </summary>
+        private Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> EditEncodeAlgorithmMapping(IdbFile idbFile, bool appliesCurrentIcSeries)
         {
             if (idbFile == null)
             {
@@ -1059,6 +1064,10 @@ namespace Q_Midi.ViewModel
             if (sources.Count == 0)
             {
                 return null;
+            }
+            if (appliesCurrentIcSeries)
+            {
+                return _dialogService.EditEncodeAlgorithmMapping(sources, GetCurrentIcSeries(), GetCurrentIcSeries());
             }
             return _dialogService.EditEncodeAlgorithmMapping(sources, GetCurrentIcSeries());
         }

@@ -891,6 +891,11 @@ namespace Q_Midi.ViewModel
             {
                 return;
             }
+            WavFile wavFile = this._dialogService.NewPitchSection();
+            if (wavFile != null)
+            {
+                this._projectService.AddPitchSection2(this._instrument, new System.Collections.Generic.List<WavFile> { wavFile });
+            }
 		}
 		
 		private void ExecuteRemoveSubpatch()
@@ -899,6 +904,7 @@ namespace Q_Midi.ViewModel
             {
                 return;
             }
+            this._projectService.RemovePitchSection(this._selectedPitchSection);
 		}
 		
 		private void ExecuteAutoPitchRange()

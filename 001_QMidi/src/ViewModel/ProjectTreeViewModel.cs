@@ -627,9 +627,11 @@ namespace Q_Midi.ViewModel
 
             List<string> patches = patchChange.IsPercussion ? _projectService.GetPercussionNames() : _projectService.GetInstrumentNames();
             string oldName = patchChange.IsPercussion ? _projectService.GetPercussionName(patchChange.OriginalPatch) : _projectService.GetInstrumentName(patchChange.OriginalPatch);
-            string newName = patchChange.IsPercussion ? _projectService.GetPercussionName(patchChange.NewPatch) : _projectService.GetInstrumentName(patchChange.NewPatch);
+            // NewPatch is -1 while the patch is not changed.
+            int currentPatch = patchChange.NewPatch < 0 ? patchChange.OriginalPatch : patchChange.NewPatch;
+            string newName = patchChange.IsPercussion ? _projectService.GetPercussionName(currentPatch) : _projectService.GetInstrumentName(currentPatch);
             string fullPatchName = _dialogService.ChangePatch(patchChange.OriginalPatch.ToString("D3") + "_" + oldName,
-                patchChange.NewPatch.ToString("D3") + "_" + newName, patches);
+                currentPatch.ToString("D3") + "_" + newName, patches);
 
             int newPatch;
             if (fullPatchName.Length >= 3 && int.TryParse(fullPatchName.Substring(0, 3), out newPatch))
