@@ -37,6 +37,11 @@ namespace Q_Midi.Model
         private string _previousEnvelopeFileDirectory = string.Empty;
         private string _previousOldIdbDirectory = string.Empty;
 
+        /// <summary>
+        /// Raised when Cancel is pressed in the progress dialog.
+        /// </summary>
+        public event EventHandler ProcessCancelled;
+
         public NewProjectSettings NewProject(string initialDirectory, IcSeries icSeries = IcSeries.NY7)
         {
             NewProjectSettings settings = null;
@@ -505,6 +510,25 @@ namespace Q_Midi.Model
                     filepath = dialog.FileName;
                 }
                 _previousMidDirectory = Path.GetDirectoryName(dialog.FileName);
+            }
+            return filepath;
+        }
+
+        public string SaveMidiAs(string filePath)
+        {
+            string filepath = string.Empty;
+            SaveFileDialog dialog = new SaveFileDialog()
+            {
+                AddExtension = true,
+                Title = UiService.GetValueByKey("SaveMIDIAs"),
+                Filter = Constants.ProgramTitle + " MIDI File|*.mid",
+                RestoreDirectory = true,
+                InitialDirectory = Path.GetDirectoryName(filePath),
+                FileName = Path.GetFileName(filePath),
+            };
+            if (true == dialog.ShowDialog())
+            {
+                filepath = dialog.FileName;
             }
             return filepath;
         }
@@ -2137,6 +2161,7 @@ namespace Q_Midi.Model
 
         private void Vm_CancelProcess(object sender, EventArgs e)
         {
+            ProcessCancelled?.Invoke(this, e);
         }
 
         public void SetProcessWindowValue(object sender, ProcessEventArgs eventArgs)

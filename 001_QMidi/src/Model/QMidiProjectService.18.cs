@@ -681,6 +681,16 @@ namespace Q_Midi.Model
                     _currentProject.IsDirty = false;
                     GC.Collect();
                 }
+                // The current IDB is checked before converting; its errors end the build.
+                if (_currentProject.CurrentIdbFile != null)
+                {
+                    List<Message> idbMessages = CheckIdbFileValid(_currentProject.CurrentIdbFile, GetIcSeries(_currentProject.DemoSettings.Current));
+                    if (idbMessages.Count > 0)
+                    {
+                        e.Result = idbMessages;
+                        return;
+                    }
+                }
                 //process = 6~30
                 _convertQmdProcessPercentage = 30;
                 _convertQmdBackgroundWorker.ReportProgress((int)(_convertQmdProcessPercentage));

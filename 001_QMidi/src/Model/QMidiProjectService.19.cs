@@ -50,6 +50,11 @@ namespace Q_Midi.Model
                             result.Messages.Add(message);
                         }
                     }
+                    var checkResult = e.Result as List<Message>;
+                    if (checkResult != null)
+                    {
+                        result.Messages.AddRange(checkResult);
+                    }
                 }
                 else
                 {
@@ -451,6 +456,11 @@ namespace Q_Midi.Model
                 var convertResult = new List<Message>();
                 foreach (string midFile in tempFiles)
                 {
+                    if (this._convertM8LXBackgroundWorker.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                     try
                     {
                         IOutputStreamProvider streamProvider = new FileOutputStreamProvider(directory);
@@ -576,7 +586,7 @@ namespace Q_Midi.Model
 
         private void ConvertM8LXBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Result != null && e.Result is List<Message>)
+            if (!e.Cancelled && e.Result != null && e.Result is List<Message>)
             {
                 ProjectConvertResult result = new ProjectConvertResult();
                 List<Message> list = e.Result as List<Message>;

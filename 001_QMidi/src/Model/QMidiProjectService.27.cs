@@ -36,6 +36,11 @@ namespace Q_Midi.Model
             double perPercent = 90d / idbFilePathes.Count;
             foreach (string path in idbFilePathes)
             {
+                if (_addIdbFilesBackgroundWorker.CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
                 string oldIdbOrSf2FilePath = path;
 
                 string extension = path.ToLower();

@@ -30,9 +30,13 @@ namespace Q_Midi.Model
         private void AddIdbFilesBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             RaiseProcessEndEvent();
-            if (e.Result is Exception)
+            if (e.Cancelled)
             {
-                Exception ex = e.Result as Exception;
+                return;
+            }
+            if (e.Error != null)
+            {
+                Exception ex = e.Error;
                 IdbFileEventArgs eventArgs = new IdbFileEventArgs();
                 global::Q_Midi.Message message = new global::Q_Midi.Message()
                 {
@@ -41,6 +45,7 @@ namespace Q_Midi.Model
                 };
                 eventArgs.Messages.Add(message);
                 eventArgs.Result = false;
+                IdbFileAdded?.Invoke(this, eventArgs);
             }
             else
             {
@@ -48,6 +53,7 @@ namespace Q_Midi.Model
                 eventArgs = e.Result as IdbFileEventArgs;
                 if (eventArgs.Messages.Count > 0)
                 {
+                    IdbFileAdded?.Invoke(this, eventArgs);
                     return;
                 }
 
@@ -67,6 +73,7 @@ namespace Q_Midi.Model
                     {
                         eventArgs.Result = false;
                         eventArgs.Messages = messages;
+                        IdbFileAdded?.Invoke(this, eventArgs);
                         return;
                     }
 

@@ -912,6 +912,11 @@ namespace Q_Midi.Model
             double percentageLength = (100 - percentage) / filePaths.Count;
             foreach (string filePath in filePaths)
             {
+                if (_midFileBackgroundWorker.CancellationPending)
+                {
+                    e.Cancel = true;
+                    return;
+                }
                 try
                 {
                     MidFile midFile = this.OpenMidi(filePath);

@@ -82,6 +82,7 @@ namespace Q_Midi.Model
         private BackgroundWorker _nxpSimulationBackgroundWorker;
         private BackgroundWorker _ny6SimulationBackgroundWorker;
         private BackgroundWorker _ny7SimulationBackgroundWorker;
+        private List<BackgroundWorker> _backgroundWorkers = new List<BackgroundWorker>();
 
         private double _convertQmdProcessPercentage = 0;
         private double _validateMidiConvertPercentage = 30;
@@ -374,15 +375,29 @@ namespace Q_Midi.Model
         {
             BackgroundWorker worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
+            worker.WorkerSupportsCancellation = true;
             worker.DoWork += doWork;
             worker.ProgressChanged += progressChanged;
             worker.RunWorkerCompleted += runWorkerCompleted;
+            _backgroundWorkers.Add(worker);
             return worker;
+        }
+
+        /// <summary>
+        /// Cancels the running background work (Cancel in the progress dialog): a worker that goes
+        /// file by file stops before its next file. An idle worker drops the request when it starts.
+        /// </summary>
+        public void CancelProcess()
+        {
+            foreach (BackgroundWorker worker in _backgroundWorkers)
+            {
+                worker.CancelAsync();
+            }
         }
 
         private void MidFileBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            MidiFileEventArgs eventArgs = e.Result as MidiFileEventArgs;
+            MidiFileEventArgs eventArgs = e.Cancelled ? null : e.Result as MidiFileEventArgs;
             if (_currentProject != null && eventArgs != null && eventArgs.MidiFiles.Count > 0)
             {
                 foreach (MidFile midFile in eventArgs.MidiFiles)
@@ -419,6 +434,11 @@ namespace Q_Midi.Model
                 double percentageLength = (100 - percentage) / extractedFiles.Count;
                 foreach (MidFile extractedFile in extractedFiles)
                 {
+                    if (_midPackFileBackgroundWorker.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                     MidFile midFile = this.OpenMidi(extractedFile.FilePath);
                     if (midFile != null)
                     {
@@ -447,7 +467,7 @@ namespace Q_Midi.Model
 
         private void MidPackFileBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            MidPackFileEventArgs eventArgs = e.Result as MidPackFileEventArgs;
+            MidPackFileEventArgs eventArgs = e.Cancelled ? null : e.Result as MidPackFileEventArgs;
             if (_currentProject != null && eventArgs != null && eventArgs.MidPackFile.MidFiles.Count > 0)
             {
                 foreach (MidFile midFile in eventArgs.MidPackFile.MidFiles)

@@ -315,7 +315,7 @@ namespace Q_Midi.ViewModel
                 int num = message.Number;
                 if (num != -1)
                 {
-                    if (num == 301)
+                    if (num == 3001)
                     {
                         if (message.Parameters != null)
                         {

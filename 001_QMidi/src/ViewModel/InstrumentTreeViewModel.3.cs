@@ -897,6 +897,7 @@ namespace Q_Midi.ViewModel
             {
                 try { Directory.Delete(outputDir, true); } catch (Exception) { }
             }
+            Directory.CreateDirectory(outputDir);
 
 
             foreach (var ins in _currentIdb.Instruments)

@@ -109,6 +109,7 @@ namespace Q_Midi.ViewModel
             _projectService.ProcessBegin += ProjectService_ProcessBegin;
             _projectService.ProcessValueChanged += ProjectService_ProcessValueChanged;
             _projectService.ProcessEnd += ProjectService_ProcessEnd;
+            _dialogService.ProcessCancelled += DialogService_ProcessCancelled;
             _projectService.ReplaceTimbre += ProjectService_ReplaceTimbre;
             _projectService.ShowMidCpuLoading += ProjectService_ShowMidCpuLoading;
 
@@ -938,6 +939,11 @@ namespace Q_Midi.ViewModel
         private void ProjectService_ProcessEnd(object sender, ProcessEventArgs e)
         {
             _dialogService.CloseProcessWindow();
+        }
+
+        private void DialogService_ProcessCancelled(object sender, EventArgs e)
+        {
+            _projectService.CancelProcess();
         }
 
         private void ProjectService_ReplaceTimbre(object sender, MergeIdbEventArgs e)

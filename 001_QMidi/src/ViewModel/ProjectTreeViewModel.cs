@@ -569,13 +569,17 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// Writes a MIDI file with its track volumes applied.
+        /// Writes a MIDI file with its track volumes applied to the file chosen in a save dialog.
         /// </summary>
         private void ExecuteSaveMidi(MidFile midFile)
         {
             if (midFile != null && CanEdit())
             {
-                _projectService.SaveMidFileAs(midFile);
+                string filePath = _dialogService.SaveMidiAs(midFile.FilePath);
+                if (filePath != string.Empty)
+                {
+                    _projectService.SaveMidFileAs(midFile, filePath);
+                }
             }
         }
 
@@ -733,13 +737,18 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// Writes a MIDI package with the track volumes of its MIDI files applied.
+        /// Writes a MIDI package with the track volumes of its MIDI files applied to the file chosen
+        /// in a save dialog.
         /// </summary>
         private void ExecuteSaveMidiPackage(MidPackFile midPackFile)
         {
             if (midPackFile != null && CanEdit())
             {
-                _projectService.SaveMpkFileAs(midPackFile);
+                string filePath = _dialogService.ExportMidiPackage();
+                if (filePath != string.Empty)
+                {
+                    _projectService.SaveMpkFileAs(midPackFile, filePath);
+                }
             }
         }
 
