@@ -149,6 +149,20 @@ namespace Q_Midi.Tests.Melody
         }
 
         [Fact]
+        public void DefaultIdbBesideTheProgramHoldsTheTimbresAndPercussionOfANewIdb()
+        {
+            // job 63 with the Default IDB and Load Default IDB copy Example\GM_Timbre.idb into the project and open it so
+            string path = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Example", "GM_Timbre.idb");
+
+            var read = new IdbService().ConvertIdbModel(message => Assert.Fail(message), path, IcSeries.Ny5B5C);
+
+            var made = new IdbService().CreateNewIdbModel(path, true);
+            Assert.Equal(128, read.Timbres.Count);
+            Assert.Equal(made.Timbres.Select(p => (p.Id, p.Name)), read.Timbres.Select(p => (p.Id, p.Name)));
+            Assert.Equal(made.Percussion.Select(p => (p.Id, p.Name)), read.Percussion.Select(p => (p.Id, p.Name)));
+        }
+
+        [Fact]
         public void IdbOfAnotherIcSeriesIsNotOpened()
         {
             using var folder = new TempFolder();

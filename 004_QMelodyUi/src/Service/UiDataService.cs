@@ -819,6 +819,7 @@ namespace QMelody.Ui.Service
 						}, info);
 						break;
 				}
+				action.Invoke(isNotHaveError, message);
 			}
 			catch (Exception ex)
 			{

@@ -1159,7 +1159,8 @@ namespace QMelody.Ui.ViewModel
         /// <summary>
         /// The unsaved-changes prompt runs only when a project is loaded and dirty, and Cancel
         /// aborts before anything is created. On failure IsProjectInitialize is cleared, so the UI
-        /// treats no project as open. On success the path the data service settled on, not
+        /// treats no project as open; the first failure reported is kept (the IDB step reports
+        /// before the save does). On success the path the data service settled on, not
         /// info.LocationPath, goes into the recent list.
         /// </summary>
         private void CreateNewProject(NewProjectInfo info)
@@ -1177,6 +1178,7 @@ namespace QMelody.Ui.ViewModel
             Mouse.SetCursor(Cursors.Wait);
             dataService.CreativeNewProject((isFine, errorMsg) =>
             {
+                if (!isNotHaveError) return;
                 isNotHaveError = isFine;
                 message = errorMsg;
             }, this, info);
