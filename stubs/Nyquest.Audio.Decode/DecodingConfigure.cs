@@ -5,6 +5,9 @@ namespace Nyquest.Audio.Decode
     {
         public DecodingConfigure(string encodedFilePath)
         {
+            EncodedFilePath = encodedFilePath;
         }
+
+        internal string EncodedFilePath { get; }
     }
 }

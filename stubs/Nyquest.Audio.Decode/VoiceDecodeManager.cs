@@ -1,27 +1,38 @@
 // Stand-in for the maker's Nyquest.Audio.Decode library: the chips' voice decoders, which are not rebuilt.
+using System;
+using System.IO;
+
 namespace Nyquest.Audio.Decode
 {
     public static class VoiceDecodeManager
     {
         /// <summary>
-        /// No decoder is at hand: the result has no samples and says it failed.
+        /// Reads back the samples of a voice that VoiceEncodeManager encoded (16-bit, little-endian); a missing
+        /// file gives no samples and says it failed.
         /// </summary>
         public static IDecodingResult Decode(DecodingConfigure configure)
         {
-            return new FailedDecodingResult();
+            if (!File.Exists(configure.EncodedFilePath))
+            {
+                return new DecodingResult(false, new short[0]);
+            }
+            byte[] data = File.ReadAllBytes(configure.EncodedFilePath);
+            short[] samples = new short[data.Length / 2];
+            Buffer.BlockCopy(data, 0, samples, 0, samples.Length * 2);
+            return new DecodingResult(true, samples);
         }
 
-        private class FailedDecodingResult : IDecodingResult
+        private class DecodingResult : IDecodingResult
         {
-            public bool Success
+            public DecodingResult(bool success, short[] sampleDatas)
             {
-                get { return false; }
+                Success = success;
+                SampleDatas = sampleDatas;
             }
 
-            public short[] SampleDatas
-            {
-                get { return new short[0]; }
-            }
+            public bool Success { get; }
+
+            public short[] SampleDatas { get; }
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's Nyquest.Audio.Midi library: transposes the notes of tracks.
 using System.Collections.Generic;
+using System.Linq;
 using NAudio.Midi;
 
 namespace Nyquest.Audio.Midi
@@ -25,9 +26,12 @@ namespace Nyquest.Audio.Midi
                 {
                     continue;
                 }
+                // A note-on's number setter moves its paired note-off too, so only unpaired note-offs move by themselves.
+                HashSet<MidiEvent> pairedOffs = new HashSet<MidiEvent>(events[key.Key].OfType<NAudio.Midi.NoteOnEvent>()
+                    .Select(n => (MidiEvent)n.OffEvent).Where(o => o != null));
                 foreach (MidiEvent midiEvent in events[key.Key])
                 {
-                    if (midiEvent is NAudio.Midi.NoteEvent note && note.Channel != NormalMidiFile.PercussionChannel)
+                    if (midiEvent is NAudio.Midi.NoteEvent note && note.Channel != NormalMidiFile.PercussionChannel && !pairedOffs.Contains(note))
                     {
                         int noteNumber = note.NoteNumber + key.Value;
                         note.NoteNumber = noteNumber < 0 ? 0 : (noteNumber > 127 ? 127 : noteNumber);

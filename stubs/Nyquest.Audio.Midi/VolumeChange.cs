@@ -7,8 +7,9 @@ namespace Nyquest.Audio.Midi
 {
     /// <summary>
     /// Sets the main volume (controller 7) of each track, or of each channel when byChannel is set,
-    /// to its value (0 to 127): every volume change there takes the value, and where there is none
-    /// one is put at the first tick. A negative value leaves the volume as it is.
+    /// to its value (0 to 127): every volume change there is scaled by the value over the initial
+    /// volume (the first change; where that is 0 each takes the value), and where there is none one
+    /// is put at the first tick. A negative value leaves the volume as it is.
     /// </summary>
     public class VolumeChange : IMidiModify
     {
@@ -27,6 +28,10 @@ namespace Nyquest.Audio.Midi
             {
                 IList<MidiEvent> trackEvents = events[track];
                 List<int> channels = trackEvents.Where(NormalMidiFile.IsChannelEvent).Select(e => e.Channel).Distinct().ToList();
+                // The initial volumes, taken before any is changed: the track's first, or each channel's first when byChannel is set.
+                List<ControlChangeEvent> volumeEvents = trackEvents.OfType<ControlChangeEvent>().Where(c => c.Controller == MidiController.MainVolume).ToList();
+                Dictionary<int, int> initials = channels.ToDictionary(channel => channel, channel => volumeEvents
+                    .Where(c => !_byChannel || c.Channel == channel).Select(c => c.ControllerValue).DefaultIfEmpty(0).First());
                 foreach (int channel in channels)
                 {
                     int key = _byChannel ? channel : track;
@@ -38,12 +43,14 @@ namespace Nyquest.Audio.Midi
                     {
                         volume = 127;
                     }
+                    int initial = initials[channel];
                     bool found = false;
                     foreach (MidiEvent midiEvent in trackEvents)
                     {
                         if (midiEvent is ControlChangeEvent control && control.Channel == channel && control.Controller == MidiController.MainVolume)
                         {
-                            control.ControllerValue = volume;
+                            control.ControllerValue = initial == 0 ? volume
+                                : System.Math.Min(127, (int)System.Math.Round((double)control.ControllerValue * volume / initial));
                             found = true;
                         }
                     }

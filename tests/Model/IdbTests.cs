@@ -113,6 +113,28 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void SoundFontJoinsTheProjectAsAnIdbWithAnInstrumentPerPresetFromItsSamplesAndKeyRanges()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting());
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            Directory.CreateDirectory(folder.Combine("Instrument DataBase"));
+            short[] samples = TestWave.Ramp(300);
+            string sf2 = TestSoundFont.Write(folder.Combine("Strings.sf2"), 40, "Violin", "Violin C4", samples, 22050, 60, 48, 72, 100, 300);
+
+            service.AddNewIdb(service.AddIdbFile(sf2));
+
+            IdbFile idb = Assert.Single(project.IdbFiles);
+            Assert.Equal(folder.Combine("Instrument DataBase", "Strings.idb3"), idb.FilePath);
+            PitchSection section = Assert.Single(idb.Instruments[40].PitchSections);
+            Assert.Equal(("Violin C4", 60, 48, 72), (section.Name, section.BasePitch, section.MinPitch, section.MaxPitch));
+            Assert.Equal((SynthesizeMode.HeadAndTail, 100L, 299L), (section.Mode, section.LoopRange.Start, section.LoopRange.End));
+            Assert.Equal(("Violin C4.wav", 22050), (section.SourceFile.Name, section.SourceFile.SampleRate));
+            Assert.Equal(samples.Select(s => (int)s), service.OpenWavFile(section.SourceFile.FilePath).Samples);
+            Assert.Equal(1, idb.Instruments.Sum(instrument => instrument.PitchSections.Count));
+        }
+
+        [Fact]
         public void DefaultIdbFilesBesideTheProgramOpenWithTheirSeries()
         {
             var service = new QMidiProjectService();
@@ -284,8 +306,8 @@ namespace Q_Midi.Tests.Model
 
             string[] lines = File.ReadAllLines(folder.Combine("Instrument DataBase", "Song.lst"));
             Assert.Equal("000 : Acoustic_Grand_Piano", lines[1]);
-            Assert.StartsWith("Piano_48  NY6 Rom Size = ", lines[3]);
-            Assert.StartsWith("Piano_48  NY7 Rom Size = ", lines[4]);
+            Assert.Equal("Piano_48  NY6 Rom Size = 100 Words", lines[3]);
+            Assert.Equal("Piano_48  NY7 Rom Size = 100 Words", lines[4]);
             Assert.StartsWith("-----", lines[5]);
             Assert.StartsWith("Piano_72  NY6 Rom Size = ", lines[6]);
             Assert.Contains("038 : Acoustic_Snare", lines);

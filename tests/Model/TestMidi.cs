@@ -29,5 +29,20 @@ namespace Q_Midi.Tests.Model
             NAudio.Midi.MidiFile.Export(path, events);
             return path;
         }
+
+        /// <summary>
+        /// Adds main-volume changes on the channel to the file's track, as a fade drawn in a sequencer.
+        /// </summary>
+        public static string AddVolumes(string path, int channel, params (long tick, int value)[] volumes)
+        {
+            var file = new NAudio.Midi.MidiFile(path, false);
+            foreach (var (tick, value) in volumes)
+            {
+                file.Events.AddEvent(new ControlChangeEvent(tick, channel, MidiController.MainVolume, value), 0);
+            }
+            file.Events.PrepareForExport();
+            NAudio.Midi.MidiFile.Export(path, file.Events);
+            return path;
+        }
     }
 }
