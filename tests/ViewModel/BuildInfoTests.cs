@@ -15,8 +15,8 @@ namespace Q_Midi.Tests.ViewModel
     /// <summary>
     /// Job 56: the build-information report (BuildInfoWindowViewModel) that a build fills through
     /// the project service's ProjectBuilded event, and its export to .html (Print exports too). The
-    /// MIDI converter is a stand-in that converts nothing, so the converter's report is made here:
-    /// one converted MIDI file using two instruments, the first with two sub-patches, and a drum.
+    /// converter's report is made here: one converted MIDI file using two instruments, the first
+    /// with two sub-patches, and a drum.
     /// </summary>
     public class BuildInfoTests
     {
@@ -73,7 +73,7 @@ namespace Q_Midi.Tests.ViewModel
                 var projectService = new QMidiProjectService();
                 var buildInfo = new BuildInfoWindowViewModel(projectService);
                 Reach.Raise(projectService, "ProjectLoaded", new ProjectEventArgs { Project = new QMidiProject(Path.Combine(folder, "Song.mpr3")) });
-                var song = new Converted { Name = "Msong", Length = 1200 };
+                var song = new Converted { Name = "song", Length = 1200 };
                 song.UsedPatches.Add(Patch(35, "Kick", true, SubPatch("kick.wav", 35, SourceWaveMode.HeadOnly, 0)));
                 song.UsedPatches.Add(Patch(5, "Piano", false, SubPatch("high.wav", 72, SourceWaveMode.HeadAndTail, 200), SubPatch("low.wav", 48, SourceWaveMode.TailOnly, 0)));
                 song.UsedPatches.Add(Patch(0, "Organ", false, SubPatch("organ.wav", 60, SourceWaveMode.HeadAndTail, 400)));

@@ -465,7 +465,7 @@ namespace Q_Midi.ViewModel
                         stwObj.AddAttribute("align", "left");
                         stwObj.RenderBeginTag(HtmlTextWriterTag.P);
                         stwObj.RenderEndTag();
-                        stwObj.Write(mx.Name.Substring(1) + ".mid");
+                        stwObj.Write(mx.Name + ".mid");
                         stwObj.RenderEndTag();
                     }
 

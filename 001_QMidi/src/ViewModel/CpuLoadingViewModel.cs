@@ -1520,6 +1520,11 @@ namespace Q_Midi.ViewModel
                 }
             }
             MaxCpuLoading = (int)(maximumY * 100) / 100.0;
+            if (targetMidFile == null)
+            {
+                MaxCpuLoadingMidFileName = MaxCpuLoadingLocation = string.Empty;
+                return;
+            }
             MaxCpuLoadingMidFileName = Path.GetFileName(targetMidFile.FilePath);
 
             MidiLocation location = targetMidFile.MidiDataBase.TickToLocation((long)maximumTickX);
