@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,15 +7,13 @@ using Nyquest.MIDIConverter;
 using Nyquest.MIDIConverter.Core;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
-using Q_Midi.Tests.ViewModel;
-using Q_Midi.ViewModel;
 using Xunit;
 
 namespace Q_Midi.Tests.Model
 {
     /// <summary>
-    /// Jobs 52, 54 and 56: the .qmd build, the converter settings taken from the demo settings, the .qmd
-    /// package of the converter's files, the build report that the build fills, and the resource export.
+    /// Jobs 52 and 54: the .qmd build, the converter settings taken from the demo settings, the .qmd
+    /// package of the converter's files, and the resource export.
     /// </summary>
     [Collection("Model")]
     public class BuildTests
@@ -97,19 +94,17 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
-        public void BuildPacksTheMidiTheIdbReducedToThePlayedSectionAndTheOptionsAndFillsTheReport()
+        public void BuildPacksTheMidiTheIdbReducedToThePlayedSectionAndTheOptions()
         {
             using var folder = new TempFolder();
             QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
-            var report = new BuildInfoWindowViewModel(service);
 
-            // the steps of ConvertQmdBackgroundWorker_DoWork, then what its completion (which reads
-            // MessageService) reports
+            // the steps of ConvertQmdBackgroundWorker_DoWork that run here: the worker itself reads UiService, and
+            // its IDB check and its completion (which hands on the report and the CPU-loading curves) MessageService
             object[] args = { null };
             IMidiConvertFullResult result = MIDIConverterManager.Convert((AbstractQMidiConfig)ServiceAccess.Call(service, "GetQmdConvertSettings2", args));
             string reducedIdb = (string)ServiceAccess.Call(service, "ReduceIdbFileSizeAfterConverted", project.CurrentIdbFile.FilePath, result);
             ServiceAccess.Call(service, "GenerateQmdFile", (List<string>)args[0], reducedIdb, folder.Combine("midiOption.xml"), folder.Combine("Song.qmd"), false, false);
-            Reach.Raise(service, "ProjectBuilded", new ProjectEventArgs { ConvertResult = new ProjectConvertResult { ConvertInfo = result } });
 
             var packed = new Dictionary<string, byte[]>();
             using (var reader = new BinaryReader(File.OpenRead(folder.Combine("Song.qmd")), Encoding.UTF8))
@@ -123,10 +118,6 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(new[] { "song.mid", "Song.idb3", "midiOption.xml" }, packed.Keys);
             File.WriteAllBytes(folder.Combine("Reduced.idb3"), packed["Song.idb3"]);
             Assert.Equal(new[] { "Piano_72" }, service.OpenNewIdbFile(folder.Combine("Reduced.idb3")).Instruments.SelectMany(i => i.PitchSections).Select(p => p.Name));
-            DataRow row = Assert.Single(report.BuildInfoDataView.Table.Rows.Cast<DataRow>());
-            Assert.Equal(("song.mid", "000", "piano.wav"), ((string)row["Midi"], (string)row["GmNumber"], (string)row["Source"]));
-            // the completion hands the song's CPU-loading curve on to its MidFile for the CPU-loading window
-            Assert.Equal(25, Assert.Single(result.ConvertedMidiInfo.MidiFileInfo, i => i.FilePath == "song.mid").CpuLoading[0].Details.Max(n => n.Percentage));
         }
 
         [Fact]

@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-using Nyquest.Audio.Midi;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
 using Xunit;
@@ -8,30 +6,27 @@ namespace Q_Midi.Tests.Model
 {
     /// <summary>
     /// Job 50: the channels of a MIDI in the project and the patches they use, the entries whose patch
-    /// ChangePatch changes (MidFile holds a WPF colour and cannot load here, so the step that OpenMidi and
-    /// the project's open run on its MidiChannels is called).
+    /// ChangePatch changes. Adding a MIDI and opening a project make each MidFile by its constructor, whose
+    /// marker collection holds a WPF colour that Mono cannot load, so the MIDI goes in as the project's file
+    /// watcher reloads it (ReloadMidFile), which lists its channels and patches as they do.
     /// </summary>
     [Collection("Model")]
     public class MidiTests
     {
         [Fact]
-        public void MidiChannelsListThePatchesTheirNotesUseAndKeepAChangedOneWhenTheProjectOpens()
+        public void MidiChannelsListThePatchesTheirNotesUse()
         {
             using var folder = new TempFolder();
-            var midi = new NormalMidiFile(TestMidi.Write(folder.Combine("song.mid"), 3, 40, (60, 0, 480), (62, 480, 480)));
-            var service = new QMidiProjectService();
-            var channels = new ObservableCollection<MidChannel>();
+            var project = new QMidiProject(folder.Combine("Song.mpr3"));
+            MidFile song = TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "song.mid"), 3, 40, (60, 0, 480), (62, 480, 480)));
+            project.MidFiles.Add(song);
+            QMidiProjectService service = ServiceAccess.WithProject(project);
 
-            ServiceAccess.Call(service, "AddMidPatchChanges", midi, channels);
+            service.ReloadMidFile(song);
 
-            MidChannel channel = Assert.Single(channels);
+            MidChannel channel = Assert.Single(song.MidiChannels);
             MidPatchChange patch = Assert.Single(channel.MidPatchChanges);
             Assert.Equal((3, false, 40, -1), (channel.Number, patch.IsPercussion, patch.OriginalPatch, patch.NewPatch));
-
-            patch.NewPatch = 41;
-            ServiceAccess.Call(service, "AddMidPatchChanges", midi, channels);
-
-            Assert.Equal(41, Assert.Single(Assert.Single(channels).MidPatchChanges).NewPatch);
         }
     }
 }

@@ -47,6 +47,7 @@ namespace Q_Midi.Tests.Model
             song.MidiTracks = new ObservableCollection<MidTrack>();
             song.MidiChannels = new ObservableCollection<MidChannel>();
             song.CpuLoadings = new Dictionary<int, List<INode>>();
+            song.InstrumentInformations = new ObservableCollection<InstrumentInformation>();
             if (File.Exists(path))
             {
                 song.MidiDataBase = new Nyquest.Audio.Midi.NormalMidiFile(path);

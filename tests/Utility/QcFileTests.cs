@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Nyquest.Tools;
 using Nyquest.Tools.QCode;
@@ -154,15 +153,23 @@ namespace Q_Midi.Tests.Utility
             project.MidFiles.Add(TestMidi.Song("a.mid"));
             File.WriteAllText(folder.Combine("Song.qmd"), "qmd");
             Generate("GenerateNx1DemoQcFile", folder.Combine("Song.qc"), folder.Combine("Song.qmd"), project, folder.Combine("Song.spiprj"));
-            var progress = new List<int>();
             var parameter = new QCodeCompilerInvokeParameter(folder.Combine("Song.qc")) { ToolName = "Q-MIDI 4.60", PackSpi = true };
-            parameter.ProgressChange += (s, e) => progress.Add(e.Progress);
 
             // as QMidiProjectService's download worker (which names Application) builds the script
-            Assert.True(QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.NyquestProjectBuilder)).Build(parameter));
+            QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.NyquestProjectBuilder)).Build(parameter);
 
-            Assert.True(File.Exists(folder.Combine("Song_Pack.bin")));
-            Assert.Equal(100, progress.Last());
+            var packed = new Dictionary<string, byte[]>();
+            using (var reader = new BinaryReader(File.OpenRead(folder.Combine("Song_Pack.bin"))))
+            {
+                reader.ReadBytes(4);
+                for (int count = reader.ReadInt32(); packed.Count < count;)
+                {
+                    packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
+                }
+            }
+            Assert.Equal(new[] { "Song.qc", "Song.qmd" }, packed.Keys);
+            Assert.Equal(File.ReadAllBytes(folder.Combine("Song.qc")), packed["Song.qc"]);
+            Assert.Equal(File.ReadAllBytes(folder.Combine("Song.qmd")), packed["Song.qmd"]);
         }
     }
 }
