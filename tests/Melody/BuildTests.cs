@@ -200,15 +200,7 @@ namespace Q_Midi.Tests.Melody
             // as UiDataService's download worker (which names Application) builds the script
             QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.QCode)).Build(new QCodeCompilerInvokeParameter(path));
 
-            var packed = new Dictionary<string, byte[]>();
-            using (var reader = new BinaryReader(File.OpenRead(Path.ChangeExtension(path, "bin"))))
-            {
-                reader.ReadBytes(4);
-                for (int count = reader.ReadInt32(); packed.Count < count;)
-                {
-                    packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
-                }
-            }
+            Dictionary<string, byte[]> packed = Utility.QcFileTests.Unpack(Path.ChangeExtension(path, "bin"));
             Assert.Equal(new[] { "Demo5B.qc", "Song.md2" }, packed.Keys);
             Assert.Equal(File.ReadAllBytes(path), packed["Demo5B.qc"]);
             Assert.Equal(File.ReadAllBytes(folder.Combine("Song.md2")), packed["Song.md2"]);

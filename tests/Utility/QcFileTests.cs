@@ -42,6 +42,23 @@ namespace Q_Midi.Tests.Utility
             return File.ReadAllLines((string)args[0]);
         }
 
+        /// <summary>
+        /// Reads the files a built .bin packs, by name.
+        /// </summary>
+        internal static Dictionary<string, byte[]> Unpack(string binPath)
+        {
+            var packed = new Dictionary<string, byte[]>();
+            using (var reader = new BinaryReader(File.OpenRead(binPath)))
+            {
+                reader.ReadBytes(4);
+                for (int count = reader.ReadInt32(); packed.Count < count;)
+                {
+                    packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
+                }
+            }
+            return packed;
+        }
+
         private static string After(string[] lines, string line)
         {
             return lines[Array.IndexOf(lines, line) + 1];
@@ -158,15 +175,7 @@ namespace Q_Midi.Tests.Utility
             // as QMidiProjectService's download worker (which names Application) builds the script
             QCodeBuildService.GetInstance(ToolInfoManager.GetInfo(ToolId.NyquestProjectBuilder)).Build(parameter);
 
-            var packed = new Dictionary<string, byte[]>();
-            using (var reader = new BinaryReader(File.OpenRead(folder.Combine("Song_Pack.bin"))))
-            {
-                reader.ReadBytes(4);
-                for (int count = reader.ReadInt32(); packed.Count < count;)
-                {
-                    packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
-                }
-            }
+            Dictionary<string, byte[]> packed = Unpack(folder.Combine("Song_Pack.bin"));
             Assert.Equal(new[] { "Song.qc", "Song.qmd" }, packed.Keys);
             Assert.Equal(File.ReadAllBytes(folder.Combine("Song.qc")), packed["Song.qc"]);
             Assert.Equal(File.ReadAllBytes(folder.Combine("Song.qmd")), packed["Song.qmd"]);
