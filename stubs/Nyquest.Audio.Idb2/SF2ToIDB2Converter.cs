@@ -20,15 +20,17 @@ namespace Nyquest.Audio.Idb2
         }
 
         /// <summary>
-        /// Writes the SoundFont as an .idb3 bank: an instrument per preset (its program number and name), each
-        /// sample its zones use as a 16-bit .wav source, and a pitch section per instrument zone: the sample's
-        /// root key (or the zone's overriding one) and the key range the preset and instrument zones share,
-        /// head and tail with the sample's loop where the zone loops, else head only.
+        /// Writes the SoundFont as an .idb3 bank of format 3.1: an instrument per preset (its program number and
+        /// name), each sample its zones use as a 16-bit .wav source, and a pitch section per instrument zone: the
+        /// sample's root key (or the zone's overriding one) and the key range the preset and instrument zones
+        /// share, head and tail with the sample's loop where the zone loops, else head only over the whole sample;
+        /// as a section made from a .wav: PCM head and tail for every chip family, a flat source envelope over the
+        /// sample and a flat synthesize envelope (through the loop start) over the sample's length, 4 s at least.
         /// </summary>
         public void ConvertToIdb2(string idbFilePath)
         {
             SoundFont soundFont = new SoundFont(_sf2FilePath);
-            Idb3XmlFile idbXmlFile = new Idb3XmlFile();
+            Idb3XmlFile idbXmlFile = new Idb3XmlFile { FormatVersion = new Version(3, 1, 0, 0) };
             Dictionary<SampleHeader, string> sourceNames = new Dictionary<SampleHeader, string>();
             using (TempDir tempDir = new TempDir("Sf2"))
             using (Idb3File idb3File = new Idb3File())
@@ -66,7 +68,11 @@ namespace Nyquest.Audio.Idb2
                             Generator rootKey = Find(zone, GeneratorEnum.OverridingRootKey);
                             int basePitch = rootKey != null && rootKey.Int16Amount >= 0 ? rootKey.Int16Amount : sample.OriginalPitch;
                             bool loops = ((Find(zone, GeneratorEnum.SampleModes)?.UInt16Amount ?? 0) & 1) == 1 && sample.EndLoop > sample.StartLoop;
-                            patch.SubPatches.Add(new SubPatch
+                            long sampleCount = sample.End - sample.Start;
+                            Range loopRange = loops ? new Range(sample.StartLoop - sample.Start, sample.EndLoop - sample.Start - 1) : new Range(0, sampleCount - 1);
+                            double wavTime = Math.Max(4000, Math.Ceiling(sampleCount * 1000.0 / sample.SampleRate));
+                            HeadTailEncodingFactor pcm = new HeadTailEncodingFactor { HeadEncodingFactor = "PCM", TailEncodingFactor = "PCM" };
+                            SubPatch subPatch = new SubPatch
                             {
                                 Name = sample.SampleName,
                                 SourceFile = sourceName,
@@ -74,8 +80,17 @@ namespace Nyquest.Audio.Idb2
                                 BasePitch = basePitch.ToString(),
                                 MinPitch = minPitch.ToString(),
                                 MaxPitch = maxPitch.ToString(),
-                                LoopRange = loops ? new Range(sample.StartLoop - sample.Start, sample.EndLoop - sample.Start - 1) : null
-                            });
+                                LoopRange = loopRange,
+                                SynthesizedWavTime = wavTime,
+                                EncodingMode = new EncodingMode { NY5PlusEncodingFactor = pcm, NY6EncodingFactor = pcm, NY7EncodingFactor = pcm, NXPEncodingFactor = pcm },
+                                SourceNodes = { Flat(0), Flat(sampleCount * 1000.0 / sample.SampleRate) },
+                                SynthesizeNodes = { Flat(0), Flat(wavTime) }
+                            };
+                            if (loopRange.StartIndex > 0)
+                            {
+                                subPatch.SynthesizeNodes.Insert(1, Flat((loopRange.StartIndex + 1) * 1000.0 / sample.SampleRate));
+                            }
+                            patch.SubPatches.Add(subPatch);
                         }
                     }
                     idbXmlFile.Instruments.Add(patch);
@@ -88,6 +103,14 @@ namespace Nyquest.Audio.Idb2
         private static Generator Find(Zone zone, GeneratorEnum type)
         {
             return zone.Generators.FirstOrDefault(g => g.GeneratorType == type);
+        }
+
+        /// <summary>
+        /// An envelope node at full level at the time (ms).
+        /// </summary>
+        private static AmplitudeNode Flat(double time)
+        {
+            return new AmplitudeNode(time, 100, AmplitudeNodeType.Line);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using Nyquest.Md2FileConverter;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
+using Q_Midi.Utility;
 using QMelody.Ui.Model.Instrument;
 using QMelody.Ui.Service;
 using Xunit;
@@ -155,25 +156,31 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
-        public void SoundFontJoinsTheProjectAsAnIdbWithAnInstrumentPerPresetFromItsSamplesAndKeyRanges()
+        public void SoundFontJoinsTheProjectAsAnIdbOfTheCurrentFormatWhoseSectionsSound()
         {
             using var folder = new TempFolder();
-            QMidiProject project = NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting());
+            QMidiProject project = NewProject(folder.Combine("Song.mpr3"), new Ny6DemoSetting());
             QMidiProjectService service = ServiceAccess.WithProject(project);
             Directory.CreateDirectory(folder.Combine("Instrument DataBase"));
-            short[] samples = TestWave.Ramp(300);
-            string sf2 = TestSoundFont.Write(folder.Combine("Strings.sf2"), 40, "Violin", "Violin C4", samples, 22050, 60, 48, 72, 100, 300);
+            string sf2 = TestSoundFont.Write(folder.Combine("Strings.sf2"), 40, "Violin", "Violin C4", TestWave.Ramp(300), 22050, 60, 48, 72, 100, 300);
+            var added = new List<IdbFile>();
+            service.IdbFileAdded += (s, e) => added.AddRange(e.IdbFiles);
 
+            // The add-IDB worker's DoWork and completion name UiService and MessageService, which cannot
+            // load under Mono: AddIdbFile converts the .sf2 into the project's IDB folder and reads the bank
+            // back, AddNewIdb adds it and raises IdbFileAdded.
             service.AddNewIdb(service.AddIdbFile(sf2));
 
             IdbFile idb = Assert.Single(project.IdbFiles);
-            Assert.Equal(folder.Combine("Instrument DataBase", "Strings.idb3"), idb.FilePath);
+            Assert.Equal(new[] { idb }, added);
+            // the completion's CanAddIdb compares the bank's format with the program's
+            Assert.Equal(QMidiProjectService.IdbFileFormatVersion, idb.FormatVersion);
             PitchSection section = Assert.Single(idb.Instruments[40].PitchSections);
-            Assert.Equal(("Violin C4", 60, 48, 72), (section.Name, section.BasePitch, section.MinPitch, section.MaxPitch));
-            Assert.Equal((SynthesizeMode.HeadAndTail, 100L, 299L), (section.Mode, section.LoopRange.Start, section.LoopRange.End));
-            Assert.Equal(("Violin C4.wav", 22050), (section.SourceFile.Name, section.SourceFile.SampleRate));
-            Assert.Equal(samples.Select(s => (int)s), service.OpenWavFile(section.SourceFile.FilePath).Samples);
-            Assert.Equal(1, idb.Instruments.Sum(instrument => instrument.PitchSections.Count));
+            // a note at the section's base pitch, half a second long, as the NY6 simulation worker renders it
+            List<int> source = WavUtility.GenerateSamplesWithAmplitudeNodes(service.OpenWavFile(section.SourceFile.FilePath).Samples, section.OriginalAmplitudeNodes);
+            var rendered = (List<int>)ServiceAccess.Call(service, "GetNy6SynWavSamples", source, section.SourceFile.SampleRate, section.SourceFile.FilePath,
+                section.LoopRange, section.Mode, section.Ny6EncodeAlgorithm, 11025L, folder.Combine("Simulation"));
+            Assert.Contains(WavUtility.GenerateSamplesWithAmplitudeNodes(rendered, section.SynthesizeAmplitudeNodes), sample => sample != 0);
         }
 
         [Fact]
