@@ -209,7 +209,7 @@ namespace Q_Midi.Model
                                         {
                                             reductionLineLastNodeAbscissa = lastNode.Abscissa + intervalRealTotalSampleCount;
                                         }
-                                        LineNode lineNode = new LineNode(reductionLineLastNodeAbscissa, 0.0);
+                                        LineNode lineNode = new LineNode(Math.Round(reductionLineLastNodeAbscissa), 0.0);
                                         simulationRealAmplitudeNodes.Add(lineNode);
                                         CurrentReleaseRange = new Range((long)lastNode.Abscissa, (long)lineNode.Abscissa);
                                     }
@@ -481,7 +481,7 @@ namespace Q_Midi.Model
                                 {
                                     reductionLineLastNodeAbscissa = lastNode.Abscissa + intervalRealTotalSampleCount;
                                 }
-                                LineNode lineNode = new LineNode(reductionLineLastNodeAbscissa, 0.0);
+                                LineNode lineNode = new LineNode(Math.Round(reductionLineLastNodeAbscissa), 0.0);
                                 simulationRealAmplitudeNodes.Add(lineNode);
                                 CurrentReleaseRange = new Range((long)lastNode.Abscissa, (long)lineNode.Abscissa);
                             }
