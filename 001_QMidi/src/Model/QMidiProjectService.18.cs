@@ -343,7 +343,7 @@ namespace Q_Midi.Model
                 _md2FileBackgroundWorker.ReportProgress((int)(process));
                 string idbFileName = md2FileCoreName + ".idb3";
                 string idbFilePath = Path.Combine(md2FileResult.FileDirectory, idbFileName);
-                var configure = GetConvertIdbSettings(md2FileResult.FileDirectory, idbFileName);
+                var configure = GetConvertIdbSettings(md2FileResult.FileDirectory, idbFileName, GetCurrentDemoSetting() ?? new Ny5PlusDemoSetting());
                 if (!Nyquest.Audio.AudioManager.ConvertToIdb3File(md2File.IdbFile, configure))
                 {
                     Message message = new Message() { Type = MessageType.Error, Description = idbFileName + " convert failed." };
@@ -463,7 +463,7 @@ namespace Q_Midi.Model
             string tempFilePath = Path.Combine(tempDir, config.OutputFileName);
             string destFilePath = Path.Combine(config.OutputDirectory, config.OutputFileName);
             Nyquest.Md2FileConverter.TransIdbFileV2 file2 = new Nyquest.Md2FileConverter.TransIdbFileV2(config.IdbFilePath, true, null);
-            var setting = GetConvertIdbSettings(tempDir, config.OutputFileName);
+            var setting = GetConvertIdbSettings(tempDir, config.OutputFileName, GetCurrentDemoSetting() ?? new Ny5PlusDemoSetting());
             setting.ProgressChanged += ConvertSettings_ProgressChanged;
             config.ConvertResult = Nyquest.Audio.AudioManager.ConvertToIdb3File(file2, setting);
             if (!config.ConvertResult)

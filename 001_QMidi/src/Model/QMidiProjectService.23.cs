@@ -537,7 +537,7 @@ namespace Q_Midi.Model
 
             string idbName = System.IO.Path.GetFileNameWithoutExtension(filePath) + ".idb3";
             string directory = System.IO.Path.GetDirectoryName(filePath);
-            ConvertIdbSettings settings = GetConvertIdbSettings(directory, idbName);
+            ConvertIdbSettings settings = GetConvertIdbSettings(directory, idbName, GetCurrentDemoSetting());
 
             bool b = AudioManager.ConvertToIdb3File(idbFile, settings);
             // All .wav files in that folder are removed after the attempt, whether it succeeded or
@@ -580,6 +580,30 @@ namespace Q_Midi.Model
             List<MidFile> midFiles = new List<MidFile>();
             List<IdbFile> idbFiles = new List<IdbFile>();
 
+
+            IDemoSetting icSetting = null;
+            // The demo setting follows param.IcSeries, the chosen target series, not the
+            // series read from the old project. Any series not listed gets Ny7bcDemoSetting.
+            if (param.IcSeries == IcSeries.NX1)
+            {
+                icSetting = new Nx1DemoSetting();
+            }
+            else if (param.IcSeries == IcSeries.NY5Plus)
+            {
+                icSetting = new Ny5PlusDemoSetting();
+            }
+            else if (param.IcSeries == IcSeries.NY6)
+            {
+                icSetting = new Ny6DemoSetting();
+            }
+            else if (param.IcSeries == IcSeries.NY8L)
+            {
+                icSetting = new Ny8LDemoSetting();
+            }
+            else
+            {
+                icSetting = new Ny7bcDemoSetting();
+            }
 
             value = 5;
             _convertNy5ProjectBackgroundWorker.ReportProgress((int)value);
@@ -671,7 +695,7 @@ namespace Q_Midi.Model
                         newIdbFileName = System.IO.Path.GetFileNameWithoutExtension(fileInfo.InstrumentFilePath) + ".idb3";
                         newIdbFilePath = System.IO.Path.Combine(idbFileDir, newIdbFileName);
                         TransIdbFileV2 idbFile = new TransIdbFileV2(fileInfo.InstrumentFilePath, true);
-                        ConvertIdbSettings settings = GetConvertIdbSettings(idbFileDir, newIdbFileName);
+                        ConvertIdbSettings settings = GetConvertIdbSettings(idbFileDir, newIdbFileName, icSetting);
                         if (AudioManager.ConvertToIdb3File(idbFile, settings))
                         {
                             _convertNy5ProjectBackgroundWorker.ReportProgress(70);
@@ -793,7 +817,7 @@ namespace Q_Midi.Model
                                     string newIdbFilePath = System.IO.Path.Combine(idbFileDir, fileName);
 
                                     TransIdbFileV2 idbFile = new TransIdbFileV2(item.FilePath, true);
-                                    ConvertIdbSettings settings = GetConvertIdbSettings(idbFileDir, fileName);
+                                    ConvertIdbSettings settings = GetConvertIdbSettings(idbFileDir, fileName, icSetting);
                                     if (AudioManager.ConvertToIdb3File(idbFile, settings))
                                     {
                                         _convertNy5ProjectBackgroundWorker.ReportProgress(70);
@@ -836,29 +860,6 @@ namespace Q_Midi.Model
             if (param.Result == ConvertResult.Success)
             {
                 QMidiProject project = new QMidiProject(newFilePath);
-                IDemoSetting icSetting = null;
-                // The demo setting follows param.IcSeries, the chosen target series, not the
-                // series read from the old project. Any series not listed gets Ny7bcDemoSetting.
-                if (param.IcSeries == IcSeries.NX1)
-                {
-                    icSetting = new Nx1DemoSetting();
-                }
-                else if (param.IcSeries == IcSeries.NY5Plus)
-                {
-                    icSetting = new Ny5PlusDemoSetting();
-                }
-                else if (param.IcSeries == IcSeries.NY6)
-                {
-                    icSetting = new Ny6DemoSetting();
-                }
-                else if (param.IcSeries == IcSeries.NY8L)
-                {
-                    icSetting = new Ny8LDemoSetting();
-                }
-                else
-                {
-                    icSetting = new Ny7bcDemoSetting();
-                }
                 project.DemoSettings.Add(icSetting);
                 project.DemoSettings.Current = icSetting;
 

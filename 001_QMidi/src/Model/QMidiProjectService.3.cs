@@ -33,10 +33,9 @@ namespace Q_Midi.Model
     {
         #region Private Members
 
-        private ConvertIdbSettings GetConvertIdbSettings(string directory, string fileName)
+        private ConvertIdbSettings GetConvertIdbSettings(string directory, string fileName, IDemoSetting currentDemoSetting)
         {
             ConvertIdbSettings convertIdbSettings = null;
-            IDemoSetting currentDemoSetting = GetCurrentDemoSetting();
             if (currentDemoSetting == null)
             {
                 return convertIdbSettings;
