@@ -157,7 +157,7 @@ namespace Nyquest.MIDIConverter
                 usedPatches.Add(used);
             }
             used.MidiUsedPitchRange = new PatchPitchRange(Math.Min(used.MidiUsedPitchRange.MinPitch, note.NoteNumber), Math.Max(used.MidiUsedPitchRange.MaxPitch, note.NoteNumber));
-            SubPatchDataBase usedSection = UsedSection(idb, section, config);
+            SubPatchDataBase usedSection = UsedSection(idb, section, config, isPercussion ? patch.Number : (int?)null);
             if (!used.SubPatches.Any(s => s.SourceFileInfo.Name == usedSection.SourceFileInfo.Name && s.BasePitch == usedSection.BasePitch
                 && s.MinPitch == usedSection.MinPitch && s.MaxPitch == usedSection.MaxPitch))
             {
@@ -168,9 +168,10 @@ namespace Nyquest.MIDIConverter
         /// <summary>
         /// A section with its source wave and ROM sizes: without a loop the whole wave is the head; with one, the
         /// head runs to the loop and the tail is the loop; a head-only section keeps the whole wave as head, a
-        /// tail-only one no head. The envelope takes 4 bytes a node.
+        /// tail-only one no head. The envelope takes 4 bytes a node. A drum's section has no pitches: its note is
+        /// its pitch.
         /// </summary>
-        private static SubPatchDataBase UsedSection(Idb3XmlFile idb, SubPatch section, AbstractQMidiConfig config)
+        private static SubPatchDataBase UsedSection(Idb3XmlFile idb, SubPatch section, AbstractQMidiConfig config, int? drum)
         {
             SourceFile source = idb.SourceFiles.FirstOrDefault(f => f.Name == section.SourceFile) ?? new SourceFile { Name = section.SourceFile };
             SourceWaveMode mode = section.SynthesizeMode == "HeadOnly" ? SourceWaveMode.HeadOnly
@@ -188,9 +189,9 @@ namespace Nyquest.MIDIConverter
             return new SubPatchDataBase
             {
                 SourceFileInfo = new SourceFileInfo { Name = section.SourceFile, SampleRate = source.SampleRate },
-                BasePitch = int.Parse(section.BasePitch),
-                MinPitch = int.Parse(section.MinPitch),
-                MaxPitch = int.Parse(section.MaxPitch),
+                BasePitch = drum ?? int.Parse(section.BasePitch),
+                MinPitch = drum ?? int.Parse(section.MinPitch),
+                MaxPitch = drum ?? int.Parse(section.MaxPitch),
                 UsedWaveMode = mode,
                 HeadAudioSourceEncodeMode = head,
                 TailAudioSourceEncodeMode = tail,

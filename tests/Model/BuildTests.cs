@@ -94,10 +94,16 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
-        public void BuildPacksTheMidiTheIdbReducedToThePlayedSectionAndTheOptions()
+        public void BuildPacksTheMidisTheIdbReducedToThePlayedSectionAndDrumAndTheOptions()
         {
             using var folder = new TempFolder();
             QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
+            IdbFile idb = project.CurrentIdbFile;
+            WavFile kick = service.OpenWavFile(TestWave.Write(folder.Combine("kick.wav"), 16000, TestWave.Ramp(400), 36));
+            idb.SourceFiles.Add(kick);
+            service.NewTimbre(idb.Percussions[36], kick);
+            service.SaveNewIdbFile(idb, idb.FilePath);
+            project.MidFiles.Add(TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "drums.mid"), 10, 0, (36, 0, 240))));
 
             // the steps of ConvertQmdBackgroundWorker_DoWork that run here: the worker itself reads UiService, and
             // its IDB check and its completion (which hands on the report and the CPU-loading curves) MessageService
@@ -115,9 +121,11 @@ namespace Q_Midi.Tests.Model
                     packed.Add(reader.ReadString(), reader.ReadBytes(reader.ReadInt32()));
                 }
             }
-            Assert.Equal(new[] { "song.mid", "Song.idb3", "midiOption.xml" }, packed.Keys);
+            Assert.Equal(new[] { "song.mid", "drums.mid", "Song.idb3", "midiOption.xml" }, packed.Keys);
             File.WriteAllBytes(folder.Combine("Reduced.idb3"), packed["Song.idb3"]);
-            Assert.Equal(new[] { "Piano_72" }, service.OpenNewIdbFile(folder.Combine("Reduced.idb3")).Instruments.SelectMany(i => i.PitchSections).Select(p => p.Name));
+            IdbFile reduced = service.OpenNewIdbFile(folder.Combine("Reduced.idb3"));
+            Assert.Equal(new[] { "Piano_72" }, reduced.Instruments.SelectMany(i => i.PitchSections).Select(p => p.Name));
+            Assert.Equal(new[] { "Bass_Drum_1_36" }, reduced.Percussions.SelectMany(p => p.Timbres).Select(t => t.Name));
         }
 
         [Fact]
