@@ -8,8 +8,9 @@ using Xunit;
 namespace Q_Midi.Tests.Model
 {
     /// <summary>
-    /// Job 49: a track's key and volume settings, as the project service applies them when it saves a
-    /// MIDI file (job 33) and when it makes the file the build converts (job 52).
+    /// Job 49: a track's key, volume and default patch settings, as the project service applies them when
+    /// it saves a MIDI file (job 33), when it makes the file the build converts (job 52) and in the patch
+    /// entries that Change Patch offers (job 50).
     /// </summary>
     [Collection("Model")]
     public class TrackSettingTests
@@ -49,6 +50,23 @@ namespace Q_Midi.Tests.Model
 
             Assert.Equal(new[] { (0L, 80), (960L, 40), (1440L, 16) }, new NAudio.Midi.MidiFile(saved, false).Events[1].OfType<ControlChangeEvent>()
                 .Where(c => c.Controller == MidiController.MainVolume).Select(c => (c.AbsoluteTime, c.ControllerValue)));
+        }
+
+        [Fact]
+        public void ChannelsListTheirPatchesAgainAfterATrackPatchIsSetOrCleared()
+        {
+            using var folder = new TempFolder();
+            var project = new QMidiProject(folder.Combine("Song.mpr3"));
+            MidFile song = TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "song.mid"), 3, 40, (60, 0, 480)));
+            project.MidFiles.Add(song);
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+
+            service.EditMidFileTrackPatch(song, 1, 20);
+            MidChannel channel = Assert.Single(song.MidiChannels);
+            Assert.Equal(new[] { 20 }, channel.MidPatchChanges.Select(c => c.OriginalPatch));
+
+            service.ClearMidFileTrackPatch(song, 1);
+            Assert.Equal(new[] { 40 }, channel.MidPatchChanges.Select(c => c.OriginalPatch));
         }
     }
 }

@@ -830,6 +830,7 @@ namespace Q_Midi.Model
             {
                 channel.MidPatchChanges.Clear();
             }
+            AddMidPatchChanges(midFile.MidiDataBase, midFile.MidiChannels);
 
             _currentProject.IsDirty = true;
 
@@ -873,6 +874,7 @@ namespace Q_Midi.Model
             {
                 channel.MidPatchChanges.Clear();
             }
+            AddMidPatchChanges(midFile.MidiDataBase, midFile.MidiChannels);
 
             _currentProject.IsDirty = true;
 
