@@ -1057,8 +1057,8 @@ namespace Q_Midi.ViewModel
 
         /// <summary>
         /// Asks for the mapping from the IDB's families to the project's series; with appliesCurrentIcSeries the
-        /// project's own series, where the IDB holds it, is the family applied by default (SaveEncodeMappingIdbAs
-        /// reads the keys as the project's series).
+        /// project's own series is the family applied by default, and an IDB that does not hold it has nothing to map
+        /// (SaveEncodeMappingIdbAs reads the keys as the project's series).
         /// </summary>
         private Dictionary<IEncodeAlgorithm, IEncodeAlgorithm> EditEncodeAlgorithmMapping(IdbFile idbFile, bool appliesCurrentIcSeries)
         {
@@ -1067,7 +1067,7 @@ namespace Q_Midi.ViewModel
                 return null;
             }
             List<IcSeries> sources = _projectService.GetEncodeAlgorithms(idbFile);
-            if (sources.Count == 0)
+            if (sources.Count == 0 || appliesCurrentIcSeries && !sources.Contains(GetCurrentIcSeries()))
             {
                 return null;
             }

@@ -608,7 +608,7 @@ namespace Q_Midi.ViewModel
 									}
 								}
 							}
-							midiMarker.Color = settings.MarkerColors[colorIndex];
+							midiMarker.Color = colorIndex < 0 ? settings.MarkerColor : settings.MarkerColors[colorIndex];
 							if (settings.EnableColorRandom)
 							{
 								colorIndex++;
