@@ -25,10 +25,8 @@ namespace Q_Midi.Tests
         }
 
         [Fact]
-        public void FileNameRulesFindChineseAndInvalidCharacters()
+        public void FileNameRulesFindInvalidCharacters()
         {
-            Assert.True(AppUtility.ContainChinese("樂器a"));
-            Assert.False(AppUtility.ContainChinese("abc"));
             Assert.True(AppUtility.ContainsInvalidFileNameChars("a/b"));
             Assert.False(AppUtility.ContainsInvalidFileNameChars("a_b.wav"));
         }

@@ -102,6 +102,7 @@ namespace Q_Midi.Tests.Model
             WavFile kick = service.OpenWavFile(TestWave.Write(folder.Combine("kick.wav"), 16000, TestWave.Ramp(400), 36));
             idb.SourceFiles.Add(kick);
             service.NewTimbre(idb.Percussions[36], kick);
+            service.NewTimbre(idb.Percussions[38], kick);
             service.SaveNewIdbFile(idb, idb.FilePath);
             project.MidFiles.Add(TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "drums.mid"), 10, 0, (36, 0, 240))));
 

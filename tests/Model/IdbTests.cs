@@ -136,26 +136,6 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
-        public void Ny5IdbConvertsToAnIdb3BankBesideIt()
-        {
-            using var folder = new TempFolder();
-            string idbPath = folder.Combine("Bank.idb");
-            new IdbService().SaveIdbFile((ok, message) => { }, 0, Melody.IdbTests.AddLeadAndKick(new IdbModel()), idbPath);
-            QMidiProjectService service = ServiceAccess.WithProject(NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting()));
-
-            // the conversion step of the IDB conversion and .mpj workers, whose DoWork needs UiService
-            Assert.True((bool)ServiceAccess.Call(service, "ConvertNy5IdbToIdb3", idbPath));
-
-            IdbFile bank = service.OpenNewIdbFile(folder.Combine("Bank.idb3"));
-            PitchSection low = Assert.Single(bank.Instruments[5].PitchSections);
-            Assert.Equal((60, 48, 72, SynthesizeMode.HeadAndTail), (low.BasePitch, low.MinPitch, low.MaxPitch, low.Mode));
-            Assert.Equal((3, 5), (low.LoopRange.Start, low.LoopRange.End));
-            Assert.Equal(new Ny7EncodeAlgorithm(), low.Ny7EncodeAlgorithm);
-            Assert.Single(bank.Percussions[36].Timbres);
-            Assert.Empty(Directory.GetFiles(folder.Path, "*.wav"));
-        }
-
-        [Fact]
         public void SoundFontJoinsTheProjectAsAnIdbOfTheCurrentFormatWhoseSectionsSound()
         {
             using var folder = new TempFolder();

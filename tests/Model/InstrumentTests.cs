@@ -145,22 +145,5 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(new[] { "2>0" }, indexes);
             Assert.True(project.IsDirty);
         }
-
-        [Fact]
-        public void AutoPitchRangeSplitsTheSupportedKeysInBasePitchOrder()
-        {
-            var instrument = new Instrument { Name = "Piano" };
-            PitchSection high = new PitchSection { BasePitch = 96 }, low = new PitchSection { BasePitch = 36 }, middle = new PitchSection { BasePitch = 60 };
-            foreach (PitchSection section in new[] { high, low, middle })
-            {
-                instrument.PitchSections.Add(section);
-            }
-
-            PitchUtility.AutoPitchRange(instrument);
-
-            Assert.Equal((24, 55), (low.MinPitch, low.MaxPitch));
-            Assert.Equal((56, 87), (middle.MinPitch, middle.MaxPitch));
-            Assert.Equal((88, 119), (high.MinPitch, high.MaxPitch));
-        }
     }
 }

@@ -28,5 +28,21 @@ namespace Q_Midi.Tests.Model
             MidPatchChange patch = Assert.Single(channel.MidPatchChanges);
             Assert.Equal((3, false, 40, -1), (channel.Number, patch.IsPercussion, patch.OriginalPatch, patch.NewPatch));
         }
+
+        [Fact]
+        public void ChangedPatchIsTheOneTheBuildsCopyPlays()
+        {
+            using var folder = new TempFolder();
+            var project = new QMidiProject(folder.Combine("Song.mpr3"));
+            MidFile song = TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "song.mid"), 3, 40, (60, 0, 480)));
+            project.MidFiles.Add(song);
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            service.ReloadMidFile(song);
+
+            service.ChangePatch(song, 3, false, 40, 20);
+
+            Assert.Equal(20, Assert.Single(Assert.Single(song.MidiChannels).MidPatchChanges).NewPatch);
+            Assert.True(project.IsDirty);
+        }
     }
 }

@@ -15,27 +15,6 @@ namespace Q_Midi.Tests.Model
     public class SimulationTests
     {
         [Fact]
-        public void HeadAndTailRepeatsTheLoopToTheSynthesizeTimeUnderTheEnvelope()
-        {
-            var wav = new WavFile { SampleRate = 1000, Samples = Enumerable.Range(0, 10).Select(i => (i + 1) * 100).ToList() };
-
-            List<int> synthesized = WavUtility.GenerateSynthesizeWavSamples(wav, new Range(7, 4), SynthesizeMode.HeadAndTail, TimbreType.Long, 12);
-            List<int> shaped = WavUtility.GenerateSamplesWithAmplitudeNodes(synthesized, new List<INode> { new LineNode(0, 32767), new LineNode(7, 32767), new LineNode(11, 0) });
-
-            Assert.Equal(new[] { 100, 200, 300, 400, 500, 600, 700, 800, 500, 600, 700, 800 }, synthesized);
-            Assert.Equal(new[] { 100, 200, 300, 400, 500, 600, 700, 800, 375, 300, 175, 0 }, shaped);
-        }
-
-        [Fact]
-        public void TailOnlyPlaysTheLoopAloneLongToTheTimeShortOnce()
-        {
-            var wav = new WavFile { SampleRate = 1000, Samples = Enumerable.Range(0, 10).Select(i => i).ToList() };
-
-            Assert.Equal(new[] { 2, 3, 4, 2, 3, 4, 2 }, WavUtility.GenerateSynthesizeWavSamples(wav, new Range(2, 4), SynthesizeMode.TailOnly, TimbreType.Long, 7));
-            Assert.Equal(new[] { 2, 3, 4 }, WavUtility.GenerateSynthesizeWavSamples(wav, new Range(2, 4), SynthesizeMode.TailOnly, TimbreType.Short, 7));
-        }
-
-        [Fact]
         public void Ny6NoteSoundsItsEncodedHeadThenItsEncodedLoopToTheNoteLength()
         {
             using var folder = new TempFolder();

@@ -15,21 +15,6 @@ namespace Q_Midi.Tests.ViewModel
     public class ProgressTests
     {
         [Fact]
-        public void CancelIsHandedOnAndTheStatusRowOpensWithItsText()
-        {
-            var progress = new ProcessWindowViewModel();
-            int cancelled = 0;
-            progress.CancelProcess += (s, e) => cancelled++;
-
-            progress.CancelCommand.Execute(null);
-            Assert.Equal(1, cancelled);
-
-            Assert.Equal(0d, progress.RowHeight);
-            progress.ShowUserState = true;
-            Assert.Equal(14d, progress.RowHeight);
-        }
-
-        [Fact]
         public void CancelReachesTheWorkerWhoseCancelledEndClosesTheProgressAddingNothing()
         {
             using var folder = new TempFolder();

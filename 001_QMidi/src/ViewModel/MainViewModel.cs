@@ -1,6 +1,6 @@
 /*
  * The view model of the Q_Midi editor window (MainWindow). Its menu commands are thin calls into
- * DialogService (the dialogs) and QMidiProjectService (the work): new, open, convert (.mpj), save
+ * DialogService (the dialogs) and QMidiProjectService (the work): new, open, convert (.mpj, .mpj2), save
  * and close a project, recent files, build to .qmd, M8LX, download, resource export, convert
  * channels, demo settings, IC series, encode-algorithm mapping, engineer mode, converting IDBs,
  * MD2 files, CPU loading and the language; the project tree's view model holds the IDB, MIDI and
@@ -27,6 +27,7 @@ using Q_Midi.Service;
 using Q_Midi.SharedComponent;
 using Q_Midi.SharedComponent.Utility;
 using Q_Midi.Utility;
+using QMelody.Ui.File.Mpj2Project;
 using QMelody.Ui.File.MpjProject;
 
 namespace Q_Midi.ViewModel
@@ -566,13 +567,14 @@ namespace Q_Midi.ViewModel
         }
 
         /// <summary>
-        /// Converts a Q-Melody .mpj project into a new .mpr3 project of the current IC series. MIDI
+        /// Converts a Q-Melody .mpj or .mpj2 project into a new .mpr3 project of the current IC series. MIDI
         /// files whose names hold other characters than a-z, A-Z, 0-9, '_' and '.' are renamed first.
         /// </summary>
         private void ExecuteConvertOldProject(Window owner)
         {
             string oldFilePath = _dialogService.OpenProject2(owner);
-            if (!oldFilePath.ToLower().EndsWith(".mpj"))
+            bool isMpj = oldFilePath.ToLower().EndsWith(".mpj");
+            if (!isMpj && !oldFilePath.ToLower().EndsWith(".mpj2"))
             {
                 return;
             }
@@ -588,14 +590,16 @@ namespace Q_Midi.ViewModel
 
             Dictionary<string, string> renameMidFiles = null;
             string message = string.Empty;
-            MpjFileInfo fileInfo = new MpjFile().Read(m => message = m, oldFilePath) as MpjFileInfo;
-            if (fileInfo != null)
+            List<string> midFilePaths = isMpj
+                ? (new MpjFile().Read(m => message = m, oldFilePath) as MpjFileInfo)?.MidiList.ConvertAll(m => m.FilePath)
+                : (new Mpj2File().Read(m => message = m, oldFilePath) as Mpj2FileInfo)?.MidiInformation.ConvertAll(m => m.FilePath);
+            if (midFilePaths != null)
             {
                 Dictionary<string, string> renameDic = new Dictionary<string, string>();
                 string time = DateTime.Now.ToString("yyyyMMddHHmm");
-                foreach (MpjMidiSetting midiSetting in fileInfo.MidiList)
+                foreach (string midFilePath in midFilePaths)
                 {
-                    string fileName = Path.GetFileName(midiSetting.FilePath);
+                    string fileName = Path.GetFileName(midFilePath);
                     if (!Regex.IsMatch(fileName, "^[0-9a-zA-Z_.]*$") && !renameDic.ContainsKey(fileName))
                     {
                         renameDic.Add(fileName, "M" + time + renameDic.Count.ToString());
