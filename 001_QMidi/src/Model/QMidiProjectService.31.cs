@@ -41,7 +41,7 @@ namespace Q_Midi.Model
 
 			List<int> newSamples = new List<int>();
 
-			Range loopRangeRealtime = new Range(loopRange.Start, loopRange.End);
+			Range loopRangeRealtime = loopRange == null ? null : new Range(loopRange.Start, loopRange.End);
 
 			double sampleRateRealtime = sampleRate;
 
@@ -399,7 +399,7 @@ namespace Q_Midi.Model
 
 			List<int> newSamples = new List<int>();
 
-			Range loopRangeRealtime = new Range(loopRange.Start, loopRange.End);
+			Range loopRangeRealtime = loopRange == null ? null : new Range(loopRange.Start, loopRange.End);
 
 			double sampleRateRealtime = sampleRate;
 
