@@ -89,7 +89,7 @@ namespace Nyquest.Audio
                         {
                             NYWPatch sound = drum.PatchDatas[i];
                             percussion.SubPatches.Add(ConvertToSection(idbXmlFile, tempDir.WorkDir, "Perc" + percussion.Number.ToString("D3") + "_" + i,
-                                sound.FileName, sound.Info, sound, null, settings.ChipFamily));
+                                sound.FileName, sound.Info, sound, null, settings.ChipFamily, true));
                         }
                         idbXmlFile.Percussions.Add(percussion);
                     }
@@ -140,10 +140,11 @@ namespace Nyquest.Audio
 
         /// <summary>
         /// Writes the head samples followed by the tail samples (16-bit, as the IDB holds them) as a wave file named
-        /// for the section and adds it to the bank as the section's source.
+        /// for the section and adds it to the bank as the section's source; the section's envelopes, ADSR and synthesize
+        /// time are those that the program's own conversion of an .idb gives it.
         /// </summary>
         private static Idb3.SubPatch ConvertToSection(Idb3XmlFile idbXmlFile, string directory, string waveName, string name,
-            PatchData info, NYWPatch head, NYWPatch tail, ChipFamily chipFamily)
+            PatchData info, NYWPatch head, NYWPatch tail, ChipFamily chipFamily, bool drum = false)
         {
             List<byte> bytes = new List<byte>();
             if (head != null)
@@ -159,6 +160,29 @@ namespace Nyquest.Audio
             Buffer.BlockCopy(bytes.ToArray(), 0, samples, 0, samples.Length * 2);
             new WavFile(info.SampleRate, samples).ToWaveFile(Path.Combine(directory, waveName + ".wav"));
             Idb2.Range loopRange = tail == null ? null : new Idb2.Range(headSampleCount, samples.Length - 1);
+            // The synthesize envelope in samples (position, level): a drum's is flat over its wave; a sub-patch's runs
+            // from the start to the end of its head (or of its tail), a 4 ms step, its loop (or a second step), then
+            // its tail's envelope points (ms, level out of 255) from the loop's end, the step and the loop at the first
+            // point's level.
+            List<double[]> nodes = new List<double[]> { new double[] { 0, short.MaxValue }, new double[] { samples.Length - 1, short.MaxValue } };
+            if (!drum)
+            {
+                double step = Math.Ceiling(info.SampleRate / 1000.0 * 4);
+                nodes[1][0] = (head ?? tail).Info.WaveInfo.Count / 2 - 1;
+                nodes.Add(new double[] { nodes[1][0] + step, short.MaxValue });
+                nodes.Add(new double[] { nodes[2][0] + (tail == null ? step : samples.Length - headSampleCount), short.MaxValue });
+                for (int i = 0; tail != null && i < tail.Info.EnvList.Count; i++)
+                {
+                    double level = Math.Floor(tail.Info.EnvList[i].Y / 255f * short.MaxValue + 0.5);
+                    nodes.Add(new double[] { nodes[3][0] + Math.Floor(tail.Info.EnvList[i].X / 1000f * info.SampleRate + 0.5), level });
+                    if (i == 0)
+                    {
+                        nodes[2][1] = nodes[3][1] = level;
+                    }
+                }
+            }
+            Func<double, int> at = position => nodes.FindIndex(n => n[0] == position);
+            Func<double, double> ms = position => position <= 0 ? 0 : (position + 1) / info.SampleRate * 1000;
             idbXmlFile.SourceFiles.Add(new SourceFile
             {
                 Name = waveName + ".wav",
@@ -177,7 +201,17 @@ namespace Nyquest.Audio
                 MinPitch = info.MinPitch.ToString(CultureInfo.InvariantCulture),
                 MaxPitch = info.MaxPitch.ToString(CultureInfo.InvariantCulture),
                 LoopRange = loopRange,
-                SynthesizedWavTime = samples.Length * 1000.0 / info.SampleRate,
+                SynthesizedWavTime = Math.Ceiling((nodes[nodes.Count - 1][0] + 1) / info.SampleRate * 1000),
+                ADSR = drum ? new AdsrSynthesize() : new AdsrSynthesize
+                {
+                    Attack = new Idb2.Range(0, at(nodes[2][0])),
+                    Decay = tail == null ? null : new Idb2.Range(at(nodes[2][0]), at(nodes[2][0])),
+                    Sustain = tail == null ? null : new Idb2.Range(at(nodes[2][0]), at(nodes[3][0])),
+                    Release = tail == null ? null : new Idb2.Range(at(nodes[3][0]), at(nodes[nodes.Count - 1][0]))
+                },
+                SourceNodes = { new Idb2.AmplitudeNode(0, 100, Idb2.AmplitudeNodeType.Line),
+                    new Idb2.AmplitudeNode(ms(samples.Length - 1), 100, Idb2.AmplitudeNodeType.Line) },
+                SynthesizeNodes = nodes.Select(n => new Idb2.AmplitudeNode(ms(n[0]), n[1] / short.MaxValue * 100, Idb2.AmplitudeNodeType.Line)).ToList(),
                 EncodingMode = new EncodingMode
                 {
                     NXPEncodingFactor = chipFamily == ChipFamily.Nx1 || chipFamily == ChipFamily.Nx1_FS23A || chipFamily == ChipFamily.Nx1_FS23N ? pcm : null,
