@@ -134,7 +134,13 @@ namespace Q_Midi
         {
             AdsrEnvFile adsrEnvFile = new AdsrEnvFile()
             {
-                ADSR = this.ADSR,
+                ADSR = this.ADSR == null ? null : new ADSR()
+                {
+                    Attack = this.ADSR.Attack,
+                    Decay = this.ADSR.Decay,
+                    Sustain = this.ADSR.Sustain,
+                    Release = this.ADSR.Release
+                },
                 FilePath = this.FilePath,
                 FormatVersion = new Version(this._formatVersion.Major, this._formatVersion.Minor, this._formatVersion.Build, this._formatVersion.Revision),
                 Name = this.Name,
