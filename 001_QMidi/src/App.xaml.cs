@@ -546,9 +546,9 @@ namespace Q_Midi
                                 window.WindowState = WindowState.Normal;
                             }
                             window.Activate();
-                            // Returning here, and after the error box for an unknown extension,
-                            // also skips InvokeAutoUpdate and InitialWcfPipeServer at the end of
-                            // this method.
+                            // Returning here also skips InvokeAutoUpdate and InitialWcfPipeServer
+                            // at the end of this method; after the error box for an unknown
+                            // extension only InvokeAutoUpdate is skipped.
                             return;
                         }
                         //執行nx1/ny5/ny67 editor
@@ -595,6 +595,7 @@ namespace Q_Midi
                     {
                         MessageBox.Show(MessageService.GetMessage(1056,new string[]{"Q-MIDI"}), "Q-MIDI", MessageBoxButton.OK,
                             MessageBoxImage.Hand);
+                        InitialWcfPipeServer();
                         return;
                     }
 
