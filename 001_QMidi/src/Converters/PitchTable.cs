@@ -102,7 +102,7 @@ namespace Q_Midi.Converters
         public static bool IsBlackPianoKey(int pitch)
         {
             bool flag = false;
-            if (GetPitchStringByIntFromExtendPitchTable(pitch).Length == 3)
+            if (GetPitchStringByIntFromExtendPitchTable(pitch).Contains("#"))
             {
                 flag = true;
             }
