@@ -117,8 +117,8 @@ namespace Q_Midi
         public PwmCurrent2 PwmCurrent { get; set; }
         public double SystemClock { get; set; } = 1000000.0;
         /// <summary>
-        /// Has no initializer, so it is null on a new instance and stays null in a clone; code
-        /// reading it must allow for null.
+        /// Has no initializer, so it is null on a new instance; code reading it must allow for
+        /// null.
         /// </summary>
         public List<int> ConvertChannelNumbers { get; set; }
         /// <summary>
@@ -226,6 +226,11 @@ namespace Q_Midi
             result.TimeBase = this.TimeBase;
             result.NoiseFilter = this.NoiseFilter;
             result.TimeInterval = this.TimeInterval;
+            result.Encryption = this.Encryption;
+            result.LinearVelocity = this.LinearVelocity;
+            result.EnableShiftPitch = this.EnableShiftPitch;
+            result.ShiftSemitone = this.ShiftSemitone;
+            result.ConvertChannelNumbers = this.ConvertChannelNumbers == null ? null : new List<int>(this.ConvertChannelNumbers);
 
             return result;
         }
@@ -1073,6 +1078,7 @@ namespace Q_Midi
             result.DataStorage = this._dataStorage;
             result.SpiAccessMode = this._spiAccessMode;
             result.ConvertAllTimbres = this._convertAllTimbres;
+            result.Interpolation = this._interpolation;
 
             return result;
         }
