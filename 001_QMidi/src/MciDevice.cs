@@ -143,6 +143,7 @@ namespace Q_Midi
                     close();
                 }
                 open(filePath);
+                _position = 0;
                 setTimeFormatMilliseconds();
                 getTotalLength();
 
