@@ -1534,9 +1534,16 @@ namespace Q_Midi.Model
             switch (vScaleUnit)
             {
                 case VerticalScaleUnit.dB:
-                    double dbValue = WavUtility.SampleValueToDb(node.Ordinate);
-                    dbValue = (int)(dbValue * 100) / 100d;
-                    vm.Ordinate = dbValue.ToString();
+                    if (node.Ordinate <= 1)
+                    {
+                        vm.Ordinate = "-96";
+                    }
+                    else
+                    {
+                        double dbValue = WavUtility.SampleValueToDb(node.Ordinate);
+                        dbValue = (int)(dbValue * 100) / 100d;
+                        vm.Ordinate = dbValue.ToString();
+                    }
                     break;
                 case VerticalScaleUnit.Percentage:
                     double percentage = WavUtility.SampleValueToPercentage(node.Ordinate);
