@@ -539,7 +539,7 @@ namespace Q_Midi.Model
                 }
                 else
                 {
-                    if (wav.SampleRate < 4000 || wav.SampleRate > 44100)
+                    if (wav.SampleRate < 4000 || wav.SampleRate > (icSeries == IcSeries.NY5Plus ? 62500 : 44100))
                     {
                         if (icSeries != IcSeries.NY5Plus)
                             msg = MessageService.GetMessage(1018, MessageType.Error, new string[] { Path.GetFileName(wav.FilePath) });
@@ -682,7 +682,7 @@ namespace Q_Midi.Model
 
                 if (isExisted)
                 {
-                    string name = newName.Replace(".wav", "");
+                    string name = newName.ToLower().EndsWith(".wav") ? newName.Substring(0, newName.Length - 4) : newName;
                     int num = 1;
                     string temp = name + "_" + num.ToString() + ".wav";
                     tempPath = temp.ToLower();
