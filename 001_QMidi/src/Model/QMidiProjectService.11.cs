@@ -433,11 +433,14 @@ namespace Q_Midi.Model {
                 return;
             }
 
+            bool isCopied = false;
             foreach (IdbFile sfx in _currentProject.IdbFiles) {
                 foreach (WavFile wav in sfx.SourceFiles) {
                     if (wav.FilePath == oldPath) {
                         this.RemoveWavFileWatcher(wav.FilePath);
-                        File.Copy(oldPath, newPath, true);
+                        if (!isCopied) {
+                            File.Copy(oldPath, newPath, true);
+                        }
                         wav.FilePath = newPath;
                         wav.Name = Path.GetFileName(newPath);
                         try {
@@ -446,7 +449,10 @@ namespace Q_Midi.Model {
                         catch (Exception ex) {
                             string message = ex.Message;
                         }
-                        this.AddWavFileWatcher(newPath);
+                        if (!isCopied) {
+                            this.AddWavFileWatcher(newPath);
+                            isCopied = true;
+                        }
                         _currentProject.IsDirty = true;
 
                         EditWavFileEventArgs e = new EditWavFileEventArgs() { EditWavFile = wav, FullPath = newPath, OldFullPath = oldPath };
