@@ -387,8 +387,7 @@ namespace Q_Midi.Model
                         NewPatch = newPatch,
                         IsPercussion = isPercussion
                     };
-                    midChannel.MidPatchChanges.Add(midiPatchChange);
-                    midChannel.MidPatchChanges.OrderBy(i => i.OriginalPatch);
+                    midChannel.MidPatchChanges.Insert(midChannel.MidPatchChanges.Count(i => i.OriginalPatch <= originalPatch), midiPatchChange);
                     _currentProject.IsDirty = true;
 
                     var patchChangeArgs2 = new MidPatchChangeEventArgs
@@ -419,8 +418,7 @@ namespace Q_Midi.Model
                 };
                 midChannel.MidPatchChanges.Add(midPatchChange);
                 midChannel.MidPatchChanges.OrderBy(i => i.OriginalPatch);
-                midFile.MidiChannels.Add(midChannel);
-                midFile.MidiChannels.OrderBy(i => i.Number);
+                midFile.MidiChannels.Insert(midFile.MidiChannels.Count(i => i.Number < channel), midChannel);
                 _currentProject.IsDirty = true;
 
                 var patchChangeArgs = new MidPatchChangeEventArgs
@@ -942,6 +940,8 @@ namespace Q_Midi.Model
                 Encoding =Encoding.UTF8
             };
             var zipFile = ZipFile.Read(newFile, options);
+            try
+            {
 
             if (GetTotalMidFileCount() + zipFile.Entries.Count > MidFileMaximum)
             {
@@ -987,10 +987,14 @@ namespace Q_Midi.Model
                 midFilePaths.Add(midFilePath);
             }
 
-            //zipはもう使わないので削除
-            zipFile.Dispose();
-            zipFile = null;
-            File.Delete(newFile);
+            }
+            finally
+            {
+                //zipはもう使わないので削除
+                zipFile?.Dispose();
+                zipFile = null;
+                File.Delete(newFile);
+            }
 
             if (messages.Count > 0)
             {
