@@ -251,10 +251,12 @@ namespace Q_Midi.Model
                 return false;
             }
 
+            ZipFile zip = null;
+            string tempFile = null;
             try
             {
                 // initialize
-                ZipFile zip = new ZipFile(Encoding.UTF8);
+                zip = new ZipFile(Encoding.UTF8);
                 zip.Password = this._midiPackagePassword;
 
                 // pass args
@@ -262,7 +264,7 @@ namespace Q_Midi.Model
                 {
                     zip.AddFile(midFile, "");
                 }
-                string tempFile = Path.ChangeExtension(filePath, ".zip");
+                tempFile = Path.ChangeExtension(filePath, ".zip");
                 zip.Save(tempFile);
                 File.Copy(tempFile, filePath, true);
                 File.Delete(tempFile);
@@ -275,6 +277,12 @@ namespace Q_Midi.Model
             {
                 string message = ex.Message;
                 isSuccess = false;
+                if (zip != null) zip.Dispose();
+                if (tempFile != null && !string.Equals(tempFile, filePath, StringComparison.OrdinalIgnoreCase) && File.Exists(tempFile))
+                {
+                    try { File.Delete(tempFile); }
+                    catch (Exception) { }
+                }
             }
 
             return isSuccess;
@@ -295,6 +303,8 @@ namespace Q_Midi.Model
                 return false;
             }
 
+            ZipFile zip = null;
+            string zipPathByWorkingDir = null;
             try
             {
                 //若指定的目錄不存在，直接建立!
@@ -302,7 +312,7 @@ namespace Q_Midi.Model
 
                 //由於 Ionic.Zip 無法接受 *.mpk，因此改成 *.zip 複製到指定目錄，等解開完成再刪除
                 string zipName = Path.GetFileNameWithoutExtension(file.FilePath) + ".zip";
-                string zipPathByWorkingDir = Path.Combine(directory, zipName);
+                zipPathByWorkingDir = Path.Combine(directory, zipName);
                 File.Copy(file.FilePath, zipPathByWorkingDir, true);
 
                 //紀錄解開的錯誤資訊
@@ -310,7 +320,7 @@ namespace Q_Midi.Model
 
                 // 依正常方式解開 ,並記錄任何的失敗與成功
                 var options = new ReadOptions { Encoding = Encoding.UTF8 };
-                ZipFile zip = ZipFile.Read(zipPathByWorkingDir, options);
+                zip = ZipFile.Read(zipPathByWorkingDir, options);
                 for (int i = 0; i < zip.Entries.Count; i++)
                 {
                     ZipEntry entry = zip.Entries.ElementAt(i);
@@ -350,6 +360,12 @@ namespace Q_Midi.Model
             {
                 string message = ex.Message;
                 isSuccess = false;
+                if (zip != null)
+                {
+                    zip.Dispose();
+                    try { File.Delete(zipPathByWorkingDir); }
+                    catch (Exception) { }
+                }
             }
 
             return isSuccess;
@@ -394,12 +410,14 @@ namespace Q_Midi.Model
 
                 if (index != -1)
                 {
+                    MidPackFile result = OpenMidPackFile(mpkFile.FilePath);
+                    if (result == null) return;
+
                     _currentProject.IsDirty = true;
 
                     RemoveMidPackageFileWatcher(mpkFile.FilePath);
                     _currentProject.MidPackFiles.RemoveAt(index);
 
-                    MidPackFile result = OpenMidPackFile(mpkFile.FilePath);
                     _currentProject.MidPackFiles.Insert(index, result);
 
                     MidPackFileEventArgs e = new MidPackFileEventArgs();
@@ -560,6 +578,14 @@ namespace Q_Midi.Model
             //若有讀取失敗的檔案，則整個動作結果視為失敗!
             if (failFiles != null && failFiles.Count > 0)
             {
+                if (_currentProject != null && _currentProject.CurrentIdbFile != null && _currentProject.CurrentIdbFile.Ev1Files != null)
+                {
+                    foreach (EnvFile item in results)
+                    {
+                        _currentProject.CurrentIdbFile.Ev1Files.Remove(item);
+                        RemoveEv1FileWatcher(item.FilePath);
+                    }
+                }
                 results.Clear(); //清除所有已經增加的 *.ev1
                 isSuccess = false;
             }
@@ -1013,6 +1039,14 @@ namespace Q_Midi.Model
             //若有讀取失敗的檔案，則整個動作結果視為失敗!
             if (failFiles != null && failFiles.Count > 0)
             {
+                if (_currentProject != null && _currentProject.CurrentIdbFile != null && _currentProject.CurrentIdbFile.Ev2Files != null)
+                {
+                    foreach (EnvFile item in results)
+                    {
+                        _currentProject.CurrentIdbFile.Ev2Files.Remove(item);
+                        RemoveEv2FileWatcher(item.FilePath);
+                    }
+                }
                 results.Clear(); //清除所有已經增加的 *.ev2
                 isSuccess = false;
             }
@@ -1072,6 +1106,9 @@ namespace Q_Midi.Model
 
                 if (envFile != null)
                 {
+                    //該檔不存在 Ev2File 之下才允許增加
+                    if (_currentProject != null && _currentProject.CurrentIdbFile != null && _currentProject.CurrentIdbFile.Ev2Files != null && ContainsEv2File(filePath)) continue;
+
                     //確認專案存在 ，且 當前 Idb 檔必須有物件之下才允許增加
                     if (_currentProject != null && _currentProject.CurrentIdbFile != null)
                     {
