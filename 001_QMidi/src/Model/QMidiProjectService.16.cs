@@ -599,7 +599,7 @@ namespace Q_Midi.Model
 
                     }
                 }
-                else if (!System.IO.File.Exists(project.CurrentIdbFile.FilePath))
+                else if (project.CurrentIdbFile != null && !System.IO.File.Exists(project.CurrentIdbFile.FilePath))
                 {
                     IdbFile newIdbFile = CreateNewIdbFile(project.CurrentIdbFile.FilePath);
                     if (project != null)
@@ -701,7 +701,7 @@ namespace Q_Midi.Model
 
                 string[] parameters = { Path.GetDirectoryName(project.FilePath) };
                 string message = MessageService.GetMessage(MessageCode.CreateDirectoryFail, parameters);
-                Message msgTemp = new Message() { Type = MessageType.Error, Description = message };
+                Message msgTemp = new Message() { Type = MessageType.Error, Description = message + Environment.NewLine + msg };
                 projectEventArgs.Messages.Add(msgTemp);
                 e.Result = projectEventArgs;
                 return;
@@ -723,6 +723,18 @@ namespace Q_Midi.Model
 
         private void NewProjectBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                ProjectEventArgs failedEventArgs = new ProjectEventArgs();
+                failedEventArgs.Messages.Add(new Message() { Type = MessageType.Error, Description = e.Error.Message });
+                if (ProjectLoaded != null)
+                {
+                    ProjectLoaded(this, failedEventArgs);
+                }
+                RaiseProcessEndEvent();
+                return;
+            }
+
             ProjectEventArgs errorProjectEventArgs = e.Result as ProjectEventArgs;
             if (errorProjectEventArgs != null)
             {
