@@ -659,6 +659,7 @@ namespace Q_Midi.Model
             catch (Exception ex)
             {
                 string error = ex.Message;
+                e.Result = new List<string> { error };
             }
             this._exportResourcesBackgroundWorker.ReportProgress(100);
         }
@@ -679,7 +680,20 @@ namespace Q_Midi.Model
             {
                 IMidiConvertFullResult convertResult = e.Result as IMidiConvertFullResult;
                 ProjectConvertResult result = new ProjectConvertResult { ConvertInfo = convertResult };
-                if (convertResult.IsConvertOK)
+                if (convertResult == null)
+                {
+                    result.Result = ConvertResult.Error;
+                    var messageResult = e.Result as List<string>;
+                    if (messageResult != null)
+                    {
+                        foreach (var m in messageResult)
+                        {
+                            Message message = new Message { Type = MessageType.Error, Description = m };
+                            result.Messages.Add(message);
+                        }
+                    }
+                }
+                else if (convertResult.IsConvertOK)
                 {
                     result.Result = ConvertResult.Success;
 
