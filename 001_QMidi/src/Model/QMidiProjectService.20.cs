@@ -157,6 +157,10 @@ namespace Q_Midi.Model
                             File.Delete(midiOptionXmlFilePath);
                         }
                         e.Result = midiConvertResult;
+                        if (demoDirectory != string.Empty && Directory.Exists(demoDirectory))
+                        {
+                            IOUtils.SafeDeleteDirectory(demoDirectory);
+                        }
                         return;
                     }
                 }
@@ -186,14 +190,22 @@ namespace Q_Midi.Model
             {
                 var exMsg = ex.Message;
                 var idbOverflowMsg = MessageService.GetMessage(53);
-                if (!errorMessages.Contains(idbOverflowMsg))
+                if (midiConvertResult != null)
+                {
+                    errorMessages.Add(exMsg);
+                }
+                else if (!errorMessages.Contains(idbOverflowMsg))
                 {
                     errorMessages.Add(idbOverflowMsg);
                 }
             }
 
-            if (midiConvertResult == null)
+            if (midiConvertResult == null || errorMessages.Count > 0)
             {
+                if (demoDirectory != string.Empty && Directory.Exists(demoDirectory))
+                {
+                    IOUtils.SafeDeleteDirectory(demoDirectory);
+                }
                 QMidiDownloadResult qDownloadResult = new QMidiDownloadResult();
                 qDownloadResult.MidiConvertResult = midiConvertResult;
                 qDownloadResult.ErrorMessages = errorMessages;
@@ -210,6 +222,11 @@ namespace Q_Midi.Model
             if (midiConvertResult.Message.Any(error => !error.IsWarning))
             {
                 e.Result = midiConvertResult;
+
+                if (demoDirectory != string.Empty && Directory.Exists(demoDirectory))
+                {
+                    IOUtils.SafeDeleteDirectory(demoDirectory);
+                }
 
                 if (File.Exists(midiOptionXmlFilePath))
                 {
@@ -687,8 +704,13 @@ namespace Q_Midi.Model
 
                     Directory.Delete(Path.GetDirectoryName(tempSpiFilePath), true);
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    if (File.Exists(tempSpiFilePath))
+                    {
+                        errorMessages.Add(ex.Message);
+                    }
+                }
             }
 
 
