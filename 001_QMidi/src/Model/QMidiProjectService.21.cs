@@ -71,7 +71,7 @@ namespace Q_Midi.Model
                             bool success = false;
                             foreach (MidFile mid in this._currentProject.MidFiles)
                             {
-                                if (Path.GetFileName(mid.FilePath) == midiInfo.FilePath)
+                                if (Path.GetFileName(mid.FilePath).ToLower() == midiInfo.FilePath.ToLower())
                                 {
                                     success = true;
                                     mid.CpuLoadings.Clear();
@@ -485,10 +485,11 @@ namespace Q_Midi.Model
                                 System.Windows.Forms.MessageBox.Show(MessageService.GetMessage(20), "Q-MIDI", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            string[] messageArgs = new string[] { "Q-Writer" };
-                            System.Windows.Forms.MessageBox.Show(MessageService.GetMessage(1008, messageArgs), "Q-MIDI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            this.RaiseProcessEndEvent();
+                            AppUtility.CreateLogFile(ex.Message);
+                            System.Windows.Forms.MessageBox.Show(ex.Message, "Q-MIDI", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
                     else
