@@ -61,6 +61,12 @@ namespace Q_Midi.Model
                         if (basepitchList.Count > 2)
                         {
                             MessageBox.Show((MessageService.GetMessage(81)), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
+
+                            if (!_currentProject.IsDirty)
+                            {
+                                _currentProject.IsDirty = true;
+                            }
+
                             return;
                         }
                         else
