@@ -101,6 +101,14 @@ namespace Q_Midi.Model
                 catch (Exception ex)
                 {
                     string strMsg = ex.Message;
+                    idb3File.Dispose();
+
+                    string extractFileName = Path.GetFileName(path);
+                    string extractErrorString = MessageService.GetMessage(1017, extractFileName);
+                    Message extractMessage = new Message() { Type = MessageType.Error, Description = extractErrorString };
+                    addIdbFileResult.Messages.Add(extractMessage);
+
+                    addIdbFileResult.Result = false;
                     continue;
                 }
                 //添加到临时文件夹中
@@ -486,7 +494,7 @@ namespace Q_Midi.Model
                                             }
                                             else if (abscissa >= sampleCount)
                                             {
-                                                if (section.OriginalAmplitudeNodes[section.OriginalAmplitudeNodes.Count - 1].Abscissa == (sampleCount - 1))
+                                                if (section.OriginalAmplitudeNodes.Count > 0 && section.OriginalAmplitudeNodes[section.OriginalAmplitudeNodes.Count - 1].Abscissa == (sampleCount - 1))
                                                 {
                                                     //过滤掉时间过长的节点
                                                     continue;
@@ -923,7 +931,7 @@ namespace Q_Midi.Model
                                             }
                                             else if (abscissa >= sampleCount)
                                             {
-                                                if (timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
+                                                if (timbre.OriginalAmplitudeNodes.Count > 0 && timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
                                                 {
                                                     //过滤掉时间过长的节点
                                                     continue;
