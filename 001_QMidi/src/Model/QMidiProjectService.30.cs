@@ -102,7 +102,7 @@ namespace Q_Midi.Model
 						{
 							FileOutputStreamProvider fileOutputStreamProvider = new FileOutputStreamProvider(outputDirectory);
 							Nyquest.Audio.Encode.IEncodingConfigure configure = null;
-							if (encodeAlgorithm.Head == EncodeAlgorithm.M_LAW)
+							if (encodeAlgorithm.Tail == EncodeAlgorithm.M_LAW)
 							{
 								configure = new Nyquest.Audio.Encode.NX1ULawEncodingConfigure(
 								pathToTempTailWav, false, false,
@@ -205,7 +205,7 @@ namespace Q_Midi.Model
 						{
 							FileOutputStreamProvider fileOutputStreamProvider = new FileOutputStreamProvider(outputDirectory);
 							Nyquest.Audio.Encode.IEncodingConfigure configure = null;
-							if (encodeAlgorithm.Head == EncodeAlgorithm.M_LAW)
+							if (encodeAlgorithm.Tail == EncodeAlgorithm.M_LAW)
 							{
 								configure = new Nyquest.Audio.Encode.NX1ULawEncodingConfigure(
 								pathToTempTailWav, false, false,
@@ -331,7 +331,7 @@ namespace Q_Midi.Model
 						{
 							FileOutputStreamProvider fileOutputStreamProvider = new FileOutputStreamProvider(outputDirectory);
 							Nyquest.Audio.Encode.IEncodingConfigure configure = null;
-							if (encodeAlgorithm.Head == EncodeAlgorithm.M_LAW)
+							if (encodeAlgorithm.Tail == EncodeAlgorithm.M_LAW)
 							{
 								configure = new Nyquest.Audio.Encode.NX1ULawEncodingConfigure(
 								pathToTempTailWav, false, false,
@@ -470,7 +470,7 @@ namespace Q_Midi.Model
 						{
 							FileOutputStreamProvider fileOutputStreamProvider = new FileOutputStreamProvider(outputDirectory);
 							Nyquest.Audio.Encode.IEncodingConfigure configure = null;
-							if (encodeAlgorithm.Head == EncodeAlgorithm.M_LAW)
+							if (encodeAlgorithm.Tail == EncodeAlgorithm.M_LAW)
 							{
 								configure = new Nyquest.Audio.Encode.NX1ULawEncodingConfigure(
 							pathToTempTailWav, false, false,
