@@ -67,6 +67,7 @@ namespace Q_Midi.Model
             catch (Exception ex)
             {
                 ex.Message.ToString();
+                throw;
             }
             // The parsed MIDI data is built from the file path only when it is not already loaded,
             // and it is kept on the MidFile for later runs.
@@ -784,7 +785,7 @@ namespace Q_Midi.Model
         /// </summary>
         private void NxpSimulationBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            SimulationResult result = e.Result as SimulationResult;
+            SimulationResult result = e.Error == null ? e.Result as SimulationResult : null;
 
             // Completion raises the process end event; the worker has already put error messages
             // or the mix path into the SimulationResult.
