@@ -77,6 +77,7 @@ namespace Q_Midi.Model
             catch (Exception ex)
             {
                 string msg = ex.Message;
+                throw;
             }
             // Step 1.
             // Get midi input data
@@ -245,7 +246,7 @@ namespace Q_Midi.Model
                                             // 220, 240 and 260. Next 280 fits but 300 does not, so
                                             // isBreak becomes false and the loop ends with the
                                             // last node at 280.
-                                            while (lastNode.Abscissa < releaseStart)
+                                            while (sustainNodes.Count > 0 && lastNode.Abscissa < releaseStart)
                                             {
                                                 bool isBreak = true;
                                                 foreach (INode node in sustainNodes)
@@ -502,7 +503,7 @@ namespace Q_Midi.Model
 
         private void Ny6SimulationBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            SimulationResult systemRecordResult = e.Result as SimulationResult;
+            SimulationResult systemRecordResult = e.Error == null ? e.Result as SimulationResult : null;
             // Raised after every run, whether DoWork stopped on subpatch errors or wrote the mix.
             // The outcome travels in the SimulationResult object the caller passed in.
             RaiseProcessEndEvent();
@@ -554,6 +555,7 @@ namespace Q_Midi.Model
             catch (Exception ex)
             {
                 string msg = ex.Message;
+                throw;
             }
             // Step 1.
             // Get midi input data
@@ -696,7 +698,7 @@ namespace Q_Midi.Model
                                         {
                                             // Repeats until a sustain node would land at or past
                                             // releaseStart.
-                                            while (lastNode.Abscissa < releaseStart)
+                                            while (sustainNodes.Count > 0 && lastNode.Abscissa < releaseStart)
                                             {
                                                 bool isBreak = true;
                                                 foreach (INode node in sustainNodes)
@@ -934,7 +936,7 @@ namespace Q_Midi.Model
 
         private void Ny7SimulationBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            SimulationResult systemRecordResult = e.Result as SimulationResult;
+            SimulationResult systemRecordResult = e.Error == null ? e.Result as SimulationResult : null;
             // Raised after every Ny7 run, whatever the outcome.
             RaiseProcessEndEvent();
         }
