@@ -720,6 +720,11 @@ namespace Q_Midi.Model
                                 }
                                 string name = Path.GetFileName(pitchSection.EnvFile.FilePath);
                                 string path = Path.Combine(_currentProject.CurrentIdbFile.TempDirectory, name);
+                                int envSuffix = 1;
+                                while (_currentProject.CurrentIdbFile.EnvFiles.Any(f => f.FilePath.ToLower() == path.ToLower()))
+                                {
+                                    path = Path.Combine(_currentProject.CurrentIdbFile.TempDirectory, Path.GetFileNameWithoutExtension(name) + "_" + envSuffix++ + Path.GetExtension(name));
+                                }
                                 if (pitchSection.EnvFile.FilePath.ToLower() != path.ToLower())
                                 {
                                     File.Copy(pitchSection.EnvFile.FilePath, path, true);
@@ -935,6 +940,11 @@ namespace Q_Midi.Model
                     {
                         string fileName = Path.GetFileName(timbre.SourceFile.FilePath);
                         string destFilePath = Path.Combine(_currentProject.CurrentIdbFile.TempDirectory, fileName);
+                        int wavSuffix = 1;
+                        while (_currentProject.CurrentIdbFile.SourceFiles.Any(f => f.FilePath.ToLower() == destFilePath.ToLower()))
+                        {
+                            destFilePath = Path.Combine(_currentProject.CurrentIdbFile.TempDirectory, Path.GetFileNameWithoutExtension(fileName) + "_" + wavSuffix++ + Path.GetExtension(fileName));
+                        }
                         if (File.Exists(timbre.SourceFile.FilePath))
                         {
                             File.Copy(timbre.SourceFile.FilePath, destFilePath, true);
