@@ -133,7 +133,7 @@ namespace Q_Midi.Model
                                 }
                                 else if (abscissa >= sampleDataCount)
                                 {
-                                    if (ps.OriginalAmplitudeNodes[ps.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleDataCount - 1)
+                                    if (ps.OriginalAmplitudeNodes.Count > 0 && ps.OriginalAmplitudeNodes[ps.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleDataCount - 1)
                                         continue;
                                     else
                                         abscissa = sampleDataCount - 1;
@@ -338,7 +338,7 @@ namespace Q_Midi.Model
                                 }
                                 else if (abscissa >= sampleDataCount)
                                 {
-                                    if (timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleDataCount - 1)
+                                    if (timbre.OriginalAmplitudeNodes.Count > 0 && timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleDataCount - 1)
                                         continue;
                                     else
                                         abscissa = sampleDataCount - 1;
