@@ -66,9 +66,12 @@ namespace Q_Midi.Model
                 catch (Exception ex)
                 {
                     string er=ex.Message;
+                    Idb3File?.Dispose();
                     return null;
                 }
 
+                try
+                {
                 IdbFile.TempDirectory = tempPath;
 
                 if (!this._idbTempDirectories.Contains(tempPath))
@@ -431,7 +434,7 @@ namespace Q_Midi.Model
                                         }
                                         else if (nodeIndex >= sampleCount)
                                         {
-                                            if (pitch.OriginalAmplitudeNodes[pitch.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
+                                            if (pitch.OriginalAmplitudeNodes.Count > 0 && pitch.OriginalAmplitudeNodes[pitch.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
                                             {
                                                 continue;
                                             }
@@ -867,7 +870,7 @@ namespace Q_Midi.Model
                                         }
                                         else if (nodeIndex >= sampleCount)
                                         {
-                                            if (timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
+                                            if (timbre.OriginalAmplitudeNodes.Count > 0 && timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1)
                                             {
                                                 continue;
                                             }
@@ -1043,8 +1046,11 @@ namespace Q_Midi.Model
                 #endregion
 
                 IdbFile.IsNeedUpgrade = Idb3File.IsUpgrade;
-
+                }
+                finally
+                {
                 Idb3File.Dispose();
+                }
             }
 
             GC.Collect();
