@@ -744,6 +744,8 @@ namespace Q_Midi.Model
 
                 #region Save Idb File
                 Nyquest.Audio.Idb3.Idb3File idbFileSnapShot = new Nyquest.Audio.Idb3.Idb3File();
+                try
+                {
                 var p1Start = DateTime.Now;
                 idbFileSnapShot.AddWaveSourceFiles(sourceFilePathList);
                 var p1End = DateTime.Now;
@@ -774,11 +776,16 @@ namespace Q_Midi.Model
                 catch (Exception ex)
                 {
                     string msg = ex.Message;
+                    throw;
                 }
 
                 var p2End = DateTime.Now;
                 var p2T = p2End.Subtract(p1End).TotalMilliseconds;
-                idbFileSnapShot.Dispose();
+                }
+                finally
+                {
+                    idbFileSnapShot.Dispose();
+                }
                 sourceFilePathList = null;
                 idbXmlFile = null;
                 idbFile.IsNeedUpgrade = false;
