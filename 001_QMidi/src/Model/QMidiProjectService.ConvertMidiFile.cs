@@ -126,7 +126,7 @@ namespace Q_Midi.Model
                             }
                             if (isOverlap)
                             {
-                                string fileName = Path.GetFileName(section1.SourceFile.FilePath);
+                                string fileName = Path.GetFileName(section1.SourceFile?.FilePath);
                                 Message message = MessageService.GetMessage(3001, MessageType.Error,
                                     Math.Min(i, j).ToString(),
                                     Math.Max(i, j).ToString(),
@@ -543,6 +543,7 @@ namespace Q_Midi.Model
                             foreach (var subPatch in usedPatch.SubPatches)
                             {
                                 needToDel.Add(patch.SubPatches.IndexOf(lsatTimbre));
+                                break;
                             }
                             break;
                         }
@@ -638,6 +639,10 @@ namespace Q_Midi.Model
             string path = Path.Combine(tempFolder, fileName);
             File.Copy(idbFile.FilePath, path, true);
             IdbFile reducedIdbFile = OpenNewIdbFile(path);
+            string fileName2 = Path.GetFileName(idbFile.FilePath);
+            string path2 = Path.Combine(tempFolder, fileName2);
+            try
+            {
             foreach (var mid in midFiles)
             {
                 if (mid.MidiDataBase == null)
@@ -763,10 +768,12 @@ namespace Q_Midi.Model
                 deletedSubPatches.Clear();
             }
 
-            string fileName2 = Path.GetFileName(idbFile.FilePath);
-            string path2 = Path.Combine(tempFolder, fileName2);
             SaveNewIdbFile(reducedIdbFile, path2);
-            reducedIdbFile.Dispose();
+            }
+            finally
+            {
+                reducedIdbFile.Dispose();
+            }
             reducedIdbFile = null;
             try
             {
