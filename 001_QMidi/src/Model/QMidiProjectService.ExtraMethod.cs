@@ -25,10 +25,12 @@ namespace Q_Midi.Model
             string unseperLineString = "==========================================================";
             string seperateLineString = "----------------------------------------------------------";
 
+            FileStream fileStream = null;
+            StreamWriter writer = null;
             try
             {
-                FileStream fileStream = new FileStream(listFilePath, FileMode.Create);
-                StreamWriter writer = new StreamWriter(fileStream, Encoding.UTF8);
+                fileStream = new FileStream(listFilePath, FileMode.Create);
+                writer = new StreamWriter(fileStream, Encoding.UTF8);
                 foreach (Instrument instrument in idbFile.Instruments)
                 {
                     if (instrument.PitchSections.Count > 0)
@@ -108,6 +110,11 @@ namespace Q_Midi.Model
             catch (Exception ex)
             {
                 string errorMessage = ex.Message;
+            }
+            finally
+            {
+                writer?.Close();
+                fileStream?.Close();
             }
         }
         private string GetValidName(string name, List<string> names)
@@ -375,6 +382,10 @@ namespace Q_Midi.Model
                                 break;
                             }
                         }
+                        if (!_currentProject.CurrentIdbFile.Instruments.Contains(instrument))
+                        {
+                            _currentProject.CurrentIdbFile.Instruments.Add(instrument);
+                        }
                     } 
 
                     # endregion
@@ -456,6 +467,10 @@ namespace Q_Midi.Model
                                 _currentProject.CurrentIdbFile.Percussions.Insert(percussionNo, percussion);
                                 break;
                             }
+                        }
+                        if (!_currentProject.CurrentIdbFile.Percussions.Contains(percussion))
+                        {
+                            _currentProject.CurrentIdbFile.Percussions.Add(percussion);
                         }
                     }
 
@@ -614,6 +629,14 @@ namespace Q_Midi.Model
 
                     if (errorMessages.Count > 0)
                     {
+                        foreach (FileSystemWatcher midiFileWatcher in _midiFileWatchers)
+                        {
+                            if (Path.Combine(midiFileWatcher.Path, midiFileWatcher.Filter) == midFile.FilePath)
+                            {
+                                midiFileWatcher.EnableRaisingEvents = true;
+                                break;
+                            }
+                        }
                         break;
                     }
                     
@@ -766,6 +789,7 @@ namespace Q_Midi.Model
                         {
                             File.Copy(envFile.FilePath, envFilePath, true);
                         }
+                        envFile.FilePath = envFilePath;
                     }
                     foreach (FileSystemWatcher envelopeFileWatcher in _envelopeFileWatchers)
                     {
@@ -787,6 +811,7 @@ namespace Q_Midi.Model
                         {
                             File.Copy(insFile.FilePath, insFilePath, true);
                         }
+                        insFile.FilePath = insFilePath;
                     }
                     foreach (FileSystemWatcher insFileWatcher in _insFileWatchers)
                     {
