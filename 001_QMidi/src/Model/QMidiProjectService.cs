@@ -505,14 +505,20 @@ namespace Q_Midi.Model
             bool result = false;
 
             StreamReader sr = new StreamReader(filePath, true);
-            XDocument xDoc = XDocument.Load(sr);
-            XElement rootElement = xDoc.Element("MprProjectFile");
-            if(rootElement == null)
+            try
             {
-                result = true;
+                XDocument xDoc = XDocument.Load(sr);
+                XElement rootElement = xDoc.Element("MprProjectFile");
+                if(rootElement == null)
+                {
+                    result = true;
+                }
             }
-            sr.Close();
-            sr.Dispose();
+            finally
+            {
+                sr.Close();
+                sr.Dispose();
+            }
             
             return result;
         }
