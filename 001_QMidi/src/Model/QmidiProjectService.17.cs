@@ -155,6 +155,7 @@ namespace Q_Midi.Model
                 List<String> lostMidFileNames = new List<string>();
                 List<String> lostMidPackFileNames = new List<string>();
                 List<String> lostIdbFileNames = new List<string>();
+                StreamReader fileStream = null;
 
                 try
                 {
@@ -177,7 +178,7 @@ namespace Q_Midi.Model
                         qmidProject = new QMidiProject(filePath);
                         qmidProject.ExportDirectory = Path.GetDirectoryName(filePath);
 
-                        StreamReader fileStream = new StreamReader(filePath, true);
+                        fileStream = new StreamReader(filePath, true);
 
                         var x = XDocument.Load(fileStream).Element("MprProjectFile");
                         if (x == null)
@@ -477,6 +478,12 @@ namespace Q_Midi.Model
                                     double size = openMidPackFilesRatio / mprFile.MidiPackFiles.Count;
                                     foreach (var file in mprFile.MidiPackFiles)
                                     {
+                                        ratio += size;
+                                        if (_openProjectBackgroundWorker.IsBusy == true)
+                                        {
+                                            _openProjectBackgroundWorker.ReportProgress((int)ratio);
+                                        }
+
                                         string midPackFilePath = Path.Combine(midPackFileDirectoryPath, file.Name);
                                         if (File.Exists(midPackFilePath) == true)
                                         {
@@ -537,12 +544,6 @@ namespace Q_Midi.Model
                                         {
                                             lostMidPackFileNames.Add(midPackFilePath);
                                         }
-                                    }
-
-                                    ratio += size;
-                                    if (_openProjectBackgroundWorker.IsBusy == true)
-                                    {
-                                        _openProjectBackgroundWorker.ReportProgress((int)ratio);
                                     }
                                 }
                                 else
@@ -761,6 +762,7 @@ namespace Q_Midi.Model
                 }
                 catch (Exception ex)
                 {
+                    fileStream?.Close();
                     projectEvent.Exception = ex;
                     e.Result = projectEvent;
                 }
@@ -798,7 +800,7 @@ namespace Q_Midi.Model
                     }
                 }
 
-                if (_currentProject != null)
+                if (args.Project != null)
                     _currentProject.IsDirty = false;
 
                 this.ProjectLoaded?.Invoke(this, args);
