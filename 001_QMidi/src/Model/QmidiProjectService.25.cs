@@ -29,6 +29,7 @@ namespace Q_Midi.Model
 		private void NewIdbFileBackgroundWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
 			SetThreadCulture(UiService.LanguageType);
 			if (e.Argument != null) {
+				Idb3File openIdb3File = null;
 				try {
 					string[] filePaths = e.Argument as string[];
 					List<IdbFile> idbFiles = new List<IdbFile>();
@@ -42,6 +43,7 @@ namespace Q_Midi.Model
 							IdbFile idbFile = new IdbFile();
 							idbFile.FilePath = filePath;
 							Idb3File idb3File = new Idb3File(filePath);
+							openIdb3File = idb3File;
 							Idb3XmlFile idb3XmlFile = idb3File.ReadIdbFile();
 							idbFile.FormatVersion = idb3XmlFile.FormatVersion;
 							if (idb3XmlFile.Type == Nyquest.Audio.Idb3.IdbType.ReducedMidi) {
@@ -58,6 +60,7 @@ namespace Q_Midi.Model
 							}
 							catch (Exception) {
 								idb3File.Dispose();
+								openIdb3File = null;
 								continue;
 							}
 
@@ -332,7 +335,7 @@ namespace Q_Midi.Model
 															abscissa = 0;
 														}
 														else if (abscissa >= sampleCount) {
-															if (pitchSection.OriginalAmplitudeNodes[pitchSection.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1) {
+															if (pitchSection.OriginalAmplitudeNodes.Count > 0 && pitchSection.OriginalAmplitudeNodes[pitchSection.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1) {
 																continue;
 															}
 
@@ -626,7 +629,7 @@ namespace Q_Midi.Model
 															abscissa = 0;
 														}
 														else if (abscissa >= sampleCount) {
-															if (timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1) {
+															if (timbre.OriginalAmplitudeNodes.Count > 0 && timbre.OriginalAmplitudeNodes[timbre.OriginalAmplitudeNodes.Count - 1].Abscissa == sampleCount - 1) {
 																continue;
 															}
 
@@ -770,6 +773,7 @@ namespace Q_Midi.Model
 							#endregion
 
 							idb3File.Dispose();
+							openIdb3File = null;
 
 							idbFiles.Add(idbFile);
 							GC.Collect();
@@ -788,6 +792,9 @@ namespace Q_Midi.Model
 					e.Result = idbFiles;
 				}
 				catch (Exception ex) {
+					if (openIdb3File != null) {
+						openIdb3File.Dispose();
+					}
 					e.Result = ex;
 				}
 			}
