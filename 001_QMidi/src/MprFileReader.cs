@@ -1956,12 +1956,14 @@ namespace Q_Midi
 
                 // SubpatchConfigs
                 XElement subpatchConfigsElement = element.Element("SubpatchConfigs");
-
-                IEnumerable<XElement> subpatchElements = subpatchConfigsElement.Elements("SubpatchConfig");
-                foreach (XElement subpatchElement in subpatchElements)
+                if (subpatchConfigsElement != null)
                 {
-                    SubpatchConfig subpatch = ConvertSubpatchConfig(subpatchElement);
-                    rtn.SubpatchConfigs.Add(subpatch);
+                    IEnumerable<XElement> subpatchElements = subpatchConfigsElement.Elements("SubpatchConfig");
+                    foreach (XElement subpatchElement in subpatchElements)
+                    {
+                        SubpatchConfig subpatch = ConvertSubpatchConfig(subpatchElement);
+                        rtn.SubpatchConfigs.Add(subpatch);
+                    }
                 }
             }
 
