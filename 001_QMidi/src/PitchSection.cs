@@ -135,6 +135,10 @@ namespace Q_Midi
                     Tail = _ny7EncodeAlgorithm.Tail
                 };
             }
+            else
+            {
+                clone.Ny7EncodeAlgorithm = null;
+            }
 
             foreach (var item in OriginalDefaultAmplitudeNodes)
             {
