@@ -60,7 +60,7 @@ namespace Q_Midi
             Timbre tim = new Timbre()
             {
                 BasePitch = _basePitch,
-                LoopRange = new Range(_loopRange.Start, _loopRange.End),
+                LoopRange = _loopRange != null ? new Range(_loopRange.Start, _loopRange.End) : null,
                 Mode = _synthesizeMode,
                 Name = _name,
                 Number = _number,
@@ -183,7 +183,7 @@ namespace Q_Midi
                 tim.ReleaseRange = new Range(_releaseRange.Start, _releaseRange.End);
             }
 
-            tim.SourceFile = SourceFile.Clone();
+            tim.SourceFile = SourceFile?.Clone();
             return tim;
         }
 
