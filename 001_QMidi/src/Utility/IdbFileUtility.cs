@@ -375,10 +375,12 @@ namespace Q_Midi.Utility
 
             // Any exception, such as a missing source file or an encoder failure, ends the report
             // at the point reached and is not passed to the caller.
+            FileStream fs = null;
+            StreamWriter writer = null;
             try
             {
-                var fs = new FileStream(listFilePath, FileMode.Create);
-                var writer = new StreamWriter(fs, System.Text.Encoding.UTF8);
+                fs = new FileStream(listFilePath, FileMode.Create);
+                writer = new StreamWriter(fs, System.Text.Encoding.UTF8);
 
                 #region Instrument List
 
@@ -485,6 +487,11 @@ namespace Q_Midi.Utility
             catch (Exception ex)
             {
                 var msg = ex.Message;
+            }
+            finally
+            {
+                if (writer != null) writer.Dispose();
+                else if (fs != null) fs.Dispose();
             }
         }
 
@@ -1005,6 +1012,8 @@ namespace Q_Midi.Utility
             System.Threading.Thread.Sleep(100);
 
             var idbFile3 = new Idb3File(dPath);
+            try
+            {
             GC.Collect();
 
             var idbXmlFile = idbFile3.ReadIdbFile();
@@ -1062,14 +1071,14 @@ namespace Q_Midi.Utility
                 {
                     foreach (var usedPatch in result.UsedPatches)
                     {
-                        // For a drum the song used, every sub patch is marked as kept, one index
-                        // for each sub patch in the used patch, without comparing pitches.
+                        // For a drum the song used, every sub patch is marked as kept, each index
+                        // once, without comparing pitches.
                         if (!usedPatch.IsPercussion || percussion.Number != usedPatch.Id) continue;
 
                         foreach (var subPatch in usedPatch.SubPatches)
                         {
                             var index = percussion.SubPatches.IndexOf(subpatch);
-                            unused.Add(index);
+                            if (!unused.Contains(index)) unused.Add(index);
                         }
 
                         break;
@@ -1173,7 +1182,11 @@ namespace Q_Midi.Utility
             // at dPath before it is disposed.
             idbFile3.SaveIdbFile(idbXmlFile);
             idbFile3.Save(dPath);
-            idbFile3.Dispose();
+            }
+            finally
+            {
+                idbFile3.Dispose();
+            }
             GC.Collect();
 
             return dPath;
