@@ -474,7 +474,7 @@ namespace Q_Midi.Utility {
                         NoteOnEventInfo note = kvp.Value[k];
                         double sectonSt = midFile.CalculateTickToTime(note.AbsoluteTime);
                         if (sectonSt > section.End) {
-                            midFilePrePlayNoteCount[kvp.Key] = k;
+                            midFilePrePlayNoteCount[kvp.Key] = 0;
                             for (int j = k - 1; j >= 0; j--) {
                                 NoteOnEventInfo prelastNote = kvp.Value[j];
                                 double lastSectionStartNoteEnd = midFile.CalculateTickToTime(prelastNote.AbsoluteTime + prelastNote.NoteLength);
@@ -545,6 +545,9 @@ namespace Q_Midi.Utility {
                             foreach (NoteOnEventInfo note in kvp.Value) {
                                 foreach (PitchSection pitchSection in instrument.PitchSections) {
                                     if (pitchSection.MinPitch <= note.NoteNumber && note.NoteNumber <= pitchSection.MaxPitch) {
+                                        if (pitchSection.SourceFile == null) {
+                                            break;
+                                        }
                                         loadingCurve.BasePitch = pitchSection.BasePitch;
                                         loadingCurve.OutputSampleRate = outputSampleRate;
                                         loadingCurve.TimbreSampleRate = pitchSection.SourceFile.SampleRate;
@@ -758,17 +761,17 @@ namespace Q_Midi.Utility {
                                     int sysOffset = note.NoteNumber - pitchSection.BasePitch;
                                     double sysBaseLoading = GetPcmSystemBaseLoading(sysOffset, outputSampleRate, pitchSection.SourceFile.SampleRate);
                                     bool isMLaw = false;
-                                    if (pitchSection.Mode == SynthesizeMode.HeadAndTail) {
+                                    if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.HeadAndTail) {
                                         if (pitchSection.NxpEncodeAlgorithm.Head == EncodeAlgorithm.M_LAW || pitchSection.NxpEncodeAlgorithm.Tail == EncodeAlgorithm.M_LAW) {
                                             isMLaw = true;
                                         }
                                     }
-                                    else if (pitchSection.Mode == SynthesizeMode.HeadOnly) {
+                                    else if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.HeadOnly) {
                                         if (pitchSection.NxpEncodeAlgorithm.Head == EncodeAlgorithm.M_LAW) {
                                             isMLaw = true;
                                         }
                                     }
-                                    else if (pitchSection.Mode == SynthesizeMode.TailOnly) {
+                                    else if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.TailOnly) {
                                         if (pitchSection.NxpEncodeAlgorithm.Tail == EncodeAlgorithm.M_LAW) {
                                             isMLaw = true;
                                         }
@@ -1003,17 +1006,17 @@ namespace Q_Midi.Utility {
                                         int sysOffset = newNoteNumber - pitchSection.BasePitch;
                                         var sysBaseLoading = GetPcmSystemBaseLoading(sysOffset, outputSampleRate, pitchSection.SourceFile.SampleRate);
                                         bool isMLaw = false;
-                                        if (pitchSection.Mode == SynthesizeMode.HeadAndTail) {
+                                        if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.HeadAndTail) {
                                             if (pitchSection.NxpEncodeAlgorithm.Head == EncodeAlgorithm.M_LAW || pitchSection.NxpEncodeAlgorithm.Tail == EncodeAlgorithm.M_LAW) {
                                                 isMLaw = true;
                                             }
                                         }
-                                        else if (pitchSection.Mode == SynthesizeMode.HeadOnly) {
+                                        else if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.HeadOnly) {
                                             if (pitchSection.NxpEncodeAlgorithm.Head == EncodeAlgorithm.M_LAW) {
                                                 isMLaw = true;
                                             }
                                         }
-                                        else if (pitchSection.Mode == SynthesizeMode.TailOnly) {
+                                        else if (pitchSection.NxpEncodeAlgorithm != null && pitchSection.Mode == SynthesizeMode.TailOnly) {
                                             if (pitchSection.NxpEncodeAlgorithm.Tail == EncodeAlgorithm.M_LAW) {
                                                 isMLaw = true;
                                             }
@@ -1134,7 +1137,10 @@ namespace Q_Midi.Utility {
                     }
                     else {
                         foreach (KeyValuePair<int, double> kvp in note.ShiftCpuLoadings) {
-                            if (!sec.PercCpuLoadings.ContainsKey(kvp.Key)) {
+                            if (sec.PercCpuLoadings.ContainsKey(kvp.Key)) {
+                                sec.PercCpuLoadings[kvp.Key] += kvp.Value;
+                            }
+                            else {
                                 sec.PercCpuLoadings.Add(kvp.Key, kvp.Value);
                             }
                         }
