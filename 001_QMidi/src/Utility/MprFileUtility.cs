@@ -1,5 +1,6 @@
 using Nyquest.MIDIConverter;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Xml.Linq;
@@ -51,7 +52,7 @@ namespace Q_Midi.Utility
                     XElement toolInfo = projectData.Element("ToolInfo");
                     if (toolInfo != null)
                     {
-                        project.ToolInfo = string.Format(toolInfo.Value);
+                        project.ToolInfo = toolInfo.Value;
                     }
 
                     XElement idbFile = projectData.Element("IdbFile");
@@ -119,7 +120,8 @@ namespace Q_Midi.Utility
 
                         if (timeBase != null)
                         {
-                            c.TimeBase = double.Parse(timeBase.Value);
+                            double tb;
+                            c.TimeBase = double.TryParse(timeBase.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out tb) ? tb : double.Parse(timeBase.Value);
                         }
 
                         XElement dynamicAllocation = dataSetting.Element("DynamicAllocation");
@@ -197,8 +199,9 @@ namespace Q_Midi.Utility
                 mprFileWriter.Write(mprFile, filePath);
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
             GC.Collect();
         }
