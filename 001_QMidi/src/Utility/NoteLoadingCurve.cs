@@ -15,6 +15,8 @@ namespace Q_Midi.Utility
         private void InitialCurve()
         {
 
+            _condition = -1;
+
             if (_outputSampleRate <= 16000)
             {
 
