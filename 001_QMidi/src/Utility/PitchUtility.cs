@@ -46,7 +46,7 @@ namespace Q_Midi.Utility
             {
                 result = false;
             }
-            if (minPitch >= basePitch && minPitch - basePitch > _nx1PitchRangeOffset)
+            if (minPitch <= basePitch && basePitch - minPitch > _nx1PitchRangeOffset)
             {
                 result = false;
             }
@@ -105,7 +105,7 @@ namespace Q_Midi.Utility
                 {
                 }
 
-                int phValue = (int)(sampleRate * 4096 / (systemClock / maxChannelCount / _interpolationValue) * (freq / baseFreq) + 0.5);
+                int phValue = (int)(sampleRate * 4096 / (systemClock / maxChannelCount / 16) * (freq / baseFreq) + 0.5);
                 if (phValue > _ny7BestPhValue)
                 {
                     break;
@@ -1581,7 +1581,7 @@ namespace Q_Midi.Utility
 
                 while (rate < 0.5)
                 {
-                    rate = (float)rate1 / (float)sampleRate;
+                    rate = 0.5f;
                     PitchShifter.PitchShift(rate, (long)waveData.Length, _fftFrameSize, _overlapSamples, sampleRate, waveData);
 
                     rate1 = (int)(rate1 * 0.5);
@@ -1599,7 +1599,7 @@ namespace Q_Midi.Utility
 
                 while (rate > 2)
                 {
-                    rate = (float)rate1 / (float)sampleRate;
+                    rate = 2f;
                     PitchShifter.PitchShift(rate, (long)waveData.Length, _fftFrameSize, _overlapSamples, sampleRate, waveData);
 
                     rate1 = (int)(rate1 * 2);
