@@ -1033,7 +1033,7 @@ namespace Q_Midi.Utility
                 else if (nx1DemoSetting.VoiceOutput == VoiceOutputModeEnum.PushPull)
                 {
                     stream.WriteLine("Voice Output = Push-Pull");
-                    playgain = nx1DemoSetting.PushPullGain.ToString();
+                    playgain = (nx1DemoSetting.PushPullGain + 1).ToString();//index0~23 => Lv1~Lv24
                 }
                 else if (nx1DemoSetting.VoiceOutput == VoiceOutputModeEnum.PWM)
                     stream.WriteLine("Voice Output = PWM");
