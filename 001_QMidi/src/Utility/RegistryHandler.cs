@@ -50,6 +50,7 @@ namespace Q_Midi.Utility
                     }
                 }
             }
+            key.Close();
             return paths;
         }
 
@@ -77,6 +78,7 @@ namespace Q_Midi.Utility
                     // position 0.
                     key.SetValue(regEntryName+i.ToString(), paths[i]);
                 }
+                key.Close();
             }
         }
 
@@ -97,9 +99,13 @@ namespace Q_Midi.Utility
                 {
                     // Trace: with A stored at 0 and B at 1, adding B makes RemoveRecentFile leave
                     // only A, then the list becomes B, A and is written as B at 0 and A at 1.
-                    paths.Add(key.GetValue(valueNames[i]).ToString());
+                    if (valueNames[i].StartsWith(regEntryName))
+                    {
+                        paths.Add(key.GetValue(valueNames[i]).ToString());
+                    }
                 }
                 paths.Insert(0, filePath);
+                key.Close();
                 WriteRegistryPaths(paths);
             }
         }
@@ -128,6 +134,10 @@ namespace Q_Midi.Utility
                 List<string> paths = new List<string>();
                 for (int i = 0; i < valueNames.Length; i++)
                 {
+                    if (!valueNames[i].StartsWith(regEntryName) && !string.IsNullOrEmpty(valueNames[i]))
+                    {
+                        continue;
+                    }
                     // The compare ignores case, so paths that differ only in letter case count as
                     // one file; the unnamed default value, whose name is empty, is removed too.
                     if (string.Compare(key.GetValue(valueNames[i]).ToString(), filePath, true) == 0 || string.IsNullOrEmpty(valueNames[i]))
@@ -139,6 +149,7 @@ namespace Q_Midi.Utility
                         paths.Add(key.GetValue(valueNames[i]).ToString());
                     }
                 }
+                key.Close();
                 WriteRegistryPaths(paths);
             }
         }
