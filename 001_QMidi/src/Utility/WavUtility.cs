@@ -178,7 +178,7 @@ namespace Q_Midi.Utility
                             // and count 250: the head is 101 samples, loop indexes 1 to 99 bring
                             // the total to 200, then the index wraps to 0 and indexes 0 to 49
                             // finish at 250.
-                            int index = 1;
+                            int index = 1 % loopSamples.Length;
                             while (samples.Count < synthesizeSampleCount)
                             {
                                 samples.Add(loopSamples[index]);
@@ -364,7 +364,7 @@ namespace Q_Midi.Utility
                             {
                                 // Starts at 1 because loop sample 0 is already the last sample of
                                 // the head.
-                                int index = 1;
+                                int index = 1 % loopSamples.Length;
                                 while (samples.Count < synthesizeSampleCount)
                                 {
                                     samples.Add(loopSamples[index]);
