@@ -694,7 +694,11 @@ namespace Q_Midi.ViewModel
                 }
 
                 this._ordinate = l_value.ToString();
-                l_textBox.Text = l_value.ToString();
+
+                if (l_value != Double.Parse(l_textBox.Text))
+                {
+                    l_textBox.Text = l_value.ToString();
+                }
             }
         }
 
