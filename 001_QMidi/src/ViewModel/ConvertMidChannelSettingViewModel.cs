@@ -445,6 +445,7 @@ namespace Q_Midi.ViewModel
             var list = datarow.ItemArray.ToList();
             list[idx] = !value;
             datarow.ItemArray = list.ToArray();
+            _channelItems[idx].IsConverted = !value;
 
             RaisePropertyChanged("DataView");
         }
