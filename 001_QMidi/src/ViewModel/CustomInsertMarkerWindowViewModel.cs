@@ -1524,6 +1524,10 @@ namespace Q_Midi.ViewModel
                                 }
                             }
                         }
+                        else if (str != string.Empty)
+                        {
+                            isValid = false;
+                        }
                     }
                 }
             }
