@@ -157,7 +157,7 @@ namespace Q_Midi.ViewModel
             this.HourText = _hour.ToString("D2");
             this.MinuteText = _minute.ToString("D2");
             this.SecondText = _second.ToString("D2");
-            this.MillisecondText = _millisecond.ToString("D2");
+            this.MillisecondText = _millisecond.ToString("D3");
         }
 
         private void RefreshTrackItems()
@@ -420,6 +420,10 @@ namespace Q_Midi.ViewModel
             if (_timeUnit == MidiTimeUnit.HMSM)
             {
                 this.RefreshTimeMBT();
+            }
+            else
+            {
+                this.RefreshTimeHMSM();
             }
 
             _measure = Convert.ToInt32(_measureText);
@@ -803,6 +807,13 @@ namespace Q_Midi.ViewModel
                 }
                 else
                 {
+                    if (_applyMarkerColorItem != null)
+                    {
+                        _applyMarkerColorItem.Selected = false;
+                    }
+
+                    _applyMarkerColorItem = _markerColorItems[0];
+                    _applyMarkerColorItem.Selected = true;
                     this._markerColor = _brushes[0].Color;
                 }
 
