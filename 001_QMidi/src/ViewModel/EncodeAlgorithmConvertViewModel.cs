@@ -430,11 +430,11 @@ namespace Q_Midi.ViewModel
                         _headDic.Add(source, target);
 
                         source = ConvertEncodeAlgorithmEnum("PCM");
-                        target = ConvertEncodeAlgorithmEnum(_encodeAlgorithm4);
+                        target = ConvertEncodeAlgorithmEnum(_encodeAlgorithm1);
                         _tailDic.Add(source, target);
 
                         source = ConvertEncodeAlgorithmEnum("ADPCM");
-                        target = ConvertEncodeAlgorithmEnum(_encodeAlgorithm5);
+                        target = ConvertEncodeAlgorithmEnum(_encodeAlgorithm2);
                         _tailDic.Add(source, target);
                     }
                     break;
