@@ -711,13 +711,13 @@ namespace Q_Midi.ViewModel
                 _applyNy5Plus = value;
                 RaisePropertyChanged("ApplyNy5Plus");
 
-                // The other three flags are set to the negation of the new value, so choosing
-                // NY5Plus clears the rest. Writing their fields directly keeps the other setters'
+                // The other three flags are cleared when the new value is true and otherwise keep
+                // their values, so choosing NY5Plus clears the rest. Writing their fields directly keeps the other setters'
                 // own exclusion logic from running, and the three notifications follow so the view
                 // catches up.
-                _applyNx1 = !_applyNy5Plus;
-                _applyNy6 = !_applyNy5Plus;
-                _applyNy7 = !_applyNy5Plus;
+                _applyNx1 = _applyNx1 && !_applyNy5Plus;
+                _applyNy6 = _applyNy6 && !_applyNy5Plus;
+                _applyNy7 = _applyNy7 && !_applyNy5Plus;
 
                 RaisePropertyChanged("ApplyNx1");
                 RaisePropertyChanged("ApplyNy6");
@@ -977,9 +977,9 @@ namespace Q_Midi.ViewModel
 
                 // Same exclusion as the other Apply setters: NY6 on clears NX1, NY5Plus and NY7,
                 // and the three notifications follow the field writes.
-                _applyNx1 = !_applyNy6;
-                _applyNy5Plus = !_applyNy6;
-                _applyNy7 = !_applyNy6;
+                _applyNx1 = _applyNx1 && !_applyNy6;
+                _applyNy5Plus = _applyNy5Plus && !_applyNy6;
+                _applyNy7 = _applyNy7 && !_applyNy6;
 
                 RaisePropertyChanged("ApplyNx1");
                 RaisePropertyChanged("ApplyNy5Plus");
@@ -1240,11 +1240,11 @@ namespace Q_Midi.ViewModel
                 RaisePropertyChanged("ApplyNy7");
 
                 // Choosing NY7 clears the other three flags. The NY5Plus flag reads the property
-                // rather than the field, which returns the value just stored, so all three end up
-                // equal.
-                _applyNx1 = !_applyNy7;
-                _applyNy5Plus = !ApplyNy7;
-                _applyNy6 = !_applyNy7;
+                // rather than the field, which returns the value just stored, so all three are
+                // treated alike.
+                _applyNx1 = _applyNx1 && !_applyNy7;
+                _applyNy5Plus = _applyNy5Plus && !ApplyNy7;
+                _applyNy6 = _applyNy6 && !_applyNy7;
 
                 RaisePropertyChanged("ApplyNx1");
                 RaisePropertyChanged("ApplyNy5Plus");
@@ -1414,9 +1414,9 @@ namespace Q_Midi.ViewModel
 
                 // Choosing NX1 clears NY5Plus, NY6 and NY7; ExecuteOk checks NX1 first, so it also
                 // wins whenever several flags end up set.
-                _applyNy5Plus = !_applyNx1;
-                _applyNy6 = !_applyNx1;
-                _applyNy7 = !_applyNx1;
+                _applyNy5Plus = _applyNy5Plus && !_applyNx1;
+                _applyNy6 = _applyNy6 && !_applyNx1;
+                _applyNy7 = _applyNy7 && !_applyNx1;
 
                 RaisePropertyChanged("ApplyNy5Plus");
                 RaisePropertyChanged("ApplyNy6");
