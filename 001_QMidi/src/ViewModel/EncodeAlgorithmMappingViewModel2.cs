@@ -274,6 +274,10 @@ namespace Q_Midi.ViewModel
                         }
                     }
 
+                    ny6Vm.Initialize(original, mapping);
+                    ny6Vm.PropertyChanged -= Ny6Vm_PropertyChanged;
+                    ny6Vm.PropertyChanged += Ny6Vm_PropertyChanged;
+
                     _encodeAlgorithmMappingGroups.Add(ny6Vm);
                 }
                 else if (source == IcSeries.NY7)
