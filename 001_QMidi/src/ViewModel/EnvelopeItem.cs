@@ -174,50 +174,60 @@ namespace Q_Midi.ViewModel
 
     public void GenerateEnvelope()
     {
-      if (_envFile == null || _size.Height == 0 || _size.Width == 0)
+      if (_envFile == null || _envFile.EnvNodes == null || _envFile.EnvNodes.Count == 0 || _size.Height == 0 || _size.Width == 0)
       {
         return;
       }
 
       _writeableBitmap.Lock();
 
-      Bitmap bmp = new Bitmap(_writeableBitmap.PixelWidth, _writeableBitmap.PixelHeight, _writeableBitmap.BackBufferStride,
-            System.Drawing.Imaging.PixelFormat.Format32bppArgb, _writeableBitmap.BackBuffer);
-
-      using (Graphics g = Graphics.FromImage(bmp))
+      Bitmap bmp = null;
+      try
       {
-        g.FillRectangle(System.Drawing.Brushes.White, 0, 0, (float)_size.Width, (float)_size.Height);
+        bmp = new Bitmap(_writeableBitmap.PixelWidth, _writeableBitmap.PixelHeight, _writeableBitmap.BackBufferStride,
+              System.Drawing.Imaging.PixelFormat.Format32bppArgb, _writeableBitmap.BackBuffer);
 
-        EnvNode endNode = _envFile.EnvNodes[_envFile.EnvNodes.Count - 1];
-        double ratioX = _size.Width / endNode.Abscissa;
-        double ratioY = _size.Height / 100;
-
-        for (int i = 0; i < _envFile.EnvNodes.Count - 1; i++)
+        using (Graphics g = Graphics.FromImage(bmp))
         {
-          EnvNode startNode = _envFile.EnvNodes[i];
-          double x1 = ratioX * startNode.Abscissa;
-          double y1 = (100 - startNode.Ordinate) * ratioY;
+          g.FillRectangle(System.Drawing.Brushes.White, 0, 0, (float)_size.Width, (float)_size.Height);
 
-          EnvNode endNode1 = _envFile.EnvNodes[i + 1];
-          double x2 = ratioX * endNode1.Abscissa;
-          double y2 = (100 - endNode1.Ordinate) * ratioY;
+          EnvNode endNode = _envFile.EnvNodes[_envFile.EnvNodes.Count - 1];
+          double ratioX = _size.Width / endNode.Abscissa;
+          double ratioY = _size.Height / 100;
 
-          g.DrawLine(System.Drawing.Pens.Blue, (float)x1, (float)y1, (float)x2, (float)y2);
+          for (int i = 0; i < _envFile.EnvNodes.Count - 1; i++)
+          {
+            EnvNode startNode = _envFile.EnvNodes[i];
+            double x1 = ratioX * startNode.Abscissa;
+            double y1 = (100 - startNode.Ordinate) * ratioY;
+
+            EnvNode endNode1 = _envFile.EnvNodes[i + 1];
+            double x2 = ratioX * endNode1.Abscissa;
+            double y2 = (100 - endNode1.Ordinate) * ratioY;
+
+            g.DrawLine(System.Drawing.Pens.Blue, (float)x1, (float)y1, (float)x2, (float)y2);
+          }
+
         }
 
+        _writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, _writeableBitmap.PixelWidth, _writeableBitmap.PixelHeight));
       }
+      finally
+      {
+        if (bmp != null)
+        {
+          bmp.Dispose();
+        }
+        bmp = null;
 
-      bmp.Dispose();
-      bmp = null;
-
-      _writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, _writeableBitmap.PixelWidth, _writeableBitmap.PixelHeight));
-      _writeableBitmap.Unlock();
+        _writeableBitmap.Unlock();
+      }
       RaisePropertyChanged("EnvelopeWriteableBitmap");
     }
 
     private void ExecuteSizeChanged(SizeChangedEventArgs e)
     {
-      if (e.WidthChanged)
+      if (e.WidthChanged && e.NewSize.Width >= 1)
       {
         _size = new Size(e.NewSize.Width, _size.Height);
         _writeableBitmap = new WriteableBitmap((int)_size.Width, (int)_size.Height, 96, 96, PixelFormats.Bgra32, null);
