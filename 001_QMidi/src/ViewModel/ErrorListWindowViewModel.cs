@@ -424,9 +424,9 @@ namespace Q_Midi.ViewModel
             double titleDif = 28;
             double difPerRow = 23;
             double min = 20;
-            for (int i = 0; i < _buildMessages.Count; i++)
+            for (int i = 0; i < _messages.Count; i++)
             {
-                Message message = _buildMessages[i];
+                Message message = _messages[i];
                 if (_height - titleDif - difPerRow * (i + 1) > min)
                 {
                     message.ContentHeight = _height - titleDif - difPerRow * (i + 1);
