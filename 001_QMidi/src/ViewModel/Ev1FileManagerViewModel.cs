@@ -895,7 +895,7 @@ namespace Q_Midi.ViewModel
 												presenter.ItemContainerGenerator.ContainerFromIndex(col) as DataGridCell;
 											if (cellContainer == null)
 											{
-												dataGrid.ScrollIntoView(rowContainer, dataGrid.Columns[col]);
+												dataGrid.ScrollIntoView(currEnv, dataGrid.Columns[col]);
 												cellContainer = presenter.ItemContainerGenerator.ContainerFromIndex(col) as DataGridCell;
 											}
 											if (cellContainer != null)
