@@ -990,7 +990,7 @@ namespace Q_Midi.ViewModel
                                 DataGridCell dataGridCell = (DataGridCell)cellsPresenter.ItemContainerGenerator.ContainerFromIndex(column);
                                 if (dataGridCell == null)
                                 {
-                                    dataGrid.ScrollIntoView(dataGridRow, dataGrid.Columns[column]);
+                                    dataGrid.ScrollIntoView(currEnv, dataGrid.Columns[column]);
                                     dataGridCell = (DataGridCell)cellsPresenter.ItemContainerGenerator.ContainerFromIndex(column);
                                 }
 
