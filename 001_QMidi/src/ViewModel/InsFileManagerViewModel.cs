@@ -189,7 +189,7 @@ namespace Q_Midi.ViewModel
 
 				foreach (string filePath in filePaths)
 				{
-					Message message = _projectService.IsNy8LSupportWav(filePath, demoSetting.Oscillator);
+					Message message = demoSetting != null ? _projectService.IsNy8LSupportWav(filePath, demoSetting.Oscillator) : _projectService.IsSupportWav(filePath, _icSeries, true);
 					if (message != null)
 					{
 						if (message.Type == MessageType.Error)
