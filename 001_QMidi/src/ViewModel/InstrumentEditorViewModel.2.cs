@@ -891,6 +891,7 @@ namespace Q_Midi.ViewModel
                     _pitchSection.SustainRange = null;
                     _pitchSection.ReleaseRange = null;
 
+                    _synthesizeEditorAmplitudeNodes = _pitchSection.SynthesizeAmplitudeNodes;
                     _synthesizeEditorAmplitudeNodes.Clear();                    // realtime
 
                     // read each point from env-file
