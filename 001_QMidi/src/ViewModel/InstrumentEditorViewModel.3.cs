@@ -121,6 +121,10 @@ namespace Q_Midi.ViewModel
                 {
                     _synthesizeEditorAttackDecayRange = new Range(_timbre.AttackDecayRange.Start, _timbre.AttackDecayRange.End);
                 }
+                else
+                {
+                    _synthesizeEditorAttackDecayRange = null;
+                }
                 if (_timbre.SustainRange != null)
                 {
                     _synthesizeEditorSustainRange = new Range(_timbre.SustainRange.Start, _timbre.SustainRange.End);
