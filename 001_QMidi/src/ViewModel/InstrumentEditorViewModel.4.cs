@@ -961,8 +961,7 @@ namespace Q_Midi.ViewModel
             // マウスイベントが発生した場所
             System.Windows.Point pt = e.GetPosition(ctr);
                        
-            if (e.ChangedButton == System.Windows.Input.MouseButton.Left
-                || e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+            if (e.ChangedButton == System.Windows.Input.MouseButton.Left)
             {
                 switch (_tailEditorMode)
                 {
