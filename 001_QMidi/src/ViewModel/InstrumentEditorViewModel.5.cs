@@ -183,6 +183,10 @@ namespace Q_Midi.ViewModel
                                 start1 = _tailEditorLoopRange.Start;
                                 end1 = _tailEditorLoopRange.End;
                             }
+                            else
+                            {
+                                start1 = _tailEditorLoopRange.End;
+                            }
                         }
                         _tailEditorSelectedSampleRange = new Range(start1, end1);
                         GenerateEditTailAreaSelectModeCanvas();
@@ -480,6 +484,7 @@ namespace Q_Midi.ViewModel
             catch (Exception ex)
             {
                 string trace = ex.Message;
+                MessageBox.Show(MessageService.GetMessage(50), "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
         }
@@ -790,9 +795,9 @@ namespace Q_Midi.ViewModel
                         {
                             INode nextAmplitudeNode = _tailEditorAmplitudeNodes[i + 1];
                             int targetSampleValue = (int)(amplitudeNode.Ordinate + (nextAmplitudeNode.Ordinate - amplitudeNode.Ordinate) * (waveSampleNum - 1 - amplitudeNode.Abscissa) / (nextAmplitudeNode.Abscissa - amplitudeNode.Abscissa) + 0.5);
-                            if (targetSampleValue > 32767)
+                            if (targetSampleValue > WavUtility.PercentageToSampleValue(200.0))
                             {
-                                targetSampleValue = 32767;
+                                targetSampleValue = WavUtility.PercentageToSampleValue(200.0);
                             }
                             else if (targetSampleValue < 0)
                             {
