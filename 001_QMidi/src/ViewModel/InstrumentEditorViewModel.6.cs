@@ -644,7 +644,7 @@ namespace Q_Midi.ViewModel
                                     }
                                     else
                                     {
-                                        if (lineNode.Abscissa == 0 || lineNode.Abscissa == _synthesizeEditorAmplitudeNodes.Count - 1)
+                                        if (lineNode.Abscissa == 0 || _synthesizeEditorAmplitudeNodes.IndexOf(lineNode) == _synthesizeEditorAmplitudeNodes.Count - 1)
                                         {
                                             fixAbscissa = true;
                                         }
