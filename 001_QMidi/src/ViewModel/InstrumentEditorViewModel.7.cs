@@ -310,7 +310,7 @@ namespace Q_Midi.ViewModel
             }
             catch (Exception ex)
             {
-                var marker = ex.Message;
+                MessageBox.Show(ex.Message, "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
