@@ -735,7 +735,7 @@ namespace Q_Midi.ViewModel
             if(_synthesizeEditorVRulerProperties.Ratio == 1)
             {
                 _synthesizeEditorVRulerProperties.StartValue = 32768;
-                _synthesizeEditorVRulerProperties.PixelPerScale = _synthesizeEditorVRulerSize.Height
+                _synthesizeEditorVRulerProperties.PixelPerScale = (_synthesizeEditorVRulerSize.Height - _synthesizeEditorVRulerProperties.TotalOffset)
                     / (65536 / _synthesizeEditorVRulerProperties.ValuePerScale);
             }
             else
