@@ -634,6 +634,10 @@ namespace Q_Midi.ViewModel
         {
           _synthesizeEditorAttackDecayRange = new Range(0, 0);
         }
+        else if (_synthesizeEditorLoopRange == null)
+        {
+          _synthesizeEditorAttackDecayRange = null;
+        }
         else
         {
           INode nodeAttackDecay = _synthesizeEditorAmplitudeNodes[1]; //不管是Attack or Decay 的ADSR,第1个点始终是和环边界点重合的
