@@ -454,8 +454,15 @@ namespace Q_Midi.ViewModel
 								if (node.Abscissa > i)
 								{
 									int index = newNodes.IndexOf(node);
-									INode prevNode = newNodes[index - 1];
-									max = (int)(prevNode.Ordinate + (i - prevNode.Abscissa) * (node.Ordinate - prevNode.Ordinate) / (node.Abscissa - prevNode.Abscissa) + 0.5);
+									if ((index - 1) >= 0)
+									{
+										INode prevNode = newNodes[index - 1];
+										max = (int)(prevNode.Ordinate + (i - prevNode.Abscissa) * (node.Ordinate - prevNode.Ordinate) / (node.Abscissa - prevNode.Abscissa) + 0.5);
+									}
+									else
+									{
+										max = (int)node.Ordinate;
+									}
 								}
 								else
 								{
@@ -813,7 +820,7 @@ namespace Q_Midi.ViewModel
 							textBlock.Foreground = new SolidColorBrush(Colors.Black);
 							_synthesizeEditorVRulerScaleTextBlocks.Add(textBlock);
 
-							Canvas.SetLeft(textBlock, _tailEditorVRulerProperties.MajorScaleLength + 1);
+							Canvas.SetLeft(textBlock, _synthesizeEditorVRulerProperties.MajorScaleLength + 1);
 							Canvas.SetTop(textBlock, posY - formattedText.Height / 2 - 1);
 						}
 						posY += drawScale.IntervalLength;
