@@ -71,8 +71,8 @@ namespace Q_Midi.ViewModel
                 bool _isOverLoopRange = false;
                 long nodeAbscissaBounder = -1;
                 long attackDecayRangeLength = 0;
-                INode node1 = _synthesizeEditorAmplitudeNodes[1];
-                if (_synthesizeEditorAttackDecayRange.End > node1.Abscissa)
+                INode node1 = _synthesizeEditorAmplitudeNodes.Count > 1 ? _synthesizeEditorAmplitudeNodes[1] : null;
+                if (node1 != null && _synthesizeEditorAttackDecayRange.End > node1.Abscissa)
                 {
                     _isOverLoopRange = true;
                     nodeAbscissaBounder = (long)node1.Abscissa;
@@ -792,6 +792,7 @@ namespace Q_Midi.ViewModel
                                 INode newNode = null;
                                 if (node.Abscissa == _wavFile.Samples.Count)
                                 {
+                                    node.Abscissa = _wavFile.Samples.Count - 1;
                                     index++;
                                 }
                                 else
