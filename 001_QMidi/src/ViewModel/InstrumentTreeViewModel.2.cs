@@ -52,12 +52,12 @@ namespace Q_Midi.ViewModel
                                 if (subpatchNode.Tag is PitchSection)
                                 {
                                     PitchSection pitchSection = subpatchNode.Tag as PitchSection;
-                                    path = pitchSection.SourceFile.FilePath;
+                                    path = pitchSection.SourceFile != null ? pitchSection.SourceFile.FilePath : string.Empty;
                                 }
                                 else if (subpatchNode.Tag is Timbre)
                                 {
                                     Timbre timbre = subpatchNode.Tag as Timbre;
-                                    path = timbre.SourceFile.FilePath;
+                                    path = timbre.SourceFile != null ? timbre.SourceFile.FilePath : string.Empty;
                                 }
                                 if (path != string.Empty && !wavPathList.Contains(path))
                                 {
@@ -344,6 +344,10 @@ namespace Q_Midi.ViewModel
             if (e.Key == Key.Left || e.Key == Key.Up || e.Key == Key.Right || e.Key == Key.Down)
             {
                 TreeViewItem treeViewItem = e.OriginalSource as TreeViewItem;
+                if (treeViewItem == null && !((e.Key == Key.Up || e.Key == Key.Down) && (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))))
+                {
+                    return;
+                }
                 bool handled = false;
                 switch (e.Key)
                 {
@@ -740,6 +744,8 @@ namespace Q_Midi.ViewModel
                         catch (Exception ex)
                         {
                             string err = ex.Message;
+                            willLoadWavPathList.Remove(file);
+                            MessageBox.Show(err, "Q-MIDI", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                 }
@@ -827,7 +833,7 @@ namespace Q_Midi.ViewModel
                                         return;
                                     }
                                 }
-                                else
+                                else if (waves.Count > 0)
                                 {
                                     _projectService.AddWav(willLoadWavPathList.ToArray());
                                     _projectService.NewTimbre(percussion, waves[0]);
