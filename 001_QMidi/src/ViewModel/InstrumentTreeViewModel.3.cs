@@ -417,18 +417,18 @@ namespace Q_Midi.ViewModel
 
                             if (!rlt)
                             {
-                                tmpPitchSection.MinPitch = subpatch.BasePitch;
-                                tmpPitchSection.MaxPitch = subpatch.BasePitch;
+                                tmpPitchSection.MinPitch = tmpPitchSection.BasePitch;
+                                tmpPitchSection.MaxPitch = tmpPitchSection.BasePitch;
                             }
                         }
                         else
                         {
                             tmpPitchSection.MaxPitch =
                                 PitchUtility.GetNy5PlusToneMaxPitchByBasePitch(nowDemo.ToneSubpatchMaximum,
-                                    subpatch.BasePitch);
+                                    tmpPitchSection.BasePitch);
                             tmpPitchSection.MinPitch =
                                 PitchUtility.GetNy5PlusToneMinPitchByBasePitch(nowDemo.ToneSubpatchMaximum,
-                                    subpatch.BasePitch);
+                                    tmpPitchSection.BasePitch);
                         }
                     }
                     tmpPitchSectionList.Add(tmpPitchSection);
