@@ -590,14 +590,14 @@ namespace Q_Midi.ViewModel
 								string filePath = string.Empty;
 
 								PitchSection pitchSection = node2.Tag as PitchSection;
-								if (pitchSection != null)
+								if ((pitchSection != null) && (pitchSection.SourceFile != null))
 								{
 									filePath = pitchSection.SourceFile.FilePath;
 								}
 								else
 								{
 									Timbre timbre = node2.Tag as Timbre;
-									if (timbre != null)
+									if ((timbre != null) && (timbre.SourceFile != null))
 									{
 										filePath = timbre.SourceFile.FilePath;
 									}
@@ -840,7 +840,7 @@ namespace Q_Midi.ViewModel
 				return;
 			}
 
-			if ((e.ChangedButton == MouseButton.Left) && (e.ButtonState == MouseButtonState.Pressed))
+			if ((e.ChangedButton == MouseButton.Left) && (e.ButtonState == MouseButtonState.Released))
 			{
 				if ((CtrlKeyIsPressed() == false) && (ShiftKeyIsPressed() == false))
 				{
