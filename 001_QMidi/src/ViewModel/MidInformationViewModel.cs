@@ -781,7 +781,7 @@ namespace Q_Midi.ViewModel
         {
             // Parses the file the first time it is shown and stores the result on the MidFile, so
             // later events reuse it. Only the patch table and the title are refreshed here; ruler
-            // scales and curves are rebuilt by ExecuteWavPanelSizeChanged and Clear.
+            // scales and curves are rebuilt by the callers.
             if (midFile.MidiDataBase == null)
             {
                 midFile.MidiDataBase =
@@ -1538,7 +1538,10 @@ namespace Q_Midi.ViewModel
             {
                 if (this._midFile.FilePath == midFile.FilePath)
                 {
+                    this._midFile = midFile;
                     OpenMidFile(midFile);
+                    InitialCpuLoadingContent(this._midFile);
+                    GenerateMidCpuLoading();
                     break;
                 }
             }
@@ -1561,6 +1564,8 @@ namespace Q_Midi.ViewModel
             }
             this._midFile = e.MidFile;
             OpenMidFile(e.MidFile);
+            InitialCpuLoadingContent(this._midFile);
+            GenerateMidCpuLoading();
         }
 
         #endregion
@@ -2795,10 +2800,14 @@ namespace Q_Midi.ViewModel
             }
 
             //  最後一條刻度線
-            if (this._hRulerRatio == 1 && (this._hRulerMaximum % d.IntervalValue) != 0)
+            MidiLocation lastLocation =
+                this._midFile.MidiDataBase.TickToLocation((long)this._hRulerMaximum);
+            if (this._hRulerRatio == 1
+                && (lastLocation.Beat != 1 || lastLocation.Tick != 0
+                    || ((lastLocation.Measure - startMeasure) % d.IntervalValue) != 0))
             {
-                // At ratio 1 a closing mark is drawn at the file end when _hRulerMaximum is not a
-                // multiple of the bar interval.
+                // At ratio 1 a closing mark is drawn at the file end when it does not fall on a
+                // labelled bar.
                 double lastPosX = TickToPosX(this._hRulerMaximum);
                 g.DrawLine(System.Drawing.Pens.Black,
                             (float)lastPosX, (float)(this._hRulerSize.Height - minimumDxBetweenNumbers),
@@ -3414,7 +3423,7 @@ namespace Q_Midi.ViewModel
                     //  最後一條刻度線
                     if (this._hRulerRatio == 1 && (this._hRulerMaximum % this._hRulerValuePerScale) != 0)
                     {
-                        double lastPosX = TickToPosX(this._hRulerMaximum);
+                        double lastPosX = WavPanelTickToPosX(this._hRulerMaximum);
                         g.DrawLine(System.Drawing.Pens.LightGray,
                                     (float)lastPosX, 0,
                                     (float)lastPosX, (float)this._wavPanelSize.Height);
@@ -3726,7 +3735,10 @@ namespace Q_Midi.ViewModel
                 OptimizeNodes(points);
                 if (points.Count >= 2)
                 {
-                    g.DrawLines(new System.Drawing.Pen(color), points.ToArray());
+                    using (System.Drawing.Pen pen = new System.Drawing.Pen(color))
+                    {
+                        g.DrawLines(pen, points.ToArray());
+                    }
                 }
             }
         }
