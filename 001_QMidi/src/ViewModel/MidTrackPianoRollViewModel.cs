@@ -48,6 +48,8 @@ namespace Q_Midi.ViewModel
         private double _whiteKeyWidth = 90.0;
         private double _blackKeyHeight = 12.0;
         private double _hRulerMajorScaleLength = 60;
+        private Rectangle _marker;
+        private Line _positionLine;
         private bool _isMultiTrack = false; 
 
         #endregion 
@@ -84,6 +86,7 @@ namespace Q_Midi.ViewModel
             hp.Height = 10;
             hp.MouseRightButtonDown += marker_MouseRightButtonDown;
             _noteSequencerCanvas.Children.Add(hp);
+            _marker = hp;
             Canvas.SetLeft(hp, 200);
             Canvas.SetTop(hp, -20);
 
@@ -95,6 +98,7 @@ namespace Q_Midi.ViewModel
             l.X2 = 0;
             l.Y1 = 1000;
             _noteSequencerCanvas.Children.Add(l);
+            _positionLine = l;
             Canvas.SetLeft(l, 200);
             Canvas.SetTop(l, -20);
 
@@ -191,9 +195,9 @@ namespace Q_Midi.ViewModel
         public void GenerateGridLine()
         {
             double top = 1.0;
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < 8; i++)
             {
-                for (int j = 0; j < 7; j++ )
+                for (int j = 0; j < 12; j++ )
                 {
                     Line hLine = new Line();
 
@@ -470,6 +474,9 @@ namespace Q_Midi.ViewModel
             GenerateGridLine();
 
             GenerateDemoNote();
+
+            _noteSequencerCanvas.Children.Add(_marker);
+            _noteSequencerCanvas.Children.Add(_positionLine);
         }
 
         public List<MidTrack> MidTracks
