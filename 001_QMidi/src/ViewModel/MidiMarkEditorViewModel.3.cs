@@ -71,7 +71,7 @@ namespace Q_Midi.ViewModel
                                             midMarker.MarkerType = _markerType;
                                             midMarker.Track = _track;
                                             bool inserted = false;
-                                            for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                                            for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                                             {
                                                 MidMarker item = _midFile.MidiMarkers[i];
                                                 if (absoluteTime >= item.AbsoluteTime)
@@ -249,14 +249,14 @@ namespace Q_Midi.ViewModel
                     for (int i = _midFile.MidiDataBase.TimeSignatures.Count - 1; i >= 0; i--)
                     {
                         TimeSignature timeSignature = _midFile.MidiDataBase.TimeSignatures[i];
+                        int den = (int)Math.Pow(2, timeSignature.Denominator);
+                        ticksPerMeasure = (int)(_midFile.MidiDataBase.DeltaTicksPerQuarterNote * timeSignature.Numerator * (4.0 / den));
                         t = timeSignature.Offset;
                         while (t <= ef)
                         {
                             ticks.Add(t);
                             t = t + ticksPerMeasure;
                         }
-                        int den = (int)Math.Pow(2, timeSignature.Denominator);
-                        ticksPerMeasure = (int)(_midFile.MidiDataBase.DeltaTicksPerQuarterNote * (4.0 / den));
                         ef = timeSignature.Offset;
                     }
                     foreach (long tick in ticks)
@@ -517,7 +517,8 @@ namespace Q_Midi.ViewModel
                 }
                 whiteKeyRTangle.ReleaseMouseCapture();
             }
-            StopPianoNote(this._pressKeyPitchNumber);
+            if (!(sender is Rectangle))
+                StopPianoNote(this._pressKeyPitchNumber);
             if (this._pressKeyRectangle != null)
             {
                 this._pressKeyRectangle.Fill = Brushes.White;
