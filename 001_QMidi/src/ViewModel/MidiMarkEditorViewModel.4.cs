@@ -620,7 +620,7 @@ namespace Q_Midi.ViewModel
         VScrollBarMaximum = 0;
       }
 
-      VScrollBarViewportSize = _vScrollBarSize.Height * (show / _vScrollBarMaximum);
+      VScrollBarViewportSize = _vScrollBarMaximum > 0 ? _vScrollBarSize.Height * (show / _vScrollBarMaximum) : _vScrollBarSize.Height;
     }
 
     /// <summary>
