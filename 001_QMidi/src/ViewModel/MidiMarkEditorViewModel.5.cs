@@ -195,6 +195,11 @@ namespace Q_Midi.ViewModel
             int second;
             int millisecond;
 
+            if ((ms % 1) != 0) // もし小数点以下があれば繰り上げ処理を行う。
+            {
+                ms = (int)(ms + 0.5);
+            }
+
             int HOUR = 3600 * 1000;
             hour = (int)(ms / HOUR);
             if (hour < 0)
@@ -220,11 +225,6 @@ namespace Q_Midi.ViewModel
                 second = 0;
             }
             ms -= SECOND * second;
-
-            if ((ms % 1) != 0) // もし小数点以下があれば繰り上げ処理を行う。
-            {
-                ms = (int)(ms + 0.5);
-            }
 
             millisecond = (int)ms; // ミリ秒には小数点部分は切り捨てで設定する。
 
@@ -444,7 +444,7 @@ namespace Q_Midi.ViewModel
                                     mkr.Measure = oldlocation.Measure;
                                     mkr.Beat = oldlocation.Beat;
                                     mkr.Tick = oldlocation.Tick;
-                                    this._midFile.MidiMarkers.OrderBy(mk => mk.Tick);
+                                    this._midFile.MidiMarkers = new ObservableCollection<MidMarker>(this._midFile.MidiMarkers.OrderBy(mk => mk.AbsoluteTime));
                                     #endregion マーカーを時刻変更しドラッグアンドドロップを行いMidFileのマーカーリストを更新する
 
                                     this.GenerateMidiMarkers();
@@ -726,6 +726,9 @@ namespace Q_Midi.ViewModel
                                 m.Text = editedMkr.Text;
                                 m.Color = editedMkr.Color;
                                 m.AbsoluteTime = editedMkr.AbsoluteTime;
+                                m.Measure = editedMkr.Measure;
+                                m.Beat = editedMkr.Beat;
+                                m.Tick = editedMkr.Tick;
                                 m.Remark = editedMkr.Remark;
 
                                 break;
