@@ -113,7 +113,7 @@ namespace Q_Midi.ViewModel
 						{
 							if (settings.PitchRangeType==RnageType.All)
 							{
-								if (noteEvents.Count<=0)
+								if (noteEvents.Count<=0 && !settings.EnableTrackRange && !settings.EnableMeasureRange)
 								{
 									foreach (var kvp in _midFile.MidiDataBase.NoteOnEventsByTrack)
 									{
@@ -123,7 +123,7 @@ namespace Q_Midi.ViewModel
 							}
 							else if(settings.PitchRangeType==RnageType.Custom)
 							{
-								if (noteEvents.Count > 0)
+								if (noteEvents.Count > 0 || settings.EnableTrackRange || settings.EnableMeasureRange)
 								{
 									List<int> indexes = new List<int>();
 									foreach (var item in noteEvents)
@@ -577,7 +577,7 @@ namespace Q_Midi.ViewModel
 										}
 									}
 									//音量包络标记最大值情况
-									else if (_markerType == MarkerType.EnvelopeMarker)
+									else if (settings.MarkerType == MarkerType.EnvelopeMarker)
 									{
 										if (number>_ny8LEnvelopeMarkerNumberMax)
 										{
@@ -585,7 +585,7 @@ namespace Q_Midi.ViewModel
 										}
 									}
 									//乐器标记最大值
-									else if (_markerType == MarkerType.InstrumentMarker)
+									else if (settings.MarkerType == MarkerType.InstrumentMarker)
 									{
 										if (number>_ny8LInstrumentMarkerNumberMax)
 										{
@@ -632,7 +632,7 @@ namespace Q_Midi.ViewModel
 							if (_midFile!=null)
 							{
 								bool insert = false;
-								for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+								for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
 								{
 									MidMarker source = _midFile.MidiMarkers[i];
 									if (item.AbsoluteTime>=source.AbsoluteTime)
@@ -758,6 +758,10 @@ namespace Q_Midi.ViewModel
 					if (Int32.TryParse(strs[strs.Length-1],out track))
 					{
 						track = track + 1;
+					}
+					else
+					{
+						track = 1;
 					}
 				}
 			}
