@@ -123,7 +123,7 @@ namespace Q_Midi.ViewModel
                     _projectService.InsertMarker(_midFile, text, marker.AbsoluteTime);
                     MidMarker current = marker.Clone();
                     bool insert = false;
-                    for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                    for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                     {
                         MidMarker v = _midFile.MidiMarkers[i];
                         if (marker.AbsoluteTime >= v.AbsoluteTime)
@@ -153,7 +153,7 @@ namespace Q_Midi.ViewModel
                     _projectService.InsertMarker(_midFile, text, marker.AbsoluteTime);
                     MidMarker current = marker.Clone();
                     bool insert = false;
-                    for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                    for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                     {
                         MidMarker v = _midFile.MidiMarkers[i];
                         if (marker.AbsoluteTime >= v.AbsoluteTime)
@@ -456,7 +456,7 @@ namespace Q_Midi.ViewModel
                         Canvas.SetTop(greenLine7, temp7Y);
                     }
 
-                    double temp8Y = temp2Y + height1 * 3 + height2 * 3 - blackHeight / 2;
+                    double temp8Y = temp7Y + blackHeight;
                     if (0 <= temp8Y && temp8Y <= _midiNoteViewerSize.Height)
                     {
                         Line greenLine8 = GenerateMidiNoteViewerHGridGreenLine();
