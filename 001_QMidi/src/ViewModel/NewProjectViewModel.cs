@@ -112,6 +112,7 @@ namespace Q_Midi.ViewModel
                 }
                 this._ny5PlusProjectType = value;
                 this.RaisePropertyChanged("Ny5PlusProjectType");
+                this.RefreshDefaultIdbItems(this._icSeries);
             }
         }
 
@@ -126,6 +127,7 @@ namespace Q_Midi.ViewModel
                 }
                 this._ny5PlusToneSubpatchMaximum = value;
                 this.RaisePropertyChanged("Ny5PlusToneSubpatchMaximum");
+                this.RefreshDefaultIdbItems(this._icSeries);
             }
         }
 
@@ -410,6 +412,12 @@ namespace Q_Midi.ViewModel
                     this._defaultIdbItems.Add(item1);
                     this._defaultIdbItems.Add(item2);
                     this._defaultIdbItems.Add(item3);
+                    if (this._defaultIdb != DefaultIdbType.GM_Ultimate &&
+                        this._defaultIdb != DefaultIdbType.GM_Vintage &&
+                        this._defaultIdb != DefaultIdbType.GM_LE)
+                    {
+                        this._defaultIdb = DefaultIdbType.GM_Ultimate;
+                    }
                     break;
                 case IcSeries.NY5Plus:
                     if (this._ny5PlusProjectType == ProjectType.Lite)
