@@ -143,7 +143,12 @@ namespace Q_Midi.ViewModel
                 result = _timeMaximum;
             }
             // Only the box text is rewritten here; this handler never assigns Time itself.
-            textBox.Text = result.ToString();
+            string text = result.ToString();
+            if (textBox.Text != text)
+            {
+                textBox.Text = text;
+                textBox.CaretIndex = text.Length;
+            }
         }
 
         private void ExecutePercentagePreviewTextInput(TextCompositionEventArgs e)
