@@ -13,7 +13,7 @@ namespace Q_Midi.ViewModel
     {
         private Regex _numberRegex = new Regex("^[0-9]*$");
         private Regex _mbtRegex = new Regex("^[0-9]*$");
-        private Regex _pitchRegex = new Regex("^[A-Ga-g0-9]#*$");
+        private Regex _pitchRegex = new Regex("^[A-Ga-g0-9#]*$");
 
         #region Properties
         private bool _isReadOnly;
