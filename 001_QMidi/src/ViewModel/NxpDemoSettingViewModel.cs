@@ -76,8 +76,8 @@ namespace Q_Midi.ViewModel
             }
             if (!isFind)
             {
-                _pushPullGain = 4;
-                _pushPullGainItem = _pushPullGainItems[_pushPullGain];
+                _pushPullGainItem = _pushPullGainItems[4];
+                _pushPullGain = _pushPullGainItem.Value;
             }
 
             if (settings.VoiceOutput == VoiceOutputModeEnum.DAC)
@@ -179,6 +179,7 @@ namespace Q_Midi.ViewModel
                         if (_sampleRate > 24000)
                             SampleRate = 24000;
 
+                        SampleRate24KHzIsEnabled = true;
                         SampleRate32KHzIsEnabled = false;
                     }
                     else
