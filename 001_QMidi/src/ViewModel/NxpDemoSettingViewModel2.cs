@@ -957,6 +957,12 @@ namespace Q_Midi.ViewModel
 
         private void LoadingBackgroundWorker2_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                LoadingText = string.Empty;
+                return;
+            }
+
             LoadingResult loadingResult = e.Result as LoadingResult;
             if (loadingResult == null)
             {
@@ -1751,6 +1757,7 @@ namespace Q_Midi.ViewModel
 
         public void Initialize(Nx1DemoSetting settings, bool isEngineerMode)
         {
+            RefreshInterpolations(settings.Nx1IcBody);
             _nx1IcBody = settings.Nx1IcBody;
             RaisePropertyChanged("Nx1IcBody");
             RefreshEnableVisibility();
@@ -1808,8 +1815,8 @@ namespace Q_Midi.ViewModel
 
             if (!findIt)
             {
-                _pushPullGain = 4;
-                _pushPullGainItem = _pushPullGainItems[_pushPullGain];
+                _pushPullGainItem = _pushPullGainItems[4];
+                _pushPullGain = _pushPullGainItem.Value;
             }
 
             // 输出采样率
