@@ -595,11 +595,12 @@ namespace Q_Midi.ViewModel
                 if (lx2 - 7 <= x && x <= lx2 + (selectedRangePolygon.ActualWidth))
                 {
                     double mid = lx2 - 7 + (7 + selectedRangePolygon.ActualWidth) / 2;
-                    if (pos.X < mid)
+                    double band = (7 + selectedRangePolygon.ActualWidth) / 6;
+                    if (pos.X < mid - band)
                     {
                         _dragPitchRangeStatus = DragPitchRange.Min;
                     }
-                    else if (pos.X > mid)
+                    else if (pos.X > mid + band)
                     {
                         _dragPitchRangeStatus = DragPitchRange.Max;
                     }
