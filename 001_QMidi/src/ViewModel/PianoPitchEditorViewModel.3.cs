@@ -212,10 +212,9 @@ namespace Q_Midi.ViewModel
 							this._selectedPitchSection = this._pitchSection;
 						}
 						
-						this._tartgetPitch = this._selectedPitchSection.BasePitch;
-						
 						if (this._selectedPitchSection != null)
 						{
+							this._tartgetPitch = this._selectedPitchSection.BasePitch;
 							this.GeneratePianoPitchEditorContent();
 						}
 
@@ -677,7 +676,7 @@ namespace Q_Midi.ViewModel
 						}
 						
 						
-						this._selectedPitch = tempSelectedPitch;
+						this._tartgetPitch = tempBasePitch;
 						this._dragPitchRangeStatus = DragPitchRange.Full;
 					break;
 					}
