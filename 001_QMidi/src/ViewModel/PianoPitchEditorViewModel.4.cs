@@ -50,7 +50,7 @@ namespace Q_Midi.ViewModel
                         {
                             if (percussion.Number == number && percussion.ApplyTimbre != null)
                             {
-                                sampleRate = percussion.ApplyTimbre.SourceFile.SampleRate;
+                                sampleRate = percussion.ApplyTimbre.SourceFile?.SampleRate ?? 0;
                                 basePitch = percussion.ApplyTimbre.BasePitch;
 
                                 if (percussion.ApplyTimbre.SourceFile != null && percussion.ApplyTimbre.SourceFile.Samples.Count == 0)
@@ -300,6 +300,8 @@ namespace Q_Midi.ViewModel
                         }
                         catch (Exception ex)
                         {
+                            (_voiceOutputDevice as IDisposable)?.Dispose();
+                            _waveOutEvent?.Dispose();
                             _voiceOutputDevice = null;
                             _adsrWaveProvider = null;
                             _waveOutEvent = null;
@@ -701,6 +703,8 @@ namespace Q_Midi.ViewModel
             if (_pianoKeyPlayer != null)
             {
                 _pianoKeyPlayer.Stop();
+                _pianoKeyPlayer.MediaEnded -= PianoKeyPlayer_MediaEnded;
+                _pianoKeyPlayer.Close();
                 _pianoKeyPlayer = null;
             }
 
@@ -1104,14 +1108,14 @@ namespace Q_Midi.ViewModel
                         {
                             if (insertSmpTmp % 1 != 0)
                             {
-                                insertSmp = (int)(insertSmp + 0.5f);
+                                insertSmp = (int)(insertSmpTmp + 0.5f);
                             }
                         }
                         else
                         {
                             if (insertSmpTmp % 1 != 0)
                             {
-                                insertSmp = (int)(insertSmp - 0.5f);
+                                insertSmp = (int)(insertSmpTmp - 0.5f);
                             }
                         }
 
