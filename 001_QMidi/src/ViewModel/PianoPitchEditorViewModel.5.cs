@@ -277,6 +277,12 @@ namespace Q_Midi.ViewModel
                                 // level 32767, 50 samples: the step is 16383 / 50 = 327.66 and the
                                 // length is 16383 / 327.66 = 50.
                                 var smpSpan = (double)(Math.Abs(32767 - EnvNodes[releaseIndex].Ordinate) / _releaseSmpCount);
+                                if (smpSpan == 0)
+                                {
+                                    // A full-scale release node leaves no gap, so the step of a
+                                    // full-scale fall over _releaseSmpCount samples is used.
+                                    smpSpan = 32767D / _releaseSmpCount;
+                                }
                                 var addNum = (double)(Math.Abs(EnvNodes[releaseIndex].Ordinate - smpVal) / smpSpan);
                                 // Rounds a fractional length to the nearest whole sample.
                                 if (addNum % 1 != 0)
@@ -309,10 +315,10 @@ namespace Q_Midi.ViewModel
                         }
                     }
                 }
-                else if (ForceRelease)
+                else if (ForceRelease && (Release == null || _countIndex >= Release.End))
                 {
-                    // Every read after the one that handled the forced release returns 0, which
-                    // ends the stream.
+                    // Once the forced release has reached its end, reads return 0, which ends
+                    // the stream.
                     return 0;
                 }
                 i = 0;
@@ -360,7 +366,7 @@ namespace Q_Midi.ViewModel
                     }
                     // Reaching Release.End ends the buffer early and returns i, the count of
                     // positions before this one.
-                    if (Sustain == null && _countIndex == Release.End)
+                    if (Sustain == null && Release != null && _countIndex == Release.End)
                     {
                         sampleCount = i;
                         break;
@@ -409,7 +415,7 @@ namespace Q_Midi.ViewModel
         /// </summary>
         private void PianoKeyPlayer_MediaEnded(object sender, EventArgs e)
         {
-            var sourcePath = _pianoKeyPlayer.Source.AbsolutePath;
+            var sourcePath = _pianoKeyPlayer.Source.LocalPath;
             var dir = System.IO.Path.GetDirectoryName(sourcePath);
             try
             {
