@@ -250,7 +250,7 @@ namespace Q_Midi.ViewModel
         {
             if (e.PropertyName == nameof(Text))
             {
-                if (_itemDescriptions.ContainsKey(Text))
+                if (Text != null && _itemDescriptions.ContainsKey(Text))
                 {
                     Description = _itemDescriptions[Text];
                 }
