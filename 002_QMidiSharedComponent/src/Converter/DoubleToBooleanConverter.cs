@@ -18,8 +18,8 @@ namespace Q_Midi.SharedComponent.Converter
             if (value == null || parameter == null)
                 return false;
 
-            string svalue = value.ToString();
-            string sparam = parameter.ToString();
+            string svalue = System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            string sparam = System.Convert.ToString(parameter, System.Globalization.CultureInfo.InvariantCulture);
 
             return svalue.Equals(sparam, StringComparison.InvariantCultureIgnoreCase);
 
@@ -30,6 +30,9 @@ namespace Q_Midi.SharedComponent.Converter
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
+            if (value is bool && !(bool)value)
+                return Binding.DoNothing;
+
             return System.Convert.ToDouble(parameter);
         }
     }
