@@ -99,7 +99,7 @@ namespace Q_Midi.SharedComponent.Utility
                 while (working != null)
                 {
                     working = Path.GetDirectoryName(working);
-                    if (working == null) // There is no directory (Only full path of file is directory because a file path is set)
+                    if (string.IsNullOrEmpty(working)) // There is no directory (Only full path of file is directory because a file path is set)
                         break;
                     if (Path.GetFileName(working).Length >= 248)
                     {
