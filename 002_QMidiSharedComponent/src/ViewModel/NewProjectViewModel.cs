@@ -502,6 +502,11 @@ namespace Q_Midi.SharedComponent.ViewModel
             }
 
             string mpr3FilePath;
+            if (AppUtility.ContainsInvalidPathChars(_directory))
+            {
+                System.Windows.MessageBox.Show(MessageService.GetMessage(42), prodName, MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
             mpr3FilePath = System.IO.Path.Combine(_directory, _name);
             mpr3FilePath = System.IO.Path.Combine(mpr3FilePath, _name + ".mpr3");
             if (AppUtility.ContainsInvalidPathChars(mpr3FilePath))
