@@ -49,10 +49,11 @@ namespace Q_Midi.WCFService
         /// <returns>연결 성공 여부</returns>
         public bool Open()
         {
+            IClientChannel client = null;
             try
             {
                 var channel = DuplexChannelFactory.CreateChannel();
-                var client = channel as IClientChannel;
+                client = channel as IClientChannel;
                 if (client == null)
                 {
                     return false;
@@ -65,6 +66,11 @@ namespace Q_Midi.WCFService
             }
             catch (Exception)
             {
+                client?.Abort();
+                if (client != null && ReferenceEquals(ServerService, client))
+                {
+                    ServerService = null;
+                }
                 return false;
             }
         }
@@ -75,12 +81,33 @@ namespace Q_Midi.WCFService
         {
             try
             {
-                ServerService?.Disconnect(ClientName);
+                try
+                {
+                    ServerService?.Disconnect(ClientName);
+                }
+                catch (Exception)
+                {
+                }
 
                 //클라이언트 채널 Close
                 var channel = ServerService as IClientChannel;
-                channel?.Close();
+                try
+                {
+                    channel?.Close();
+                }
+                catch (Exception)
+                {
+                    channel?.Abort();
+                }
                 //리소스 정리
+                try
+                {
+                    DuplexChannelFactory?.Close();
+                }
+                catch (Exception)
+                {
+                    DuplexChannelFactory?.Abort();
+                }
                 DuplexChannelFactory = null;
                 ServerService = null;
                 ClientName = null;
