@@ -40,14 +40,22 @@ namespace Q_Midi.WCFService
         /// <param name="chanelName">채널구분 Name</param>
         public NamePipeServer(string chanelName)
         {
-            NamePipeService.ConnectEvent += (sender, e) => CilentConnectEvent?.Invoke(sender, e);
-            NamePipeService.DisconnectEvent += (sender, e) => ClientDisConnentEvent?.Invoke(sender, e);
+            NamePipeService.ConnectEvent += OnServiceConnect;
+            NamePipeService.DisconnectEvent += OnServiceDisconnect;
             var binding = new NetNamedPipeBinding() { ReceiveTimeout = TimeSpan.MaxValue };
 
             var serviceHost = new ServiceHost(typeof(NamePipeService));
             serviceHost.AddServiceEndpoint(typeof(INamePipeService), binding, NamePipeAddress.QMidiAddress + chanelName);
             ServiceHost = serviceHost;
             NamedPipeBinding = binding;
+        }
+        private void OnServiceConnect(object sender, NamePipeConnectEventArgs e)
+        {
+            CilentConnectEvent?.Invoke(sender, e);
+        }
+        private void OnServiceDisconnect(object sender, NamePipeConnectEventArgs e)
+        {
+            ClientDisConnentEvent?.Invoke(sender, e);
         }
         /// <summary>
         /// 서비스 활성화
@@ -70,6 +78,8 @@ namespace Q_Midi.WCFService
         /// </summary>
         public void Close()
         {
+            NamePipeService.ConnectEvent -= OnServiceConnect;
+            NamePipeService.DisconnectEvent -= OnServiceDisconnect;
             try
             {
                 ServiceHost.Close();
