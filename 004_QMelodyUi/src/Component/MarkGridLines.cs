@@ -478,6 +478,7 @@ namespace QMelody.Ui.Component
                         // Horizontal lines always span the whole width, however many vertical
                         // lines there are.
                         dc.DrawLine(pen, new Point(0, y), new Point(width, y));
+                        dc.Pop();
 
                         drawLinesIndex++;
                         tmpY += yCellSize;
@@ -508,6 +509,7 @@ namespace QMelody.Ui.Component
                         // Vertical lines stop at showMaxHeight, the same limit that cuts off the
                         // horizontal lines.
                         dc.DrawLine(pen, new Point(x, 0), new Point(x, showMaxHeight));
+                        dc.Pop();
 
                         // The counter moves on for every line, so demarcations stay one interval
                         // apart.
