@@ -217,7 +217,7 @@ namespace QMelody.Ui.Component
                     // current culture, so 1 is printed as "1000".
                     FormattedText qtext = new FormattedText($"{(tmpNumber * 1000)}", System.Globalization.CultureInfo.CurrentCulture,
                         FlowDirection.LeftToRight,
-                        new Typeface(new FontFamily("Airal"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
+                        new Typeface(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
                         12,
                         Brushes.Black);
 
