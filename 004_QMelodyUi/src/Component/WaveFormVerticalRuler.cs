@@ -159,7 +159,7 @@ namespace QMelody.Ui.Component
             linePen.Freeze();
 
             //字体
-            Typeface typeface = new Typeface(new FontFamily("Airal"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+            Typeface typeface = new Typeface(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
             double fontSize = data.FontSize;
             double halfFontSize = fontSize / 2;
             SolidColorBrush fontBrush = Brushes.Black;
