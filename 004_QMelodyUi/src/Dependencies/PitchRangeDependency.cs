@@ -214,7 +214,7 @@ namespace QMelody.Ui.Dependencies
             double lineX = length - 6;
             if (Math.Abs(length) > 0)
             {
-                string base16 = $"{lineX},4 {lineX},0 {length},{6} {lineX},{12} {lineX},8";
+                string base16 = FormattableString.Invariant($"{lineX},4 {lineX},0 {length},{6} {lineX},{12} {lineX},8");
                 line = $"M 0,{6} {6},0 {6},4 {base16} {6},8 {6},{12} z";
             }
 
