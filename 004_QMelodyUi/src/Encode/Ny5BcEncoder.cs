@@ -96,7 +96,14 @@ namespace QMelody.Ui.Encode
             catch (Exception e)
             {
                 var aa = e.Message;
-                return new MelodyEncodeResult{ResultType = ResultType.Error};
+                return new MelodyEncodeResult
+                {
+                    ResultType = ResultType.Error,
+                    MessageResultList = new List<MessageResult>
+                    {
+                        new MessageResult { ResultType = ResultType.Error, Message = aa }
+                    }
+                };
             }
         }
 
