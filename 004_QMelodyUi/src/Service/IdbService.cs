@@ -399,6 +399,7 @@ namespace QMelody.Ui.Service
         /// <param name="path"></param>
         public void SaveIdbFile(Action<bool, string> action, int index, Model.Instrument.IdbModel model, string path)
         {
+            string tempFolderPath = null;
             try
             {
                 if (model == null || string.IsNullOrEmpty(path))
@@ -406,7 +407,7 @@ namespace QMelody.Ui.Service
                     return;
                 }
 
-                var tempFolderPath = Path.GetTempFileName();
+                tempFolderPath = Path.GetTempFileName();
                 var idbFile = this.ConvertToIdbFile(index, model, Path.GetFileName(path));
                 // 付加情報を書き出す
                 idbFile.WriteIDBFileValue();
@@ -425,6 +426,10 @@ namespace QMelody.Ui.Service
             {
                 var errMessage = ex.Message;
                 action(false, errMessage);
+                if (tempFolderPath != null && File.Exists(tempFolderPath))
+                {
+                    FileUtility.DeleteFile(tempFolderPath);
+                }
             }
         }
 
