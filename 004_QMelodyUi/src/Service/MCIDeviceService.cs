@@ -39,6 +39,7 @@ namespace QMelody.Ui.Service
                 close();
             }
 
+            _position = 0;
             Open(filePath);
             SetTimeFormatMilliseconds();
             GetTotalLength();
