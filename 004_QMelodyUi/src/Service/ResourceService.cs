@@ -76,6 +76,7 @@ namespace QMelody.Ui.Service
             Icon icon = GetProductLogoIcon(assembly);
             ImageSource source = ConvertToImageSource(icon, new Size(80, 80));
             ImageSource source_16X16 = ConvertToImageSource(icon, new Size(16, 16));
+            icon?.Dispose();
 
             string resourceKey = EnumHelp.GetString(UiResourceType.Logo);
             string resourceKey_16X16 = EnumHelp.GetString(UiResourceType.Logo16X16);
