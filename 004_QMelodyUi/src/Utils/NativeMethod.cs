@@ -11,12 +11,19 @@ namespace QMelody.Ui.Utils
         /// 播放MIDI文件
         /// </summary>
         [DllImport("winmm.dll")]
-        internal static extern long mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr winHandle);
+        internal static extern int mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr winHandle);
         /// <summary>
         /// 开始传送,初始化midi串口
         /// </summary>
-        [DllImport("winmm.dll")]
-        internal static extern int midiOutOpen(ref int handle, int deviceId, MidiCallBack proc, int instance, int flags);
+        internal static int midiOutOpen(ref int handle, int deviceId, MidiCallBack proc, int instance, int flags)
+        {
+            IntPtr nativeHandle;
+            int result = midiOutOpenNative(out nativeHandle, deviceId, proc, (IntPtr)instance, flags);
+            handle = (int)nativeHandle.ToInt64();
+            return result;
+        }
+        [DllImport("winmm.dll", EntryPoint = "midiOutOpen")]
+        private static extern int midiOutOpenNative(out IntPtr handle, int deviceId, MidiCallBack proc, IntPtr instance, int flags);
         /// <summary>
         /// 向midi串口发送一个短消息
         /// </summary>
