@@ -60,6 +60,7 @@ namespace QMelody.Ui.ViewModel
         {
             if (e == null) return;
             Dictionary<ChangeFileNameModel, string> exceptionDic = new Dictionary<ChangeFileNameModel, string>();
+            HashSet<string> claimedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (ChangeFileNameModel changeDataContext in ChangeFileCollection)
             {
                 try
@@ -85,7 +86,8 @@ namespace QMelody.Ui.ViewModel
                     }
 
                     bool isAlreadyExist =
-                        FileList.Any(f => Path.GetFileNameWithoutExtension(f) == changeFileName);
+                        FileList.Any(f => Path.GetFileNameWithoutExtension(f) == changeFileName) ||
+                        !claimedPaths.Add(filePath);
                     string exceptionMesage = ResourceHelp.GetResourceValue<string>(MessageType.M0014);
                     if (isAlreadyExist)
                     {
