@@ -105,6 +105,8 @@ public class ErrorListViewModel : ViewModelBase
             return;
         }
 
+        BuildMessageSource.Clear();
+
         if (BuildMessageCollection.Count <= 0)
         {
             return;
