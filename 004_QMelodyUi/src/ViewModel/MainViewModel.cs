@@ -438,6 +438,7 @@ namespace QMelody.Ui.ViewModel
                 catch (Exception e)
                 {
                     var errorMessage = e.Message;
+                    dialogService.ShowMessageBox(this, errorMessage, toolName, MessageBoxButton.OK, MessageBoxImage.Hand, true);
                 }
             }
 
@@ -1241,8 +1242,9 @@ namespace QMelody.Ui.ViewModel
         }
 
         /// <summary>
-        /// Opens a project by its extension after the unsaved-changes prompt. Each branch sets
-        /// IsProjectInitialize from its own result, and an unrecognised type sets it to false.
+        /// Opens a project by its extension after the unsaved-changes prompt. IsProjectInitialize
+        /// is set when a branch succeeds and cleared when a failed open has cleared the project; a
+        /// cancelled open or an unrecognised type leaves it as is.
         /// After a successful open, CheckMidiFileName may offer MIDI renames, and the project is
         /// saved again only when it returns true. Any exception from these steps is shown in an
         /// error box.
@@ -1262,23 +1264,27 @@ namespace QMelody.Ui.ViewModel
 
                 var projectPath = filePath;
                 var projectFileType = dataService.ConvertToProjectType(Path.GetExtension(projectPath));
+                var isOpened = false;
                 switch (projectFileType)
                 {
                     case ProjectFileType.Mpj:
-                        IsProjectInitialize = OpenMpjFile(dataService, dialogService, projectPath, toolName);
+                        isOpened = OpenMpjFile(dataService, dialogService, projectPath, toolName);
                         break;
                     case ProjectFileType.Spr:
-                        IsProjectInitialize = OpenSprFile(dataService, dialogService, projectPath, toolName);
+                        isOpened = OpenSprFile(dataService, dialogService, projectPath, toolName);
                         break;
                     case ProjectFileType.Mpj2:
-                        IsProjectInitialize = OpenMpj2File(dataService, dialogService, projectPath, toolName);
+                        isOpened = OpenMpj2File(dataService, dialogService, projectPath, toolName);
                         break;
                     default:
-                        IsProjectInitialize = false;
+                        isOpened = false;
                         break;
                 }
 
-                if (!IsProjectInitialize) return;
+                // A failed open has already cleared the old project (its path is empty then); a
+                // cancelled one has not touched it.
+                IsProjectInitialize = isOpened || IsProjectInitialize && !string.IsNullOrEmpty(dataService.ProjectPath);
+                if (!isOpened) return;
                 var path = dataService.ProjectPath;
                 if (!CheckMidiFileName(DialogService, DataService, DataService.MidiList.ToList())) return;
                 SaveProject(path, false);
@@ -1460,7 +1466,7 @@ namespace QMelody.Ui.ViewModel
         /// <summary>
         /// Always saves to ProjectDir\ProjectName.mpj2, so a project opened from another format is
         /// kept in .mpj2 form under its project name. A Yes answer in IsChangeProject also saves
-        /// through here.
+        /// to this path.
         /// </summary>
         private void SaveProjectEvent()
         {
@@ -1623,7 +1629,7 @@ namespace QMelody.Ui.ViewModel
         /// </summary>
         private void InitializeRecentProjects()
         {
-            Settings.Default.Upgrade();
+            if (Settings.Default.RecentProjects == null) Settings.Default.Upgrade();
             if (Settings.Default.RecentProjects == null) return;
             var fileNotExistList = new List<string>();
             foreach (var path in Settings.Default.RecentProjects)
@@ -1690,9 +1696,9 @@ namespace QMelody.Ui.ViewModel
         #region Event
 
         /// <summary>
-        /// Asks whether to save unsaved changes. Yes saves through SaveProjectEvent and lets the
-        /// caller go on, No goes on without saving, and Cancel or a dismissed box returns false so
-        /// the caller stops.
+        /// Asks whether to save unsaved changes. Yes saves to the SaveProjectEvent path and lets the
+        /// caller go on only when saving succeeds, No goes on without saving, and Cancel or a
+        /// dismissed box returns false so the caller stops.
         /// </summary>
         private bool IsChangeProject(MessageBoxButton button)
         {
@@ -1703,8 +1709,12 @@ namespace QMelody.Ui.ViewModel
             switch (result)
             {
                 case MessageBoxResult.Yes:
-                    SaveProjectEvent();
-                    return true;
+                    var dataService = DataService;
+                    var filePath = $@"{dataService.ProjectDir}{Path.DirectorySeparatorChar}{dataService.ProjectName}.mpj2";
+                    Mouse.SetCursor(Cursors.Wait);
+                    var isSave = SaveProject(filePath, false);
+                    Mouse.SetCursor(null);
+                    return isSave;
 
                 case MessageBoxResult.No:
                     return true;
