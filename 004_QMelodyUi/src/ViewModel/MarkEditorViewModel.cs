@@ -1319,7 +1319,9 @@ namespace QMelody.Ui.ViewModel
                 }
                 catch (Exception e)
                 {
-                    e.ToString();
+                    DialogService.ShowMessageBox(this, e.Message,
+                        ResourceHelp.GetResourceValue<string>(EnumHelp.GetString(UiResourceType.Title)),
+                        MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             else
@@ -1333,7 +1335,9 @@ namespace QMelody.Ui.ViewModel
                 }
                 catch (Exception e)
                 {
-                    e.ToString();
+                    DialogService.ShowMessageBox(this, e.Message,
+                        ResourceHelp.GetResourceValue<string>(EnumHelp.GetString(UiResourceType.Title)),
+                        MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             return destinationPath;
@@ -1736,6 +1740,7 @@ namespace QMelody.Ui.ViewModel
 
         private void UpdateDisplayInsertMark()
         {
+            if (MidiModel == null) return;
             var markList = MidiModel.MarkCollection;
             var trackItemList = TrackItemList;
             var canvasActionSize = MidiNoteCanvasActionSize;
@@ -2365,6 +2370,7 @@ namespace QMelody.Ui.ViewModel
         private void BlackKeyPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             if ((e.Source as Rectangle)?.DataContext is not AbstractKeyboard keyboard) return;
+            ((Rectangle)e.Source).ReleaseMouseCapture();
             var pianoHandle = PianoHandle;
             StopPianoNote(keyboard.Number, pianoHandle);
             PianoBorderAtNoteClose();
@@ -2373,6 +2379,7 @@ namespace QMelody.Ui.ViewModel
         private void BlackKeyPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             if ((e.Source as Rectangle)?.DataContext is not AbstractKeyboard keyboard) return;
+            ((Rectangle)e.Source).CaptureMouse();
             var pianoHandle = PianoHandle;
             PlayPianoNote(keyboard.Number, ref pianoHandle);
             PianoHandle = pianoHandle;
@@ -2382,6 +2389,7 @@ namespace QMelody.Ui.ViewModel
         private void WhiteKeyPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             if ((e.Source as Rectangle)?.DataContext is not AbstractKeyboard keyboard) return;
+            ((Rectangle)e.Source).ReleaseMouseCapture();
             var pianoHandle = PianoHandle;
             StopPianoNote(keyboard.Number, pianoHandle);
             PianoBorderAtNoteClose();
@@ -2390,6 +2398,7 @@ namespace QMelody.Ui.ViewModel
         private void WhiteKeyPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             if ((e.Source as Rectangle)?.DataContext is not AbstractKeyboard keyboard) return;
+            ((Rectangle)e.Source).CaptureMouse();
             var pianoHandle = 0;
             PlayPianoNote(keyboard.Number, ref pianoHandle);
             PianoHandle = pianoHandle;
@@ -2746,7 +2755,7 @@ namespace QMelody.Ui.ViewModel
             var maxDemarcationValue = maxValue * newRuler;
             HorizontalScrollMinimum = 0;
             HorizontalScrollMaximum = maxDemarcationValue;
-            HorizontalScrollViewportSize = panelWidth / newRuler;
+            HorizontalScrollViewportSize = panelWidth;
             HorizontalScrollValue = Math.Ceiling(HorizontalScrollValue * rulerPercentage);
         }
 
