@@ -366,7 +366,7 @@ namespace QMelody.Ui.ViewModel
                 // Initialization paths subscribe after assigning, and ClearData unsubscribes
                 // before setting this back to null.
                 _patch = value;
-                RaisePropertyChanged("AbstractSynthesize");
+                RaisePropertyChanged("Patch");
             }
         }
 
@@ -1455,11 +1455,13 @@ namespace QMelody.Ui.ViewModel
                         sourceCollection.Remove(item);
                         // Tells PatchCanvasPreviewMouseUp to mark the release handled.
                         _isRemoveEnvelopePoint = true;
+                        // 設定專案被修改
+                        DataService.ProjectDirty(this);
                         break;
                     }
                 }
-                // The delete path rebuilds samples and drawing, but it does not call
-                // DataService.ProjectDirty, unlike add and drag.
+                // The delete path rebuilds samples and drawing, and like add and drag it marks the
+                // project dirty when a point is removed.
                 EnvelopeDataChanged();
             }
         }
@@ -2132,10 +2134,10 @@ namespace QMelody.Ui.ViewModel
             UpdateZoomRatioTable();
 
             // 更新編輯面板
-            UpdateHorizontalRuler();
+            UpdateHorizontalScroll();
             // The zoom table was rebuilt first because its smallest ratios depend on the canvas
             // width; the updates below then read the possibly changed index and the new size.
-            UpdateHorizontalScroll();
+            UpdateHorizontalRuler();
             UpdateVerticalRuler();
             UpdateWaveForm();
             UpdateEnvelopDraw();
