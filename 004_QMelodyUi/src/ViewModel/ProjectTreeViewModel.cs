@@ -697,7 +697,7 @@ namespace QMelody.Ui.ViewModel
 				isFine = fine;
 				errorMessage = msg;
 			}, this, response);
-			if (errorMessage.Count <= 0 || nameErrorDictionary.Count <= 0) return;
+			if (errorMessage.Count <= 0 && nameErrorDictionary.Count <= 0) return;
 			var allErrorDictionary = new Dictionary<string, string>();
 			foreach(var keyValue in nameErrorDictionary)
             {
