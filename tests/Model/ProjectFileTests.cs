@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Q_Midi.Model;
@@ -60,6 +61,24 @@ namespace Q_Midi.Tests.Model
             Assert.Equal("Song.idb3", config.Name);
             Assert.Same(config, mpr.IdbFileConfigs.Current);
             Assert.Equal(128, config.Instruments.Count);
+        }
+
+        [Fact]
+        public void NewProjectWhoseWorkerFailsReportsTheErrorAndEndsTheProgress()
+        {
+            var service = new QMidiProjectService();
+            ProjectEventArgs loaded = null;
+            int ended = 0;
+            service.ProjectLoaded += (s, e) => loaded = e;
+            service.ProcessEnd += (s, e) => ended++;
+
+            // the new-project worker threw, say while it opened the chosen IDB
+            ServiceAccess.Call(service, "NewProjectBackgroundWorker_RunWorkerCompleted", null,
+                new RunWorkerCompletedEventArgs(null, new IOException("The IDB is locked."), false));
+
+            Assert.Null(loaded.Project);
+            Assert.Equal("The IDB is locked.", Assert.Single(loaded.Messages).Description);
+            Assert.Equal(1, ended);
         }
 
         [Fact]
