@@ -146,5 +146,20 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(new[] { "song.mx" }, Directory.GetFiles(folder.Combine("Midi_Lib")).Select(Path.GetFileName));
             Assert.Equal(new[] { "piano.wav" }, Directory.GetFiles(folder.Combine("Inst_Lib")).Select(Path.GetFileName));
         }
+
+        [Fact]
+        public void ExportWhoseConverterFailsReportsTheError()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
+            ProjectConvertResult exported = null;
+            service.ProjectResourcesExported += (s, e) => exported = e.ConvertResult;
+
+            // what ExportResourcesBackgroundWorker_DoWork hands on when the converter throws
+            ServiceAccess.Complete(service, "ExportResourcesBackgroundWorker_RunWorkerCompleted", new List<string> { "The IDB cannot be read." });
+
+            Assert.Equal(ConvertResult.Error, exported.Result);
+            Assert.Equal("The IDB cannot be read.", Assert.Single(exported.Messages).Description);
+        }
     }
 }
