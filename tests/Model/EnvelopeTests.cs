@@ -135,6 +135,25 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void Ev1FilesAddedBesideAnUnreadableOneAreNotKept()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            string good = folder.Combine("good.ev1");
+            string broken = folder.Combine("broken.ev1");
+            service.ExportAdsrEnvFile(good, null, new List<INode> { new LineNode(0, 100), new LineNode(10, 0) }, null);
+            File.WriteAllText(broken, "not an envelope");
+            var added = new List<string>();
+            service.Ev1FileAdded += (s, e) => added.AddRange(e.EnvFiles.Select(f => f.FilePath));
+
+            Assert.False(service.AddEv1(new[] { good, broken }, out List<string> failed));
+
+            Assert.Equal(new[] { broken }, failed);
+            Assert.Empty(project.CurrentIdbFile.Ev1Files);
+            Assert.Empty(added);
+        }
+
+        [Fact]
         public void NewAdsrEnvelopeIsWrittenBesideTheIdbAndRenamed()
         {
             using var folder = new TempFolder();
