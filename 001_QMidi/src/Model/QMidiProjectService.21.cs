@@ -109,7 +109,7 @@ namespace Q_Midi.Model
                                 {
                                     foreach (MidFile mid in packFile.MidFiles)
                                     {
-                                        if (Path.GetFileName(mid.FilePath) == midiInfo.FilePath)
+                                        if (Path.GetFileName(mid.FilePath).ToLower() == midiInfo.FilePath.ToLower())
                                         {
                                             success = true;
                                             mid.CpuLoadings.Clear();
@@ -283,7 +283,7 @@ namespace Q_Midi.Model
                                     {
                                         foreach (MidFile mid in packFile.MidFiles)
                                         {
-                                            if (Path.GetFileName(mid.FilePath) == midiInfo.FilePath)
+                                            if (Path.GetFileName(mid.FilePath).ToLower() == midiInfo.FilePath.ToLower())
                                             {
                                                 success = true;
                                                 mid.CpuLoadings.Clear();
