@@ -361,7 +361,7 @@ namespace Q_Midi.Model
                                 {
                                     // Repeats the sustain nodes toward releaseStart, ending a pass
                                     // at the first node that would reach it.
-                                    while (lastNode.Abscissa < releaseStart)
+                                    while (sustainNodes.Count > 0 && lastNode.Abscissa < releaseStart)
                                     {
                                         bool isBreak = true;
                                         foreach (INode node in sustainNodes)
@@ -808,7 +808,7 @@ namespace Q_Midi.Model
                                 {
                                     // Sustain repetition for the timbre, stopping once a node
                                     // would reach releaseStart.
-                                    while (lastNode.Abscissa < releaseStart)
+                                    while (sustainNodes.Count > 0 && lastNode.Abscissa < releaseStart)
                                     {
                                         bool isBreak = true;
                                         foreach (INode node in sustainNodes)
