@@ -371,7 +371,7 @@ namespace Q_Midi.Model
                                                 // first pass adds 1000 and 1100; the second adds
                                                 // 1200 and stops because 1300 would pass 1250. So
                                                 // the sustain always ends short of lastSample.
-                                                while (lastNode.Abscissa < lastSample)
+                                                while (Sustainnodes.Count > 0 && lastNode.Abscissa < lastSample)
                                                 {
                                                     bool isBreak = true;
                                                     foreach (var n in Sustainnodes)
@@ -605,7 +605,7 @@ namespace Q_Midi.Model
                                         // The loop repeats only while every sustain node of a pass
                                         // fits before lastSample. The first node that does not fit
                                         // ends both loops.
-                                        while (lastNode.Abscissa < lastSample)
+                                        while (Sustainnodes.Count > 0 && lastNode.Abscissa < lastSample)
                                         {
                                             bool isBreak = true;
                                             foreach (var n in Sustainnodes)
