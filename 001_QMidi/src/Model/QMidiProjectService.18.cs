@@ -248,6 +248,7 @@ namespace Q_Midi.Model
                                         sourceEnvFilePath,
                                         true);
                                 }
+                                envFile.FilePath = sourceEnvFilePath;
                             }
                             foreach (var item in _envelopeFileWatchers)
                             {
@@ -272,6 +273,7 @@ namespace Q_Midi.Model
                                         sourceInsFilePath,
                                         true);
                                 }
+                                insFile.FilePath = sourceInsFilePath;
                             }
                             foreach (var item in _insFileWatchers)
                             {
