@@ -316,6 +316,44 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void MergedInstrumentsAndPercussionsAboveEveryCurrentNumberJoinInOrder()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            IdbFile current = project.CurrentIdbFile;
+            current.Instruments.RemoveRange(10, current.Instruments.Count - 10);
+            current.Percussions.RemoveRange(1, current.Percussions.Count - 1);
+            IdbFile other = service.CreateNewIdbFile(folder.Combine("Other.idb3"));
+
+            service.CombineIdb(other);
+
+            Assert.Equal(other.Instruments.Select(i => i.Number), current.Instruments.Select(i => i.Number));
+            Assert.Equal(other.Percussions.Select(p => p.Number), current.Percussions.Select(p => p.Number));
+        }
+
+        [Fact]
+        public void IdbWhoseSourceEnvelopeStartsAtTheEndOfItsWaveOpens()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = NewProject(folder.Combine("Song.mpr3"), new Ny7bcDemoSetting());
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            WavFile wav = service.OpenWavFile(TestWave.Write(folder.Combine("piano.wav"), 16000, TestWave.Ramp(800), 62));
+            string path = folder.Combine("Late.idb3");
+            IdbFile idb = service.CreateNewIdbFile(path);
+            var section = new PitchSection { Name = "Piano_62", SourceFile = wav, BasePitch = 62, MinPitch = 50, MaxPitch = 70 };
+            section.OriginalAmplitudeNodes.Add(new LineNode(800, 32767));
+            section.OriginalAmplitudeNodes.Add(new LineNode(900, 0));
+            idb.Instruments[0].PitchSections.Add(section);
+            idb.SourceFiles.Add(wav);
+            service.SaveNewIdbFile(idb, path);
+
+            IdbFile read = service.OpenNewIdbFile(path);
+
+            PitchSection opened = Assert.Single(read.Instruments[0].PitchSections);
+            Assert.Equal(799, opened.OriginalAmplitudeNodes.Last().Abscissa);
+        }
+
+        [Fact]
         public void PatchListNamesEachUsedInstrumentPercussionAndSubpatch()
         {
             using var folder = new TempFolder();
