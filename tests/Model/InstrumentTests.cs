@@ -125,6 +125,25 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void PercussionAddedWithTwoWavesOfOneNameKeepsEachWave()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            IdbFile idb = project.CurrentIdbFile;
+            var percussion = new Percussion { Number = 38, Name = "Acoustic_Snare" };
+            foreach (var (dir, count) in new[] { ("A", 100), ("B", 300) })
+            {
+                WavFile wav = service.OpenWavFile(TestWave.Write(folder.Combine(dir, "snare.wav"), 8000, TestWave.Ramp(count), 38));
+                percussion.Timbres.Add(new Timbre { Name = "Snare_" + dir, SourceFile = wav, BasePitch = 38 });
+            }
+
+            service.AddPercussion(percussion);
+
+            Assert.Equal(new[] { 100, 300 }, percussion.Timbres.Select(t => service.OpenWavFile(t.SourceFile.FilePath).Samples.Count));
+            Assert.Equal(2, idb.SourceFiles.Select(w => w.FilePath).Distinct().Count());
+        }
+
+        [Fact]
         public void PitchSectionsMoveDownAndExchangePlaces()
         {
             using var folder = new TempFolder();
