@@ -127,6 +127,19 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void FailedOpenLeavesTheOpenProjectsChangesUnsaved()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = NewNy7Project(folder.Combine("Song.mpr3"));
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            project.IsDirty = true;
+
+            ServiceAccess.Complete(service, "OpenProjectBackgroundWorker_RunWorkerCompleted", new ProjectEventArgs { Exception = new IOException() });
+
+            Assert.True(project.IsDirty);
+        }
+
+        [Fact]
         public void Ny8LProjectKeepsItsOscillatorTonesEnvelopesAndInstrumentWaves()
         {
             using var folder = new TempFolder();
