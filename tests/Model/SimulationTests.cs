@@ -51,5 +51,15 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(SynthesizeMode.HeadOnly, section.Mode);
             Assert.Contains(WavUtility.GenerateSamplesWithAmplitudeNodes(rendered, section.SynthesizeAmplitudeNodes), sample => sample != 0);
         }
+
+        [Fact]
+        public void HeadAndTailSectionWithAOneSampleLoopRepeatsThatSampleToTheNoteLength()
+        {
+            List<int> samples = Enumerable.Range(1, 10).Select(i => i * 100).ToList();
+
+            List<int> rendered = WavUtility.GenerateSamplesBySynthesizeSettings(samples, new Range(4, 4), SynthesizeMode.HeadAndTail, null, 8);
+
+            Assert.Equal(new[] { 100, 200, 300, 400, 500, 500, 500, 500 }, rendered);
+        }
     }
 }
