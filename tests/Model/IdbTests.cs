@@ -453,5 +453,22 @@ namespace Q_Midi.Tests.Model
 
             Assert.Equal(pcm, service.OpenNewIdbFile(mappedPath).Instruments[0].PitchSections[0].Ny7EncodeAlgorithm);
         }
+
+        [Fact]
+        public void MappedIdbKeepsAPercussionTimbreThatHasNoLoop()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            IdbFile idb = project.CurrentIdbFile;
+            WavFile wav = service.OpenWavFile(TestWave.Write(Path.Combine(idb.TempDirectory, "snare.wav"), 8000, TestWave.Ramp(100), 38));
+            idb.SourceFiles.Add(wav);
+            idb.Percussions[38].Timbres.Add(new Timbre { Name = "snare", SourceFile = wav });
+            var added = new List<IdbFile>();
+            service.IdbFileAdded += (s, e) => added.AddRange(e.IdbFiles);
+
+            service.SaveEncodeMappingIdbAs(new Dictionary<IEncodeAlgorithm, IEncodeAlgorithm>(), folder.Combine("Instrument DataBase", "Mapped.idb3"));
+
+            Assert.Equal("snare", Assert.Single(Assert.Single(added).Percussions[38].Timbres).Name);
+        }
     }
 }
