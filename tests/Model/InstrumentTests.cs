@@ -164,5 +164,18 @@ namespace Q_Midi.Tests.Model
             Assert.Equal(new[] { "2>0" }, indexes);
             Assert.True(project.IsDirty);
         }
+
+        [Fact]
+        public void CopiedPitchSectionAndTimbreKeepTheirNy5PlusEncoding()
+        {
+            var encoding = new Ny5PlusEncodeAlgorithm { Head = EncodeAlgorithm.PCM, Tail = EncodeAlgorithm.ADPCM5 };
+
+            // as the instrument tree copies them to the clipboard and pastes them back
+            PitchSection section = new Subpatch(new PitchSection { Name = "a", Ny5PlusEncodeAlgorithm = encoding }).ConvertToPitchSection();
+            Timbre timbre = new Subpatch(new Timbre { Name = "b", Ny5PlusEncodeAlgorithm = encoding }).ConvertToTimbre();
+
+            Assert.Equal(encoding, section.Ny5PlusEncodeAlgorithm);
+            Assert.Equal(encoding, timbre.Ny5PlusEncodeAlgorithm);
+        }
     }
 }
