@@ -27,8 +27,7 @@ namespace Q_Midi.ViewModel
 
             Point position = e.GetPosition(userControl);
 
-            if (e.ChangedButton == MouseButton.Left
-                || e.LeftButton == MouseButtonState.Pressed)
+            if (e.ChangedButton == MouseButton.Left)
             {
                 #region 鼠标左键
                 switch (_synthesizeEditorMode)
