@@ -120,7 +120,7 @@ namespace Q_Midi.ViewModel
                                     midMarker.MarkerType = _markerType;
                                     midMarker.Track = _track;
                                     bool inserted = false;
-                                    for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                                    for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                                     {
                                         MidMarker item = _midFile.MidiMarkers[i];
                                         if (absoluteTime >= item.AbsoluteTime)
@@ -169,7 +169,7 @@ namespace Q_Midi.ViewModel
                                         midMarker.MarkerType = _markerType;
                                         midMarker.Track = _track;
                                         bool inserted = false;
-                                        for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                                        for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                                         {
                                             MidMarker item = _midFile.MidiMarkers[i];
                                             if (absoluteTime >= item.AbsoluteTime)
@@ -220,7 +220,7 @@ namespace Q_Midi.ViewModel
                                         midMarker.MarkerType = _markerType;
                                         midMarker.Track = _track;
                                         bool inserted = false;
-                                        for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                                        for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                                         {
                                             MidMarker item = _midFile.MidiMarkers[i];
                                             if (absoluteTime >= item.AbsoluteTime)
@@ -279,7 +279,7 @@ namespace Q_Midi.ViewModel
                                 midMarker.MarkerType = _markerType;
                                 midMarker.Track = _track;
                                 bool inserted = false;
-                                for (int i = 0; i < _midFile.MidiMarkers.Count; i++)
+                                for (int i = _midFile.MidiMarkers.Count - 1; i >= 0; i--)
                                 {
                                     MidMarker item = _midFile.MidiMarkers[i];
                                     if (absoluteTime >= item.AbsoluteTime)
