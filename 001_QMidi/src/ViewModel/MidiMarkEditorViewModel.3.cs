@@ -668,7 +668,8 @@ namespace Q_Midi.ViewModel
                 }
                 blackKeyRTangle.ReleaseMouseCapture();
             }
-            StopPianoNote(this._pressKeyPitchNumber);
+            if (!(sender is Rectangle))
+                StopPianoNote(this._pressKeyPitchNumber);
             if (this._pressKeyRectangle != null)
             {
                 this._pressKeyRectangle.Fill = Brushes.Black;
