@@ -185,7 +185,10 @@ namespace Q_Midi.ViewModel
         textBlock.ReleaseMouseCapture(); // 釋放滑鼠捕獲
       }
 
-      StopPianoNote(_pressKeyPitchNumber);
+      if (!(sender is TextBlock))
+      {
+        StopPianoNote(_pressKeyPitchNumber);
+      }
 
       if (_pressKeyRectangle != null) // 原來設成藍綠色的白色鋼琴按鍵
       {
