@@ -57,7 +57,7 @@ namespace Q_Midi.ViewModel
 						{
 							if (settings.MeasureRangeType==RnageType.All)
 							{
-								if (noteEvents.Count<=0)
+								if (noteEvents.Count<=0 && !settings.EnableTrackRange)
 								{
 									foreach (var kvp in _midFile.MidiDataBase.NoteOnEventsByTrack)
 									{
@@ -67,7 +67,7 @@ namespace Q_Midi.ViewModel
 							}
 							else if(settings.MeasureRangeType==RnageType.Custom)
 							{
-								if (noteEvents.Count>0)
+								if (noteEvents.Count>0 || settings.EnableTrackRange)
 								{
 									List<int> indexes = new List<int>();
 									foreach (var item in noteEvents)
