@@ -3596,7 +3596,8 @@ namespace Q_Midi.ViewModel
                 measureTemp = measureTemp + (int)scaleProperties.IntervalValue;
             }
 
-            if (_hRulerRatio == 1 && _hRulerMaximum % scaleProperties.IntervalValue != 0)
+            MidiLocation lastLocation = _midFile.MidiDataBase.TickToLocation((long)_hRulerMaximum);
+            if (_hRulerRatio == 1 && (lastLocation.Beat != 1 || lastLocation.Tick != 0 || (lastLocation.Measure - startMeasure) % scaleProperties.IntervalValue != 0))
             {
                 double lastPosX = TickToPosX(_hRulerMaximum);
                 g.DrawLine(System.Drawing.Pens.Black, (float)lastPosX, (float)(_hRulerSize.Height - offsetY), (float)lastPosX, (float)_hRulerSize.Height);
