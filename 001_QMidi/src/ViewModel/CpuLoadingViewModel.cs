@@ -4115,7 +4115,7 @@ namespace Q_Midi.ViewModel
 
                     if (_hRulerRatio == 1 && _hRulerMaximum % _hRulerValuePerScale != 0)
                     {
-                        double lastPosX = TickToPosX(_hRulerMaximum);
+                        double lastPosX = WavPanelTickToPosX(_hRulerMaximum);
                         g.DrawLine(System.Drawing.Pens.LightGray, (float)lastPosX, 0, (float)lastPosX, (float)_wavPanelSize.Height);
                     }
                 }
