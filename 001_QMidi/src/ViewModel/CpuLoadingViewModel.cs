@@ -4403,7 +4403,10 @@ namespace Q_Midi.ViewModel
 
                 if (tempAddPointList.Count >= 2)
                 {
-                    g.DrawLines(new System.Drawing.Pen(color), tempAddPointList.ToArray());
+                    using (System.Drawing.Pen pen = new System.Drawing.Pen(color))
+                    {
+                        g.DrawLines(pen, tempAddPointList.ToArray());
+                    }
                 }
 
                 tempAddPointList.Clear();
