@@ -179,7 +179,12 @@ namespace Q_Midi.ViewModel
             {
                 result = _percentageMaximum;
             }
-            textBox.Text = result.ToString();
+            string text = result.ToString();
+            if (textBox.Text != text)
+            {
+                textBox.Text = text;
+                textBox.CaretIndex = text.Length;
+            }
         }
 
         private void ExecuteLoaded(RoutedEventArgs e)
