@@ -143,7 +143,12 @@ namespace Q_Midi.ViewModel
 
                 _delay = delay;
 
-                textBox.Text = delay.ToString();
+                string text = delay.ToString();
+                if (textBox.Text != text)
+                {
+                    textBox.Text = text;
+                    textBox.CaretIndex = text.Length;
+                }
             }
         }
 
