@@ -146,7 +146,7 @@ namespace Q_Midi.ViewModel
                     {
                         if (number == _percussion.ApplyTimbre.BasePitch)
                         {
-                            sampleRate = _percussion.ApplyTimbre.SourceFile.SampleRate;
+                            sampleRate = _percussion.ApplyTimbre.SourceFile?.SampleRate ?? 0;
                             basePitch = _percussion.ApplyTimbre.BasePitch;
 
                             if (_percussion.ApplyTimbre.SourceFile != null && _percussion.ApplyTimbre.SourceFile.Samples.Count == 0)
@@ -534,7 +534,7 @@ namespace Q_Midi.ViewModel
             {
                 if (pitchNumber == _percussion.ApplyTimbre.BasePitch)
                 {
-                    sampleRate = _percussion.ApplyTimbre.SourceFile.SampleRate;
+                    sampleRate = _percussion.ApplyTimbre.SourceFile?.SampleRate ?? 0;
                     basePitch = _percussion.ApplyTimbre.BasePitch;
 
                     if (_percussion.ApplyTimbre.SourceFile != null && _percussion.ApplyTimbre.SourceFile.Samples.Count == 0)
@@ -673,6 +673,8 @@ namespace Q_Midi.ViewModel
                 }
                 catch (Exception ex)
                 {
+                    (_voiceOutputDevice as IDisposable)?.Dispose();
+                    _waveOutEvent?.Dispose();
                     _voiceOutputDevice = null;
                     _adsrWaveProvider = null;
                     _waveOutEvent = null;
