@@ -33,7 +33,7 @@ namespace Q_Midi.SharedComponent.Converter
             if (value is bool && !(bool)value)
                 return Binding.DoNothing;
 
-            return System.Convert.ToDouble(parameter);
+            return System.Convert.ToDouble(parameter, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }
