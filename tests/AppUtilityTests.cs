@@ -39,6 +39,12 @@ namespace Q_Midi.Tests
         }
 
         [Fact]
+        public void RelativeFilePathIsCheckedWithoutError()
+        {
+            Assert.True(AppUtility.IsValidFilePathLength(Path.Combine("MyProject", "MyProject.mpr3")));
+        }
+
+        [Fact]
         public void LogFileGetsTheMessage()
         {
             AppUtility.CreateLogFile("log line for a test");
