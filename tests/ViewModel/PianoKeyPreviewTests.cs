@@ -94,5 +94,49 @@ namespace Q_Midi.Tests.ViewModel
             Assert.Equal(7500, buffer[25]);
             Assert.Equal(5000, buffer[50]);
         }
+
+        [Fact]
+        public void KeyReleasedDuringALongReleasePlaysItToItsEnd()
+        {
+            var key = Key(100, 0, 32767, 10, 32767, 20, 16384, 60, 0);
+            key.Attack = new Range(0, 9);
+            key.Decay = new Range(10, 19);
+            key.Release = new Range(20, 60);
+            Read(key, 25);
+
+            key.ForceRelease = true;
+
+            Assert.Equal(10, Read(key, 10).Length);
+            Assert.Equal(25, Read(key, 100).Length);
+            Assert.Empty(Read(key, 100));
+        }
+
+        [Fact]
+        public void KeyReleasedBelowAFullScaleReleaseNodeRampsUpToIt()
+        {
+            var key = Key(100, 0, 16384, 10, 16384, 20, 32767, 30, 0);
+            key.Decay = new Range(0, 19);
+            key.Release = new Range(20, 30);
+            Read(key, 5);
+
+            key.ForceRelease = true;
+            short[] buffer = Read(key, 200);
+
+            Assert.Equal(55, key.Release.End);
+            Assert.Equal(35, buffer.Length);
+            Assert.Equal(5000, buffer[0]);
+        }
+
+        [Fact]
+        public void KeyWithoutSustainOrReleasePlaysItsSource()
+        {
+            var key = Key(10, 0, 32767, 9, 32767);
+            key.Attack = new Range(0, 9);
+
+            short[] buffer = Read(key, 20);
+
+            Assert.Equal(20, buffer.Length);
+            Assert.All(buffer, sample => Assert.Equal(10000, sample));
+        }
     }
 }
