@@ -263,6 +263,7 @@ namespace QMelody.Ui.Component
                 // A guideline at x snaps the vertical line to device pixels.
                 dc.PushGuidelineSet(new GuidelineSet(new double[] { x + halfThickness, x + halfThickness }, null));
                 dc.DrawLine(pen, new Point(x, locationY), new Point(x, height));
+                dc.Pop();
 
                 // The counter advances for every line, demarcation or not.
                 drawLinesIndex++;
