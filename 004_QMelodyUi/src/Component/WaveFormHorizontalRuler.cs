@@ -210,6 +210,7 @@ namespace QMelody.Ui.Component
                 // A guideline at x snaps the vertical line to device pixels.
                 dc.PushGuidelineSet(new GuidelineSet(new double[] { x + halfThickness, x + halfThickness }, null));
                 dc.DrawLine(linePenTmp, new Point(x, y), new Point(x, height));
+                dc.Pop();
 
                 if (isMadjorScale)
                 {
