@@ -177,6 +177,7 @@ namespace QMelody.Ui.Component
             // lines stay sharp.
             dc.PushGuidelineSet(new GuidelineSet(null, new double[] { location - halfThickness, location - halfThickness }));
             dc.DrawLine(linePen, new Point(tmpX, location), new Point(width, location));
+            dc.Pop();
 
             FormattedText qtext = new FormattedText($"{n}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, fontBrush);
             // The zero label starts at x = fontSize and is raised by half the font size, so it
@@ -199,6 +200,7 @@ namespace QMelody.Ui.Component
                 double x = width - width / 4;
                 dc.PushGuidelineSet(new GuidelineSet(null, new double[] { y - halfThickness, y - halfThickness }));
                 dc.DrawLine(linePen, new Point(x, y), new Point(width, y));
+                dc.Pop();
 
                 FormattedText text = new FormattedText($"{n}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, fontBrush);
                 double offset = halfFontSize;
@@ -229,6 +231,7 @@ namespace QMelody.Ui.Component
                 double x = width - width / 4;
                 dc.PushGuidelineSet(new GuidelineSet(null, new double[] { y - halfThickness, y - halfThickness }));
                 dc.DrawLine(linePen, new Point(x, y), new Point(width, y));
+                dc.Pop();
 
                 FormattedText text = new FormattedText($"{n}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface, fontSize, fontBrush);
                 double offset = halfFontSize;
