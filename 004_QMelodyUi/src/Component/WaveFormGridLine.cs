@@ -120,6 +120,7 @@ class WaveFormGridLine : Canvas
             var position = pixelScale;
             dc.PushGuidelineSet(new GuidelineSet(new double[] { position + middleLineOffsetX, position + middleLineOffsetX }, null));
             dc.DrawLine(pen, new Point(position, (1)), new Point(position, h - 1));
+            dc.Pop();
         }
     }
 
@@ -167,6 +168,7 @@ class WaveFormGridLine : Canvas
 
         dc.PushGuidelineSet(new GuidelineSet(null, new double[] { centerY - middleLineOffsetX, centerY - middleLineOffsetX }));
         dc.DrawLine(redPen, new Point(startX, centerY), new Point(tailX, centerY));//原轴线
+        dc.Pop();
 
         verticalDataIndex = verticalDataCount;
         for (var pixelScale = centerLocation - scale; pixelScale > 0; pixelScale -= scale)
@@ -178,6 +180,7 @@ class WaveFormGridLine : Canvas
             }
             dc.PushGuidelineSet(new GuidelineSet(null, new double[] { position - middleLineOffsetX, position - middleLineOffsetX }));
             dc.DrawLine(primaryColorPen, new Point(startX, position), new Point(tailX, position));//上边的线
+            dc.Pop();
             verticalDataIndex += verticalDataCount;
         }
 
@@ -191,6 +194,7 @@ class WaveFormGridLine : Canvas
             }
             dc.PushGuidelineSet(new GuidelineSet(null, new double[] { position - middleLineOffsetX, position - middleLineOffsetX }));
             dc.DrawLine(primaryColorPen, new Point(startX, position), new Point(tailX, position));//下边的线
+            dc.Pop();
             verticalDataIndex -= verticalDataCount;
         }
     }
