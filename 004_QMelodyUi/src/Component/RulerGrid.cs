@@ -272,7 +272,7 @@ namespace QMelody.Ui.Component
                 {
                     FormattedText qtextX = new FormattedText($"{demarcationStart}", System.Globalization.CultureInfo.CurrentCulture,
                         FlowDirection.LeftToRight,
-                        new Typeface(new FontFamily("Airal"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
+                        new Typeface(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
                         12,
                         Brushes.Black);
 
