@@ -286,8 +286,14 @@ namespace Q_Midi.ViewModel
         /// Opens a MIDI output device given by deviceID and writes its handle through the ref
         /// argument. Events can be routed to the MidiCallBack delegate depending on flags.
         /// </summary>
+        private static int midiOutOpen(ref int handle, int deviceID, MidiCallBack proc, int instance, int flags)
+        {
+            int result = midiOutOpenNative(out IntPtr nativeHandle, deviceID, proc, (IntPtr)instance, flags);
+            handle = (int)nativeHandle.ToInt64();
+            return result;
+        }
         [DllImport("winmm.dll", EntryPoint = "midiOutOpen")]
-        private static extern int midiOutOpen(ref int handle, int deviceID, MidiCallBack proc, int instance, int flags);
+        private static extern int midiOutOpenNative(out IntPtr handle, int deviceID, MidiCallBack proc, IntPtr instance, int flags);
 
         /// <summary>
         /// Sends one short MIDI message packed into an int: status byte lowest, then first and
