@@ -632,6 +632,7 @@ namespace QMelody.Ui.ViewModel
 				catch (Exception ex)
 				{
 					var str = ex.Message;
+					dialogService.ShowMessageBox(this, str, title, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			return response;
@@ -764,6 +765,7 @@ namespace QMelody.Ui.ViewModel
 				catch (Exception ex)
 				{
 					var str = ex.Message;
+					dialogService.ShowMessageBox(this, str, title, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			return response;
