@@ -122,6 +122,44 @@ namespace Q_Midi.Tests.Melody
         }
 
         [Fact]
+        public void Ny5BcConvertThatFailsOnASongReportsWhy()
+        {
+            using var folder = new TempFolder();
+            var option = new Ny5BcEncodeOption
+            {
+                ConvertData = new Ny5BcConvertData { DestinationPath = folder.Combine("Song.md2") },
+                IdbPath = folder.Combine("Song.idb"),
+                MidiDataList = new List<MidiData> { new MidiData { FilePath = folder.Combine("MIDI", "gone.mid"), OutputChannelCount = 1 } },
+            };
+
+            var result = (MelodyEncodeResult)new Ny5BcEncoder().Encode(new EncodeConfig { IcSeries = IcSeries.Ny5B5C, ProjectDir = folder.Path, Option = option });
+
+            Assert.Equal(ResultType.Error, result.ResultType);
+            var message = Assert.Single(result.MessageResultList);
+            Assert.Equal(ResultType.Error, message.ResultType);
+            Assert.Contains("gone.mid", message.Message);
+        }
+
+        [Fact]
+        public void ErrorFilterAfterTheNextConvertStartsShowsNoEarlierMessages()
+        {
+            using var folder = new TempFolder();
+            var service = NewProject(folder, IcSeries.Ny2C);
+            var errors = new ErrorListViewModel(service);
+            Report(service, "ConvertErrorMessage", new List<MessageResult>
+            {
+                new MessageResult { ResultType = ResultType.Error, FileName = "a.mid", Message = "no notes" },
+                new MessageResult { ResultType = ResultType.Warning, FileName = "a.mid", Message = "not quantized" },
+            });
+            errors.IsWarning = false;
+
+            Report(service, "ConvertFinish", true);
+            errors.IsWarning = true;
+
+            Assert.Empty(errors.BuildMessageCollection);
+        }
+
+        [Fact]
         public void ResultPanelsListTheMessagesAndTheBuiltMidisAndClearOnTheNextConvert()
         {
             using var folder = new TempFolder();
