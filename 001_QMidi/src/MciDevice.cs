@@ -16,7 +16,7 @@ namespace Q_Midi
         private static extern long PlaySound(byte[] data, IntPtr hMod, uint dwFlags);
 
         [DllImport("winmm.dll", EntryPoint = "mciSendString")]
-        private static extern long mciSendString(string strCommand, System.Text.StringBuilder strReturn, int iReturnLength, IntPtr hwndCallback);
+        private static extern int mciSendString(string strCommand, System.Text.StringBuilder strReturn, int iReturnLength, IntPtr hwndCallback);
 
         [DllImport("winmm.dll", EntryPoint = "mciGetErrorString")]
         private static extern bool mciGetErrorString(long fdwError, string lpszErrorText, long cchErrorText);   
