@@ -338,7 +338,12 @@ namespace Q_Midi.ViewModel
                     val = _ordinateMaximum;
                 }
                 _ordinate = val;
-                tx.Text = val.ToString();
+                string text = val.ToString();
+                if (tx.Text != text)
+                {
+                    tx.Text = text;
+                    tx.CaretIndex = text.Length;
+                }
             }
         }
 
