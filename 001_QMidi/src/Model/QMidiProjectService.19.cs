@@ -132,7 +132,7 @@ namespace Q_Midi.Model
                         bool isFileFound = false;
                         foreach (MidFile m in this._currentProject.MidFiles)
                         {
-                            if (Path.GetFileName(m.FilePath) == i.FilePath)
+                            if (Path.GetFileName(m.FilePath).ToLower() == i.FilePath.ToLower())
                             {
                                 isFileFound = true;
                                 m.CpuLoadings.Clear();
@@ -169,7 +169,7 @@ namespace Q_Midi.Model
                             {
                                 foreach (MidFile m in midPack.MidFiles)
                                 {
-                                    if (Path.GetFileName(m.FilePath) == i.FilePath)
+                                    if (Path.GetFileName(m.FilePath).ToLower() == i.FilePath.ToLower())
                                     {
                                         isFileFound = true;
                                         m.CpuLoadings.Clear();
