@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Documents;
@@ -37,7 +38,7 @@ namespace Q_Midi.Model
                     var toolInfoElement = element.Element("ToolInfo");
                     if (toolInfoElement != null)
                     {
-                        projectData.ToolInfo = string.Format(toolInfoElement.Value);
+                        projectData.ToolInfo = toolInfoElement.Value;
                     }
 
                     var idbFileElement = element.Element("IdbFile");
@@ -97,7 +98,8 @@ namespace Q_Midi.Model
                         var timeBaseElement = dataSettingElement.Element("TimeBase");
                         if (timeBaseElement != null)
                         {
-                            dataSetting.TimeBase = double.Parse(timeBaseElement.Value);
+                            double tb;
+                            dataSetting.TimeBase = double.TryParse(timeBaseElement.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out tb) ? tb : double.Parse(timeBaseElement.Value);
                         }
 
                         var dynamicAllocationElement = dataSettingElement.Element("DynamicAllocation");
