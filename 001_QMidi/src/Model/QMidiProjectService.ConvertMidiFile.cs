@@ -487,6 +487,8 @@ namespace Q_Midi.Model
             File.Copy(idbFilePath, filePath, true);
             System.Threading.Thread.Sleep(100);
             var file = new Nyquest.Audio.Idb3.Idb3File(filePath);
+            try
+            {
             GC.Collect();
             var idbFile = file.ReadIdbFile();
             foreach (var instrument in idbFile.Instruments)
@@ -623,7 +625,11 @@ namespace Q_Midi.Model
             file.RemoveWaveSourceFiles(removeSourceNames);
             file.SaveIdbFile(idbFile);
             file.Save(filePath);
-            file.Dispose();
+            }
+            finally
+            {
+                file.Dispose();
+            }
             GC.Collect();
             return filePath;
         }
