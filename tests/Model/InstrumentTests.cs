@@ -144,6 +144,25 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void WaveThatTwoIdbsHoldIsRenamedInBoth()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny7bcDemoSetting(), out QMidiProject project);
+            string wave = TestWave.Write(folder.Combine("piano.wav"), 8000, TestWave.Ramp(100), 60);
+            service.AddWav(new[] { wave });
+            var other = new IdbFile();
+            other.SourceFiles.Add(project.CurrentIdbFile.SourceFiles[0].Clone());
+            project.IdbFiles.Add(other);
+            string renamed = folder.Combine("grand.wav");
+
+            service.RenameWav(wave, renamed);
+
+            Assert.Equal(new[] { renamed, renamed }, project.IdbFiles.Select(i => i.SourceFiles[0].FilePath));
+            Assert.True(File.Exists(renamed));
+            Assert.False(File.Exists(wave));
+        }
+
+        [Fact]
         public void PitchSectionsMoveDownAndExchangePlaces()
         {
             using var folder = new TempFolder();
