@@ -513,16 +513,16 @@ namespace Q_Midi.ViewModel
 									noteEvents.Clear();
 								}
 								var endLocation = _midFile.MidiDataBase.TickToLocation(_midFile.MidiDataBase.EndTick);
-								List<MBT> loois = new List<MBT>();
+								List<MBT> beatLocations = new List<MBT>();
 								for (int j = 1; j <= endLocation.Measure; j++)
 								{
 									foreach (var mbt in settings.SpecifyBeats)
 									{
-										MBT moi = new MBT() { Measure = j, Beat = mbt.Beat, Tick = mbt.Tick };
-										loois.Add(moi);
+										MBT beatLocation = new MBT() { Measure = j, Beat = mbt.Beat, Tick = mbt.Tick };
+										beatLocations.Add(beatLocation);
 									}
 								}
-								foreach (var item in loois)
+								foreach (var item in beatLocations)
 								{
 									NoteOnEventInfo temp = new NoteOnEventInfo(new NoteOnEvent(MidiUtility.MbtToTick(_midFile.MidiDataBase, item.Measure, (int)item.Beat, (int)item.Tick), 1, 24, 1, 1), 1);
 									noteEvents.Add(temp);

@@ -58,15 +58,15 @@ namespace QMelody.Ui.Encode
                     {
                         return new MelodyEncodeResult{ResultType = ResultType.Error};
                     }
-                    string iara = Path.Combine(tempDir.WorkDir, Path.GetFileName(option.IdbPath));
-                    File.Copy(option.IdbPath, iara, true);
+                    string idbCopyPath = Path.Combine(tempDir.WorkDir, Path.GetFileName(option.IdbPath));
+                    File.Copy(option.IdbPath, idbCopyPath, true);
 
                     //中間書き出しファイル
                     var midiFileProvider = new FileOutputStreamProvider(config.ProjectDir);
 
                     var ioptions = new Md2FileConverterOptions(midiFileProvider);
                     Md2FileConvertToM5XFileResult result
-                        = Nyquest.Md2FileConverter.Convert.ToM5XFile(md2Midi, iara, ioptions);
+                        = Nyquest.Md2FileConverter.Convert.ToM5XFile(md2Midi, idbCopyPath, ioptions);
 
                     Md2FileWrite(result, md2Midi, option);
                     var midiResult = ConvertToMidiResult(result, option);
@@ -74,7 +74,7 @@ namespace QMelody.Ui.Encode
                     int warningCount = GetMessageCountByType(messageResult, ResultType.Warning);
                     int errorCount = GetMessageCountByType(messageResult, ResultType.Error);
 
-                    List<string> aka =
+                    List<string> resultMessages =
                     [
                         errorCount == 0
                             ? ResourceHelp.GetResourceValue<string>(MessageType.M0024) ?? ""
@@ -83,7 +83,7 @@ namespace QMelody.Ui.Encode
                             errorCount,
                             warningCount)
                     ];
-                    ConvertMessageSend(this, aka);
+                    ConvertMessageSend(this, resultMessages);
 
                     return new MelodyEncodeResult
                     {

@@ -1845,8 +1845,8 @@ namespace QMelody.Ui.ViewModel
             }, this);
 
             CanConvertDownload = false;
-            var tilte = EnumHelp.GetString(UiResourceType.Title).GetResourceValue<string>();
-            dialogService.ShowProgressDialog(tilte);
+            var title = EnumHelp.GetString(UiResourceType.Title).GetResourceValue<string>();
+            dialogService.ShowProgressDialog(title);
             Mouse.SetCursor(null);
         }
 

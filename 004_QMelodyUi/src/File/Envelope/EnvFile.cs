@@ -207,8 +207,8 @@ public class EnvFile : IFile
 
             for (var p = start + 1; p < end; p++)
             {
-                var xnv = (byte)((int)(slope * p) + inter);
-                envArray.Add(xnv);
+                var envValue = (byte)((int)(slope * p) + inter);
+                envArray.Add(envValue);
             }
         }
 
