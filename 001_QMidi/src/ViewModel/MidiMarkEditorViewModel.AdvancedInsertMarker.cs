@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using QCommand = System.Windows.Input.ICommand;
 using System.Windows.Media;
 using Nyquest.Undo;
 
