@@ -95,13 +95,12 @@ namespace QMelody.Ui.Encode
             }
             catch (Exception e)
             {
-                var aa = e.Message;
                 return new MelodyEncodeResult
                 {
                     ResultType = ResultType.Error,
                     MessageResultList = new List<MessageResult>
                     {
-                        new MessageResult { ResultType = ResultType.Error, Message = aa }
+                        new MessageResult { ResultType = ResultType.Error, Message = e.Message }
                     }
                 };
             }
