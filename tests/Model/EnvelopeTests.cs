@@ -184,6 +184,21 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void AdsrEnvelopeRenamedInLetterCaseOnlyKeepsItsFile()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny5PlusDemoSetting { Type = ProjectType.Lite }, out QMidiProject project);
+            service.NewAdserEnvFile2("Env_01.ent5");
+            string path = Path.Combine(project.CurrentIdbFile.TempDirectory, "Env_01.ent5");
+
+            service.RenameAdsrEnvFile(path, Path.Combine(project.CurrentIdbFile.TempDirectory, "ENV_01.ent5"));
+
+            Assert.Equal("ENV_01.ent5", project.CurrentIdbFile.EnvFiles[0].Name);
+            Assert.True(File.Exists(path));
+            Assert.Equal(3, service.OpenAdsrEnvFile(path).EnvNodes.Count);
+        }
+
+        [Fact]
         public void AdsrEnvelopesAreAddedInsertedMovedAndRemovedWithTheirSectionReferences()
         {
             using var folder = new TempFolder();

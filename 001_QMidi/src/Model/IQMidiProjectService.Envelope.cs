@@ -1098,8 +1098,8 @@ namespace Q_Midi.Model
         /// <summary>
         /// Renames the entry whose path matches exactly. The file is copied to the new path, then
         /// FilePath and Name are updated and AdsrEnvFileRenamed is raised. Finally the old file is
-        /// deleted and the new path is watched. The watcher for the old path is removed before any
-        /// file is touched.
+        /// deleted, unless the paths differ only in letter case, and the new path is watched. The
+        /// watcher for the old path is removed before any file is touched.
         /// </summary>
         public void RenameAdsrEnvFile(string oldFilePath, string newFilePath)
         {
@@ -1132,7 +1132,8 @@ namespace Q_Midi.Model
 
                     try
                     {
-                        if (File.Exists(oldFilePath))
+                        // Paths differing only in letter case name the file itself, which is kept.
+                        if (File.Exists(oldFilePath) && oldFilePath.ToLower() != newFilePath.ToLower())
                         {
                             File.Delete(oldFilePath);
                         }
