@@ -268,6 +268,27 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void EnvelopesListedTwiceLeaveTogetherAndKeepTheirNeighbour()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = ServiceAccess.WithNewIdb(folder.Path, new Ny8LDemoSetting(), out QMidiProject project);
+            string[] env = { folder.Combine("a.env"), folder.Combine("b.env") };
+            string[] ent5 = { folder.Combine("a.ent5"), folder.Combine("b.ent5") };
+            foreach (string path in ent5)
+            {
+                service.SaveAdsrEnvFileAs(service.NewDefaultAdsrEnvFile(path), path);
+            }
+            service.InsertEnvelopeFile(0, new[] { env[0], env[1], env[0] });
+            service.InsertAdsrEnvFile(0, new[] { ent5[0], ent5[1], ent5[0] });
+
+            service.RemoveEnvelopeFile(new List<string> { env[0], env[0] });
+            service.RemoveAdsrEnvFile(new List<string> { ent5[0], ent5[0] });
+
+            Assert.Equal(new[] { env[1] }, project.EnvFiles.Select(f => f.FilePath));
+            Assert.Equal(new[] { ent5[1] }, project.CurrentIdbFile.EnvFiles.Select(f => f.FilePath));
+        }
+
+        [Fact]
         public void Ny8LInstrumentWavesJoinTheProject()
         {
             using var folder = new TempFolder();

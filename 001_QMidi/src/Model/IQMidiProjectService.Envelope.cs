@@ -268,9 +268,9 @@ namespace Q_Midi.Model
         }
 
         /// <summary>
-        /// For each path, removes the first project entry whose FilePath matches exactly
-        /// (case-sensitive) and stops watching it. EnvelopeFileRemoved is then raised with the
-        /// removed entries. Paths with no match are skipped, and if nothing matches, IsDirty is
+        /// For each path, removes the first project entry not yet taken whose FilePath matches
+        /// exactly (case-sensitive) and stops watching it. EnvelopeFileRemoved is then raised with
+        /// the removed entries. Paths with no match are skipped, and if nothing matches, IsDirty is
         /// left alone.
         /// </summary>
         public void RemoveEnvelopeFile(List<string> filePaths)
@@ -284,7 +284,7 @@ namespace Q_Midi.Model
                 {
                     foreach (EnvFile envFile in _currentProject.EnvFiles)
                     {
-                        if (envFile.FilePath == filePath)
+                        if (envFile.FilePath == filePath && !e.EnvFiles.Contains(envFile))
                         {
                             int index = _currentProject.EnvFiles.IndexOf(envFile);
                             indexes.Add(index);
@@ -953,10 +953,10 @@ namespace Q_Midi.Model
 
 
         /// <summary>
-        /// For each path, finds the first case-insensitive match and stops watching it. Every pitch
-        /// section that references that exact object is cleared, and then the entry is removed;
-        /// AdsrEnvFileRemoved reports all removed entries. Paths with no match are ignored, and if
-        /// none match, nothing changes.
+        /// For each path, finds the first case-insensitive match not yet taken and stops watching
+        /// it. Every pitch section that references that exact object is cleared, and then the
+        /// entry is removed; AdsrEnvFileRemoved reports all removed entries. Paths with no match
+        /// are ignored, and if none match, nothing changes.
         /// </summary>
         public void RemoveAdsrEnvFile(List<string> filePathes)
         {
@@ -968,7 +968,7 @@ namespace Q_Midi.Model
                 var filePathLower = filePath.ToLower();
                 for (int i = 0; i < _currentProject.CurrentIdbFile.EnvFiles.Count; i++)
                 {
-                    if (_currentProject.CurrentIdbFile.EnvFiles[i].FilePath.ToLower() == filePathLower)
+                    if (_currentProject.CurrentIdbFile.EnvFiles[i].FilePath.ToLower() == filePathLower && !indexes.Contains(i))
                     {
                         indexes.Add(i);
                         break;
