@@ -49,6 +49,25 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void AttackOverSeveralNodesEndsOnTheNodeAfterItsStart()
+        {
+            using var folder = new TempFolder();
+            var service = new QMidiProjectService();
+            var nodes = new List<INode>
+            {
+                new LineNode(0, 80), new LineNode(10, 90), new LineNode(20, 95), new LineNode(30, 100), new LineNode(50, 60), new LineNode(60, 60), new LineNode(100, 0),
+            };
+            string path = folder.Combine("organ.ev2");
+            service.ExportAdsrEnvFile(path, null, nodes, new ADSR { Attack = new Range(0, 3), Decay = new Range(3, 4), Sustain = new Range(4, 5), Release = new Range(5, 6) });
+
+            EnvFile read = service.OpenEnvFileEx(path);
+
+            Assert.Equal(new[] { 0.0, 30.0, 50.0, 60.0, 100.0 }, read.EnvNodes.Select(n => n.Abscissa));
+            Assert.Equal((0L, 1L), (read.ADSR.Attack.Start, read.ADSR.Attack.End));
+            Assert.Equal((1L, 2L), (read.ADSR.Decay.Start, read.ADSR.Decay.End));
+        }
+
+        [Fact]
         public void SustainPastTheReleaseStartIsCutBackToTheReleaseLevelOrDropped()
         {
             using var folder = new TempFolder();

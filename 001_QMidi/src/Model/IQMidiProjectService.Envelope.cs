@@ -660,10 +660,12 @@ namespace Q_Midi.Model
 
                         envFile.EnvNodes.RemoveRange(start, removeCount);
 
-                        // adjustCount equals the number of nodes removed, 2 in the example. Decay,
-                        // Sustain and Release indexes shift down by it so they keep naming the
-                        // same nodes.
+                        // adjustCount equals the number of nodes removed, 2 in the example. Attack
+                        // end, Decay, Sustain and Release indexes shift down by it so they keep
+                        // naming the same nodes.
                         int adjustCount = (int)(envFile.ADSR.Attack.End - envFile.ADSR.Attack.Start - 1);
+
+                        envFile.ADSR.Attack.End = envFile.ADSR.Attack.End - adjustCount;
 
                         if (envFile.ADSR.Decay != null)
                         {
