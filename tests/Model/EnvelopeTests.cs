@@ -218,6 +218,23 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void AdsrEnvelopeReplaceWithoutACurrentIdbChangesNothing()
+        {
+            using var folder = new TempFolder();
+            var project = new QMidiProject(folder.Combine("Song.mpr3"));
+            var setting = new Ny7bcDemoSetting();
+            project.DemoSettings.Add(setting);
+            project.DemoSettings.Current = setting;
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            string path = folder.Combine("a.ent5");
+            service.SaveAdsrEnvFileAs(service.NewDefaultAdsrEnvFile(path), path);
+
+            service.ReplaceAdsrEnvFile(folder.Combine("b.ent5"), path);
+
+            Assert.False(project.IsDirty);
+        }
+
+        [Fact]
         public void AdsrEnvelopesAreAddedInsertedMovedAndRemovedWithTheirSectionReferences()
         {
             using var folder = new TempFolder();

@@ -1203,12 +1203,12 @@ namespace Q_Midi.Model
         /// <summary>
         /// Puts the envelope read from newFile at the index of the entry matching oldFile exactly
         /// and moves the watcher to the new path. Every pitch section whose envelope path equals
-        /// the old entry's path is then re-pointed to the new envelope. Nothing changes if oldFile
-        /// isn't listed, newFile doesn't exist, or it can't be read.
+        /// the old entry's path is then re-pointed to the new envelope. Nothing changes if no Idb
+        /// file is loaded, oldFile isn't listed, newFile doesn't exist, or it can't be read.
         /// </summary>
         public void ReplaceAdsrEnvFile(string oldFile, string newFile)
         {
-            if (_currentProject == null)
+            if (_currentProject == null || _currentProject.CurrentIdbFile == null)
                 return;
 
             int index = -1;
