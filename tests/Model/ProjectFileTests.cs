@@ -140,6 +140,23 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void FailedSaveLeavesTheProjectsChangesUnsaved()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = NewNy7Project(folder.Combine("Song.mpr3"));
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            project.IsDirty = true;
+            ProjectEventArgs saved = null;
+            service.ProjectSaved += (s, e) => saved = e;
+
+            // what SaveProjectBackgroundWorker_DoWork hands on when a copy into the project folder throws
+            ServiceAccess.Complete(service, "SaveProjectBackgroundWorker_RunWorkerCompleted", new IOException("The folder is read-only."));
+
+            Assert.Equal("The folder is read-only.", saved.Exception.Message);
+            Assert.True(project.IsDirty);
+        }
+
+        [Fact]
         public void Ny8LProjectKeepsItsOscillatorTonesEnvelopesAndInstrumentWaves()
         {
             using var folder = new TempFolder();

@@ -306,7 +306,6 @@ namespace Q_Midi.Model
 
         private void SaveProjectBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            _currentProject.IsDirty = false;
             ProjectEventArgs arg = new ProjectEventArgs();
             if (e.Result is Exception)
             {
@@ -314,6 +313,7 @@ namespace Q_Midi.Model
             }
             else
             {
+                _currentProject.IsDirty = false;
                 arg.Project = _currentProject;
             }
             if (ProjectSaved != null)
