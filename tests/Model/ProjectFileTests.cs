@@ -157,6 +157,25 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void OldProjectConversionThatThrowsEndsTheProgress()
+        {
+            using var folder = new TempFolder();
+            QMidiProject project = NewNy7Project(folder.Combine("Song.mpr3"));
+            QMidiProjectService service = ServiceAccess.WithProject(project);
+            int loaded = 0;
+            int ended = 0;
+            service.ProjectLoaded += (s, e) => loaded++;
+            service.ProcessEnd += (s, e) => ended++;
+
+            // the old-project conversion worker threw, say while it read an unreadable .mpj
+            ServiceAccess.Call(service, "ConvertNy5ProjectBackgroundWorker_RunWorkerCompleted", null,
+                new RunWorkerCompletedEventArgs(null, new IOException("The old project cannot be read."), false));
+
+            Assert.Equal(0, loaded);
+            Assert.Equal(1, ended);
+        }
+
+        [Fact]
         public void Ny8LProjectKeepsItsOscillatorTonesEnvelopesAndInstrumentWaves()
         {
             using var folder = new TempFolder();

@@ -905,9 +905,10 @@ namespace Q_Midi.Model
 
         private void ConvertNy5ProjectBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var result = e.Result as ConvertNy5Project;
-            // Only a successful result replaces the current project. A failure or a null result
-            // leaves it untouched but still ends the process below.
+            // Result is not read after the worker threw, as reading it would rethrow the error here.
+            var result = e.Error == null ? e.Result as ConvertNy5Project : null;
+            // Only a successful result replaces the current project. A failure, a thrown error or a
+            // null result leaves it untouched but still ends the process below.
             if (result != null && result.Result == ConvertResult.Success)
             {
                 //得防止事件的写法，先删掉和文件变化相关的监视
