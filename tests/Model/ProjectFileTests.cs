@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using Q_Midi.Model;
 using Q_Midi.Tests.Melody;
+using QMelody.Ui.Model.Instrument;
+using QMelody.Ui.Service;
 using Xunit;
 
 namespace Q_Midi.Tests.Model
@@ -173,6 +175,21 @@ namespace Q_Midi.Tests.Model
 
             Assert.Equal(0, loaded);
             Assert.Equal(1, ended);
+        }
+
+        [Fact]
+        public void Ny5BankConvertedBesideItKeepsTheWavesThatWereInItsFolder()
+        {
+            using var folder = new TempFolder();
+            string idbPath = folder.Combine("Bank", "Song.idb");
+            string wavPath = TestWave.Write(folder.Combine("Bank", "lead.wav"), 16000, TestWave.Ramp(100));
+            new IdbService().SaveIdbFile((ok, message) => { }, 0, Melody.IdbTests.AddLeadAndKick(new IdbModel()), idbPath);
+            QMidiProjectService service = ServiceAccess.WithProject(NewNy7Project(folder.Combine("Song.mpr3")));
+
+            Assert.True((bool)ServiceAccess.Call(service, "ConvertNy5IdbToIdb3", idbPath));
+
+            Assert.True(File.Exists(folder.Combine("Bank", "Song.idb3")));
+            Assert.True(File.Exists(wavPath));
         }
 
         [Fact]

@@ -5,7 +5,7 @@
  * bank to an .idb3 file under the new project folder. It reports progress from 0 to 100, then
  * either saves the project or hands the folder to a delete helper. ProgressChanged forwards the
  * percentage, and RunWorkerCompleted makes the converted project current and raises the load and
- * end events. Any .wav files left in a bank folder are deleted after each bank conversion.
+ * end events. The .wav files that a bank conversion leaves in its bank folder are deleted after it.
  */
 using Nyquest.Audio;
 using Nyquest.Audio.Midi;
@@ -486,13 +486,14 @@ namespace Q_Midi.Model
             return result;
         }
 
-        private void DeleteFiles(string directory, string extension = "")
+        private void DeleteFiles(string directory, string extension = "", ICollection<string> keptFilePaths = null)
         {
             // Only top-level files are listed. The directory must exist, or GetFiles throws to the
             // caller.
             string[] filePaths = Directory.GetFiles(directory);
             // An empty extension deletes every file. Otherwise the path is lower-cased before
-            // EndsWith, so the extension must be passed in lower case, such as ".wav".
+            // EndsWith, so the extension must be passed in lower case, such as ".wav", and the
+            // paths in keptFilePaths stay.
             if (extension == "")
             {
                 foreach (string filePath in filePaths)
@@ -513,7 +514,7 @@ namespace Q_Midi.Model
             {
                 foreach (string filePath in filePaths)
                 {
-                    if (filePath.ToLower().EndsWith(extension))
+                    if (filePath.ToLower().EndsWith(extension) && (keptFilePaths == null || !keptFilePaths.Contains(filePath)))
                     {
                         try
                         {
@@ -538,12 +539,13 @@ namespace Q_Midi.Model
             string idbName = System.IO.Path.GetFileNameWithoutExtension(filePath) + ".idb3";
             string directory = System.IO.Path.GetDirectoryName(filePath);
             ConvertIdbSettings settings = GetConvertIdbSettings(directory, idbName, GetCurrentDemoSetting());
+            string[] filePaths = Directory.GetFiles(directory);
 
             bool b = AudioManager.ConvertToIdb3File(idbFile, settings);
-            // All .wav files in that folder are removed after the attempt, whether it succeeded or
-            // not, including any that were there before. The conversion's result is returned
+            // The .wav files that the attempt left in that folder are removed, whether it succeeded
+            // or not; the ones that were there before stay. The conversion's result is returned
             // unchanged.
-            DeleteFiles(directory, ".wav");
+            DeleteFiles(directory, ".wav", filePaths);
             return b;
         }
         #endregion
@@ -576,6 +578,7 @@ namespace Q_Midi.Model
             if (!Directory.Exists(mprFileDir)) { Directory.CreateDirectory(mprFileDir); }
             if (!Directory.Exists(midFileDir)) { Directory.CreateDirectory(midFileDir); }
             if (!Directory.Exists(idbFileDir)) { Directory.CreateDirectory(idbFileDir); }
+            string[] idbDirFilePaths = Directory.GetFiles(idbFileDir);
 
             List<MidFile> midFiles = new List<MidFile>();
             List<IdbFile> idbFiles = new List<IdbFile>();
@@ -726,7 +729,7 @@ namespace Q_Midi.Model
                             param.Result = ConvertResult.Error;
                         }
                         //转换完了要删除存放在 idb 目录的wav
-                        DeleteFiles(idbFileDir, ".wav");
+                        DeleteFiles(idbFileDir, ".wav", idbDirFilePaths);
                         // The false result from DeleteDirectory is ignored here.
                         DeleteDirectory(v3TempDir);
                     }
@@ -845,7 +848,7 @@ namespace Q_Midi.Model
                                     }
                                     // The .wav cleanup runs after each bank rather than once after
                                     // all of them.
-                                    DeleteFiles(idbFileDir, ".wav");
+                                    DeleteFiles(idbFileDir, ".wav", idbDirFilePaths);
                                     value += count;
                                     _convertNy5ProjectBackgroundWorker.ReportProgress((int)value);
                                 }
