@@ -575,6 +575,7 @@ namespace Q_Midi.Model
             string midFileDir = System.IO.Path.Combine(mprFileDir, _midDirectoryName);//加 MIDI
             string idbFileDir = System.IO.Path.Combine(mprFileDir, _idbDirectoryName);//加 Instrument DataBase
 
+            bool mprFileDirExisted = Directory.Exists(mprFileDir);
             if (!Directory.Exists(mprFileDir)) { Directory.CreateDirectory(mprFileDir); }
             if (!Directory.Exists(midFileDir)) { Directory.CreateDirectory(midFileDir); }
             if (!Directory.Exists(idbFileDir)) { Directory.CreateDirectory(idbFileDir); }
@@ -879,10 +880,11 @@ namespace Q_Midi.Model
                 SaveNewMprFileAs(project, newFilePath);
                 param.Project = project;
             }
-            else
+            else if (!mprFileDirExisted)
             {
-                // On failure, the whole project folder, including the MIDI and bank subfolders
-                // created above, is passed to IOUtils.SafeDeleteDirectory.
+                // On failure, the project folder that was made above, with the MIDI and bank
+                // subfolders in it, is passed to IOUtils.SafeDeleteDirectory; a folder the user
+                // already had, which may hold other files, stays.
                 IOUtils.SafeDeleteDirectory(mprFileDir);
             }
             _convertNy5ProjectBackgroundWorker.ReportProgress(100);
