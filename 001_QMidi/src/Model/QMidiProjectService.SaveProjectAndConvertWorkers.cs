@@ -817,8 +817,9 @@ namespace Q_Midi.Model
                 }
                 e.Result = mcr;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                e.Result = new List<string> { ex.Message };
             }
         }
         private void ConvertQmdBackgroundWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
