@@ -749,7 +749,10 @@ namespace Q_Midi.Model
 
                         filePaths.Add(midFile.FilePath);
                     }
-                    this.ExportMidiPackage(filePaths, midPackFilePath);
+                    if (filePaths.Count > 0 && !this.ExportMidiPackage(filePaths, midPackFilePath))
+                    {
+                        errorMessages.Add(MessageService.GetMessage(1062, new string[] { midPackFileName }));
+                    }
                 }
 
                 if (this.GetIcSeries(_currentProject.DemoSettings.Current) != IcSeries.NY8L)

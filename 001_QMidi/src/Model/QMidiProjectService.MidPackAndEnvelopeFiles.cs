@@ -526,7 +526,10 @@ namespace Q_Midi.Model
                 midFiles.Add(item.FilePath);
             }
 
-            ExportMidiPackage(midFiles, sourcePath);
+            if (midFiles.Count > 0 && !ExportMidiPackage(midFiles, sourcePath))
+            {
+                System.Windows.Forms.MessageBox.Show(MessageService.GetMessage(1062, Path.GetFileName(sourcePath)), "Q-MIDI", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            }
 
             AddMidPackageFileWatcher(filePath);
         }

@@ -199,7 +199,10 @@ namespace Q_Midi.Model
                                 trackVolume = null;
                                 midiFileContainedMidiPackage.Add(midFile.FilePath);
                             }
-                            ExportMidiPackage(midiFileContainedMidiPackage, sourceMidiPackFilePath);
+                            if (midiFileContainedMidiPackage.Count > 0 && !ExportMidiPackage(midiFileContainedMidiPackage, sourceMidiPackFilePath))
+                            {
+                                throw new IOException(Q_Midi.Service.MessageService.GetMessage(1062, midiPackFileName));
+                            }
                         }
                         #endregion
 
