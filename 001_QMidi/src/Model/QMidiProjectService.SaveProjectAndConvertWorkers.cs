@@ -548,7 +548,7 @@ namespace Q_Midi.Model
                                         {
                                             isSrHq = true;
                                         }
-                                        lackHqFileName = Path.GetFileName(percussion.ApplyTimbre.SourceFile.FilePath);
+                                        lackHqFileName = Path.GetFileName(percussion.ApplyTimbre.SourceFile?.FilePath ?? string.Empty);
                                         break;
                                     }
                                 }
@@ -598,7 +598,7 @@ namespace Q_Midi.Model
                                                 {
                                                     isSrHq = true;
                                                 }
-                                                lackHqFileName = Path.GetFileName(pitchSection.SourceFile.FilePath);
+                                                lackHqFileName = Path.GetFileName(pitchSection.SourceFile?.FilePath ?? string.Empty);
                                                 break;
                                             }
                                         }
