@@ -4,6 +4,8 @@ namespace Q_Midi.Tests.Melody
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Runtime.Serialization;
+    using Q_Midi.Tests.Model;
     using QMelody.Ui.Data.Audio;
     using QMelody.Ui.Data.Convert;
     using QMelody.Ui.Data.Envelope;
@@ -14,6 +16,7 @@ namespace Q_Midi.Tests.Melody
     using QMelody.Ui.Enum;
     using QMelody.Ui.File.Mpj2Project;
     using QMelody.Ui.Infomation;
+    using QMelody.Ui.Model.Audio;
     using QMelody.Ui.Model.Project;
     using QMelody.Ui.Service;
     using Xunit;
@@ -228,6 +231,37 @@ namespace Q_Midi.Tests.Melody
             Assert.True(midi.IsTempoMessage);
             Assert.Equal(4, midi.OutputChannelCount);
             Assert.Empty(read.IdbInformation);
+        }
+
+        /// <summary>
+        /// A MIDI file of the project as AddMidiFiles reads it. MidiModel's constructor makes its mark
+        /// collection, whose item type holds a WPF Brush that Mono cannot load, so it is made without it.
+        /// </summary>
+        private static MidiModel Midi(string path)
+        {
+            var midi = (MidiModel)FormatterServices.GetUninitializedObject(typeof(MidiModel));
+            midi.FilePath = path;
+            midi.DataBase = new Nyquest.Audio.Midi.NormalMidiFile(path);
+            return midi;
+        }
+
+        [Fact]
+        public void SaveKeepsTwoMidiFilesOfOneNameFromTwoFolders()
+        {
+            using var folder = new TempFolder();
+            var service = new UiDataService();
+            service.CreativeNewProject((ok, message) => { }, this, new NewProjectInfo { ProjectName = "Song", LocationPath = folder.Path, IcSeries = IcSeries.Ny2C });
+            var first = Midi(TestMidi.Write(folder.Combine("One", "a.mid"), 1, 5, (60, 0, 480)));
+            var second = Midi(TestMidi.Write(folder.Combine("Two", "a.mid"), 1, 7, (72, 0, 960)));
+            service.MidiList.Add(first);
+            service.MidiList.Add(second);
+
+            service.SaveProject((ok, message) => { }, this, service.ProjectPath);
+
+            Assert.Equal(folder.Combine("Song", "MIDI", "a.mid"), first.FilePath);
+            Assert.NotEqual(first.FilePath, second.FilePath);
+            Assert.Equal(File.ReadAllBytes(folder.Combine("One", "a.mid")), File.ReadAllBytes(first.FilePath));
+            Assert.Equal(File.ReadAllBytes(folder.Combine("Two", "a.mid")), File.ReadAllBytes(second.FilePath));
         }
 
         [Fact]

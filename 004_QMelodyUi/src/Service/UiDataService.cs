@@ -908,6 +908,10 @@ namespace QMelody.Ui.Service
 					}
 
 					string savePath = Path.Combine(midiDir, midiFileName);
+					for (int n = 2; savePathDictionary.Values.Any(p => string.Equals(p, savePath, StringComparison.OrdinalIgnoreCase)); n++)
+					{
+						savePath = Path.Combine(midiDir, $"{Path.GetFileNameWithoutExtension(midiFileName)}_{n}{Path.GetExtension(midiFileName)}");
+					}
 					((Nyquest.Audio.Midi.AbstractNyquestMidiFile)m.DataBase).SaveMidi(savePath);
 					if (!isExportMode)
 					{
