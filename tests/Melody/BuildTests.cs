@@ -2,6 +2,7 @@ namespace Q_Midi.Tests.Melody
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.IO;
     using System.Linq;
     using System.Reflection;
@@ -91,6 +92,24 @@ namespace Q_Midi.Tests.Melody
 
             service.ChangeIcSeries(null, IcSeries.Ny5B5C);
             Assert.False(Convert(service));
+        }
+
+        [Fact]
+        public void ConvertWhoseWorkThrowsEndsAndReportsAFailure()
+        {
+            using var folder = new TempFolder();
+            var service = NewProject(folder, IcSeries.Ny2C);
+            var converting = new List<bool>();
+            service.ConvertSource += (sender, isConvert) => converting.Add(isConvert);
+            bool? result = null;
+            service.ProjectConverted += (sender, e) => result = e.Result;
+
+            // what the convert worker hands on when the encoder's copy of a MIDI file that was deleted throws
+            ServiceAccess.Call(service, "ConvertBackgroundWorker_RunWorkerCompleted", null,
+                new RunWorkerCompletedEventArgs(null, new FileNotFoundException("Could not find file", folder.Combine("MIDI", "a.mid")), false));
+
+            Assert.Equal(new List<bool> { false }, converting);
+            Assert.False(result);
         }
 
         [Fact]

@@ -2017,7 +2017,7 @@ namespace QMelody.Ui.Service
 
 		private void DownloadBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			MelodyEncodeResult encodeResult = e.Result as MelodyEncodeResult;
+			MelodyEncodeResult encodeResult = e.Error == null ? e.Result as MelodyEncodeResult : null;
 			if (encodeResult != null)
 			{
 				ConvertErrorMessage(this, encodeResult.MessageResultList);
@@ -2025,7 +2025,7 @@ namespace QMelody.Ui.Service
 				UpdateMidiRomSize(encodeResult.MidiResultList);
 			}
 
-			BuildQcEventArgs args = e.Result as BuildQcEventArgs;
+			BuildQcEventArgs args = e.Error == null ? e.Result as BuildQcEventArgs : null;
 			if (args != null)
 			{
 				if (!args.Result)
@@ -2111,7 +2111,7 @@ namespace QMelody.Ui.Service
 			if (args == null)
 			{
 				args = new BuildQcEventArgs();
-				if (encodeResult.ResultType == ResultType.Error)
+				if (encodeResult == null || encodeResult.ResultType == ResultType.Error)
 				{
 					args.Result = false;
 
@@ -2268,14 +2268,14 @@ namespace QMelody.Ui.Service
 
 		private void ConvertBackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			ConvertEventArgs args = e.Result as ConvertEventArgs;
+			ConvertEventArgs args = e.Error == null ? e.Result as ConvertEventArgs : null;
 			if (args != null)
 			{
 				ConvertMessage(this, args.ConvertMessages);
 				ConvertErrorMessage(this, args.ErrorMessages);
 			}
 
-			MelodyEncodeResult encodeResult = e.Result as MelodyEncodeResult;
+			MelodyEncodeResult encodeResult = e.Error == null ? e.Result as MelodyEncodeResult : null;
 			if (encodeResult != null)
 			{
 				ConvertErrorMessage(this, encodeResult.MessageResultList);
@@ -2288,7 +2288,7 @@ namespace QMelody.Ui.Service
 			if (args == null)
 			{
 				args = new ConvertEventArgs();
-				if (encodeResult.ResultType == ResultType.Error)
+				if (encodeResult == null || encodeResult.ResultType == ResultType.Error)
 				{
 					args.Result = false;
 				}
