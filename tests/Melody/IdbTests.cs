@@ -157,6 +157,20 @@ namespace Q_Midi.Tests.Melody
         }
 
         [Fact]
+        public void IdbSaveThatFailsIsReportedAsFailed()
+        {
+            using var folder = new TempFolder();
+            var service = NewProject(folder, IcSeries.Ny5B5C);
+            var idb = AddLeadAndKick(Assert.Single(service.IdbList));
+            var reports = new List<bool>();
+
+            service.ExportIdbFile((ok, message) => reports.Add(ok), null, 0, idb, folder.Combine("Gone", "Copy.idb"));
+
+            Assert.False(File.Exists(folder.Combine("Gone", "Copy.idb")));
+            Assert.Equal(new List<bool> { false }, reports);
+        }
+
+        [Fact]
         public void DefaultIdbBesideTheProgramHoldsTheTimbresAndPercussionOfANewIdb()
         {
             // job 63 with the Default IDB and Load Default IDB copy Example\GM_Timbre.idb into the project and open it so

@@ -991,6 +991,10 @@ namespace QMelody.Ui.Service
 								m.FilePath = savePath;
 							}
 						}
+						else
+						{
+							throw new IOException(errorMessage);
+						}
 					}
 
 					idbDatas.Add(ic, idbSaveList);
@@ -3337,8 +3341,14 @@ namespace QMelody.Ui.Service
 					fileSystemWatcher.EnableRaisingEvents = false;
 				}
 				IdbService idbService = new IdbService();
-				idbService.SaveIdbFile(action, index, idbModel, path);
-				action.Invoke(true, string.Empty);
+				bool isSave = true;
+				string message = string.Empty;
+				idbService.SaveIdbFile((i, m) =>
+				{
+					isSave = i;
+					message = m;
+				}, index, idbModel, path);
+				action.Invoke(isSave, message);
 			}
 			catch (Exception ex)
 			{
