@@ -233,6 +233,24 @@ namespace Q_Midi.Tests.Melody
             Assert.Empty(read.IdbInformation);
         }
 
+        [Fact]
+        public void ProjectWhoseFileIsNotWrittenStaysUnsaved()
+        {
+            using var folder = new TempFolder();
+            var service = new UiDataService();
+            service.CreativeNewProject((ok, message) => { }, this, new NewProjectInfo { ProjectName = "Song", LocationPath = folder.Path, IcSeries = IcSeries.Ny2C });
+            service.ProjectDirty(this);
+            // a folder of the project's name sits where the project file goes
+            string path = folder.Combine("Taken", "Song.mpj2");
+            Directory.CreateDirectory(path);
+            bool saved = true;
+
+            service.SaveProject((ok, message) => saved = ok, this, path);
+
+            Assert.False(saved);
+            Assert.True(service.IsProjectDirty);
+        }
+
         /// <summary>
         /// A MIDI file of the project as AddMidiFiles reads it. MidiModel's constructor makes its mark
         /// collection, whose item type holds a WPF Brush that Mono cannot load, so it is made without it.

@@ -1063,7 +1063,10 @@ namespace QMelody.Ui.Service
 				}
 
 				action.Invoke(isSave, message);
-				ProjectIsDirty(this, false);
+				if (isSave)
+				{
+					ProjectIsDirty(this, false);
+				}
 			}
 			catch (Exception ex)
 			{
