@@ -28,7 +28,7 @@ namespace QMelody.Ui.Service
         /// <summary>
         /// 標記文字 (MarkService.ConvertMarkString 寫入的格式)：類型、編號、輸出腳位、R-G-B 與音軌
         /// </summary>
-        private static readonly Regex MarkTextRegex = new Regex(@"^([BCEMQT])(\d+)(=O(\d+))?-(\d+)-(\d+)-(\d+)-(-?\d+)$");
+        private static readonly Regex MarkTextRegex = new Regex(@"^([BCEIMQT])(\d+)(=O(\d+))?-(\d+)-(\d+)-(\d+)-(-?\d+)$");
 
         #region Midi
 
@@ -213,6 +213,8 @@ namespace QMelody.Ui.Service
                     return hasOutput ? MarkType.UnKnow : MarkType.CombineMark;
                 case "E":
                     return hasOutput ? MarkType.UnKnow : MarkType.EnvelopeLengthMark;
+                case "I":
+                    return hasOutput ? MarkType.UnKnow : MarkType.InstrumentMark;
                 case "M":
                     return hasOutput ? MarkType.UnKnow : MarkType.MusicMark;
                 case "T":

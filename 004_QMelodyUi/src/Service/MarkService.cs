@@ -379,6 +379,8 @@ namespace QMelody.Ui.Service
                 case MarkType.QLedMark: return $"Q{mark.Index}=O{mark.OutputPin}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
                 case MarkType.QLedMarkNonOutput: return $"Q{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
                 case MarkType.MusicMark: return $"M{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
+                case MarkType.EnvelopeMark: return $"E{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
+                case MarkType.InstrumentMark: return $"I{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
                 case MarkType.TimbreMark: return $"T{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
                 case MarkType.CombineMark: return $"C{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
                 case MarkType.EnvelopeLengthMark: return $"E{mark.Index}-{color?.Color.R ?? 0}-{color?.Color.G ?? 0}-{color?.Color.B ?? 0}-{mark.TrackIndex-1}";
