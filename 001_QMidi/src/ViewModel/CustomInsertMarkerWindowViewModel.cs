@@ -1627,10 +1627,9 @@ namespace Q_Midi.ViewModel
 
         /// <summary>
         /// Rebuilds _specifyBeats from the comma list in _specifyBeatStr, reading each piece in one
-        /// of three ways. A piece at least five characters long with a colon four places from the
-        /// end is a beat and tick, e.g. "2:480" gives beat 2, tick 480. A piece with a hyphen is a
-        /// beat range with tick 0, e.g. "1-3" gives beats 1, 2 and 3. Anything else must parse as a
-        /// single beat.
+        /// of three ways. A piece with a colon is a beat and tick, e.g. "2:480" gives beat 2, tick
+        /// 480. A piece with a hyphen is a beat range with tick 0, e.g. "1-3" gives beats 1, 2 and
+        /// 3. Anything else must parse as a single beat.
         /// </summary>
         private bool GenerateSpecifyBeats()
         {
@@ -1649,10 +1648,7 @@ namespace Q_Midi.ViewModel
                 {
                     foreach (string str in splitStrings)
                     {
-                        // Because of the colon test, the tick part must be exactly three
-                        // characters. "2:48" fails it and, having no hyphen, falls to the
-                        // single-beat branch, where TryParse fails.
-                        if (str.Length >= 5 && str[str.Length - 4] == ':')
+                        if (str.Contains(":"))
                         {
                             MBT mbt = GenerateBeatPerMeasure(str);
                             if (mbt != null)
