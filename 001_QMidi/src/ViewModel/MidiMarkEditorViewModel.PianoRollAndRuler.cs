@@ -674,7 +674,7 @@ namespace Q_Midi.ViewModel
       }
       else
       {
-        maxValue = _midFile.MidiDataBase.DeltaTicksPerQuarterNote * 4 * 10;
+        maxValue = 480 * 4 * 10; // 無MIDI檔案：預設每四分音符480滴答，十個4/4小節
       }
 
       return maxValue;
