@@ -122,10 +122,10 @@ namespace Q_Midi.ViewModel
         private int _pianoMaxPitch = 131;
         private int _pianoOctaveCount = 11;
         /// <summary>
-        /// Receives the device handle written by midiOutOpen through its ref argument. It has the
-        /// same int type the winmm imports use.
+        /// Receives the device handle written by midiOutOpen through its ref argument. It is
+        /// pointer-sized, as the winmm imports take it.
         /// </summary>
-        private int _handle;
+        private IntPtr _handle;
         private RelayCommand<MouseWheelEventArgs> _midiPianoRollMouseWheel;
         private double _vScrollBarMinimum;
         private double _vScrollBarMaximum;
@@ -286,10 +286,10 @@ namespace Q_Midi.ViewModel
         /// Opens a MIDI output device given by deviceID and writes its handle through the ref
         /// argument. Events can be routed to the MidiCallBack delegate depending on flags.
         /// </summary>
-        private static int midiOutOpen(ref int handle, int deviceID, MidiCallBack proc, int instance, int flags)
+        private static int midiOutOpen(ref IntPtr handle, int deviceID, MidiCallBack proc, int instance, int flags)
         {
             int result = midiOutOpenNative(out IntPtr nativeHandle, deviceID, proc, (IntPtr)instance, flags);
-            handle = (int)nativeHandle.ToInt64();
+            handle = nativeHandle;
             return result;
         }
         [DllImport("winmm.dll", EntryPoint = "midiOutOpen")]
@@ -301,14 +301,14 @@ namespace Q_Midi.ViewModel
         /// 0x90 | 60&lt;&lt;8 | 100&lt;&lt;16 = 0x00643C90.
         /// </summary>
         [DllImport("winmm.dll", EntryPoint = "midiOutShortMsg")]
-        protected static extern int midiOutShortMsg(int handle, int message);
+        protected static extern int midiOutShortMsg(IntPtr handle, int message);
 
         /// <summary>
         /// Releases a handle obtained from midiOutOpen. Messages must not be sent to that handle
         /// afterwards.
         /// </summary>
         [DllImport("winmm.dll", EntryPoint = "midiOutClose")]
-        private static extern int midiOutClose(int handle);
+        private static extern int midiOutClose(IntPtr handle);
         #endregion
 
         #region ctor
