@@ -130,6 +130,23 @@ namespace Q_Midi.Tests.Model
         }
 
         [Fact]
+        public void ChannelsMarkedNotConvertedAreLeftOutOfTheConvertedMidi()
+        {
+            using var folder = new TempFolder();
+            QMidiProjectService service = PianoSongProject(folder, out QMidiProject project);
+            project.MidFiles[0].MidiChannels.Add(new MidChannel { Number = 1, IsConverted = false });
+            project.MidFiles.Add(TestMidi.Song(TestMidi.Write(folder.Combine("MIDI", "drums.mid"), 10, 0, (36, 0, 240))));
+            project.MidFiles[1].MidiChannels.Add(new MidChannel { Number = 10 });
+
+            object[] args = { null };
+            ServiceAccess.Call(service, "GetQmdConvertSettings2", args);
+
+            var converted = ((List<string>)args[0]).Select(p => new Nyquest.Audio.Midi.NormalMidiFile(p).NoteOnEventsByChannel.Keys).ToList();
+            Assert.Empty(converted[0]);
+            Assert.Equal(new[] { 10 }, converted[1]);
+        }
+
+        [Fact]
         public void ExportedResourcesAreTheSongsNotesAndThePlayedWaveInTheProjectFolder()
         {
             using var folder = new TempFolder();

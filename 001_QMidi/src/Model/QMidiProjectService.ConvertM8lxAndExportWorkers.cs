@@ -327,6 +327,7 @@ namespace Q_Midi.Model
                             }
 
                         }
+                        modifies.Add(new ReserveTrackChannel(ModifyMidiEventBy.Channel, removedChannels));
                         if (instReplacements.Count > 0)
                         {
                             InstrumentReplacement instReplace = new InstrumentReplacement(ModifyMidiEventBy.Channel, instReplacements);
@@ -415,7 +416,7 @@ namespace Q_Midi.Model
                                     }
                                 }
                             }
-
+                            modifies.Add(new ReserveTrackChannel(ModifyMidiEventBy.Channel, removedChannels));
 
                             if (instReplacements.Count > 0)
                             {

@@ -115,6 +115,7 @@ namespace Q_Midi.Model
                     }
                 }
             }
+            modifies.Add(new ReserveTrackChannel(ModifyMidiEventBy.Channel, converteds));
 
             if (replaceInfo.Count > 0)
             {
