@@ -15,11 +15,11 @@ namespace QMelody.Ui.Utils
         /// <summary>
         /// 开始传送,初始化midi串口
         /// </summary>
-        internal static int midiOutOpen(ref int handle, int deviceId, MidiCallBack proc, int instance, int flags)
+        internal static int midiOutOpen(ref IntPtr handle, int deviceId, MidiCallBack proc, int instance, int flags)
         {
             IntPtr nativeHandle;
             int result = midiOutOpenNative(out nativeHandle, deviceId, proc, (IntPtr)instance, flags);
-            handle = (int)nativeHandle.ToInt64();
+            handle = nativeHandle;
             return result;
         }
         [DllImport("winmm.dll", EntryPoint = "midiOutOpen")]
@@ -28,11 +28,11 @@ namespace QMelody.Ui.Utils
         /// 向midi串口发送一个短消息
         /// </summary>
         [DllImport("winmm.dll")]
-        internal static extern int midiOutShortMsg(int handle, int message);
+        internal static extern int midiOutShortMsg(IntPtr handle, int message);
         /// <summary>
         /// 关闭midi串口
         /// </summary>
         [DllImport("winmm.dll")]
-        internal static extern int midiOutClose(int handle);
+        internal static extern int midiOutClose(IntPtr handle);
     }
 }

@@ -61,7 +61,7 @@ namespace QMelody.Ui.ViewModel
 
         private double Makeup { get; set; }
 
-        private int PianoHandle { get; set; }
+        private IntPtr PianoHandle { get; set; }
 
         private UndoRedoManager UndoRedoManager { get; } = new UndoRedoManager()
         {
@@ -2399,13 +2399,13 @@ namespace QMelody.Ui.ViewModel
         {
             if ((e.Source as Rectangle)?.DataContext is not AbstractKeyboard keyboard) return;
             ((Rectangle)e.Source).CaptureMouse();
-            var pianoHandle = 0;
+            var pianoHandle = IntPtr.Zero;
             PlayPianoNote(keyboard.Number, ref pianoHandle);
             PianoHandle = pianoHandle;
             PianoBorderAtNoteDisplay(keyboard);
         }
 
-        private void PlayPianoNote(int pitchNumber, ref int pianoHandle)
+        private void PlayPianoNote(int pitchNumber, ref IntPtr pianoHandle)
         {
             if (NativeMethod.midiOutOpen(ref pianoHandle, 0, null, 0, 0) != 0) return;
             var note = Convert.ToByte(pitchNumber);
@@ -2413,7 +2413,7 @@ namespace QMelody.Ui.ViewModel
             NativeMethod.midiOutShortMsg(pianoHandle, msg);
         }
 
-        private void StopPianoNote(int pitchNumber, int pianoHandle)
+        private void StopPianoNote(int pitchNumber, IntPtr pianoHandle)
         {
             var note = Convert.ToByte(pitchNumber);
             var msg = 8323072 + (note << 8) + 128;
